@@ -1,0 +1,13 @@
+namespace Bramezo.Battling;
+
+/// <summary>Anchor of a per-tick events entry, <c>ghidra/out/battle/FUN_8001AF64.c:693-714</c>.</summary>
+public enum BattlingAnchor : byte
+{
+    /// <summary>
+    /// Byte-backed; values 0 to 3 are the only anchors named.
+    /// </summary>
+    None = 0,
+    Position = 1,
+    BodyTop = 2,
+    Point = 3,
+}

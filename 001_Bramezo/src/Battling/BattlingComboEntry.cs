@@ -1,0 +1,14 @@
+namespace Bramezo.Battling;
+
+/// <summary>One combo-table entry, <c>FUN_8001CF68</c> /
+/// <c>ghidra/out/battle/FUN_8001CF68.c:244-247</c>.</summary>
+public struct BattlingComboEntry
+{
+    /// <summary>
+    /// Four bytes per entry, one per field, in this order.
+    /// </summary>
+    public byte Attack;
+    public byte Lunge;
+    public byte Trail;
+    public byte Class;
+}

@@ -1,0 +1,12 @@
+namespace Bramezo.Battling;
+
+/// <summary>Both pads for one contest tick, copied at
+/// <c>ghidra/out/battle/FUN_80024B00.c:617-629</c>.</summary>
+public struct BattlingPadSample
+{
+    /// <summary>
+    /// First is pad one and Second is pad two; both are copied each tick.
+    /// </summary>
+    public BattlingPad First;
+    public BattlingPad Second;
+}

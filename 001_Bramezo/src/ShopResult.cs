@@ -1,0 +1,18 @@
+namespace Bramezo;
+
+// The script context's error code after a shop call (save 0x119a, read back
+// by the factory control script's tests).
+public enum ShopResult : byte
+{
+    /// <summary>
+    /// None is zero and distinct from Ok at 1, so a default result is not a success.
+    /// </summary>
+    None,
+    Ok,
+    NoSelection,
+    Unavailable,
+    InsufficientGold,
+    StackFull,
+    InventoryFull,
+    Unsellable,
+}

@@ -1,0 +1,6 @@
+namespace CalnoDex.World;
+
+/// <summary>
+/// The movement classes for the player and for other actors.
+/// </summary>
+public readonly record struct MovementClassSet(int Player, int Actor);
