@@ -1,5 +1,7 @@
 using System.Numerics;
 
+using CalnoDex.World;
+
 namespace CalnoDex.Field;
 
 /// <summary>

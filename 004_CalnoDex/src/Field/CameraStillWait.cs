@@ -1,3 +1,5 @@
+using CalnoDex.World;
+
 namespace CalnoDex.Field;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using System.Text.Json;
 namespace CalnoDex.Flow;
 public enum FlowDelayClock : byte { Owner, Independent }
-public enum FlowOperation : byte { Effect, Branch, Jump, Delay, Signal, Present, PresentBatch, End, Meter }
+public enum FlowOperation : byte { Effect, Branch, Jump, Delay, Signal, Present, PresentBatch, End, Meter, Wait }
 public enum FlowStatus : byte { Idle, Running, Delayed, AwaitingSignal, AwaitingPresentation, Complete, Cancelled, Faulted }
 /// <summary>Write-once authored-to-runtime IR routing table for a runner.</summary>
 public interface IFlowBindings<TWorld,TPresentation> where TWorld:class where TPresentation:struct {

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CalnoDex.Content;
 using CalnoDex.Imaging;
 
 // Scanned packs, their resolved replacement mapping and provenance

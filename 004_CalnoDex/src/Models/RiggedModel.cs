@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Numerics;
 using CalnoDex.Imaging;
-using CalnoDex.Physics;
 
 namespace CalnoDex.Models;
 

@@ -7,4 +7,7 @@ public sealed record ActorClip(
     bool Queue = false,
     bool? Loop = null,
     float BlendSeconds = 0,
-    float StartSeconds = 0) : ActorCommand(Actor);
+    float StartSeconds = 0) : ActorCommand(Actor)
+{
+    public override ActorClip Copy() => this with { };
+}

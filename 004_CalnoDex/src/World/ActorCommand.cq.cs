@@ -6,7 +6,7 @@ namespace CalnoDex.World
         string Actor)
         : FieldCommand
     {
-        public abstract override ActorCommand Copy();
+        public abstract ActorCommand Copy();
     }
 
     public sealed record ActorPlace(

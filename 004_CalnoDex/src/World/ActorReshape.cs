@@ -9,4 +9,7 @@ public sealed record ActorReshape(
     bool Relative = false,
     float FramesPerTurn = 0,
     Vector3? Scale = null,
-    float Frames = 0) : ActorCommand(Actor);
+    float Frames = 0) : ActorCommand(Actor)
+{
+    public override ActorReshape Copy() => this with { };
+}

@@ -9,4 +9,7 @@ public sealed record ActorRimCommand(
     string Actor,
     Vector3 Offset,
     float Push = 1.0f,
-    Vector4? Tint = null) : ActorCommand(Actor);
+    Vector4? Tint = null) : ActorCommand(Actor)
+{
+    public override ActorRimCommand Copy() => this with { };
+}

@@ -1,5 +1,4 @@
 using System.Numerics;
-using CalnoDex.Model;
 
 namespace CalnoDex.World;
 

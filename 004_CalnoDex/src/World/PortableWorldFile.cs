@@ -6,10 +6,6 @@ using System.IO.Compression;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Text.Json;
-using CalnoDex.Compression;
-using CalnoDex.Core;
-using CalnoDex.Legacy;
-using CalnoDex.Legacy.World;
 
 namespace CalnoDex.World;
 
