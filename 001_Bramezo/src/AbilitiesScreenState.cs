@@ -1,5 +1,3 @@
-using CalnoDex.Common;
-
 namespace Bramezo;
 
 /// <summary>The original field ether menu.</summary>

@@ -12,4 +12,9 @@ public enum BattleEntryMode : byte
     Ripple,
     Fade,
     Scripted,
+    /// <summary>
+    /// The launched-pieces entry that fills the entry buffer; it lies past the six modes a script
+    /// register or the sound table take.
+    /// </summary>
+    Fire,
 }

@@ -266,7 +266,7 @@ namespace Bramezo
         public bool? RequestBattle(BramezoWorld world, long owner, long formation, bool resume, long returnField, long entry, in PresentationReceipt receipt, Action? returned = null, byte[]? encounters = null, bool starterMusic = false)
         {
             if (formation is < 0 or > 0x7fff || returnField is < 0 or > 0xffff || entry is < 0 or > 0xffff || owner is < 0 or > 0xffff) return null;
-            if (Transition.Phase != Field.FieldTransitionPhase.Idle || world.Battle != null) return false;
+            if (Transition.Phase != FieldTransitionPhase.Idle || world.Battle != null) return false;
             return BattleHandoff.Request(new BattleHandoff((int)owner, (int)formation, resume, resume ? null : new FieldDestination((int)returnField, (int)entry), BattleEntry.Selected, encounters, starterMusic), receipt, returned);
         }
 
@@ -294,7 +294,7 @@ namespace Bramezo
             world.Variables.Write(4, FieldId & 0x3fff);
             if (playerDirection is int facing) world.Variables.Write(6, facing & 7);
             world.Variables.Write(8, cameraDirection);
-            world.Variables.Write(18, world.Variables.Read(18) + 1);
+            world.Variables.Write(18, world.Variables.Read(18, false) + 1);
             world.Variables.Write(2, destination.Entry);
             return true;
         }

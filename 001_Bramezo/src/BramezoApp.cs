@@ -6,6 +6,7 @@ using CalnoDex.Display;
 using CalnoDex.Flow;
 using CalnoDex.Host;
 using CalnoDex.Install;
+using CalnoDex.Media;
 using Bramezo.Combat;
 using Bramezo.Disc;
 using Bramezo.Media;
@@ -117,6 +118,79 @@ public sealed class BramezoApp : IGameApp, IDisposable
         {
             return error.Message;
         }
+    }
+
+    public void Start(IGameHost host, string installRoot, string cliDiscPath)
+    {
+        _host = host;
+        try
+        {
+            if (!string.IsNullOrEmpty(cliDiscPath))
+            {
+                // A disc image named on the command line picks which of the installed discs runs.
+                using BramezoDisc chosen = BramezoDisc.OpenImage(cliDiscPath);
+                _discNumber = chosen.DiscNumber;
+            }
+            _discs = BramezoDiscSet.Open(ResolveDiscRoot(installRoot, host.CommandLineArgs), BramezoDiscVerification.Sizes, 64L << 20);
+            BramezoSoundDriver.DefaultSandboxFactory = host.CreatePs1AudioSandbox;
+            _sound = BramezoSound.Open(ActiveDisc);
+            _soundPlayer = new PortableSoundPlayer { Sound = _sound };
+            _soundPlayer.Start(host.Audio);
+            _moviePlayer = new PortableMoviePlayer(host.Audio) { CdVolume = _sound };
+            _moviePlayer.FramePresented += (width, height, rgb) => host.ShowMovieFrame(new MoviePicture(width, height, rgb));
+            _moviePlayer.Finished += OnBootMovieFinished;
+
+            _menuOverlay = host.CreateScreenOverlay("Menus", 30);
+            _fieldWindowOverlay = host.CreateScreenOverlay("FieldWindows", 20);
+            _titleMenu = new PortableTitleMenu(_menuOverlay);
+            _titleMenu.Prepare(ActiveDisc);
+            _titleMenu.NewGameRequested += StartNewGame;
+            _titleMenu.ContinueRequested += ContinueSavedGame;
+            _titleMenu.SettingsRequested += host.OpenSettings;
+            _mainMenu = new PortableMainMenu(_menuOverlay);
+            _mainMenu.Prepare(DiscMenuCatalogs.For(ActiveDisc).MainMenu, ActiveDisc);
+            _shopMenu = new PortableShopMenu(_menuOverlay, () => ActiveDisc, host.LogError);
+            _gearShopMenu = new PortableGearShopMenu(_menuOverlay, () => ActiveDisc);
+            _partyMenu = new PortablePartyMenu(_menuOverlay, () => ActiveDisc);
+            _nameEntryMenu = new PortableNameEntryMenu(_menuOverlay);
+
+            BramezoBootProgram boot = new(ActiveDisc);
+            if (!boot.Plays)
+            {
+                EnterTitleField();
+                return;
+            }
+            host.SetStageLayout(false, false, false, true, false, false);
+            _moviePlayer.Play(ActiveDisc.Movie(boot.MovieFile), BramezoMovieSubtitles.TryLoad(ActiveDisc, boot.MovieFile));
+        }
+        catch (Exception error)
+        {
+            // The host already counts the game as started, so nothing half-built may stay behind.
+            Dispose();
+            host.LogError(error.ToString());
+            host.ShowFatalDialog("Bramezo", error.Message, "Quit", () => host.Quit(1));
+        }
+    }
+
+    /// <summary>Resumes the first memory-card save found in the user data folder.</summary>
+    private void ContinueSavedGame()
+    {
+        for (int slot = 0; slot < 15; slot++)
+        {
+            // The card names a file "bu00:" plus its title; on this computer it is a file of that title.
+            string path = Path.Combine(_host.UserDataRoot, BramezoMemoryCard.FileName(slot, ActiveDisc.Region)["bu00:".Length..]);
+            if (!File.Exists(path))
+                continue;
+            byte[] record = new byte[BramezoSaveRecord.Size];
+            BramezoMemoryCard.Unpack(File.ReadAllBytes(path), record);
+            BramezoWorld world = BramezoSaveRecord.Read(record, new MenuTables(ActiveDisc).Names, DiscMenuCatalogs.For(ActiveDisc).GearEquipment);
+            _titleMenu?.Hide();
+            _fieldStage?.Dispose();
+            _fieldStage = null;
+            ResumeSavedWorld(world, world.Resume.Field, world.Resume.Entry);
+            return;
+        }
+        _host.Log("No saved game was found.");
     }
 
     public void StartNewGame()

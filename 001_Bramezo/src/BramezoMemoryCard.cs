@@ -53,7 +53,7 @@ public static class BramezoMemoryCard
           // The enemy words and record-held disc go last, over 0x2324 and 0x19D4.
           PrepareRecord(record, world.EnemySharedWords.AsSpan(0, EnemyWordCount), discNumber);
           // Variable 0 selects the location line shown in the card header.
-          byte[] location = Location(disc.DirectoryFile(16, 11), world.Variables.Read(0));
+          byte[] location = Location(disc.DirectoryFile(16, 11), world.Variables.Read(0, false));
           byte[] icon = BramezoDisc.Unpack(ResourceContainer.Split(disc.DirectoryFile(16, -1), 1, 0xFF, true)[0]);
           return Pack(record, world.PlayTime, slot, party, location, icon);
      }

@@ -76,8 +76,8 @@ public sealed class BramezoBootProgram
         // A directory value of 0 gives index -1, and with it a count of 0, so nothing plays. A
         // negative File holds the count as its negation.
         int index = disc.Directories[25] - 1;
-        int count = index >= 0 && index < disc.Entries.Count && disc.Entries[index].File < 0
-            ? -disc.Entries[index].File : 0;
+        int count = index >= 0 && index < disc.Entries.Count && disc.Entries[index].Size < 0
+            ? -disc.Entries[index].Size : 0;
         Plays = selector < count;
     }
 
@@ -95,8 +95,8 @@ public sealed class BramezoBootProgram
     {
         MovieFile = selector + 2;
         int index = disc.Directories[25] - 1;
-        int count = index >= 0 && index < disc.Entries.Count && disc.Entries[index].File < 0
-            ? -disc.Entries[index].File : 0;
+        int count = index >= 0 && index < disc.Entries.Count && disc.Entries[index].Size < 0
+            ? -disc.Entries[index].Size : 0;
         Plays = selector < count;
     }
 

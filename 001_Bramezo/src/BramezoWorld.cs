@@ -85,7 +85,7 @@ public sealed class BramezoWorld
         CharacterState.CopyFields(from, to, typeof(GearState), field => field.Name is "Id" or "<Id>k__BackingField");
     }
 
-    public bool StepClock(out int word) => FieldInterpreter.StepGameClock(ClockMode, ref ClockTicks, Variables.Read(0x0a), out word);
+    public bool StepClock(out int word) => FieldInterpreter.StepGameClock(ClockMode, ref ClockTicks, Variables.Read(0x0a, false), out word);
 
     public (int Hours, int Minutes, int Seconds) PlayClock()
     {

@@ -5,7 +5,7 @@ using Bramezo.Battling;
 namespace Bramezo;
 
 /// <summary>One action sent through 8002A560 (<c>arg[0]</c>, <c>arg[1..]</c>).</summary>
-public sealed record WorldMapCutsceneCall(uint Routine, int[] Arguments);
+public sealed record WorldMapCutsceneCall(uint Routine, params int[] Arguments);
 
 /// <summary>
 /// The cutscene left through 8002F844 (<c>cause=0x2000</c>, one to four words).
@@ -27,7 +27,7 @@ public sealed class WorldMapCutscene
     public int Mode { get; }
 
     /// <summary>The table at 0x80024820[mode].</summary>
-    public (uint Start, uint Init, uint Update) Routines { get; }
+    public (uint Start, uint Init, uint Free) Routines { get; }
 
     public WorldMapPackage Package { get; }
 
@@ -68,8 +68,8 @@ public sealed class WorldMapCutscene
         var record = program.MapRecords[program.MapRecord(mode, 0)];
         ExitCode = record.Origin;
         Trees = new WorldMapTrees(package);
-        ChunksX = record.Width;
-        ChunksZ = record.Depth;
+        ChunksX = record.Columns;
+        ChunksZ = record.Rows;
     }
 
     public static WorldMapCutscene Start(WorldMapProgram program, int mode,

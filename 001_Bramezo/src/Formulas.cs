@@ -411,7 +411,7 @@ public sealed partial class ShopState
             selectedAny = true;
             if (SaleItems[i] <= 0 || (SaleItems[i] & 0xff) == 0) return Result = ShopResult.MerchantFault;
             var sale = Catalog.Sale(SaleItems[i]);
-            if (!sale.Exists || !sale.Allowed) return Result = ShopResult.MerchantRejected;
+            if (!sale.Exists || !sale.Allowed) return Result = ShopResult.Unsellable;
             if (SellingEquipped)
             {
                 // The owner must still be the roster's entry for its id, and each accessory row
@@ -430,7 +430,7 @@ public sealed partial class ShopState
             // within uint.
             total = checked(total + (uint)quantity * sale.Price);
         }
-        if (!selectedAny) return Result = ShopResult.NothingSelected;
+        if (!selectedAny) return Result = ShopResult.NoSelection;
         for (int i = 0; i < SaleCount; i++)
         {
             int quantity = SaleQuantities[i];

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Text.Json;
-using CalnoDex.Geometry;
 
 namespace Bramezo;
 
@@ -379,6 +378,54 @@ public static class GearEquipRules
         return ref row == 0
             ? ref gear.WeaponId
             : ref gear.Accessories[row - 1];
+    }
+
+    /// <summary>
+    /// The list for one row, built as CharacterEquipRules.Candidates builds the characters' list but
+    /// tested against the Gear's bit: Compatibility for weapons, Flags for accessories. Page 0 lists
+    /// the guns (ids below 50); the ammunition page lists ids from 50 of the class of this row's gun.
+    /// The accessory list begins with the empty choice and skips an accessory whose group another
+    /// slot already uses, unless it shares this row's own group.
+    /// </summary>
+    public static int Candidates(GearEquipmentCatalog equipment, ItemStack[] bank, int gear, int row, int page,
+        GearEquipSnapshot snapshot, int[] ids, int[] quantities)
+    {
+        bool weaponList = page != 0 || row == 0;
+        Array.Clear(ids);
+        Array.Clear(quantities);
+        // Gear ids outside 0..31 have no bit, so nothing is listed for them.
+        uint bit = (uint)gear < 32 ? 1u << gear : 0u;
+        int count = 0;
+        if (weaponList)
+        {
+            var weapons = equipment.Weapons;
+            int gun = page != 0 ? weapons[snapshot.Gun(row)].Class : 0;
+            foreach (var stack in bank)
+            {
+                if ((uint)stack.Item >= (uint)weapons.Length) continue;
+                var weapon = weapons[stack.Item];
+                if ((weapon.Compatibility & bit) == 0) continue;
+                bool listed = page != 0 ? weapon.Class == gun && stack.Item >= 50 : stack.Item < 50;
+                if (!listed) continue;
+                ids[count] = stack.Item;
+                quantities[count++] = stack.Quantity;
+            }
+            return count;
+        }
+        var accessories = equipment.Accessories;
+        int group = accessories[snapshot.Accessories[row - 1]].Group, used = 0;
+        foreach (int accessory in snapshot.Accessories) used |= accessories[accessory].Group;
+        // Index 0 stays 0, the empty choice.
+        count = 1;
+        foreach (var stack in bank)
+        {
+            if ((uint)stack.Item >= (uint)accessories.Length) continue;
+            var item = accessories[stack.Item];
+            if ((item.Flags & bit) == 0 || item.Group != 0 && (group & item.Group) == 0 && (used & item.Group) != 0) continue;
+            ids[count] = stack.Item;
+            quantities[count++] = stack.Quantity;
+        }
+        return count;
     }
 
     /// <summary>

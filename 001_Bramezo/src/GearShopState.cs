@@ -465,6 +465,65 @@ public sealed partial class GearShopState
         Receipt = null; Campaign = null; Pilot = null; return true;
     }
     public bool Finish(in PresentationReceipt receipt) => Cancel(in receipt);
+    /// <summary>A part's price from its equipment table.</summary>
+    public int Price(GearPartKind kind, int item) => kind switch
+    {
+        GearPartKind.Armour => Equipment.Armour[item].Price,
+        GearPartKind.Frame => Equipment.Frames[item].Price,
+        GearPartKind.Engine => Equipment.Engines[item].Price,
+        GearPartKind.Accessory => Equipment.Accessories[item].Price,
+        GearPartKind.Weapon => Equipment.Weapons[item].Price,
+        _ => throw new ArgumentOutOfRangeException(nameof(kind))
+    };
+
+    /// <summary>
+    /// Whether a Gear can take the part: its table record carries one bit per Gear id, in Flags,
+    /// or for weapons in Compatibility (their Flags are the weapon's own flag bytes).
+    /// </summary>
+    public bool Admits(GearPartKind kind, int item, int gear)
+    {
+        uint mask = kind switch
+        {
+            GearPartKind.Armour => Equipment.Armour[item].Flags,
+            GearPartKind.Frame => Equipment.Frames[item].Flags,
+            GearPartKind.Engine => Equipment.Engines[item].Flags,
+            GearPartKind.Accessory => Equipment.Accessories[item].Flags,
+            GearPartKind.Weapon => Equipment.Weapons[item].Compatibility,
+            _ => throw new ArgumentOutOfRangeException(nameof(kind))
+        };
+        // Ids outside 0..31 have no bit, so no part fits them.
+        return (uint)gear < 32 && (mask >> gear & 1) != 0;
+    }
+
+    /// <summary>
+    /// How the pilot's shown attack and defence (GearMenuRules.Display) would move with the part
+    /// fitted, each as a size and whether it falls. A weapon below 50 replaces the gun, a higher one
+    /// the primary weapon; an accessory takes the first empty slot, else the first slot.
+    /// </summary>
+    public (int Attack, bool AttackFalls, int Defence, bool DefenceFalls) Changes(GearPartKind kind, int item, CharacterState pilot)
+    {
+        GearState gear = pilot.Gear;
+        int attack = 0, defence = 0;
+        if (kind == GearPartKind.Weapon)
+        {
+            int fitted = item < 50 ? gear.WeaponId : gear.PrimaryWeaponId;
+            attack = Equipment.Weapons[item].PowerTrait - Equipment.Weapons[fitted].PowerTrait;
+            // Gears 5 and 13 show 60% of the primary's trait and ignore the gun's.
+            if (gear.Id is 5 or 13) attack = item < 50 ? 0 : attack * 6 / 10;
+        }
+        else if (kind == GearPartKind.Accessory)
+        {
+            int slot = Math.Max(0, Array.IndexOf(gear.Accessories, 0));
+            GearAccessory added = Equipment.Accessories[item], removed = Equipment.Accessories[gear.Accessories[slot]];
+            defence = added.Defence - removed.Defence;
+            // Effects 9 and 10 add to Attribute56, which multiplies the engine output in the attack.
+            attack = gear.EngineOutput * (Boost(added) - Boost(removed));
+        }
+        return (Math.Abs(attack), attack < 0, Math.Abs(defence), defence < 0);
+
+        static int Boost(GearAccessory part) => part.Effect is 9 or 10 ? (byte)part.EffectValue : 0;
+    }
+
     /// <summary>
     /// The fitted part trades in at half its price.
     /// </summary>

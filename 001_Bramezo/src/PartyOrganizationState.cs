@@ -126,6 +126,28 @@ public sealed partial class PartyOrganizationState
 		return PartyOrganizationResult.Released;
 	}
 
+	/// <summary>
+	/// Writes the organised party back to the campaign's active roster, in slot order. Slots the
+	/// organiser left empty keep whoever stands there (a member it may not move, or the guest, which
+	/// is no roster member), so only swapped members change places.
+	/// </summary>
+	bool Commit(in PresentationReceipt receipt)
+	{
+		if (Receipt != receipt || Campaign is not { } world)
+			return false;
+		if (!Changed)
+			return true;
+		List<int> active = new(PartySlots);
+		for (int slot = 0; slot < PartySlots; slot++)
+		{
+			if (_party[slot] >= 0) active.Add(_party[slot]);
+			else if (world.PartyRecord(slot) is { } kept) active.Add(kept.Id);
+		}
+		world.Roster.SetActive(active.ToArray());
+		Changed = false;
+		return true;
+	}
+
 	public bool Finish(in PresentationReceipt receipt)
 	{
 		// State is cleared only when Commit succeeds; otherwise the organiser stays open.

@@ -40,7 +40,7 @@ public static class PortableFieldDiscDocument
             for (var i = 0; i < layer.Triangles.Length; i++)
             {
                 var t = layer.Triangles[i];
-                triangles[i] = new PortableWalkTriangle(t.A, t.B, t.C, t.AB, t.BC, t.CA, t.Walkable, t.Material, t.MaterialFlags, t.BlockedClasses, t.JumpBlockedClasses, t.Steep, t.Flags);
+                triangles[i] = new PortableWalkTriangle(t.A, t.B, t.C, t.AB, t.BC, t.CA, t.Walkable, t.Material, (int)t.MaterialFlags, t.BlockedClasses, t.JumpBlockedClasses, t.Steep, t.Flags);
             }
             // Only the first layer marks unwalkable triangles as blocking.
             walkmeshes.Add(new PortableWalkLayer { Vertices = vertices, Triangles = triangles, UnwalkableBlocks = layerIndex == 0 });
@@ -55,7 +55,7 @@ public static class PortableFieldDiscDocument
         foreach (var (name, image) in Bramezo.Disc.FieldScenePictures.Collect(data)) images[name] = ToRaster(image);
         // This runs after the collected pictures, so it replaces any picture of the same name with
         // a 1x1 image with no pixel data for the disabled panorama layer.
-        images[PanoramaTexture] = new RasterImage(1, 1, RasterFormat.Rgba32, null);
+        images[PanoramaTexture] = new RasterImage(1, 1, RasterFormat.Rgba8, null);
         // Both layers start disabled. The panorama's priority of -127 is above the gradient's
         // -128.
         var backgroundLayers = new List<PortableBackgroundLayerSpec>
@@ -415,8 +415,8 @@ public static class PortableFieldDiscDocument
     /// <summary>Converts a rendered image to the backend-neutral RGBA raster.</summary>
     public static RasterImage ToRaster(Bramezo.Disc.RgbaImage img) =>
         img.Width <= 0 || img.Height <= 0
-            ? new RasterImage(1, 1, RasterFormat.Rgba32, null)
-            : new RasterImage(img.Width, img.Height, RasterFormat.Rgba32, img.Pixels);
+            ? new RasterImage(1, 1, RasterFormat.Rgba8, null)
+            : new RasterImage(img.Width, img.Height, RasterFormat.Rgba8, img.Pixels);
 
     private static Vector3 Vec3(double[] v) => new((float)v[0], (float)v[1], (float)v[2]);
     private static float[] ToFloatArray(IReadOnlyList<double> v)

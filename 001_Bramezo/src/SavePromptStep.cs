@@ -14,4 +14,9 @@ public enum SavePromptStep
     Confirmation,
     Save,
     Declined,
+    /// <summary>The answers SavePromptPlan.Answer gives: the prompt was cancelled, the next panel
+    /// is asked for, or the slot is to be overwritten.</summary>
+    Cancelled,
+    ProceedRequested,
+    Overwrite,
 }

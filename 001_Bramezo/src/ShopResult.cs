@@ -15,4 +15,8 @@ public enum ShopResult : byte
     StackFull,
     InventoryFull,
     Unsellable,
+    /// <summary>
+    /// The basket or the sale list no longer agrees with the inventory it was built from.
+    /// </summary>
+    MerchantFault,
 }

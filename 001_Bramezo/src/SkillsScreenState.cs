@@ -1,5 +1,3 @@
-using CalnoDex.Common;
-
 namespace Bramezo;
 
 /// <summary>The original live deathblow list.</summary>

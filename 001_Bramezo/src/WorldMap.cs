@@ -337,7 +337,7 @@ public sealed class WorldMapShadows
                 (short)projected[0].X, (short)projected[0].Y, (short)projected[1].X, (short)projected[1].Y,
                 (short)projected[2].X, (short)projected[2].Y, (short)projected[3].X, (short)projected[3].Y,
                 0x40, 0x40, 0x48, Page, Clut, 0xF080, 0xF08F, 0xFF80, 0xFF8F,
-                translucent: true));
+                SemiTransparent: true));
         }
         WorldMapQuadOrder.DrawOrder(quads);
     }

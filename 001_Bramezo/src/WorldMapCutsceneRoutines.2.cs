@@ -80,7 +80,7 @@ namespace Bramezo
         // them, the park tasks it runs, and the registrations with the order index each sits
         // at in that store list.
         public static (List<(uint Address, int? Value)> stores, List<(uint Routine, uint Turn)> tasks,
-                       List<(uint Routine, int? A, int? B, int? C, int Order)> registrations)
+                       List<(uint Routine, int? X, int? Y, int? Z, int Count)> registrations)
             Routine(WorldMapProgram program, uint routine, int arrival)
         {
             var registers = new int?[32];
@@ -96,7 +96,7 @@ namespace Bramezo
                 {
                     // The delay slot runs before the jump lands, so its argument moves and stores
                     // are interpreted before the call is read.
-                    Interpret(program.Code(address + 4), program, routine, arrival, registers, stores);
+                    ReadSetUpInstruction(program.Code(address + 4), registers, stores, routine, program, arrival);
                     // The target keeps the top four bits of the call's own address and takes the
                     // low 26 bits as a word index, so 0x0C02122D at an 0x8... address calls
                     // 0x800848B4.
@@ -124,7 +124,7 @@ namespace Bramezo
                 }
                 else
                 {
-                    Interpret(word, program, routine, arrival, registers, stores);
+                    ReadSetUpInstruction(word, registers, stores, routine, program, arrival);
                     // Only non-call words are checked against the 0x2000-byte bound.
                     if (address - routine > 0x2000)
                         throw new InvalidDataException(
@@ -145,7 +145,7 @@ namespace Bramezo
             }
         }
 
-        internal static void Emitters(WorldMapCutscene map, uint routine, int[] a)
+        internal static void Emitters(WorldMapCutscene map, uint routine, params int[] a)
         {
             // Other routines are passed over here, while the overload below refuses them.
             if (routine is not (EmitterStart or EmitterStop or 0x80089514)) return;        // not an emitter call
@@ -168,7 +168,7 @@ namespace Bramezo
             }
         }
 
-        static int Signed(WorldMapProgram program, long address, uint opcode)
+        static int Signed(WorldMapProgram program, long address, uint opcode = 0x09)
         {
             var word = program.Code(address);
             if (word >> 26 != opcode) throw new InvalidDataException(

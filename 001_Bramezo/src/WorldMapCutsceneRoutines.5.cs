@@ -1,5 +1,3 @@
-using CalnoDex.Core.Data;
-using CalnoDex.PS1.IO;
 using Bramezo.Battling;
 
 namespace Bramezo;

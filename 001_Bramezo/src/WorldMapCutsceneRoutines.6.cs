@@ -1,5 +1,4 @@
 using System.IO;
-using Bramezo.Audio;
 using Bramezo.Battling;
 
 namespace Bramezo;

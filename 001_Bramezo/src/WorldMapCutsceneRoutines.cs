@@ -1,6 +1,4 @@
 using Bramezo.Battling;
-using CalnoDex.Core;
-using CalnoDex.PS1;
 
 namespace Bramezo;
 

@@ -9,7 +9,7 @@ public sealed record WorldMapMinimapRules(
     (int X, int Y, int Width, int Height) Rect,
     int TexturePage,
     int TextureClut,
-    (int U0, int V0, int U1, int V1) TextureUv,
+    (int U, int V, int Width, int Height) TextureUv,
     int Grey,
     (int DeltaX, int DeltaY)[][] RadarTriangles,
     (int X, int Y) RadarOrigin,

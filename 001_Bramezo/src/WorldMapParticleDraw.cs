@@ -112,7 +112,7 @@ public static class WorldMapParticleDraw
                 wx,
                 BinaryPrimitives.ReadInt32LittleEndian(particles.AsSpan(at + 12)) >> 12,
                 -wz,
-                saturate: false);
+                translate: false);
 
             var placed = new GteMatrix(
                 matrix.M00,

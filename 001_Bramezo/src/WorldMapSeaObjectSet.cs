@@ -186,7 +186,7 @@ public sealed class WorldMapSeaObjectSet
 	/// Null when the list names none.
 	/// </summary>
 	public static WorldMapSeaObjectSet? Start(WorldMapPackage map, BramezoWorld world)
-		=> Start(map, world.WorldMap, world.Variables.Read(0));
+		=> Start(map, world.WorldMap, world.Variables.Read(0, false));
 
 	public static WorldMapSeaObjectSet? Start(WorldMapPackage map, WorldMapTravelState travel, int progress)
 	{
@@ -201,7 +201,7 @@ public sealed class WorldMapSeaObjectSet
 	public (short X, short Y, short Z)? ScratchAngles { get; private set; }
 
 	public void Advance(BramezoWorld world)
-		=> Advance(Frame(world.WorldMap, world.Variables.Read(0)));
+		=> Advance(Frame(world.WorldMap, world.Variables.Read(0, false)));
 
 	public void Advance(WorldMapSeaObjectFrame frame)
 	{

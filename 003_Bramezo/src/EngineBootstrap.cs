@@ -1,10 +1,11 @@
 using CalnoDex;
 using CalnoDex.Host;
+using Godot;
 
 namespace Bramezo;
 
-[ScriptPath("res://EngineBootstrap.cs")]
-public class EngineBootstrap : SceneManager
+[ScriptPath("res://src/EngineBootstrap.cs")]
+public partial class EngineBootstrap : SceneManager
 {
     /// <summary>
     /// Static constructor, so the runtime starts before SceneManager's constructor runs.

@@ -65,11 +65,11 @@ namespace CalnoDex;
 				};
 				var image = surface.Texture;
 				if (image != null)
-					using (var bitmap = Image.CreateFromData(image.Width, image.Height, false, image.Format == Imaging.RasterFormat.RGBA32 ? Image.Format.Rgba8 : Image.Format.L8, image.Pixels))
+					using (var bitmap = Image.CreateFromData(image.Width, image.Height, false, image.Format == Imaging.RasterFormat.Rgba8 ? Image.Format.Rgba8 : Image.Format.L8, image.Pixels))
 						material.AlbedoTexture = ImageTexture.CreateFromImage(bitmap);
-				// Any blend other than Cutout switches from the 0.5 alpha scissor to alpha
+				// Any blend other than Opaque switches from the 0.5 alpha scissor to alpha
 				// blending without depth writes. Blends other than Add and Subtract use Mix.
-				if (surface.Blend != RigBlend.Cutout)
+				if (surface.Blend != RigBlend.Opaque)
 				{
 					material.Transparency = BaseMaterial3D.TransparencyEnum.Alpha;
 					material.BlendMode = surface.Blend switch { RigBlend.Add => BaseMaterial3D.BlendModeEnum.Add, RigBlend.Subtract => BaseMaterial3D.BlendModeEnum.Sub, _ => BaseMaterial3D.BlendModeEnum.Mix };
@@ -104,7 +104,7 @@ namespace CalnoDex;
 		/// <summary>Builds an animation from the serialised clip data.</summary>
 		public static Animation CreateAnimation(RigClip source)
 		{
-			var animation = new Animation { Length = source.Length, LoopMode = Animation.LoopModeEnum.None };
+			var animation = new Animation { Length = (float)source.Length, LoopMode = Animation.LoopModeEnum.None };
 			foreach (var bone in source.Tracks)
 			{
 				if (bone.Positions.Count > 0)

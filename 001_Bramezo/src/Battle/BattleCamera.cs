@@ -120,6 +120,52 @@ public sealed partial class BattleCamera
     /// </summary>
     public void Frame(int mask, ReadOnlySpan<BattleCameraSubject> subjects)
     { if (!Locked) { SetMode(1); Fit(mask, subjects); } SharedDistance = (short)Distance; }
+    /// <summary>The framing mode (1) and the tracks' mode (4).</summary>
+    public const int Framed = 1, Tracking = 4;
+    /// <summary>Framing backs the eye away in these steps, up to this distance.</summary>
+    public const int FitStep = 64, FitLimit = 0x2000;
+    /// <summary>
+    /// Frames the drawn, unhidden subjects whose bits are set in the mask: the target goal is
+    /// their centre (a mounted subject counts from half its height), and the eye backs away
+    /// along Yaw and Pitch, from ScreenDistance on, until every subject (and a mounted one's top)
+    /// projects within FrameRadius of the frame centre.
+    /// </summary>
+    void Fit(int mask, ReadOnlySpan<BattleCameraSubject> subjects)
+    {
+        int count = 0, x = 0, y = 0, z = 0;
+        for (int slot = 0; slot < subjects.Length && slot < 32; slot++)
+        {
+            BattleCameraSubject subject = subjects[slot];
+            if ((mask >> slot & 1) == 0 || !subject.Drawn || subject.Hidden) continue;
+            x += subject.WholeX; y += subject.WholeY - subject.Height / 2; z += subject.WholeZ;
+            count++;
+        }
+        // With nothing to frame, the goals stay where they are.
+        if (count == 0) return;
+        TargetGoal = new((short)(x / count), (short)(y / count), (short)(z / count));
+        // Radius scales each axis by 4, so the limit is four frame radii squared.
+        int limit = FrameRadius * 4 * (FrameRadius * 4);
+        for (Distance = ScreenDistance; ; Distance += FitStep)
+        {
+            int horizontal = PsxMath.Round12(BattlingMath.Cos(Pitch) * Distance);
+            int elevation = PsxMath.Round12(BattlingMath.Sin(Pitch) * Distance);
+            EyeGoal = new((short)(TargetGoal.X - PsxMath.Round12(BattlingMath.Sin(Yaw) * horizontal)),
+                (short)(TargetGoal.Y - elevation),
+                (short)(TargetGoal.Z - PsxMath.Round12(BattlingMath.Cos(Yaw) * horizontal)));
+            if (Distance + FitStep > FitLimit) break;
+            GteMatrix view = LookAt(EyeGoal, TargetGoal, Up);
+            bool inside = true;
+            for (int slot = 0; slot < subjects.Length && slot < 32 && inside; slot++)
+            {
+                BattleCameraSubject subject = subjects[slot];
+                if ((mask >> slot & 1) == 0 || !subject.Drawn || subject.Hidden) continue;
+                inside = Radius(view, subject.WholeX, subject.WholeY, subject.WholeZ) <= limit
+                    && (!subject.Mounted || Radius(view, subject.WholeX,
+                        (short)(subject.WholeY - subject.Height), subject.WholeZ) <= limit);
+            }
+            if (inside) break;
+        }
+    }
     /// <summary>
     /// Returns the squared screen distance from (160, 164), scaled by 4 per axis.
     /// </summary>

@@ -141,7 +141,7 @@ public static class BattleEffectBanks {
                 continue;
             }
             foreach (EnemySpriteRoster.Entry entry in roster.Entries)
-                if (!entry.Gear) { int s = set, type = entry.Index; Add($"enemy.{s}.{type}", () => roster.Drawing(type).Sprites); }
+                if (!entry.Gear) { int s = set, type = entry.Index; Add($"enemy.{s}.{type}", () => roster.Drawing(type).Bank); }
         }
         Add("common", () => Common(disc));
         // Every ability record by directory order, so the bank set answers for the whole range a

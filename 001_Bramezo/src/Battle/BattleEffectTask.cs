@@ -3,7 +3,6 @@ using System.Buffers.Binary;
 using System.Collections.Generic;
 
 using Bramezo.Disc;
-using Bramezo.Ps1;
 namespace Bramezo.Battle;
 /// <summary>
 /// One sprite set's display origin and CLUT pages, shared by every task that links to it.

@@ -11,4 +11,6 @@ public enum BattleEffectTicker : byte
     CameraController,
     ModuleDrawing,
     Orbit,
+    /// <summary>A slot body drawn by the body routine (800bab0c) rather than as sprite pieces.</summary>
+    Body,
 }

@@ -77,6 +77,23 @@ public static partial class BattleModelPackets {
     return new LightState(light with { TX = 0, TY = 0, TZ = 0 }, colour, 0x200, 0x200, 0x200);
   }
 
+  /// <summary>
+  /// The GTE's normal colour (NCS): each light's intensity is its light-matrix row times the
+  /// normal, kept to 0..7FFFh; the colour is the back colour plus the colour matrix times those
+  /// intensities, in 1.12 fixed point, and each channel is that over 16, cut to a byte.
+  /// </summary>
+  static (byte Red, byte Green, byte Blue) NormalColour(in LightState lights, int x, int y, int z) {
+    GteMatrix l = lights.Light, c = lights.Colour;
+    static int Saturate(long value) => (int)Math.Clamp(value, 0, 0x7FFF);
+    int i1 = Saturate(((long)l.M11 * x + (long)l.M12 * y + (long)l.M13 * z) >> 12);
+    int i2 = Saturate(((long)l.M21 * x + (long)l.M22 * y + (long)l.M23 * z) >> 12);
+    int i3 = Saturate(((long)l.M31 * x + (long)l.M32 * y + (long)l.M33 * z) >> 12);
+    byte Channel(int back, short c1, short c2, short c3) =>
+      (byte)Math.Min(255, Saturate(((long)back * 4096 + (long)c1 * i1 + (long)c2 * i2 + (long)c3 * i3) >> 12) >> 4);
+    return (Channel(lights.BackRed, c.M11, c.M12, c.M13), Channel(lights.BackGreen, c.M21, c.M22, c.M23),
+      Channel(lights.BackBlue, c.M31, c.M32, c.M33));
+  }
+
   public static void Light(TmdObject model, byte[] colours, in LightState lights) {
     for (int i = 0; i < model.Primitives.Length; i++) {
       TmdPrimitive p = model.Primitives[i];

@@ -1669,10 +1669,10 @@ public sealed class BattlePlayback : IBattleEffectHost
         for (int i = 0; i < PartyCapacity; i++)
         {
             var task = Sprites[i];
-            // A body in pose 21 keeps it. A loss plays 24 and a win plays 5.
+            // A body in pose 21 keeps it. An escape plays 24 and a win plays 5.
             if (task != null && task.S8(0xaf) != 21)
             {
-                if (animation == BattleEndAnimation.Loss)
+                if (animation == BattleEndAnimation.Escape)
                 {
                     // This works from a copy, because releasing changes the task list.
                     foreach (var task3 in Vm.Tasks.ToArray())
@@ -1683,7 +1683,7 @@ public sealed class BattlePlayback : IBattleEffectHost
                         }
                     }
                 }
-                Vm.StartAnimation(task, animation == BattleEndAnimation.Loss ? 24 : 5);
+                Vm.StartAnimation(task, animation == BattleEndAnimation.Escape ? 24 : 5);
             }
         }
     }

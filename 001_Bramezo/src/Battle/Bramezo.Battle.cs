@@ -151,7 +151,7 @@ public sealed class BattleGears : IGearHost
 
         // Only the first container part of model part 3 is used as the controller's configuration.
         controller.Configure(
-            ResourceContainer.Split(model[3], 1, 255, throwOnError: true)[0],
+            ResourceContainer.Split(model[3], 1, 255)[0],
             0x1000);
         controller.Set8(52, 1);   // the arena enters the update and load loops
         controller.Initialize();
@@ -180,7 +180,7 @@ public sealed class BattleGears : IGearHost
                 $"The arena configuration's program table +514 = 0x{table:x} lies outside its {configuration.Length} bytes.");
         }
 
-        byte[][] parts = ResourceContainer.Split(configuration[table..], 1, 255, throwOnError: true);
+        byte[][] parts = ResourceContainer.Split(configuration[table..], 1, 255);
         if (parts.Length < 2)
         {
             throw new GearProgramException(
@@ -388,7 +388,7 @@ public sealed class BattleGears : IGearHost
     /// </summary>
     public void LoadAbilityGear(int number)
     {
-        EffectVm effects = Effects ?? throw new GearProgramException(
+        BattleEffectVm effects = Effects ?? throw new GearProgramException(
             "Effect sub 46h (800b61f8): the effect interpreter (800d36bc) is not connected.");
         // This count and ProgramsEnded restart together. ProgramEnded releases the ability Gear on
         // the second end after each load.
@@ -656,7 +656,7 @@ public sealed class BattleGears : IGearHost
     }
 
     /// <summary>The floor's answer for a position.</summary>
-    public (int Ground, int Plane) Ground(int x, int y, int z, int hint)
+    public (int Plane, int Ground) Ground(int x, int y, int z, int hint)
     {
         return _terrain.Ground(x, y, z, hint);
     }
@@ -1553,9 +1553,9 @@ public sealed class BattleGears : IGearHost
     {
         GearPacketKernel kernel = PacketKernel;
         GteRegisters g = kernel.Gte;
-        foreach (GearRibbon light in Ribbons)
+        foreach (GearRibbon ribbon in Ribbons)
         {
-            PlaceLight(light, owner => (uint)owner >= (uint)Controllers.Length
+            PlaceLight(ribbon, owner => (uint)owner >= (uint)Controllers.Length
                 ? null
                 : Controllers[owner]?.Skeleton, g);
         }
@@ -1920,7 +1920,7 @@ public sealed class BattleGears : IGearHost
             return null;
         }
 
-        byte[][] parts = ResourceContainer.Split(container, 0, 255, throwOnError: true);
+        byte[][] parts = ResourceContainer.Split(container, 0, 255);
         // An index past the container, or an empty part, yields null.
         return entry >= parts.Length || parts[entry].Length == 0 ? null : parts[entry];
     }

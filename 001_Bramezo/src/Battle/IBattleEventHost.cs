@@ -28,7 +28,7 @@ public interface IBattleEventHost
 
     void Choreography(int handle, int clip);
 
-    (int, int) BindChoreography(int participant, int asset);
+    (int Resource, int Unit) BindChoreography(int participant, int asset);
 
     void RemoveChoreography(int handle, int resource);
 

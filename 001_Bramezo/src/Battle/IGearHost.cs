@@ -7,7 +7,7 @@ namespace Bramezo.Battle;
 /// </summary>
 public interface IGearHost
 {
-    (int Ground, int Terrain) Ground(int x, int y, int z, int hint);
+    (int Plane, int Ground) Ground(int x, int y, int z, int hint);
 
     int LandingGround(GearController controller, int x, int z);
 

@@ -1,5 +1,3 @@
-using CalnoDex.Core;
-
 namespace Bramezo.Battle;
 
 /// <summary>

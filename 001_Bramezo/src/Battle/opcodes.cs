@@ -22,6 +22,13 @@ public sealed record BattleEventOpcode(
 
 public sealed class BattleEventException : Exception
 {
+    public BattleEventException( string message, int pc, int code, string operands ) : base( message )
+    {
+        Pc = pc;
+        Code = code;
+        Operands = operands;
+    }
+
     public int Pc { get; }
     public int Code { get; }
     public string Operands { get; }

@@ -1,5 +1,4 @@
 using System;
-using CalnoDex.Math;
 
 namespace Bramezo.Battling;
 
@@ -60,7 +59,7 @@ public static class BattlingAttackRules
             record.Word |= 0x1000;
             fighter.StartedAnimation = (byte)type;
             fighter.Flags = (fighter.Flags | BattlingFighterFlags.AnimationRestart)
-                & ~BattlingFighterFlags.InstanceConsumed;
+                & ~BattlingFighterFlags.AnimationFinished;
             if (!fighter.Flags.HasFlag(BattlingFighterFlags.AnimationChained))
             {
                 // A chained restart keeps the blend still running from the previous clip.
@@ -106,8 +105,8 @@ public static class BattlingAttackRules
             recordedFrames = frames;
             recordedBlend = fighter.Blend;
             bool advanced = body.Step(frames, fighter.Blend);
-            fighter.Flags = (fighter.Flags & ~BattlingFighterFlags.InstanceConsumed)
-                | (advanced ? BattlingFighterFlags.InstanceConsumed
+            fighter.Flags = (fighter.Flags & ~BattlingFighterFlags.AnimationFinished)
+                | (advanced ? BattlingFighterFlags.AnimationFinished
                     : BattlingFighterFlags.None);
             return advanced;
         }
@@ -213,9 +212,9 @@ public static class BattlingAttackRules
             && surface != BattlingFighterFlags.Surface1
             && (fighter.Gear.ClassBits & 1) == 0)
         {
-            match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+            match.Record(BattlingPresentationKind.Effect, fighter.Index,
                 topA, 9, 0);
-            match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+            match.Record(BattlingPresentationKind.Effect, fighter.Index,
                 topB, 9, 0);
         }
         // While SurfaceTimer runs, a point sparks when its Y exceeds GroundHeight - 96 and it has
@@ -226,27 +225,27 @@ public static class BattlingAttackRules
             if (fighter.GroundHeight - 32 < topA.Y + 64
                 && fighter.FirstJointY + 6 < topA.Y)
             {
-                match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+                match.Record(BattlingPresentationKind.Effect, fighter.Index,
                     topA, 288, 0);
             }
             if (fighter.GroundHeight - 32 < topB.Y + 64
                 && fighter.SecondJointY + 6 < topB.Y)
             {
-                match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+                match.Record(BattlingPresentationKind.Effect, fighter.Index,
                     topB, 288, 0);
             }
             fighter.SurfaceTimer--;
         }
         if (surface == BattlingFighterFlags.Surface1)
         {
-            match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+            match.Record(BattlingPresentationKind.Effect, fighter.Index,
                 fighter.BodyTop, 512, 0);
             // The bolt sound fires when BodyTop.Y crosses 128 upward from last frame. Sitting
             // exactly on 128 on either frame does not count, and ProgramState 7 mutes it.
             if (match.ProgramState != 7 && fighter.BodyTop.Y > 128
                 && fighter.PreviousBodyTop.Y < 128)
             {
-                match.Record(BattlingPresentationKind.BoltSound,
+                match.Record(BattlingPresentationKind.GearSound,
                     fighter.Index,
                     BattlingAnchor.BodyTop, 58, 2);
             }
@@ -266,11 +265,11 @@ public static class BattlingAttackRules
         if (fighter.Flags.HasFlag(BattlingFighterFlags.BoostRequested)
             && fighter.Action == 0 && (fighter.Locomotion & 1) != 0)
         {
-            match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+            match.Record(BattlingPresentationKind.Effect, fighter.Index,
                 BattlingAnchor.BodyTop, 256 | 512, 0);
             if (!fighter.Flags.HasFlag(BattlingFighterFlags.BoostedBefore))
             {
-                match.Record(BattlingPresentationKind.GearEvent,
+                match.Record(BattlingPresentationKind.GearCue,
                     fighter.Index,
                     BattlingAnchor.Position, 8, 0);
                 match.Record(BattlingPresentationKind.Sound,
@@ -285,17 +284,17 @@ public static class BattlingAttackRules
         {
             if (fighter.Locomotion == 1)
             {
-                fighter.Marks = (fighter.Marks & ~BattlingFighterMarks.Locomotion)
+                fighter.Marks = (fighter.Marks & ~BattlingFighterMarks.TrailMask)
                     | BattlingFighterMarks.Current;
                 if (fighter.Flags.HasFlag(BattlingFighterFlags.BoostRequested))
                 {
-                    fighter.Marks = (fighter.Marks & ~BattlingFighterMarks.Locomotion)
+                    fighter.Marks = (fighter.Marks & ~BattlingFighterMarks.TrailMask)
                         | BattlingFighterMarks.Boosted;
                 }
             }
             else
             {
-                fighter.Marks &= ~BattlingFighterMarks.Locomotion;
+                fighter.Marks &= ~BattlingFighterMarks.TrailMask;
             }
             if (fighter.Action == 2)
             {
@@ -306,9 +305,9 @@ public static class BattlingAttackRules
         // The current loop state sits in the low two bits and last frame's state in the two above.
         // Cues fire only on a change: 0 and 3 stop both gear events, 1 starts sound 7 and stops 9,
         // and 2 starts sound 9 and stops 7.
-        int nextTrail = (int)(fighter.Marks & BattlingFighterMarks.Locomotion);
+        int nextTrail = (int)(fighter.Marks & BattlingFighterMarks.TrailMask);
         int priorTrail =
-            (int)(fighter.Marks & BattlingFighterMarks.PreviousLocomotion) >> 2;
+            (int)(fighter.Marks & BattlingFighterMarks.PreviousTrailMask) >> 2;
         if (nextTrail != priorTrail)
         {
             switch (nextTrail)
@@ -320,7 +319,7 @@ public static class BattlingAttackRules
                     break;
                 case 1:
                     match.Record(BattlingPresentationKind.Sound, fighter.Index,
-                        BattlingAnchor.BodyBase, 7, 2);
+                        BattlingAnchor.Position, 7, 2);
                     Stop(match, fighter, 9);
                     break;
                 case 2:
@@ -333,13 +332,13 @@ public static class BattlingAttackRules
 
         // These latch for next frame and must follow the comparison above, or no change would ever
         // be seen.
-        fighter.Flags = (fighter.Flags & ~BattlingFighterFlags.PreviousBoostRequested)
+        fighter.Flags = (fighter.Flags & ~BattlingFighterFlags.BoostedBefore)
             | (fighter.Flags.HasFlag(BattlingFighterFlags.BoostRequested)
-                ? BattlingFighterFlags.PreviousBoostRequested
+                ? BattlingFighterFlags.BoostedBefore
                 : BattlingFighterFlags.None);
         fighter.PreviousLocomotion = fighter.Locomotion;
         fighter.Marks = (fighter.Marks
-            & ~BattlingFighterMarks.PreviousLocomotion)
+            & ~BattlingFighterMarks.PreviousTrailMask)
             | (BattlingFighterMarks)((uint)(fighter.Marks & BattlingFighterMarks.TrailMask) << 2);
     }
 
@@ -347,7 +346,7 @@ public static class BattlingAttackRules
         BattlingMatchState match,
         BattlingFighter fighter,
         int gearEvent) =>
-        match.Record(BattlingPresentationKind.GearEvent, fighter.Index,
+        match.Record(BattlingPresentationKind.GearCue, fighter.Index,
             BattlingAnchor.Position, gearEvent, 0);
 
     /// <summary>
@@ -421,13 +420,13 @@ public static class BattlingAttackRules
                         if (!sounds)
                         {
                             sounds = true;
-                            match.Record(BattlingPresentationKind.BoltSound,
+                            match.Record(BattlingPresentationKind.GearSound,
                                 fighter.Index,
-                                BattlingAnchor.BodyBase,
+                                BattlingAnchor.Position,
                                 (int)gear.FirstSound, 2);
-                            match.Record(BattlingPresentationKind.BoltSound,
+                            match.Record(BattlingPresentationKind.GearSound,
                                 fighter.Index,
-                                BattlingAnchor.BodyBase,
+                                BattlingAnchor.Position,
                                 (int)gear.SecondSound, 2);
                         }
                         break;
@@ -447,7 +446,7 @@ public static class BattlingAttackRules
                         }
                         played[playedCount++] = slot;
                         body.Point(fighter.Position, gear.A, out var effect);
-                        match.Record(BattlingPresentationKind.SparkTrail,
+                        match.Record(BattlingPresentationKind.Effect,
                             fighter.Index,
                             effect, (int)gear.Value, 1);
                         break;
@@ -456,14 +455,14 @@ public static class BattlingAttackRules
                         break;
                     case BattlingEventKind.HidePart:
                         body.Hidden[gear.Value] = true;
-                        match.Record(BattlingPresentationKind.PartVisibility,
+                        match.Record(BattlingPresentationKind.Part,
                             fighter.Index,
                             BattlingAnchor.Position,
                             (int)gear.Value, 1);
                         break;
                     case BattlingEventKind.ShowPart:
                         body.Hidden[gear.Value] = false;
-                        match.Record(BattlingPresentationKind.PartVisibility,
+                        match.Record(BattlingPresentationKind.Part,
                             fighter.Index,
                             BattlingAnchor.Position,
                             (int)gear.Value, 0);
@@ -561,7 +560,7 @@ public static class BattlingAttackRules
         {
             if (trail && (record.Value & 64) == 0)
             {
-                match.Record(BattlingPresentationKind.SparkTrail,
+                match.Record(BattlingPresentationKind.Effect,
                     fighter.Index,
                     first, 1024 | (owner & 127), 0);
             }
@@ -572,7 +571,7 @@ public static class BattlingAttackRules
             body.Point(fighter.Position, record.B, out second);
             if (trail && (record.Value & 64) == 0)
             {
-                match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+                match.Record(BattlingPresentationKind.Effect, fighter.Index,
                     first, 1280, 0);
             }
         }
@@ -607,7 +606,7 @@ public static class BattlingAttackRules
             }
             else
             {
-                match.Record(BattlingPresentationKind.SparkTrail,
+                match.Record(BattlingPresentationKind.Effect,
                     fighter.Index,
                     first, 9, 0);
                 fighter.ClearQueue();
@@ -856,7 +855,7 @@ public static class BattlingAttackRules
                 < shot.Position.Y)
             {
                 shot.Active = 0;
-                match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+                match.Record(BattlingPresentationKind.Effect, fighter.Index,
                     shot.Position, 1, 0);
                 continue;
             }
@@ -895,42 +894,42 @@ public static class BattlingAttackRules
                     shot.Position.X += (short)sourceX;
                     shot.Position.Y += (short)sourceY;
                     shot.Position.Z += (short)sourceZ;
-                    match.Record(BattlingPresentationKind.SparkTrail,
+                    match.Record(BattlingPresentationKind.Effect,
                         fighter.Index,
                         shot.Position, 10, 0);
                     shot.Position.X += (short)sourceX;
                     shot.Position.Y += (short)sourceY;
                     shot.Position.Z += (short)sourceZ;
-                    match.Record(BattlingPresentationKind.SparkTrail,
+                    match.Record(BattlingPresentationKind.Effect,
                         fighter.Index,
                         shot.Position, 10, 0);
                     break;
                 case 1:
                     Move(ref shot);
-                    match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+                    match.Record(BattlingPresentationKind.Effect, fighter.Index,
                         shot.Position, 2, 0);
                     break;
                 case 2:
                     Move(ref shot);
-                    match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+                    match.Record(BattlingPresentationKind.Effect, fighter.Index,
                         shot.Position, 1536 | i, 0);
                     break;
                 case 3:
                     // Draws one value and discards it, advancing the cosmetic stream.
                     match.CosmeticRandom.Next();
                     Move(ref shot);
-                    match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+                    match.Record(BattlingPresentationKind.Effect, fighter.Index,
                         shot.Position, 1536 | i, 0);
                     break;
                 case 4:
                     match.CosmeticRandom.Next();
                     Move(ref shot);
-                    match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+                    match.Record(BattlingPresentationKind.Effect, fighter.Index,
                         shot.Position, 1792 | i, 0);
                     break;
                 case 5:
                     Move(ref shot);
-                    match.Record(BattlingPresentationKind.SparkTrail, fighter.Index,
+                    match.Record(BattlingPresentationKind.Effect, fighter.Index,
                         shot.Position, 1792 | i, 0);
                     break;
             }
@@ -1255,7 +1254,7 @@ public static class BattlingAttackRules
                 match.Record(BattlingPresentationKind.Sound,
                     victim.Index,
                     stoppedPoint, volume.Sound, 1);
-                match.Record(BattlingPresentationKind.SparkTrail,
+                match.Record(BattlingPresentationKind.Effect,
                     victim.Index,
                     stoppedPoint, 0, 0);
                 match.HitLight = stoppedPoint;

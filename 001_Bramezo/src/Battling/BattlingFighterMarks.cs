@@ -9,6 +9,12 @@ public enum BattlingFighterMarks : uint
     /// <summary>Two bits: trail owner (0 none, 1 player one, 2 player two).</summary>
     TrailMask = 0b11,
 
+    /// <summary>Loop state 1 in <see cref="TrailMask"/>: moving.</summary>
+    Current = 1,
+
+    /// <summary>Loop state 2 in <see cref="TrailMask"/>: moving under boost.</summary>
+    Boosted = 2,
+
     /// <summary>Two bits: shifted trail owner of the previous frame.</summary>
     PreviousTrailMask = 0b11 << 2,
 
@@ -18,4 +24,9 @@ public enum BattlingFighterMarks : uint
     TouchedDown = 1 << 4,
     GuardedHit = 1 << 5,
     BoostRefused = 1 << 6,
+    /// <summary>Cleared with the fighter's reset and set by nothing that is known.</summary>
+    LoadReady = 1 << 7,
+    /// <summary>Cleared with the fighter's reset like LoadReady; it lies above the byte, which
+    /// has no bit left.</summary>
+    ExtraJumps = 1 << 8,
 }

@@ -9,19 +9,19 @@ public static class BattlingFighterRules
     private const BattlingFighterFlags FlameLocomotionLockMask = BattlingFighterFlags.SurfaceMask;
     private static void Sound(BattlingMatchState match, int number)
     {
-        match.Record(BattlingPresentationKind.BattleFunction, 0xFF, default(BattlingAnchor), number);
+        match.Record(BattlingPresentationKind.Sound, 0xFF, default(BattlingAnchor), number);
     }
     private static void GearSound(BattlingMatchState match, BattlingFighter fighter, int gearEvent, BattlingAnchor anchor, int flag)
     {
-        match.Record(BattlingPresentationKind.GearSequence, fighter.Index, anchor, gearEvent, flag);
+        match.Record(BattlingPresentationKind.GearSound, fighter.Index, anchor, gearEvent, flag);
     }
     private static void StopGearSound(BattlingMatchState match, BattlingFighter fighter, int gearEvent)
     {
-        match.Record(BattlingPresentationKind.GearSequenceStop, fighter.Index, default(BattlingAnchor), gearEvent);
+        match.Record(BattlingPresentationKind.StopGearSound, fighter.Index, default(BattlingAnchor), gearEvent);
     }
     private static void Effect(BattlingMatchState match, BattlingFighter fighter, BattlingAnchor anchor, int effect)
     {
-        match.Record(BattlingPresentationKind.BattleEffect, fighter.Index, anchor, effect);
+        match.Record(BattlingPresentationKind.Effect, fighter.Index, anchor, effect);
     }
     private static void Rumble(BattlingMatchState match, BattlingFighter fighter, int strength)
     {
@@ -32,6 +32,15 @@ public static class BattlingFighterRules
     /// Scales by percent with truncation: 50 at 120 percent gives 60.
     /// </summary>
     private static int MoveDamage(BattlingGearRules gear, int state) => gear.MoveDamage[state] * gear.PowerPercent / 100;
+
+    /// <summary>
+    /// The per-frame reset ahead of the hit tests: the restart flag that last frame's reactions,
+    /// commands and animation clock raised lasts that one frame, so it is dropped.
+    /// </summary>
+    public static void Reset(BattlingFighter fighter, BattlingMatchState match)
+    {
+        fighter.Flags &= ~BattlingFighterFlags.AnimationRestart;
+    }
 
     public static void QuickStep(BattlingFighter fighter, BattlingMatchState match)
     {
@@ -406,7 +415,7 @@ public static class BattlingFighterRules
         // Both damages are applied here once and zeroed below, so each frame's damage counts once.
         bool overheat = fighter.OverheatDamage != 0;
         fighter.Hp -= fighter.OverheatDamage;
-        fighter.Hp -= fighter.DamageTaken;
+        fighter.Hp = (short)(fighter.Hp - fighter.DamageTaken);
         if (overheat)
         {
             // The alarm repeats every 20 frames while overheat damage keeps arriving. A frame

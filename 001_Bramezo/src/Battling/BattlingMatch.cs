@@ -122,7 +122,7 @@ public sealed partial class BattlingMatch
             | BattlingFighterFlags.ShortBlend | BattlingFighterFlags.ControlSide;
         // With the bases StartRound sets, First's control angle is 3072 and Second's is 1024.
         fighter.ControlAngle = (short)(fighter.ControlAngleBase + 2048);
-        fighter.Marks &= ~(BattlingFighterMarks.FiredA | BattlingFighterMarks.FiredB | BattlingFighterMarks.FiredC | BattlingFighterMarks.FiredD);
+        fighter.Marks &= ~(BattlingFighterMarks.TrailMask | BattlingFighterMarks.PreviousTrailMask);
         fighter.Flags &= ~BattlingFighterFlags.Injured;
         fighter.MoveSpeed = gear.MoveSpeed;
         fighter.ShotOverheatDamage = 0;
@@ -130,8 +130,8 @@ public sealed partial class BattlingMatch
         fighter.ShotsFired = 0;
         fighter.AttackPresses = 0;
         fighter.SurfaceTimer = 0;
-        fighter.Flags &= ~(BattlingFighterFlags.RestitutionX | BattlingFighterFlags.Guard | BattlingFighterFlags.Airborne
-            | BattlingFighterFlags.RestitutionY | BattlingFighterFlags.Sliding);
+        fighter.Flags &= ~(BattlingFighterFlags.RestitutionX | BattlingFighterFlags.Guarding | BattlingFighterFlags.Airborne
+            | BattlingFighterFlags.RestitutionY | BattlingFighterFlags.Skid);
         fighter.BaseAnimationSpeed = gear.AnimationSpeed;
         fighter.AnimationSpeed = gear.AnimationSpeed;
         fighter.Marks &= ~BattlingFighterMarks.ExtraJumps;
@@ -200,7 +200,7 @@ public sealed partial class BattlingMatch
     private void Announce(BattlingAnnouncement text)
     {
         Announcement = text;
-        State.Record(BattlingPresentationKind.Announcement, 255, default, (int)text, RoundNumber);
+        State.Record(BattlingPresentationKind.Announce, 255, default, (int)text, RoundNumber);
     }
 
     public void RoundState()
@@ -227,7 +227,7 @@ public sealed partial class BattlingMatch
             {
                 Request(Outcome == 2 ? 2 : 4);
             }
-            Announce(Outcome == 2 ? BattlingAnnouncement.RoundDraw : BattlingAnnouncement.RoundVictory);
+            Announce(Outcome == 2 ? BattlingAnnouncement.Draw : BattlingAnnouncement.KnockOut);
         }
         else if ((First.Flags & BattlingFighterFlags.KnockedOut) != 0)
         {
@@ -271,9 +271,9 @@ public sealed partial class BattlingMatch
             }
             else if (Countdown < 60)
             {
-                if (State.ProgramState != 7) Announce(State.GameKind == 4 ? BattlingAnnouncement.Recorded : BattlingAnnouncement.Ready);
+                if (State.ProgramState != 7) Announce(State.GameKind == 4 ? BattlingAnnouncement.Start : BattlingAnnouncement.Ready);
             }
-            else if (State.ProgramState != 7) Announce(State.GameKind == 4 ? BattlingAnnouncement.Replay : BattlingAnnouncement.Round);
+            else if (State.ProgramState != 7) Announce(State.GameKind == 4 ? BattlingAnnouncement.Practice : BattlingAnnouncement.Round);
             Countdown--;
         }
         State.Distance = BattlingMath.Distance(First.Position, Second.Position);
@@ -491,10 +491,10 @@ public sealed partial class BattlingMatch
         ref var r = ref fighter.CurrentRecord;
         var flags = (int)fighter.Flags;
         // Mask 0x9FFF clears record bits 13 and 14 and keeps the twelve-bit facing, the 0x1000
-        // reset marker and bit 15. Flag value 0x8000 lands on 0x2000 and flag value 0x80000 lands
+        // reset marker and bit 15. Flag value 0x8000 lands on 0x2000 and flag value 0x800000 lands
         // on 0x4000. RestoreFlags reads these back as Hurt and KnockedOut, so the shifts must
         // match those flag values.
-        r.Word = (ushort)((r.Word & 0x9FFF) | ((flags >> 2) & 0x2000) | ((flags >> 5) & 0x4000));
+        r.Word = (ushort)((r.Word & 0x9FFF) | ((flags >> 2) & 0x2000) | ((flags >> 9) & 0x4000));
         // Guard is taken from flag value 4, and RestoreFlags turns it back into the Guard flag.
         r.Guard = (byte)((flags & 4) != 0 ? 1 : 0);
     }
@@ -577,7 +577,7 @@ public sealed partial class BattlingMatch
         ReadRecord(Second);
         // The surface class at bit 29 is refreshed from the terrain at the replayed position.
         foreach (var fighter in new[] { First, Second })
-            fighter.Flags = (fighter.Flags & ~BattlingFighterFlags.SurfaceClass) |
+            fighter.Flags = (fighter.Flags & ~BattlingFighterFlags.SurfaceMask) |
                 (BattlingFighterFlags)(State.Terrain.SurfaceClass(fighter.Position.X, fighter.Position.Z) << 29);
         RestoreFlags(First);
         RestoreFlags(Second);
@@ -615,12 +615,27 @@ public sealed partial class BattlingMatch
         if (next.Blend != 0) body.Step(next.Frames, next.Blend);
     }
 
+    /// <summary>The winning human's pad over the frame's samples: the presses and the held
+    /// buttons, each gathered from every sample. HumanWinner 1 reads pad two, anything else pad
+    /// one.</summary>
+    private (ushort Pressed, ushort Held) WinnerPad(System.ReadOnlySpan<BattlingPadSample> samples)
+    {
+        ushort pressed = 0, held = 0;
+        foreach (var sample in samples)
+        {
+            BattlingPad pad = HumanWinner == 1 ? sample.Second : sample.First;
+            pressed |= pad.Pressed;
+            held |= pad.Held;
+        }
+        return (pressed, held);
+    }
+
     /// <summary>Restores the guard, hurt and knockout bits from the current record.</summary>
     private static void RestoreFlags(BattlingFighter fighter)
     {
         ref var record = ref fighter.CurrentRecord;
-        fighter.Flags = (fighter.Flags & ~BattlingFighterFlags.Guard) |
-            ((record.Guard & 1) != 0 ? BattlingFighterFlags.Guard : 0);
+        fighter.Flags = (fighter.Flags & ~BattlingFighterFlags.Guarding) |
+            ((record.Guard & 1) != 0 ? BattlingFighterFlags.Guarding : 0);
         fighter.Flags = (fighter.Flags & ~BattlingFighterFlags.Hurt) |
             ((record.Word & 0x2000) != 0 ? BattlingFighterFlags.Hurt : 0);
         fighter.Flags = (fighter.Flags & ~BattlingFighterFlags.KnockedOut) |

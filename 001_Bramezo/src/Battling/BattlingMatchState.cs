@@ -119,8 +119,8 @@ public sealed class BattlingMatchState
         BattlingPresentationKind kind,
         byte fighter,
         BattlingAnchor anchor,
-        int parameter,
-        int flag)
+        int parameter = 0,
+        int flag = 0)
     {
         // A full buffer throws rather than overwriting. Reaching 512 means the previous tick's
         // events were never cleared with ClearEvents.

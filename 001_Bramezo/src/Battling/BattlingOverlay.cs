@@ -158,7 +158,7 @@ public sealed class BattlingOverlay : IFieldWindowSink
             [(glyph.X, glyph.Y), (scaledWidth, glyph.Y), (glyph.X, glyph.Y + source.Height), (scaledWidth, glyph.Y + source.Height)],
             [(source.U, source.V), (source.U + drawnWidth, source.V), (source.U, source.V + source.Height + 1), (source.U + drawnWidth, source.V + source.Height + 1)],
             _fontClut, _fontPage, glyph.Red | (glyph.Green << 8) | (glyph.Blue << 16),
-            semiTransparent: false, raw: false);
+            semi: false, raw: false);
     }
 
     public void Glyphs(IReadOnlyList<BattlingMenuGlyph> glyphs)
@@ -258,7 +258,7 @@ public sealed class BattlingOverlay : IFieldWindowSink
         Span<int> visible = [first, second];
         for (var line = 0; line < 2; line++)
             if (visible[line] != 0)
-                Link(FieldWindowPackets.Sprite(0, raw: false, dither: true, _helpX[line],
+                Link(FieldWindowPackets.Sprite(0, semi: true, raw: false, _helpX[line],
                     HelpY[line], 0, HelpVramY, line == 0 ? 0x3FD4 : 0x3FD5, _helpWidth[line], 13));
         // The draw mode is linked only when some help line is shown.
         if (first != 0 || second != 0)
@@ -497,7 +497,7 @@ public sealed class BattlingOverlay : IFieldWindowSink
             // A z of 100 gives entry 6. Any z below 32, negative included, gives entry 1, so lines
             // always stay in the ordered scene.
             Entry = Math.Max(1, to.Z >> 4);
-            Link(new MenuPacket(0x4000_0000 | line.Red | ((uint)line.Green << 8) | ((uint)line.Blue << 16),
+            Link(new MenuPacket(0x4000_0000u | line.Red | ((uint)line.Green << 8) | ((uint)line.Blue << 16),
                 Xy(from.X, from.Y), Xy(to.X, to.Y)));
         }
         Entry = outer;

@@ -44,9 +44,9 @@ public sealed class BattlingScript
     {
         _program = program ?? throw new ArgumentNullException(nameof(program));
         _state = match.State;
-        _messages = new TextCursor(program.Messages());
+        _messages = new TextCursor(program.Messages(), 0);
         Window.Initialise(48, 28, 154, 64, 4, TextVramX,
-            TextClutEven, TextClutOdd);
+            TextClutEven, TextClutOdd, true);
     }
 
     // 800699c0 entry 80070b4c: new program starts the 154x64 message
@@ -54,7 +54,7 @@ public sealed class BattlingScript
     public void ProgramStart()
     {
         Window.Initialise(48, 28, 154, 64, 4, TextVramX,
-            TextClutEven, TextClutOdd);
+            TextClutEven, TextClutOdd, true);
         Shown = -1;
         Message = 0;
     }
@@ -247,7 +247,7 @@ public sealed class BattlingScript
                     // A nonzero operand sets GuardRequested. Zero clears GuardAccepted, not
                     // GuardRequested.
                     if (At(Pc, 1) != 0) fighter.Flags |= BattlingFighterFlags.GuardRequested;
-                    else fighter.Flags &= ~BattlingFighterFlags.GuardAccepted;
+                    else fighter.Flags &= ~BattlingFighterFlags.Guarding;
                     Pc += 2;
                     break;
                 default:
@@ -287,8 +287,8 @@ public sealed class BattlingScript
         switch (action)
         {
             case 0:
-                match.State.Record(BattlingPresentationKind.PoseText,
-                    TextPaletteY, BattlingAnchor.Actor0);
+                match.State.Record(BattlingPresentationKind.StopSounds,
+                    TextPaletteY, BattlingAnchor.None);
                 break;
             case 1:
             {
@@ -431,7 +431,7 @@ public sealed class BattlingScript
         match.State.GameKind = 5;
         match.State.Tether = 0;
         List.Initialise(112, 162, 42, 28, 8, TextVramX,
-            TextClutEven, TextClutOdd);
+            TextClutEven, TextClutOdd, true);
         List.Enqueue(_messages.Message(66));
         List.Speed = 30;
         Begin(2148077368u, match);
@@ -451,8 +451,8 @@ public sealed class BattlingScript
         LessonList = lesson == 0;
         if (lesson == 0)
         {
-            match.State.Record(BattlingPresentationKind.NativeMessage,
-                TextPaletteY, BattlingAnchor.Actor0, 55);
+            match.State.Record(BattlingPresentationKind.Sound,
+                TextPaletteY, BattlingAnchor.None, 55);
             Window.Lines = 2;
             Window.Y = 180;
         }
@@ -482,14 +482,14 @@ public sealed class BattlingScript
         {
             if ((repeat & 0x1000) != 0)
             {
-                match.State.Record(BattlingPresentationKind.NativeMessage,
-                    TextPaletteY, BattlingAnchor.Actor0, 30);
+                match.State.Record(BattlingPresentationKind.Sound,
+                    TextPaletteY, BattlingAnchor.None, 30);
                 LessonCursor--;
             }
             if ((repeat & 0x4000) != 0)
             {
-                match.State.Record(BattlingPresentationKind.NativeMessage,
-                    TextPaletteY, BattlingAnchor.Actor0, 30);
+                match.State.Record(BattlingPresentationKind.Sound,
+                    TextPaletteY, BattlingAnchor.None, 30);
                 LessonCursor++;
             }
             // The cursor wraps within 0 to 7, and choosing it starts lesson cursor+1.
@@ -499,8 +499,8 @@ public sealed class BattlingScript
             List.SetHighlight(LessonCursor);
             if ((pressed & 0x20) != 0)
             {
-                match.State.Record(BattlingPresentationKind.NativeMessage,
-                    TextPaletteY, BattlingAnchor.Actor0, 33);
+                match.State.Record(BattlingPresentationKind.Sound,
+                    TextPaletteY, BattlingAnchor.None, 33);
                 StartLesson(LessonCursor + 1, match);
                 Window.Abort();
             }
@@ -549,8 +549,8 @@ public sealed class BattlingScript
                 goto case 3;
             case 3:
                 EventState++;
-                state.Record(BattlingPresentationKind.EventFade, TextPaletteY,
-                    BattlingAnchor.Actor0, Fade);
+                state.Record(BattlingPresentationKind.MusicVolume, TextPaletteY,
+                    BattlingAnchor.None, Fade);
                 // From 255 the first fade frame records 255 and leaves 247. Phase 4 then reaches
                 // 256 in three frames of +3.
                 if (Fade < 0) Fade = 0;
@@ -566,16 +566,16 @@ public sealed class BattlingScript
                     Fade = TextPaletteY;
                     match.Result = 127; ProgramRequest = 256;
                 }
-                state.Record(BattlingPresentationKind.EventFade, TextPaletteY,
-                    BattlingAnchor.Actor0,
+                state.Record(BattlingPresentationKind.MusicVolume, TextPaletteY,
+                    BattlingAnchor.None,
                     Fade, 1);
                 Explode(match);
                 break;
             case 11:
                 int[] messages = [42, 43, 44];
                 foreach (var message in messages)
-                    state.Record(BattlingPresentationKind.NativeMessage,
-                        TextPaletteY, BattlingAnchor.Actor0, message);
+                    state.Record(BattlingPresentationKind.Sound,
+                        TextPaletteY, BattlingAnchor.None, message);
                 EventState = 1;
                 Sparks(match);
                 break;
@@ -608,8 +608,8 @@ public sealed class BattlingScript
                 _state.EventTimers[i] =
                     match.State.CosmeticRandom.Next() % 16 + 8;
             if ((_state.EventTimers[i] & 1) != 0)
-                match.State.Record(BattlingPresentationKind.NativeSparkle, 0,
-                    BattlingAnchor.Actor1, 9, i);
+                match.State.Record(BattlingPresentationKind.Effect, 0,
+                    BattlingAnchor.Position, 9, i);
         }
     }
 
@@ -626,10 +626,10 @@ public sealed class BattlingScript
         // Each frame has an even chance of adding the pair of sparkles.
         if ((match.State.CosmeticRandom.Next() & 1) != 0)
         {
-            match.State.Record(BattlingPresentationKind.NativeSparkle, 0,
-                BattlingAnchor.Actor1, 11);
-            match.State.Record(BattlingPresentationKind.NativeSparkle, 0,
-                BattlingAnchor.Actor1, 8);
+            match.State.Record(BattlingPresentationKind.Effect, 0,
+                BattlingAnchor.Position, 11);
+            match.State.Record(BattlingPresentationKind.Effect, 0,
+                BattlingAnchor.Position, 8);
         }
     }
 

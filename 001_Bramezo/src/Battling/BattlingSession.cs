@@ -168,7 +168,7 @@ public sealed class BattlingSession
         Menu.FirstCursor = Menu.StartFirst = request.PlayerGear;
         Menu.SecondCursor = Menu.StartSecond = request.OpponentGear;
         Menu.Chosen = 3;
-        Overlay.LoadPortraits(new[] { request.PlayerGear, request.OpponentGear });
+        Overlay.LoadPortraits(new int[] { request.PlayerGear, request.OpponentGear });
         // The tutorial's load frames behind the versus screen before the contents start.
         BeginLoading(tutorial, palette, versus: true);
     }
@@ -575,7 +575,7 @@ public sealed class BattlingSession
     {
         if (Match.Announcement is not { } ann) return;
         string text = BattlingAnnouncements.Text(ann, Match.RoundNumber);
-        bool rubber = Match.State.Tether != 0 && ann is BattlingAnnouncement.Ready or BattlingAnnouncement.Begin or BattlingAnnouncement.Rubber or BattlingAnnouncement.RubberBegin;
+        bool rubber = Match.State.Tether != 0 && ann is BattlingAnnouncement.Ready or BattlingAnnouncement.Round or BattlingAnnouncement.Practice or BattlingAnnouncement.Start;
         if (rubber) Menu!.PrintCentred(160, 100, [text, "", Match.State.GameKind == 4 ? "RUBBER BAND MODE" : "RUBBER BAND BATTLE"]);
         else Menu!.PrintCentred(160, 100, [text]);
     }

@@ -1,11 +1,6 @@
 using System;
 using System.Numerics;
 using CalnoDex.Combat;
-using CalnoDex.Graphics;
-using CalnoDex.Math;
-using CalnoDex.Physics;
-using CalnoDex.Scene;
-using CalnoDex.UserInterface;
 
 namespace Bramezo.Combat;
 

@@ -20,5 +20,18 @@ public enum BattleActionKind : byte
     DefaultAnimation,
     CastPrepare,
     PrepareAbility,
-    FollowUp
+    FollowUp,
+    // The fire attack and the enemy script's plan owners follow the drawn kinds, so the values
+    // above keep their numbers.
+    FireAttack,
+    Alert,
+    Announce,
+    Recognize,
+    Hide,
+    Scan,
+    Strike,
+    Guard,
+    NamedGuard,
+    Halt,
+    Analyse
 }

@@ -227,6 +227,129 @@ public sealed class BattleActionRecords
     }
 
     /// <summary>
+    /// Builds one prepared action's records and the playback rows its drawing steps read. An
+    /// enemy's plan rows are written one by one. A player's program writes its approach, its
+    /// inputs with their impacts (an attack, technique or fire attack per input, an item, or the
+    /// whole combination) and its return. Records start at 0 for every action; the running
+    /// totals restart with each enemy action and carry through a player's command phase.
+    /// </summary>
+    public void Build(BattleState battle, BattleParticipant actor, BattleProgram? program, TurnKind kind,
+        ReadOnlySpan<BattleAction> plan)
+    {
+        _battle = battle;
+        int slot = actor.Slot;
+        if (slot >= 3 || kind == TurnKind.Skipped)
+            BeginTurn();
+        else
+        {
+            // The first action of a command phase starts the phase's totals.
+            if (!_targetChosen) ResetAccumulators();
+            _targetChosen = true;
+            SetIndex(0);
+        }
+        var rows = new int[plan.Length];
+        Array.Fill(rows, -1);
+        if (slot >= 3)
+        {
+            for (var step = 0; step < plan.Length; step++)
+            {
+                int first = _index;
+                EnemyRow(slot, in plan[step]);
+                // A step draws from the last record its row wrote, if any.
+                if (_indexKnown && _index > first) rows[step] = _index - 1;
+            }
+            _playbackRows = rows;
+            return;
+        }
+        int target = -1, mask = 0;
+        foreach (var action in plan)
+        {
+            if (action.Kind is not (BattleActionKind.Attack or BattleActionKind.FireAttack or BattleActionKind.Item)) continue;
+            mask |= action.TargetMask != 0 ? action.TargetMask : 1 << action.Target;
+            if (target < 0) target = action.TargetMask != 0 ? System.Numerics.BitOperations.TrailingZeroCount(action.TargetMask) : action.Target;
+        }
+        switch (program)
+        {
+            case BattleProgram.PlayerApproach:
+                // One approach record per command phase.
+                foreach (var action in plan)
+                    if (action.Kind == BattleActionKind.Approach && !_approachBuilt)
+                    {
+                        _approachBuilt = true;
+                        int at = _index;
+                        ApproachRecord(slot, actor.Character.Id, action.TargetMask != 0
+                            ? System.Numerics.BitOperations.TrailingZeroCount(action.TargetMask) : action.Target);
+                        if (_indexKnown && _index > at) rows[0] = at;
+                    }
+                break;
+            case BattleProgram.PlayerCombo:
+            {
+                var inputs = new List<int>();
+                var packets = new List<DamagePacket[]>();
+                foreach (var action in plan)
+                    if (action.Kind == BattleActionKind.Attack)
+                    {
+                        // Foot Deathblow row n is damage record 7 + n.
+                        inputs.Add(action.DamageRecord - 7);
+                        var impact = action.Impact;
+                        packets.Add(((ReadOnlySpan<DamagePacket>)impact).ToArray());
+                    }
+                if (target >= 0)
+                    ComboInput(slot, target, Flagged(target), inputs.ToArray(), packets.ToArray(), true);
+                break;
+            }
+            case BattleProgram.PlayerItem:
+                foreach (var action in plan)
+                    if (action.Kind == BattleActionKind.Item)
+                    {
+                        var impact = action.Impact;
+                        ItemInput(slot, mask, FlaggedEnemies(mask), action.Argument, impact, true);
+                    }
+                break;
+            case BattleProgram.PlayerAttack:
+            case BattleProgram.PlayerTechnique:
+                foreach (var action in plan)
+                    if (action.Kind is BattleActionKind.Attack or BattleActionKind.FireAttack)
+                    {
+                        int targets = action.TargetMask != 0 ? action.TargetMask : 1 << action.Target;
+                        var impact = action.Impact;
+                        AbilityInput(slot, targets, FlaggedEnemies(targets), action.DamageRecord, impact, true);
+                    }
+                break;
+            case BattleProgram.PlayerReturn:
+                Return(slot);
+                break;
+        }
+        // The drawing steps read the records in order: an approach its 0xFD, every input its own
+        // record past any 0xF3, an item its 0xF5, and a return the 0xFE record.
+        int record = 0;
+        for (var step = 0; step < plan.Length && _indexKnown; step++)
+        {
+            int wanted = plan[step].Kind switch
+            {
+                BattleActionKind.Approach => 0xFD,
+                BattleActionKind.Item => 0xF5,
+                BattleActionKind.Return => 0xFE,
+                BattleActionKind.Attack or BattleActionKind.FireAttack => -2,
+                _ => -1,
+            };
+            if (wanted == -1) continue;
+            for (var at = record; at < Count && at <= _index; at++)
+            {
+                int found = Byte(at, Kind);
+                if (found < 0 || found == 0xF3 || found == 0xFF) continue;
+                if (wanted == -2 ? found < 0xF3 : found == wanted)
+                {
+                    rows[step] = at;
+                    record = wanted == 0xFE ? at : at + 1;
+                    break;
+                }
+            }
+        }
+        _playbackRows = rows;
+    }
+
+    /// <summary>
     /// The return record (kind 0xfe) at the current index, which stays in place.
     /// </summary>
     public void Return(int slot) => Record(0xFE, slot, Untouched, Untouched, false);

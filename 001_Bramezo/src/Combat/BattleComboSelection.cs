@@ -65,6 +65,28 @@ public sealed class BattleComboSelection {
         return true;
     }
 
+    /// <summary>
+    /// Opens the list for a character on foot: cell n holds foot Deathblow row n when the
+    /// character has learned it (bit 15 of Abilities0 is row 0), with its combination cost, and
+    /// the budget is the character's stocked AP.
+    /// </summary>
+    public void Open(CharacterState character, ReadOnlySpan<BattleFootDeathblow> deathblows) {
+        Character = character;
+        Count = 0;
+        Budget = character.ApStock;
+        LearnedCount = 0;
+        TargetFlagged = false;
+        for (int cell = 0; cell < Rows; cell++) {
+            bool learned = cell < deathblows.Length && (character.Abilities0 & 0x8000 >> cell) != 0;
+            _rows[cell] = learned ? cell : -1;
+            _costs[cell] = learned ? deathblows[cell].ComboCost : -1;
+            _installed[cell] = learned && deathblows[cell].Installed;
+            if (learned) LearnedCount++;
+            _queued[cell] = _queuedCells[cell] = -1;
+            _queuedCosts[cell] = 0;
+        }
+    }
+
     public bool Undo() {
         if (Count == 0) return false;
 

@@ -20,6 +20,9 @@ public sealed class BattleDamageDisplays : IKernelUpdateObjects
     // A bitmask of live cells.
     public ushort ActiveMask { get; private set; }
 
+    /// <summary>One pool slot's number, live or not.</summary>
+    public BattleDamagePopup Popup(int slot) => _popups[slot];
+
     int _totalCountWindow;
 
     public IReadOnlyList<BattleTotalCopy> Copies => _copies;
@@ -114,6 +117,25 @@ public sealed class BattleDamageDisplays : IKernelUpdateObjects
         }
         ActiveMask |= (ushort)(1 << slot);
         return true;
+    }
+
+    /// <summary>
+    /// Shows one result record's numbers for a hit by <paramref name="actor"/> (-1 for an event's
+    /// hit): every slot whose packet has a type and whose body is drawn gets its number, and the
+    /// total takes the running total the last of them carried.
+    /// </summary>
+    public void Dispatch(BattleState battle, int actor, ReadOnlySpan<DamagePacket> packets,
+        Func<int, HitBody?> body, bool driver)
+    {
+        for (int slot = 0; slot < PopupSlots && slot < packets.Length; slot++)
+        {
+            DamagePacket packet = packets[slot];
+            // A type of -1 marks a slot the record left untouched.
+            if (packet.Type < 0 || !battle[slot].Filled || body(slot) is not { } at) continue;
+            if (!Begin(slot, packet.Type, (int)packet.Amount, at, driver)) continue;
+            TotalValue = packet.Total;
+            TotalKind = packet.TotalKind;
+        }
     }
 
     public bool Cancel(int slot, long serial)

@@ -70,7 +70,7 @@ namespace Bramezo.Combat
             {
                 return new CommandResult(false, $"800826cc: slot {actor.Slot} calls its Gear while slot {_boardingSlot}'s call is still drawing.");
             }
-            CommandResult result = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.CallGear, actor: actor));
+            CommandResult result = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.CallGear, Attacker: actor));
             if (!result.Succeeded) { return result; }
             // Clearing Ready and recording the slot block further menu input, and PlayerCanAct
             // stays false while the slot is held.
@@ -342,7 +342,7 @@ namespace Bramezo.Combat
                 // The targeting command receives 0x1000 for a combination, and the same value is
                 // kept on the selection.
                 var result = Commands.ExecuteImmediate(World, new CombatCommand(
-                    CombatOperation.TargetSelection, actor: actor, abilityDescriptor: 0x1000));
+                    CombatOperation.TargetSelection, Attacker: actor, Mask: 0x1000));
                 if (!result.Succeeded) throw new InvalidOperationException(result.Error);
                 selection.Descriptor = 0x1000;
                 selection.Target = State.AbilityTargets.Default;
@@ -399,7 +399,7 @@ namespace Bramezo.Combat
             var controls = State.Controls;
             var actor = State[cycle.Slot];
             CommandResult result = Commands.ExecuteImmediate(World,
-                new CombatCommand(CombatOperation.EnterInput, actor: actor, opponents: _opponents[cycle.Slot]));
+                new CombatCommand(CombatOperation.EnterInput, Attacker: actor, Targets: _opponents[cycle.Slot]));
             if (!result.Succeeded) return result;
             State.Selection.Stage = BattleSelectionStage.Idle;
             State.Navigation.Order = State.Priority.Entries;
@@ -751,11 +751,11 @@ namespace Bramezo.Combat
                         break;
                     case TurnStage.Status:
                         response = Commands.ExecuteImmediate(
-                            World, new CombatCommand(CombatOperation.AdvanceStatus, target: State.StatusExpiration.Target));
+                            World, new CombatCommand(CombatOperation.AdvanceStatus, Target: State.StatusExpiration.Target));
                         break;
                     case TurnStage.Reloaded:
                         response = Commands.ExecuteImmediate(
-                            World, new CombatCommand(CombatOperation.SetActiveDelay, target: timing.ReloadTarget));
+                            World, new CombatCommand(CombatOperation.SetActiveDelay, Target: timing.ReloadTarget));
                         break;
                     case TurnStage.Active:
                     case TurnStage.PostWait:
@@ -791,7 +791,7 @@ namespace Bramezo.Combat
                         // theirs through the input methods.
                         if (actor.Slot >= 3)
                         {
-                            response = Decide(actor.Slot, queue.ExpectedProgram);
+                            response = Decide(actor.Slot, queue.ExpectedProgram ?? BattleProgram.None);
                             if (!response.Succeeded) { return response; }
                             // 8008a9c0 constructs a skipped real turn as process section 1, whose
                             // waiting path queues main 2. Only that exact transition removes the
@@ -804,7 +804,7 @@ namespace Bramezo.Combat
                         }
                         // BeginAction runs before Calculate so the calculation sees the started
                         // action.
-                        response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.BeginAction, actor: actor));
+                        response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.BeginAction, Attacker: actor));
                         if (!response.Succeeded) { return response; }
                         response = Calculate(actor.Slot);
                         if (!response.Succeeded) { return response; }
@@ -856,7 +856,9 @@ namespace Bramezo.Combat
                     }
                     response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.AdvanceActive));
                     if (!response.Succeeded) { return response; }
-                    if (queue.Playback.Phase == SequencePhase.PreparedTextPending)
+                    // A plan AdvanceActive left prepared has its text still pending, and the frame
+                    // waits for it.
+                    if (queue.Playback.Phase == SequencePhase.Prepared)
                     {
                         return CommandResult.Success;
                     }
@@ -1319,7 +1321,7 @@ namespace Bramezo.Combat
             && State.Script is null or { CombatActive: true }
             && State.Phase == BattlePhase.Player
             && State.Cycle.Stage == TurnStage.Active
-            && State.Cycle.Kind == TurnKind.Human
+            && State.Cycle.Kind == TurnKind.Command
             && State.Cycle.Slot is >= 0 and < 3
             && State.Cycle.Requested != State.Cycle.Completed
             && State.Queue.Requested == State.Queue.Completed
@@ -1358,7 +1360,7 @@ namespace Bramezo.Combat
             State.Controls.Menu = State[State.Cycle.Slot].Mounted ? 25 : 5;
             State.SelectedTarget = target;
             State.Controls.CameraActor = -1; State.Controls.CameraTarget = target;
-            State.PlayerPlan.Add(new BattleAction(BattleActionKind.Approach, targetMask: 1 << target));
+            State.PlayerPlan.Add(new BattleAction(BattleActionKind.Approach, TargetMask: 1 << target));
             var queue = State.Queue;
             queue.ExpectedActor = State[State.Cycle.Slot];
             // Incrementing Requested hands the action to AdvanceTick, which prepares it while
@@ -1509,7 +1511,7 @@ namespace Bramezo.Combat
             // the first uncommitted input moves the row.
             FirstGearInput(actor, target);
             State.PlayerPlan.Add(new BattleAction(BattleActionKind.Attack,
-                command.DamageRecord, GearAnimation(actor, command.DamageRecord, command.Animation, target), targetMask: 1 << target));
+                command.DamageRecord, GearAnimation(actor, command.DamageRecord, command.Animation, target), TargetMask: 1 << target));
             var queue = State.Queue;
             queue.ExpectedActor = actor;
             queue.ExpectedProgram = BattleProgram.PlayerAttack; queue.Requested++;
@@ -1647,7 +1649,7 @@ namespace Bramezo.Combat
                 return new CommandResult(false, "The original result stages have not completed.");
             }
             return Commands.ExecuteImmediate(World, new CombatCommand(
-                CombatOperation.DeliverRewards, rewardCategories: _rewardCategories));
+                CombatOperation.DeliverRewards, Categories: _rewardCategories));
         }
 
         /// <summary>Run the original finished-cycle scheduler action once all result output is present.</summary>
@@ -1687,7 +1689,7 @@ namespace Bramezo.Combat
                 return new CommandResult(false, "No current player turn can attempt escape.");
             }
             return Commands.ExecuteImmediate(World, new CombatCommand(
-                CombatOperation.TryEscape, actor: State[State.Cycle.Slot]));
+                CombatOperation.TryEscape, Attacker: State[State.Cycle.Slot]));
         }
         private void LoadSpecialOptions(int slot, BattleParticipant actor,
             JsonElement records, JsonElement options)
@@ -1796,7 +1798,7 @@ namespace Bramezo.Combat
                 return false;
             }
             CommandResult result = Commands.ExecuteImmediate(World, new CombatCommand(
-                CombatOperation.TargetSelection, actor: State[State.Cycle.Slot], abilityDescriptor: option.Descriptor));
+                CombatOperation.TargetSelection, Attacker: State[State.Cycle.Slot], Mask: option.Descriptor));
             if (!result.Succeeded) throw new InvalidOperationException(result.Error);
             selection.Technique = option.Option;
             selection.Descriptor = option.Descriptor;
@@ -1842,7 +1844,7 @@ namespace Bramezo.Combat
             // A special option uses up the rest of the turn's inputs.
             State.RemainingAp = 0;
             State.PlayerPlan.Add(new BattleAction(BattleActionKind.Attack,
-                option.Record, option.Animation, targetMask: mask));
+                option.Record, option.Animation, TargetMask: mask));
             selection.CommittedMask = mask;
             selection.Stage = BattleSelectionStage.Committed;
             selection.Revision++;

@@ -85,6 +85,57 @@ public static class BattleHitDrawing
         }
     }
 
+    /// <summary>
+    /// Draws the hit display: each live number at its body's screen point, each turning total copy
+    /// and the built total at the total's place, and the total's label while it shows. The screen
+    /// matrix places a part at its offset from the screen centre, so a screen point is the
+    /// translation that moves the parts there.
+    /// </summary>
+    public static void Draw(BattleDamageDisplays displays, GlyphTable glyphs, BattleHitTables tables,
+        in GteMatrix view, int ofx, int ofy, int h, List<MenuPacket> packets)
+    {
+        var parts = new List<HitPart>();
+        GteMatrix flat = Matrix(tables, 0, 0, 0, (0, 0, 0), h, 4096);
+        for (int slot = 0; slot < 16; slot++)
+        {
+            if ((displays.ActiveMask & 1 << slot) == 0) continue;
+            BattleDamagePopup popup = displays.Popup(slot);
+            // Body points are 16.16; the number rises from the body's projected point.
+            GteProjection at = FieldProjection.Rtps(view, (popup.X >> 16, popup.Y >> 16, popup.Z >> 16), h, ofx, ofy);
+            parts.Clear();
+            NumberParts(glyphs, tables, popup.Kind, popup.Amount, parts);
+            int rgb = popup.Red | popup.Green << 8 | popup.Blue << 16;
+            foreach (HitPart part in parts)
+                packets.Add(Part(part with { X = part.X + at.X - ofx, Y = part.Y + at.Y - ofy }, flat, h, ofx, ofy, rgb, popup.Code));
+        }
+        foreach (BattleTotalCopy copy in displays.Copies)
+        {
+            if (!copy.Active) continue;
+            // A copy turns by its angle and grows by its scale about the total's place, and fades
+            // through its colour.
+            GteMatrix turned = Matrix(tables, 0, 0, (short)copy.Angle, (TotalX - ofx, TotalY - ofy, 0), h, copy.Scale);
+            parts.Clear();
+            TotalParts(glyphs, tables, copy.Value, parts);
+            int rgb = copy.Red | copy.Green << 8 | copy.Blue << 16;
+            foreach (HitPart part in parts)
+                packets.Add(Part(part, turned, h, ofx, ofy, rgb, 0x2E));
+        }
+        if (!displays.TotalShown) return;
+        parts.Clear();
+        Parts(glyphs, TotalLabel, LabelX - ofx, LabelY - ofy, parts);
+        if (displays.TotalBuilt)
+        {
+            var built = new List<HitPart>();
+            TotalParts(glyphs, tables, displays.TotalBuiltValue, built);
+            foreach (HitPart part in built)
+                parts.Add(part with { X = part.X + TotalX - ofx, Y = part.Y + TotalY - ofy });
+        }
+        (byte red, byte green, byte blue) = displays.TotalColour;
+        int colour = displays.TotalBuilt ? red | green << 8 | blue << 16 : 0x808080;
+        foreach (HitPart part in parts)
+            packets.Add(Part(part, flat, h, ofx, ofy, colour, 0x2D));
+    }
+
     private struct ProjectionContext
     {
         public int ofx, ofy, h;

@@ -33,7 +33,7 @@ public sealed class BattleWindowFrame
     private Edge Source(int glyph, int u0, int u1, int v0, int v1, int? x = null, int? y = null)
     {
         var source = _glyphs.Source(glyph);
-        return new Edge(glyph, x ?? source.X, y ?? source.Y, u0, u1, v0, v1);
+        return new Edge(glyph, x ?? source.PageX, y ?? source.PageY, u0, u1, v0, v1);
     }
 
     /// <summary>Reuses the title window corners, tile edges, page and blend with the battle-HUD rectangle.</summary>
@@ -76,7 +76,7 @@ public sealed class BattleWindowFrame
         packets.Add(MenuPacket.ShadedQuad(
             stackalloc[] { (x, y), (x + width, y), (x, y + height), (x + width, y + height) },
             stackalloc[] { _colour, _colour, _colour, _colour },
-            semiTransparent: true));
+            semi: true));
 
         packets.Add(MenuPacket.DrawMode(MenuPacket.Page(0, _blend, 960, 52), false, false, 0u));
         return packets;
@@ -104,13 +104,13 @@ public sealed class BattleWindowFrame
         var left = 2 * (edge.X & 0x3f);
         byte u0 = (byte)(left + edge.U0), u1 = (byte)(left + edge.U1);
         byte v0 = (byte)(edge.Y + edge.V0), v1 = (byte)(edge.Y + edge.V1);
-        int page = MenuPacket.Page(source.PageY, 0, edge.X, edge.Y);
+        int page = MenuPacket.Page(source.Depth, 0, edge.X, edge.Y);
         return Styled(MenuPacket.TexturedQuad(
             stackalloc[] { (x0, y0), (x1, y0), (x0, y1), (x1, y1) },
             stackalloc[] { ((int)u0, (int)v0), ((int)u1, (int)v0), ((int)u0, (int)v1), ((int)u1, (int)v1) },
             MenuPacket.Clut(source.ClutX, source.ClutY),
             page,
             0x808080,
-            semiTransparent: true));
+            semi: true));
     }
 }

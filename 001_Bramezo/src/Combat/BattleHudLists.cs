@@ -613,6 +613,50 @@ public sealed class BattleHudLists
         Kind = 1;
     }
 
+    /// <summary>The selected Technique's highlight, its target and range labels and its two
+    /// description lines in the lower window; a place with no learned Technique clears the
+    /// selection.</summary>
+    public void SelectTechnique(int cursor, int scroll)
+    {
+        // Each scroll step is one row of two places, so scroll 2 with cursor 3 gives place 7.
+        var index = 2 * (scroll & 0xFF) + (cursor & 0xFF);
+        if (!Learned(index))
+        {
+            Block[1643] = 0;
+            return;
+        }
+        var buffer = _buffer();
+        var at = Slot(320, buffer);
+        Half(at + 14, BattleHudLabels.EvenClut);
+        // The highlight covers the place's name: its column's strip, its 16-pixel row on screen
+        // and in the strip.
+        var column = index & 1;
+        Quad(at, column == 0 ? 2 * 26 : 184, 52 + 16 * ((cursor & 0xFF) >> 1), 120 * column & 0xF8,
+            16 * (index >> 1) & 0xFF, 96, 16);
+        var word = BinaryPrimitives.ReadUInt16LittleEndian(_techniques.Records.AsSpan(TechniqueEntry(index)));
+        var sliders = (word & 0x4000) != 0 ? 9 : (word & 0x1000) != 0 ? 7 : 8;
+        // As for the options, an unknown range falls back to entry 12.
+        var icon = (word & 0xF) switch { 1 => Rows, 2 => 21, _ => 12 };
+        foreach (var (prim, pair, x) in new[] { (800, sliders, 36), (880, icon, 72) })
+        {
+            Line(Slot(prim, buffer), x, 83 * 2, _labels[4 * pair + 2], _labels[4 * pair + 3], _labels[4 * pair]);
+            Half(Slot(prim, buffer) + 14, _labels[4 * pair + 1] != 0 ? BattleHudLabels.OddClut : BattleHudLabels.EvenClut);
+        }
+        // Two description lines per Technique, keyed like its name: by gear when mounted, else by
+        // loadout, 16 Techniques per set.
+        var entry = ((_techniques.Mounted ? _techniques.Gear : _techniques.Loadout) * 16 + index) * 2 & 0xFFFF;
+        var glyphs = new ushort[780];
+        var width = Render(BattleInterfaceSource.Entry(_techniques.Lines, entry, _source.Font.Lead), glyphs, 57, 0);
+        var secondWidth = Render(BattleInterfaceSource.Entry(_techniques.Lines, entry | 1, _source.Font.Lead), glyphs, 57, 1);
+        _source.Vram.Write(DigitStripX, 0, 60, Rows, glyphs);
+        Line(Slot(640, buffer), 2 * 68, 91 * 2, 0, 0, width);
+        Line(Slot(720, buffer), 2 * 68, 198, 0, 0, secondWidth);
+        // The highlight has no frame parts, so Link takes only the highlight and these four.
+        Block[1646] = 0;
+        Block[1642] = (byte)buffer;
+        Block[1643] = 1;
+    }
+
     public void TechniqueDots(int y)
     {
         _dots.Clear();

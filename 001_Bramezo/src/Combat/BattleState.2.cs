@@ -16,6 +16,8 @@ public sealed class BattleState
     /// this split.
     /// </summary>
     public const int SlotCount = 11;
+    /// <summary>The party's slots, 0-2.</summary>
+    public const int PlayableCount = 3;
     private readonly BattleParticipant[] _participants = new BattleParticipant[SlotCount];
     public DamagePacket[] Damage { get; } = new DamagePacket[SlotCount];
     public bool[] HpChanged { get; } = new bool[SlotCount];
@@ -195,6 +197,33 @@ public sealed class BattleState
         newRow.MemberMask = (newRow.MemberMask | (1 << freeSpot)) & 0xFF;
         // Enemies use the spots after the party's three.
         participant.Home = RowPositions[row][freeSpot + (slot < 3 ? 0 : 3)];
+        return CalnoDex.Combat.CommandResult.Success;
+    }
+
+    /// <summary>
+    /// Moves a mounted combatant's Gear into the row of another, on its side's Gear band. A Gear
+    /// row holds one fighter at spot 0, so a taken row, like a full foot row, is a success with
+    /// no change.
+    /// </summary>
+    public CalnoDex.Combat.CommandResult MoveGearRow(int slot, int target)
+    {
+        if ((uint)slot >= SlotCount || (uint)target >= SlotCount)
+            return new(false, $"80087edc: slots {slot} / {target} lie outside the battle.");
+        var participant = _participants[slot];
+        int row = _participants[target].Row;
+        if (participant.Row == row) return CalnoDex.Combat.CommandResult.Success;
+        // Party Gear rows are formations 16-23 and enemy Gear rows 24-31.
+        int band = 16 + (slot >= 3 ? 8 : 0);
+        if ((uint)row >= 8)
+            return new(false, $"80087edc: slot {target}'s row byte {row} names no Gear row (800d301c + {row + band:x}h*4).");
+        if (Formations[row + band].Count != 0) return CalnoDex.Combat.CommandResult.Success;
+        if (!LeaveRow(participant, true))
+            return new(false, $"80087edc: slot {slot} has no Gear row to leave (800883ac).");
+        participant.Row = row;
+        participant.Member = 0;
+        Formations[row + band].Count = 1;
+        Formations[row + band].MemberMask = 1;
+        participant.Home = GearPositions[row, slot < 3 ? 0 : 1];
         return CalnoDex.Combat.CommandResult.Success;
     }
 

@@ -513,10 +513,9 @@ public sealed class EnemyAiInterpreter
             if (Phase == BattleProgram.Reaction && kind is not (BattleActionKind.Guard or BattleActionKind.Halt or BattleActionKind.HideName or BattleActionKind.FollowUp))
                 throw new EnemyAiException(
                     $"reaction context {type:x2} (row {row}) would evaluate inside the reaction (80078998 before the player's commit); not modelled", Pc, -1, "");
-            var command = default(CombatCommand);
-            command.Operation = CombatOperation.EnqueueScriptedAction;
-            command.ScriptContextRow = row;
-            command.Kind = kind.Value;
+            // The context row travels in Cursor and the action's owner in ActionKind.
+            var command = new CombatCommand(CombatOperation.EnqueueScriptedAction,
+                Cursor: row, ActionKind: kind.Value);
             ref CombatCommand slot = ref CommandsExecutor.Reserve();
             slot = command;
             CommandResult queued = CommandsExecutor.ExecuteChild(World, ref slot);

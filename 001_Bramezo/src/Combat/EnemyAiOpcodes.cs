@@ -4,7 +4,7 @@ namespace Bramezo.Combat;
 /// Carries the script position and opcode byte at which a script was rejected, with any operand
 /// text.
 /// </summary>
-public sealed class EnemyAiException(int pc, byte code, string? operands, string? message)
+public sealed class EnemyAiException(string? message, int pc, int code, string? operands)
     : Exception(message) {
     public int Pc { get; } = pc;
     public int Code { get; } = code;

@@ -14,7 +14,7 @@ public abstract record ArenaLayer(double Height, double Distance);
 /// </summary>
 public sealed record ArenaPanorama(
     double Height, double Distance, string Texture, int Width, int PixelHeight,
-    int Turns, (double, double)? DistanceScale) : ArenaLayer(Height, Distance);
+    int Turns, (double Offset, double Step)? DistanceScale) : ArenaLayer(Height, Distance);
 
 /// <summary>
 /// A flat RGB sky (one gouraud quad per band, altitude = Distance - lerp(Height)).

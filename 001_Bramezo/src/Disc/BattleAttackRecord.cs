@@ -1,4 +1,3 @@
-using Bramezo.Disc.Original;
 
 namespace Bramezo.Disc;
 

@@ -69,7 +69,7 @@ public static class BattleArenaSource
         var arena = formation[2];                  // arena index
         // Each arena uses the pair of files 4 + 2n (models) and 5 + 2n (configuration). The index
         // is a byte, so at most 256 arenas.
-        var parts = ResourceContainer.Split(disc.DirectoryFile(ArenaDirectory, 4 + arena * 2), version: 1, stopAt: 255, strict: true);
+        var parts = ResourceContainer.Split(disc.DirectoryFile(ArenaDirectory, 4 + arena * 2), 1, 255, true);
         var configuration = disc.DirectoryFile(ArenaDirectory, 5 + arena * 2);
         if (parts.Length != 5)
             throw new InvalidDataException($"Arena {arena} model resource has {parts.Length} parts; five expected.");
@@ -84,13 +84,13 @@ public static class BattleArenaSource
         vram ??= new PsxVram();
         // The upload must come first: the picture set, the mesh textures and the sky layers all
         // read this VRAM. A VRAM passed in keeps its earlier contents and is modified in place.
-        ModelTextures.Upload(vram, parts[0], reset: false);
+        ModelTextures.Upload(vram, parts[0], relocate: false);
         var textures = new VramPictureSet(vram);
         var geometry = FieldModelMeshes.Build(FieldModelDecoder.Decode(parts[1]), textures);
 
         // The blocks' vertex scale, a 4.12 fixed-point factor in the first entry of part 3.
         var vertexScale = System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(
-            ResourceContainer.Split(parts[3], version: 1, stopAt: 255, strict: true)[0].AsSpan(8)) / 4096.0;
+            ResourceContainer.Split(parts[3], 1, 255, true)[0].AsSpan(8)) / 4096.0;
         var models = new List<MeshModel>();
         var modes = new List<int>();
         var sharedModels = new Dictionary<(int Model, int Mode), int>();

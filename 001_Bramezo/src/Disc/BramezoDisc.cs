@@ -258,7 +258,7 @@ public sealed class BramezoDisc : IDisposable
 
     public bool IsJapanese => Region == BramezoDiscRegion.Japan;
 
-    public IReadOnlyList<(int, int)> Entries => _source.Entries;
+    public IReadOnlyList<(int Offset, int Size)> Entries => _source.Entries;
 
     public IReadOnlyList<short> Directories => _source.Directories;
 

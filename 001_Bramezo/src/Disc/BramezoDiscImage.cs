@@ -17,7 +17,7 @@ public sealed class BramezoDiscImage : IBramezoDiscSource, IDisposable
     public string Identifier { get; }
     public string Path { get; }
     public int SectorCount { get; }
-    public IReadOnlyList<(int Lba, int Size)> Entries => _entries;
+    public IReadOnlyList<(int Offset, int Size)> Entries => _entries;
     public IReadOnlyList<short> Directories => _directories;
     readonly List<(int Lba, int Size)> _entries = [];
     readonly short[] _directories = new short[61];

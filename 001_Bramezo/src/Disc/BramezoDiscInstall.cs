@@ -29,7 +29,7 @@ public sealed class BramezoDiscInstall : IBramezoDiscSource
 
     public string Folder => _folder;
 
-    public IReadOnlyList<(int Offset, int Length)> Entries => _entries;
+    public IReadOnlyList<(int Offset, int Size)> Entries => _entries;
 
     public IReadOnlyList<short> Directories => _directories;
 
@@ -137,8 +137,8 @@ public sealed class BramezoDiscInstall : IBramezoDiscSource
     /// <param name="progress">hashing progress (bytes done, bytes total).</param>
     public void Verify(BramezoDiscVerification mode, Action<long, long>? progress = null)
     {
-        // Headers settles only the index's own shape, which the constructor has already done.
-        if (mode is BramezoDiscVerification.Headers)
+        // None settles only the index's own shape, which the constructor has already done.
+        if (mode is BramezoDiscVerification.None)
         {
             return;
         }

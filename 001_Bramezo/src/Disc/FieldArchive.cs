@@ -259,6 +259,25 @@ public sealed class FieldLighting
         Bk[2] = view.AmbientBlue << 4;
     }
 
+    /// <summary>
+    /// The GTE's normal colour for one vertex normal: NCS for a textured polygon (no colour, 128
+    /// a unit) and NCCS with the flat polygon's colour. The normal goes through Llm, clamped to
+    /// 0..0x7fff; the light is the ambient plus Lcm times that, clamped the same way; NCS keeps
+    /// the light over 16 and NCCS the colour times the light over 4096, each held to 0..255.
+    /// </summary>
+    public (int R, int G, int B) Light(int nx, int ny, int nz, (int R, int G, int B)? colour)
+    {
+        Span<long> ir = stackalloc long[3];
+        for (int row = 0; row < 3; row++)
+            ir[row] = Math.Clamp((Llm[row, 0] * (long)nx + Llm[row, 1] * (long)ny + Llm[row, 2] * (long)nz) >> 12, 0, 0x7fff);
+        Span<int> lit = stackalloc int[3];
+        for (int c = 0; c < 3; c++)
+            lit[c] = (int)Math.Clamp((Bk[c] * 4096L + Lcm[c, 0] * ir[0] + Lcm[c, 1] * ir[1] + Lcm[c, 2] * ir[2]) >> 12, 0, 0x7fff);
+        if (colour is not { } flat)
+            return (Math.Min(lit[0] >> 4, 255), Math.Min(lit[1] >> 4, 255), Math.Min(lit[2] >> 4, 255));
+        return (Math.Min(flat.R * lit[0] >> 12, 255), Math.Min(flat.G * lit[1] >> 12, 255), Math.Min(flat.B * lit[2] >> 12, 255));
+    }
+
     private static (int X, int Y, int Z) Normalize(int x, int y, int z)
     {
         Bramezo.Battling.BattlingDirection d;

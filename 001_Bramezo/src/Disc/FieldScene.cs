@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
-using CalnoDex.Core;
 
 namespace Bramezo.Disc;
 
@@ -61,13 +60,13 @@ public static class FieldSceneSource
         {
             try
             {
-                // A model keeps its shade only when plain objects alone draw it. Once any flag 4
-                // or 8 object uses it, it is built with block 0 instead, even if plain objects use
-                // it too.
+                // A model keeps its shade only when plain objects alone draw it; otherwise it is
+                // built lit by the light matrices. Once any flag 4 or 8 object uses it, its
+                // modulated colours also start unwritten, even if plain objects use it too.
                 placed.Add(FieldModelMeshes.Build(sourceModels[i], pictures,
                     scrollingModels?.Contains(i) == true, lighting: lighting,
-                    preserveShade: drawnPlain[i] && !drawnSoft[i],
-                    hasBlock0: drawnSoft[i]));
+                    unwrittenColour: drawnSoft[i],
+                    litBuild: !(drawnPlain[i] && !drawnSoft[i])));
             }
             catch (InvalidDataException e)
             {

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using CalnoDex.Core;
 
 namespace Bramezo.Disc;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 
-using CalnoDex.PS1.Memory;
 
 namespace Bramezo.Disc;
 

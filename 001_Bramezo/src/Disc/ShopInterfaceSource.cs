@@ -31,7 +31,7 @@ public static class ShopInterfaceSource
         var textures = parts.Textures;
         var glyphs = parts.Glyphs;
         var vram = new PsxVram();
-        ModelTextures.Upload(vram, parts.Container);
+        ModelTextures.Upload(vram, parts.Container, false);
         var averages = new Dictionary<string, RgbaImage>(StringComparer.Ordinal);
         // Glyphs 253-260, first quad each. The id after the prefix is page-CLUT-U-V, the first two
         // fields in hex and the rest in decimal.
@@ -72,11 +72,11 @@ public static class ShopInterfaceSource
                 overlay.AsSpan(Offset(0x801D_21CC) + i * 4))).SequenceEqual(Enumerable.Range(0, 9).Select(i => 72 + 26 * i)))
             throw new InvalidDataException("Unverified original shop portrait positions.");
         var segments = ResourceContainer.Split(
-            BramezoDisc.Unpack(disc.DirectoryFile(1, 5)), subcontainers: true);
-        var itemSegments = ResourceContainer.Split(disc.DirectoryFile(16, 0), subcontainers: true);
+            BramezoDisc.Unpack(disc.DirectoryFile(1, 5)), ascending: true);
+        var itemSegments = ResourceContainer.Split(disc.DirectoryFile(16, 0), ascending: true);
         var names = new Dictionary<int, byte[]>
         {
-            [0] = BramezoDisc.Unpack(ResourceContainer.Split(disc.DirectoryFile(12, 1), 1, 1024, subcontainers: true)[2]),
+            [0] = BramezoDisc.Unpack(ResourceContainer.Split(disc.DirectoryFile(12, 1), 1, 1024, ascending: true)[2]),
             [1] = BramezoDisc.Unpack(itemSegments[1]),
             [2] = BramezoDisc.Unpack(itemSegments[2]),
         };

@@ -25,7 +25,7 @@ public sealed class SpriteAnimations
     /// ticks sprites at 30 Hz, other hosts at 60 Hz. Every motion opcode is
     /// unitless rate×count; one tick is one of these beats.</summary>
     public int MotionHz =>
-        _host == SpriteHost.FieldHost ? 30 : 60;
+        _host == SpriteHost.Field ? 30 : 60;
 
     /// <summary>Runs all five direction views of an animation.</summary>
     public SpriteClip[] Decode(int animation, List<SpriteModelChild>? children = null)
@@ -234,11 +234,11 @@ public sealed class SpriteAnimations
                         if (children != null && !children.Exists(item => item.Header == targetChild))
                             children.Add((SpriteModelChild)Run(targetChild, animation, 0, null, true));
                         else if (children == null) Run(targetChild, animation, 0, null, true);
-                        cues.Add(new SpriteCue(motion.Count, SpriteCueKind.Child, targetChild));
+                        cues.Add(new SpriteCue(motion.Count, SpriteCueKind.SpawnChild, targetChild));
                         continue;
                     }
                 case 150:
-                    if (!child) cues.Add(new SpriteCue(motion.Count, SpriteCueKind.Finish));
+                    if (!child) cues.Add(new SpriteCue(motion.Count, SpriteCueKind.ClearOwned));
                     continue;
                 case 225 or 226:
                     if (operation == 226)
@@ -316,7 +316,7 @@ public sealed class SpriteAnimations
                         continue;
                     }
                 case 198:
-                    cues.Add(new SpriteCue(motion.Count, SpriteCueKind.Audio, bytes[cursor++])); continue;
+                    cues.Add(new SpriteCue(motion.Count, SpriteCueKind.Marker, bytes[cursor++])); continue;
                 case 179:
                     alias = bytes[cursor++] & 63; continue;
                 case 180:
@@ -335,9 +335,9 @@ public sealed class SpriteAnimations
                         var value = (int)(_bank.S8(cursor++) * (drawingScale ?? 2d)) / 64.0;
                         cues.Add(operation switch
                         {
-                            169 => new SpriteCue(motion.Count, SpriteCueKind.Side, 1, value),
-                            170 => new SpriteCue(motion.Count, SpriteCueKind.Side, 0, 0, -value),
-                            _ => new SpriteCue(motion.Count, SpriteCueKind.Side, 0, 0, 0, value),
+                            169 => new SpriteCue(motion.Count, SpriteCueKind.Offset, 1, value),
+                            170 => new SpriteCue(motion.Count, SpriteCueKind.Offset, 0, 0, -value),
+                            _ => new SpriteCue(motion.Count, SpriteCueKind.Offset, 0, 0, 0, value),
                         });
                         continue;
                     }
@@ -432,28 +432,28 @@ public sealed class SpriteAnimations
                 if (item == 15)
                 {
                     mirror = false;
-                    cues.Add(new SpriteCue(motion.Count, SpriteCueKind.ReleaseMirror));
+                    cues.Add(new SpriteCue(motion.Count, SpriteCueKind.ResetFacing));
                 }
-                else cues.Add(new SpriteCue(motion.Count, SpriteCueKind.MirrorOn, item));
+                else cues.Add(new SpriteCue(motion.Count, SpriteCueKind.Control, item));
             }
-            else if (_host == SpriteHost.FieldHost && !child && operation == 241)
+            else if (_host == SpriteHost.Field && !child && operation == 241)
             {
                 tint = (_bank.U8(cursor) / 128.0, _bank.U8(cursor + 1) / 128.0, _bank.U8(cursor + 2) / 128.0);
                 cursor += 3;
                 // With modulation off the colour is only stored. With modulation still unknown the
                 // clip is rejected at the end unless a later 145 or 146 settles it.
                 if (modulation == true)
-                    cues.Add(new SpriteCue(motion.Count, SpriteCueKind.Color, 0, tint.Value.X, tint.Value.Y, tint.Value.Z));
+                    cues.Add(new SpriteCue(motion.Count, SpriteCueKind.Tint, 0, tint.Value.X, tint.Value.Y, tint.Value.Z));
                 else if (modulation == null)
                     depthStale = true;
             }
-            else if (_host == SpriteHost.FieldHost && !child && operation is 145 or 146)
+            else if (_host == SpriteHost.Field && !child && operation is 145 or 146)
             {
                 modulation = operation == 145;
                 if (modulation == true && tint == null) throw Error("colour modulation turns on before its colour is known", instruction);
                 // Turning modulation off resets to a neutral (1, 1, 1) colour.
                 var value = modulation == true ? tint!.Value : (1, 1, 1);
-                cues.Add(new SpriteCue(motion.Count, SpriteCueKind.Color, 0, value.Item1, value.Item2, value.Item3));
+                cues.Add(new SpriteCue(motion.Count, SpriteCueKind.Tint, 0, value.Item1, value.Item2, value.Item3));
                 depthStale = false;
             }
             else
@@ -492,13 +492,13 @@ public sealed class SpriteAnimations
         // A clip that draws nothing is accepted only if it ends with 128, 129 or 142 and has one
         // of these cues. It then gets a one-tick frame-0 sample flagged Instant.
         if (samples.Count == 0 &&
-            (!cues.Exists(cue => cue.Kind is SpriteCueKind.Side or SpriteCueKind.Color or SpriteCueKind.ReleaseMirror
-                or SpriteCueKind.Child or SpriteCueKind.Finish or SpriteCueKind.Upload) ||
+            (!cues.Exists(cue => cue.Kind is SpriteCueKind.Offset or SpriteCueKind.Tint or SpriteCueKind.ResetFacing
+                or SpriteCueKind.SpawnChild or SpriteCueKind.ClearOwned or SpriteCueKind.Upload) ||
             operation is not (128 or 129 or 142)))
             throw Error($"animation {animation} view {direction} draws nothing", start);
         if (samples.Count == 0)
         {
-            samples.Add(new SpriteSample(0, 1));
+            samples.Add(new SpriteSample(0, 1, false, false, null));
             instant = true;
         }
 

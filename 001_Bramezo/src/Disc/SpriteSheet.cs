@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Bramezo.Disc.Formats;
 
 namespace Bramezo.Disc;
 

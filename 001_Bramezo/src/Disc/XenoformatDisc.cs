@@ -1,4 +1,3 @@
-using Bramezo.Graphics;
 
 namespace Bramezo.Disc;
 

@@ -69,7 +69,7 @@ public sealed class FieldDialogueWindows
         // The text is pushed 68 px right to leave room for the portrait. Example: X=16 puts the
         // text at 16+8+68=92.
         bool indented = owner.DialoguePortrait != 255 && (mode & 0x402) == 0;
-        window.Text.Initialise(strip.Color, request.X + 8 + (indented ? 68 : 0), request.Y,
+        window.Text.Initialise(strip.Y, request.X + 8 + (indented ? 68 : 0), request.Y,
             request.Width, request.Height, strip.X, 15376, 15377, true);
         window.BoxX = (short)request.X;
         window.BoxY = (short)(request.Y - 8);
@@ -82,7 +82,7 @@ public sealed class FieldDialogueWindows
         // numbers must hold at least four entries.
         for (int index = 0; index < 4; index++) window.Text.Numbers[index] = numbers[index];
         window.Text.Selector = (short)window.Text.Numbers[3];
-        window.Message = new TextCursor(dialogueBlock).Message(request.Message);
+        window.Message = new TextCursor(dialogueBlock, 0).Message(request.Message);
         window.Closing = 0;
         window.Text.Flags |= 2;
         window.Owner = (short)request.Owner;

@@ -64,4 +64,33 @@ public sealed class FieldEncounters
         // Steps become 1..Period+1 after uniqueness was checked; unused slots stay MaxValue.
         for (int index = 0; index < Count; index++) Timers[index]++;
     }
+
+    /// <summary>
+    /// One encounter step. Countdown runs from Period down to 0, so a round has the steps
+    /// 1..Period+1; a step that one of the armed timers names meets an encounter, and the step
+    /// that ends the round draws new timers. An encounter picks its formation by the weights and
+    /// takes that formation's music; with every weight 0 none is met.
+    /// </summary>
+    public bool Step(Func<int> random)
+    {
+        int step = Period + 1 - Countdown;
+        bool met = Array.IndexOf(Timers, (ushort)step, 0, Count) >= 0;
+        if (Countdown-- == 0) Refill(random);
+        if (!met) return false;
+        int total = 0;
+        foreach (byte weight in Weights) total += weight;
+        if (total == 0) return false;
+        // With random in 0..32767 the roll lies in 0..total-1; each formation takes as many
+        // values as its weight, in order.
+        int roll = random() * total >> 15;
+        for (int formation = 0; formation < Formations; formation++)
+        {
+            roll -= Weights[formation];
+            if (roll >= 0) continue;
+            Formation = formation;
+            BattleMusic = Music[formation];
+            return true;
+        }
+        return false;
+    }
 }

@@ -231,7 +231,7 @@ public sealed class FieldGearRigs
         var ox = Root(0);
         var oy = Root(1);
         var oz = Root(2);
-        _vm.Frame(controller, ticks);
+        _vm.Frame(controller, ticks, 0);
         // Before minus after, so a root that moved from X 1000 to X 940 during the tick reports
         // +60. Offsets 296, 300 and 304 of Word return these values.
         _rootMotion[slot] = (ox - Root(0), oy - Root(1), oz - Root(2));
@@ -299,7 +299,7 @@ public sealed class FieldGearRigs
 
         public void MoveImage(int x, int y, int width, int height, int toX, int toY) => move(x, y, width, height, toX, toY);
 
-        public (int Height, int GroundValue) Ground(int x, int y, int z, int hint)
+        public (int Plane, int Ground) Ground(int x, int y, int z, int hint)
             => throw new GearProgramException("A field Gear's ground follow / goal height needs the mecha module's ground lookup, not yet traced.");
 
         // The landing ground is the controller's own Y position.

@@ -1,5 +1,4 @@
 using System.Numerics;
-using Bramezo.Memory;
 
 namespace Bramezo.Field;
 
@@ -527,16 +526,16 @@ public sealed partial class FieldInterpreter
         });
       Register(0xaf, static vm =>
       {
-        vm.SnapshotRegister(ref vm.Host.Camera.SnapshotHeading, signed: false);
+        vm.SnapshotRegister(ref vm.Host.Camera.SnapshotHeading, word: false);
       });
       Register(0xb0, static vm =>
       {
-        vm.SnapshotRegister(ref vm.Host.Camera.SnapshotPitch, signed: false);
+        vm.SnapshotRegister(ref vm.Host.Camera.SnapshotPitch, word: false);
       });
       Register(0xb1,
         static vm =>
         {
-          vm.SnapshotRegister(ref vm.Host.Camera.SnapshotDistance, signed: true);
+          vm.SnapshotRegister(ref vm.Host.Camera.SnapshotDistance, word: true);
         });
       Register(0xf0, static vm =>
       {
@@ -551,11 +550,11 @@ public sealed partial class FieldInterpreter
       Register(0x76,
         static vm =>
         {
-          vm.CameraRotationLock(allowed: false);
+          vm.CameraRotationLock(locked: true);
         });
       Register(0x77, static vm =>
       {
-        vm.CameraRotationLock(allowed: true);
+        vm.CameraRotationLock(locked: false);
       });
       Register(0xf1, static vm =>
       {

@@ -316,7 +316,7 @@ public sealed partial class FieldInterpreter {
         // t4 = 52: the item's amount.
         Register(52, vm => {
             int item = vm.ImmediateOrVariable(1), slot = vm.ItemSlotOf(item);
-            vm.Set(vm.U16(3), slot < 0 ? 0 : vm.Host.ItemSlot(item >> 8, slot).Amount);
+            vm.Set(vm.U16(3), slot < 0 ? 0 : vm.Host.ItemSlot(item >> 8, slot).Count);
             vm.Advance(5);
         });
         // t5 = 141: take one item away; an emptied slot is marked 255.
@@ -324,7 +324,7 @@ public sealed partial class FieldInterpreter {
             int item = vm.ImmediateOrVariable(1), slot = vm.ItemSlotOf(item);
             // A slot is only found with a non-zero amount, so the decrement never wraps. Taking
             // the last one leaves amount 0 and type 255.
-            if (slot >= 0) { var cell = vm.Host.ItemSlot(item >> 8, slot); int amount = cell.Amount - 1 & 255; vm.Host.SetItemSlot(item >> 8, slot, amount == 0 ? 255 : cell.Type, amount); }
+            if (slot >= 0) { var cell = vm.Host.ItemSlot(item >> 8, slot); int amount = cell.Count - 1 & 255; vm.Host.SetItemSlot(item >> 8, slot, amount == 0 ? 255 : cell.Item, amount); }
             vm.Advance(3);
         });
 
@@ -449,7 +449,7 @@ public sealed partial class FieldInterpreter {
         if ((uint)type >= 5) return;
         int slots = Host.ItemSlots(type), existing = ItemSlotOf(item);
         // A stack already at 99 is left as is, so the item is not kept.
-        if (existing >= 0) { var have = Host.ItemSlot(type, existing).Amount; if (have < 99) Host.SetItemSlot(type, existing, id, have + 1); return; }
+        if (existing >= 0) { var have = Host.ItemSlot(type, existing).Count; if (have < 99) Host.SetItemSlot(type, existing, id, have + 1); return; }
         for (int slot = 0; slot < slots; slot++) { var (t, a) = Host.ItemSlot(type, slot); if (a == 0 || t == 0) { Host.SetItemSlot(type, slot, id, 1); return; } }
     }
 

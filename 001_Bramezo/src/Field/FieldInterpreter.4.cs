@@ -224,7 +224,7 @@ public sealed partial class FieldInterpreter
         if (handler == null)
         {
             // The attribution: the script, the slot and the bytes the interpreter stopped on.
-            int length = info.Flow == FieldFlow.Unassigned ? 0 : info.Length;
+            int length = info.Flow == OpcodeFlow.Unknown ? 0 : info.Length;
             string dump = FieldOpcodes.Bytes(code, pc, length > 0 ? length : 12);
             throw new FieldScriptException(
                 $"opcode not implemented (actor {Actor}, slot {Entity.CurrentSlot}, "

@@ -625,8 +625,8 @@ public sealed partial class FieldInterpreter
             if ((material & 0x420000) != 0) // field_script.cpp:1372-1378 via :1640-1642
             {
                 var normal = Host.SurfaceNormal(index);
-                int nx = -(normal.X * normal.Depth) >> 15;
-                int nz = -(normal.Z * normal.Depth) >> 15;
+                int nx = -(normal.X * normal.Y) >> 15;
+                int nz = -(normal.Z * normal.Y) >> 15;
                 // Zero components are replaced by 1 before normalizing, so the direction is never
                 // the zero vector.
                 BattlingMath.Normalize(nx == 0 ? 1 : nx, 1, nz == 0 ? 1 : nz, out var direction);

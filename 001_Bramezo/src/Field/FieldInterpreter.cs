@@ -1,4 +1,3 @@
-using CalnoDex.Core;
 using CalnoDex.PS1;
 
 namespace Bramezo.Field;
@@ -81,8 +80,8 @@ public sealed partial class FieldInterpreter
     {
         Register(0x16, vm => vm.BindPartyMember());
         Register(0x121, vm => vm.DrawPartyMember());
-        Register(0x59, vm => vm.Wander(open: true));
-        Register(0x101, vm => vm.Wander(open: false));
+        Register(0x59, vm => vm.Wander(stands: true));
+        Register(0x101, vm => vm.Wander(stands: false));
         Register(0x1B6, vm => vm.TakeControl());
 
         Register(0x14A, vm => vm.LoadActorFile());

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Buffers.Binary; using System.Globalization; using System.Linq;
-using System.Text; using System.Text.RegularExpressions; using Bramezo.Battling; using Bramezo.Ps1; using Bramezo.Siren; using Engine.Stack;
+using System.Text; using System.Text.RegularExpressions; using Bramezo.Battling;
 
 namespace Bramezo.Field;
 

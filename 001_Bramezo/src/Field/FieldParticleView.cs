@@ -1,4 +1,3 @@
-using CalnoDex.PS1.GTE;
 
 namespace Bramezo.Field;
 

@@ -4,7 +4,7 @@ using System.Numerics;
 namespace Bramezo.Field;
 
 /// <summary>A compacted 3x3 rotation with a 1:4096 fixed point; TX, TY and TZ are the full-word translation.</summary>
-public readonly record struct GteMatrix(
+public record struct GteMatrix(
     short M11, short M12, short M13,
     short M21, short M22, short M23,
     short M31, short M32, short M33,

@@ -41,6 +41,15 @@ public sealed class FieldWindowPackets(
 
 	public (int R, int G, int B) FillColour { get; init; } = fillColour;
 
+	/// <summary>The window tables as the field overlay (disc 0/14) holds them.</summary>
+	/// <remarks>No file of this drop says where in the overlay the frame-piece, cursor, marker,
+	/// text-strip and fill tables lie, so the stages that build the windows from the overlay
+	/// stop here until those addresses are known.</remarks>
+	public FieldWindowPackets(byte[] overlay) : this(PiecesOf(overlay), [], [], [], [], default) { }
+
+	private static Rectangle[] PiecesOf(byte[] overlay) =>
+		throw new InvalidDataException("The field overlay's window tables are not located in this drop.");
+
 	/// <summary>Uploads the window's two text palettes to their fixed spot.</summary>
 	public static void UploadTextPalette(PsxVram vram, byte[] executable)
 		=> UploadTextPalette(vram, executable, PaletteX, PaletteY);

@@ -46,7 +46,7 @@ public interface IFieldHost
 
     void SpriteBlend(int actor, int mode);
 
-    void SpritePages(int actor, (int, int)[] pages);
+    void SpritePages(int actor, (int Section, int Page)[] pages);
 
     void SwapDrawnObjects(int actor, int other);
 
@@ -70,7 +70,7 @@ public interface IFieldHost
 
     void UploadPortrait(int slot, int portrait, int file, int second);
 
-    (int, int) ActorScreenPoint(int actor, int lift);
+    (int X, int Y) ActorScreenPoint(int actor, int lift);
 
     byte[] DialogueBlock { get; }
 
@@ -136,7 +136,7 @@ public interface IFieldHost
 
     void PlaceAtActor(int actor, int leader);
 
-    (int, int)? PlaceAtEntry(int actor, int entry);
+    (int Camera, int Facing)? PlaceAtEntry(int actor, int entry);
 
     bool IdleMarksSuppressed { get; set; }
 
@@ -190,9 +190,9 @@ public interface IFieldHost
 
     int PressedButtons { get; }
 
-    (int, int, int) SurfaceNormal(int actor);
+    (int X, int Y, int Z) SurfaceNormal(int actor);
 
-    void SetSurfaceNormal(int actor, (int, int, int) normal);
+    void SetSurfaceNormal(int actor, (int X, int Y, int Z) normal);
 
     int LaunchEnabled { get; }
 
@@ -338,7 +338,7 @@ public interface IFieldHost
 
     void SetCharacterHp(int character, int hp);
 
-    (int Capacity, int Weight) CharacterWeight(int character);
+    (int Base, int Extra) CharacterWeight(int character);
 
     void SetCharacterWeightExtra(int character, int extra);
 
@@ -390,7 +390,7 @@ public interface IFieldHost
 
     ScriptVariables RecordVariables { get; }
 
-    (int Day, int Hour, int Second) PlayClock { get; }
+    (int Hours, int Minutes, int Seconds) PlayClock { get; }
 
     /// <summary>
     /// The default does nothing, so a host that doesn't override this silently ignores facing

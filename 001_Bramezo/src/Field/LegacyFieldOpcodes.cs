@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Buffers.Binary; using System.Globalization; using System.Linq;
-using System.Text; using System.Text.RegularExpressions; using Bramezo.Battling; using Bramezo.Ps1; using Bramezo.Siren; using Engine.Stack;
+using System.Text; using System.Text.RegularExpressions; using Bramezo.Battling;
 
 namespace Bramezo.Field;
 
@@ -25,7 +25,7 @@ public readonly record struct FieldInstruction(int Pc, OpcodeInfo Opcode, int Le
 /// <summary>
 /// Codes above 0xff print in the same fe form as OpcodeInfo.Name; others get a 0x prefix.
 /// </summary>
-public sealed class FieldScriptException(int pc, int code, string operands, string reason, Exception inner)
+public sealed class FieldScriptException(string reason, int pc, int code, string operands, Exception? inner = null)
     : Exception($"real field script error at pc {pc} code {(code > 0xff ? $"fe{code & 0xff:x2}" : $"0x{code:x2}")} operands [{operands}]: {reason}", inner)
 {
     public int Pc { get; } = pc;

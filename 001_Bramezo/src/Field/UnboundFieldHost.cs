@@ -299,7 +299,7 @@ public class UnboundFieldHost : IFieldHost
         // 0.
         Layers[actor] = Layers.TryGetValue(leader, out var layer) ? layer : 0;
     }
-    public virtual (int Gateway, int Actor)? PlaceAtEntry(int actor, int entry)
+    public virtual (int Camera, int Facing)? PlaceAtEntry(int actor, int entry)
     {
         Calls.Add($"entry({actor},{entry})");
         // This host never resolves an entry, so callers always get null.
@@ -386,7 +386,7 @@ public class UnboundFieldHost : IFieldHost
     public virtual void ScreenClipChanged() => Calls.Add("clip");
     public int ResultByte { get; set; }
     public int BattleCounter { get; set; }
-    public (int Hundredths, int Seconds, int Minutes) PlayClock { get; set; }
+    public (int Hours, int Minutes, int Seconds) PlayClock { get; set; }
     public virtual void CopyActorMatrix(int actor, int from) => Calls.Add($"matrix({actor},{from})");
     public virtual void StopMotion(int actor) => Calls.Add($"stop({actor})");
     public virtual void MoveActorTo(int actor, Fixed3 position) => Positions[actor] = position;
@@ -435,7 +435,7 @@ public class UnboundFieldHost : IFieldHost
         Calls.Add($"commit({actor},{velocity.X},{velocity.Y},{velocity.Z},{elevation?.ToString() ?? "-"})");
         // An actor with no position is logged but not moved.
         if (!Positions.TryGetValue(actor, out var position)) return;
-        position += velocity;
+        position = new Fixed3(position.X + velocity.X, position.Y + velocity.Y, position.Z + velocity.Z);
         // The elevation replaces Y after the velocity is added, so the vertical velocity is lost
         // when an elevation is given.
         Positions[actor] = elevation is int level

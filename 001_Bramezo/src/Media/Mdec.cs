@@ -128,6 +128,8 @@ public static class Mdec
         var blockH = (height + 15) / 16;
         Span<short> block = stackalloc short[64];
         Span<int> lastDc = stackalloc int[3];
+        // The frame's quantization scale is the halfword at byte 4 of its header.
+        int scale = bitstream.Length >= 8 ? BinaryPrimitives.ReadUInt16LittleEndian(bitstream[4..]) : 0;
 
         for (var by = 0; by < blockH; by++)
             for (var bx = 0; bx < blockW; bx++)
@@ -140,7 +142,7 @@ public static class Mdec
                 for (var plane_ = 0; plane_ < 6; plane_++)
                 {
                     var n = plane_ < 4 ? 0 : plane_ - 3;
-                    DecodeBlock(ref bits, block, plane_, PsxMath.MdecScale[ZigZag[1]], bitstream[0], lastDc);
+                    DecodeBlock(ref bits, block, plane_, scale, bitstream[0], lastDc);
                     var p = n switch { 0 => plane0, 1 => plane1, _ => plane2 };
                     var pw = n == 0 ? width : width / 2;
                     // Bit 1 of the block index selects the lower 8 rows and bit 0 the right 8
@@ -161,7 +163,7 @@ public static class Mdec
     /// n is the block index 0–5 within the macroblock. The block is cleared first because Idct.Put
     /// overwrites it in place.
     /// </summary>
-    static void DecodeBlock(ref Bits bits, Span<short> block, int n, int scale, int version, Span<int> lastDc)
+    static void DecodeBlock(scoped ref Bits bits, scoped Span<short> block, int n, int scale, int version, scoped Span<int> lastDc)
     {
         block.Clear();
         if (version == 2)

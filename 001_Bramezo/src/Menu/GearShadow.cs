@@ -88,7 +88,7 @@ public static class GearShadow
         int offsetY = 112)
     {
         BattlingMath.Compose(root, record1, out BattlingMatrix shadow);
-        BattlingVector top = BattlingMath.ApplyShort(shadow, 0, 0, height: 4096, translate: true);
+        BattlingVector top = BattlingMath.ApplyShort(shadow, 0, 0, z: 4096, translate: true);
         BattlingVector centre = BattlingMath.ApplyShort(shadow, 0, 0, 0, translate: true);
         // The yaw is the atan2 of the X-Z difference between the point the matrix carries 4096 up
         // and the point it carries the origin to.
@@ -96,10 +96,8 @@ public static class GearShadow
 
         // Draw-frame quad: yaw, ground height, current centre.
         GteMatrix quad = PsxGte.RotMatrix(0, (short)-yaw, 0);
-        quad.TX = centre.X;
         // The quad takes the ground's height, not the centre's, so it lies flat under the gear.
-        quad.TY = ground;
-        quad.TZ = centre.Z;
+        quad = quad with { TX = centre.X, TY = ground, TZ = centre.Z };
         // Corner captures quad and reads it when called. The corners below therefore use the
         // composed, scaled matrix, not this one.
         uint Corner(int cx, int cz)

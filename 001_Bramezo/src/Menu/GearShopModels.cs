@@ -177,8 +177,7 @@ public sealed class GearShopCamera
     {
         // The fixed Y rotation reuses the constant 1024; it does not follow Distance.
         GteMatrix m = PsxGte.RotMatrix(0, (short)StartDistance, 0);
-        m.TX = 0; m.TY = Height; m.TZ = Distance;
-        return m;
+        return m with { TX = 0, TY = Height, TZ = Distance };
     }
 
     /// <summary>Advances every moving part by one frame, stopping each at its goal.</summary>

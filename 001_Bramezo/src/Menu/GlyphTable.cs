@@ -40,10 +40,10 @@ public sealed class GlyphTable
                 int item = offset + 4 + 28 * piece;
                 // Bytes 14-15 and the second and third header bytes are not read.
                 drawn[piece] = new(
-                    u: Short(0), v: Short(2), width: Short(4), height: Short(6), x: Short(8), y: Short(10),
-                    pageX: Ushort(12), pageY: Ushort(16), clutX: Ushort(18), clutY: Ushort(20),
-                    depth: Ushort(22), clutY2: Ushort(24),
-                    flipX: table[item + 26] != 0, flipY: table[item + 27] != 0);
+                    U: Short(0), V: Short(2), Width: Short(4), Height: Short(6), X: Short(8), Y: Short(10),
+                    PageX: Ushort(12), PageY: Ushort(16), ClutX: Ushort(18), ClutY: Ushort(20),
+                    Depth: Ushort(22), Flags: Ushort(24),
+                    FlipX: table[item + 26] != 0, FlipY: table[item + 27] != 0);
                 short Short(int at) => BinaryPrimitives.ReadInt16LittleEndian(table.AsSpan(item + at));
                 int Ushort(int at) => BinaryPrimitives.ReadUInt16LittleEndian(table.AsSpan(item + at));
             }

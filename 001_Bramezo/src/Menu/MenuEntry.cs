@@ -45,10 +45,10 @@ public static class MenuEntry
 
             // An opened panel that has had its full slide in snaps to its slot origin rather than
             // the path's last point.
-            int x = top.Leaving ? MenuMainScreen.Slide(Out(i), 8, top.Calls).X
+            (int X, int Y) origin = top.Leaving ? MenuMainScreen.Slide(Out(i), 8, top.Calls).Origin
                 : top.Calls >= frames ? MenuMainScreen.SlotOrigin(i)
-                : MenuMainScreen.Slide(MenuMainScreen.SlideOf(i), 8, top.Calls).X;
-            MenuMainScreen.PartySlotAt(program, i, member, x, add);
+                : MenuMainScreen.Slide(MenuMainScreen.SlideOf(i), 8, top.Calls).Origin;
+            MenuMainScreen.PartySlotAt(program, i, member, origin, add);
         }
     }
 

@@ -281,7 +281,7 @@ public static class MenuEquipScreen
     }
 
     public static MenuEquipView View(Bramezo.Disc.BramezoDisc disc, MenuProgram program, EquipScreenState equip,
-        int mainCursor, int listed, int listTicks = 0)
+        int mainCursor, int listed, int listTicks = 0, uint playTicks = 0)
     {
         CharacterState state = equip.Character;
         MenuText text = MenuText.For(disc);
@@ -299,7 +299,7 @@ public static class MenuEquipScreen
         MenuStatusView status = new(equip.Member, state.Id, state.Gear.Id,
             MenuViews.Member(state), state.PhysicalExp, equip.Shown,
             CharacterEquipmentCatalog.Weight(state, program.MetricWeights), strips, [], mainCursor, 0,
-            listed);
+            listed, playTicks);
         MenuEquipRow[] rows = new MenuEquipRow[8];
 
         for (int i = 0; i < rows.Length; i++)

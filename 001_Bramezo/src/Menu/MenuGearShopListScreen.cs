@@ -186,7 +186,7 @@ public static class MenuGearShopListScreen
         // The CLUT column alternates between 0 and 16 by the item's parity.
         return MenuPacket.TexturedQuad(position, coordinate,
             MenuPacket.Clut((item & 1) * 16, 465), MenuPacket.Page(0, 0, 320, 0),
-            translucent: false, modulation: 0x808080);
+            rgb: 0x808080, semi: false, raw: false);
     }
 
     /// <summary>A left-side question window over an optional Gold receipt.</summary>
@@ -424,7 +424,7 @@ public static class MenuGearShopListScreen
     /// <summary>One number field.</summary>
     private static void Figure(MenuProgram program, uint value, int x, int y,
         Action<MenuPacket> add)
-        => MenuCharacterPage.Figure(program, value, 0, 9, x, y, emit: add);
+        => MenuCharacterPage.Figure(program, value, 0, 9, x, y, true, add);
 
     /// <summary>
     /// The label text id is one byte per command, read from LabelTexts.

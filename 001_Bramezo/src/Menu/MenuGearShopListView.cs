@@ -1,5 +1,3 @@
-using Bramezo.Title;
-
 namespace Bramezo.Menu
 {
     /// <summary>

@@ -132,7 +132,7 @@ public static class MenuGearShopScreen
         add(MenuPacket.TexturedQuad(
             new[] { (16, 32), (112, 32), (16, 45), (112, 45) },
             new[] { (0, NameY), (96, NameY), (0, NameY + 13), (96, NameY + 13) },
-            MenuPacket.Clut(0, 465), MenuPacket.Page(0, 0, NameX, 0), 0x808080));
+            MenuPacket.Clut(0, 465), MenuPacket.Page(0, 0, NameX, 0), 0x808080, false, false));
         // The three tables hold 14 halfwords each: glyph id, X and Y.
         for (int i = 0; i < 14; i++)
             program.Glyphs.Emit(add, program.UHalf(Labels + (uint)i * 2), program.Half(LabelX + (uint)i * 2), program.Half(LabelY + (uint)i * 2), 0x1000);

@@ -36,7 +36,7 @@ public static class MenuArcs
     }
 
     /// <summary>A packet with its colour set to a grey level.</summary>
-    public static MenuPacket Faded(MenuPacket packet, int level)
+    public static MenuPacket Faded(MenuPacket packet, int level = 32)
     {
         uint[] words = (uint[])packet.Words.Clone();
         // Keeps the top six bits, sets bit 25 and copies level into all three colour bytes, so 32
@@ -242,5 +242,16 @@ public static partial class MenuTitleScreen
         int[] places = LetterPlaces(program, vram, out _);
         for (int i = 0; i < SettingsWord.Length; i++)
             program.Glyphs.Emit(add, Letter(SettingsWord[i]), originX + places[i], originY, 4096);
+    }
+
+    /// <summary>
+    /// Where the Settings letters start: the first entry's label shifted by one orb step, the same
+    /// step that places the Settings orb beside the first orb, lifted by the raise.
+    /// </summary>
+    public static (int X, int Y) SettingsLabelOrigin(MenuProgram program, int raise = 0)
+    {
+        (int stepX, int stepY) = Step(program);
+        GlyphPiece label = program.Glyphs[LabelGlyph(program, Sound)][0];
+        return (160 + stepX + label.X, 150 + stepY + label.Y - raise);
     }
 }

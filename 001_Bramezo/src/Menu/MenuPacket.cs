@@ -14,7 +14,7 @@ public sealed class MenuPacket
 {
   public uint[] Words { get; }
 
-  public MenuPacket(uint[] words)
+  public MenuPacket(params uint[] words)
   {
     // Code reads Words[0], so every packet needs at least one word.
     if (words.Length == 0)
@@ -26,7 +26,7 @@ public sealed class MenuPacket
 
   /// <summary>The texture page word: x in 64-unit steps, y's 256 and 512 bits, the
   /// blend mode at bit 5 and the depth at bit 7.</summary>
-  public static int Page(int depth, int blend, int x, int y)
+  public static int Page(int depth, int blend, int x, int y = 0)
     => (y & 512) << 2 | (x & 1023) >> 6 | (y & 256) >> 4 | (blend & 3) << 5 | (depth & 3) << 7;
 
   /// <summary>The CLUT word: x in 16-unit steps in the low six bits, y above.</summary>
@@ -39,14 +39,14 @@ public sealed class MenuPacket
   private static uint Texel(int u, int v, int high) => (uint)(byte)u | (uint)(byte)v << 8 | (uint)(ushort)high << 16;
 
   public static MenuPacket TexturedQuad(ReadOnlySpan<(int X, int Y)> corners, ReadOnlySpan<(int U, int V)> texels,
-                                         int clut, int page, int rgb, bool semi, bool raw)
+                                         int clut, int page, int rgb, bool semi = false, bool raw = false)
     => new([(uint)(((semi ? 2 : 0) | (raw ? 1 : 0) | 0x2C) << 24 | (rgb & 0xFFFFFF)),
             Point(corners[0].X, corners[0].Y), Texel(texels[0].U, texels[0].V, clut),
             Point(corners[1].X, corners[1].Y), Texel(texels[1].U, texels[1].V, page),
             Point(corners[2].X, corners[2].Y), Texel(texels[2].U, texels[2].V, 0),
             Point(corners[3].X, corners[3].Y), Texel(texels[3].U, texels[3].V, 0)]);
 
-  public static MenuPacket FlatQuad(ReadOnlySpan<(int X, int Y)> corners, int rgb, bool semi)
+  public static MenuPacket FlatQuad(ReadOnlySpan<(int X, int Y)> corners, int rgb, bool semi = false)
     => new([(uint)(((semi ? 2 : 0) | 0x28) << 24 | (rgb & 0xFFFFFF)),
             Point(corners[0].X, corners[0].Y), Point(corners[1].X, corners[1].Y),
             Point(corners[2].X, corners[2].Y), Point(corners[3].X, corners[3].Y)]);
@@ -77,7 +77,7 @@ public sealed class MenuPacket
             Point(from.X, from.Y), Point(to.X, to.Y)]);
 
   /// <summary>The polyline 0x48: a color word, its points and the terminator word.</summary>
-  public static MenuPacket PolyLine(ReadOnlySpan<(int X, int Y)> points, int rgb, bool semi)
+  public static MenuPacket PolyLine(ReadOnlySpan<(int X, int Y)> points, int rgb, bool semi = false)
   {
     var words = new uint[points.Length + 2];
     words[0] = (uint)(((semi ? 2 : 0) | 0x48) << 24 | (rgb & 0xFFFFFF));
@@ -91,7 +91,7 @@ public sealed class MenuPacket
 
   /// <summary>The draw-mode packet: an E1 word with the page bits and the dither and
   /// draw-to-display flags, then an E2 texture window word.</summary>
-  public static MenuPacket DrawMode(int page, bool dither, bool drawDisplayed, uint window)
+  public static MenuPacket DrawMode(int page = 5, bool dither = false, bool drawDisplayed = false, uint window = 0)
     => new([(uint)(0xE1000000 | (page & 0x9FF) | (dither ? 0x200 : 0) | (drawDisplayed ? 0x400 : 0)),
             0xE2000000u | (window & 0xFFFFFu)]);
 

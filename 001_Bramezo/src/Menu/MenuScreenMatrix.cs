@@ -53,7 +53,7 @@ public sealed class MenuScreenMatrix
         }
     }
 
-    public GteMatrix Matrix { get { var matrix = PsxGte.RotMatrix(AngleX, AngleY, AngleZ); matrix.TX = 0; matrix.TY = 0; matrix.TZ = Distance; return matrix; } }
+    public GteMatrix Matrix { get { var matrix = PsxGte.RotMatrix(AngleX, AngleY, AngleZ); return matrix with { TX = 0, TY = 0, TZ = Distance }; } }
 
     /// <summary>RTPS with the menu space's own focal length and screen centre, at Z of 0.</summary>
     public (int X, int Y) Point(int x, int y)

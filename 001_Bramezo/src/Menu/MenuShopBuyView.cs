@@ -1,6 +1,3 @@
-using Bramezo.Data;
-using Bramezo.Strings;
-
 namespace Bramezo.Menu;
 
 /// <summary>
@@ -15,5 +12,5 @@ public sealed record MenuShopBuyView(
 /// One party member's row in the wearer table in Shown, each stat carrying its own Falls flag.
 /// </summary>
 public sealed record MenuShopWearer(
-    int Character, bool Admits, bool Wears, int Attack, bool AttackFalls,
-    int Defence, bool DefenceFalls);
+    int Character, bool Admits, bool Wears, int Attack = 0, bool AttackFalls = false,
+    int Defence = 0, bool DefenceFalls = false);

@@ -178,11 +178,11 @@ public static class MenuShopSellScreen
     {
         BramezoWorld world = shop.Campaign ?? throw new InvalidOperationException(
             "The merchant is not open.");
-        // The number-entry pages TokenNumber and Numbers still build the sell view. Any other page
-        // throws.
+        // The sale's amount pages, SellConfirm and SellCancel, still build the sell view. Any other
+        // page throws.
         if (shop.Page != ShopPage.Sell
-                && shop.Page != ShopPage.TokenNumber
-                && shop.Page != ShopPage.Numbers)
+                && shop.Page != ShopPage.SellConfirm
+                && shop.Page != ShopPage.SellCancel)
             throw new InvalidOperationException(
                 $"The merchant is on page {shop.Page}, not Sell.");
         MenuText text = MenuText.For(disc);

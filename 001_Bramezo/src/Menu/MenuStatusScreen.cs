@@ -16,7 +16,7 @@ public static class MenuStatusScreen
         LabelStrips(program, view.LabelWidths, table.AddElement);
         MenuMainScreen.Cursor(program, view.Cursor + 7, table.AddElement);
         Page(program, view, table.AddElement);
-        MenuStatBlock.Draw(program, 152, 38, class0: 0, view.Shown, view.Shown, table.AddElement);
+        MenuStatBlock.Draw(program, 152, 38, page: 0, view.Shown, view.Shown, table.AddElement);
         EquipmentNames(program, view, 208, first: 0, rows: 5, table.AddElement);
         MenuMainScreen.PlayTime(program, view.PlayTicks, table.AddElement);
         MenuMarkers.Draw(program, 0, view.ListedMembers, table.AddElement);
@@ -58,14 +58,14 @@ public static class MenuStatusScreen
     private static MenuEntry.PagePieces Pieces(MenuProgram program, MenuStatusView view)
         => new(
             @add => LabelStrips(program, view.LabelWidths, @add),
-            dx: 0,
-            kind: @add => Page(program, view, @add),
-            stats: @add => MenuStatBlock.Draw(program, 152, 38, 0, view.Shown, view.Shown, @add),
-            names: @add => EquipmentNames(program, view, 208, 0, 5, @add),
-            markers: @add => MenuMarkers.Draw(program, 0, view.ListedMembers, @add),
+            0,
+            @add => Page(program, view, @add),
+            @add => MenuStatBlock.Draw(program, 152, 38, 0, view.Shown, view.Shown, @add),
+            @add => EquipmentNames(program, view, 208, 0, 5, @add),
+            @add => MenuMarkers.Draw(program, 0, view.ListedMembers, @add),
             view.PlayTicks, view.MainCursor, 3,
             @add => MenuArcs.Options(program, 0, view.MainCursor, view.Cursor, 3, @add, 2149491180u),
-            final: t => Draw(program, view, t), settle: true);
+            t => Draw(program, view, t), true);
 
     public static void LabelStrips(MenuProgram program, int[] widths, Action<MenuPacket> add)
     {
@@ -88,13 +88,13 @@ public static class MenuStatusScreen
         int page = (row >> 1 & 1) << 7, v = (row + vbase) / 4 * 13;
         ReadOnlySpan<(int, int)> screen = [(x, y), (x + width, y), (x, y + 13), (x + width, y + 13)];
         ReadOnlySpan<(int, int)> uv = [(page, v), (page + width, v), (page, v + 13), (page + width, v + 13)];
-        return MenuPacket.TexturedQuad(screen, uv, MenuPacket.Clut((row & 1) * 16), MenuPacket.Page(0, 0), 0x808080, false);
+        return MenuPacket.TexturedQuad(screen, uv, MenuPacket.Clut((row & 1) * 16, 465), MenuPacket.Page(0, 0, 320, 0), 0x808080, false);
     }
 
     public static void Page(MenuProgram program, MenuStatusView view, Action<MenuPacket> add)
     {
         MenuMember m = view.Member;
-        MenuCharacterPage.Draw(program, 0, view.Slot, view.Character, view.GearId, compact: false,
+        MenuCharacterPage.Draw(program, 0, view.Slot, view.Character, view.GearId, mounted: false,
             new((uint)m.Hp, (uint)m.MaxHp, (uint)m.Ep, (uint)m.MaxEp, m.Level, view.Exp, m.ExpToNext,
                 (uint)view.Weight.Hal, view.Weight.Kin), add);
     }
@@ -117,7 +117,7 @@ public static class MenuStatusScreen
                 int y0 = program.Byte((uint)(0x801EA5D0 + view.Slot * 4));
                 add(MenuPacket.TexturedQuad([new(x, y), new(x + 96, y), new(x, y + 13), new(x + 96, y + 13)],
                     [new(x0, y0), new(x0 + 96, y0), new(x0, y0 + 13), new(x0 + 96, y0 + 13)],
-                    MenuPacket.Clut((view.GearId + 11 & 1) * 16), MenuPacket.Page(0, 0, 384), 0x808080, false));
+                    MenuPacket.Clut((view.GearId + 11 & 1) * 16, 465), MenuPacket.Page(0, 0, 384), 0x808080, false));
             }
             else
                 add(Strip(row, 12, view.EquipmentWidths[row], x, y));

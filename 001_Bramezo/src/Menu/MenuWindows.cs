@@ -104,7 +104,7 @@ public static class MenuWindows
                 16, 140, 32, 147));
 
         add(MenuPacket.ShadedQuad([(x, y), (x + width, y), (x, y + height), (x + width, y + height)],
-            [Grey, Grey, Grey, Grey], shaded: true));
+            [Grey, Grey, Grey, Grey], semi: true));
 
         // Restore the draw mode to the top edge's page after the face.
         add(MenuPacket.DrawMode(
@@ -126,10 +126,10 @@ public static class MenuWindows
             for (var piece = 0; piece < 2; piece++)
                 add(MenuPacket.TexturedQuad(origin, none, MenuPacket.Clut(edge.ClutX, edge.ClutY),
                     MenuPacket.Page(edge.Depth, 0, edge.PageX, edge.PageY),
-                    shade: 0xFFFFFF, face: false, pure: true));
+                    rgb: 0xFFFFFF, semi: false, raw: true));
         }
 
-        add(MenuPacket.ShadedQuad(origin, [Grey, Grey, Grey, Grey], shaded: true));
+        add(MenuPacket.ShadedQuad(origin, [Grey, Grey, Grey, Grey], semi: true));
 
         add(MenuPacket.DrawMode(MenuPacket.Page(0, 0, top.PageX, top.PageY), false, false));
     }
@@ -185,7 +185,7 @@ public static class MenuWindows
         ];
         return MenuPacket.TexturedQuad(corners, [(u0, v0), (u1, v0), (u0, v1), (u1, v1)],
             MenuPacket.Clut(source.ClutX, source.ClutY), MenuPacket.Page(source.Depth, 0, source.PageX, source.PageY),
-            shade: Shade, face: true, pure: false);
+            rgb: Shade, semi: true, raw: false);
     }
 
     private static (int x, int y)[] Corners(int x, int y, int width, int height) =>

@@ -1,6 +1,3 @@
-using Bramezo.Data;
-using Bramezo.Text;
-
 namespace Bramezo.Menu;
 
 /// <summary>

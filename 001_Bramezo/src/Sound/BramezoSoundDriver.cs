@@ -219,7 +219,7 @@ public sealed class BramezoSoundDriver : IDisposable
         // the table above.
         _sandbox.AddFailure(0x8003_f6b0 - _delta);
 
-        _sandbox.AddSpuTransfer(0x8004_d8d8 - _delta, 0x8004_d878 - _delta, poll: (int)(0x8003_bb64 - _delta));
+        _sandbox.AddSpuTransfer(0x8004_d8d8 - _delta, 0x8004_d878 - _delta, value: (int)(0x8003_bb64 - _delta));
 
         // All hooks are registered before the first driver call, so initialisation already runs
         // with them.

@@ -6,10 +6,9 @@ using System.Linq;
 using System.Numerics;
 using CalnoDex.Combat;
 using CalnoDex.Display;
-using CalnoDex.Graphics;
 using CalnoDex.Host;
 using CalnoDex.Imaging;
-using CalnoDex.PS1;
+using Ps1GteLight = CalnoDex.PS1.Ps1GteLight;
 using CalnoDex.World;
 using Bramezo.Battle;
 using Bramezo.Battling;
@@ -102,8 +101,8 @@ public sealed class PortableBattleStage : IDisposable
     /// <summary>
     /// The arena's world tint last pushed to the renderer: target, order tag and colour offset.
     /// </summary>
-    private (PortableGeometryTintTarget Target, int Order, PortableGeometryTintOffset? Offset)
-        _shownTint = (PortableGeometryTintTarget.None, 0, null);
+    private (PortableGeometryTintTarget? Target, int Order, PortableGeometryTintOffset? Offset)
+        _shownTint = (null, 0, null);
 
     private readonly List<MenuPacket> _hudPackets = new();
     private readonly VramWriteTracker _hudWrites = new();
@@ -227,7 +226,7 @@ public sealed class PortableBattleStage : IDisposable
         _sound = sound;
         Formation = formation;
         _onFinished = onFinished;
-        _mount = host.CreateStageMount($"Battle_{aField}_{formation}");
+        _mount = host.CreateStageMount($"Battle_{aField}_{formation}", false);
 
         byte[] formationFile = BattleArenaSource.Formation(block, formation);
         _arena = BattleArenaSource.Load(disc, formationFile, Vram);
@@ -269,8 +268,8 @@ public sealed class PortableBattleStage : IDisposable
         // tint covers exactly these.
         _arenaModelCount = _mount.Field.LoadedModels;
         PortableFieldStage.ConfigurePs1Stage(
-            _mount.Field, framesPerSecond: 30, scanlines: true,
-            affineTextures: false);
+            _mount.Field, presentationHz: 30, cameraScriptMode: true,
+            whiteAmbient: false);
 
         _vramPictures = new PortableVramPictures(_mount.Field, _arena.Textures);
 
@@ -278,14 +277,14 @@ public sealed class PortableBattleStage : IDisposable
         // from 12-bit angles.
         Ps1GteLight.ConvertedLight lit = ArenaLight(_arena.Configuration);
         _mount.Field.PrepareDirectionalLight("gte0");
-        _mount.Field.SetAmbientLight(Ps1GteLight.ToRgba32(lit.LinearAmbient), vertexLit: true);
+        _mount.Field.SetAmbientLight(Ps1GteLight.ToRgba32(lit.LinearAmbient), linearColor: true);
         _mount.Field.SetDirectionalLight("gte0",
             Ps1GteLight.ToRgba32(lit.LinearDirectional),
-            lit.DirectionNormalized, vertexLit: true);
+            lit.DirectionNormalized, linearColor: true);
         _mount.Field.SetVertexLight(new PortableVertexLight(
             lit.VertexAmbient, [lit.VertexDirectionScaled], [lit.VertexColour],
-            scale: 4096f, depthCueScale: 128f,
-            depthCueRange: 255f / 128f, exclusiveDepthCue: false), "");
+            NormalStep: 4096f, ShadeStep: 128f,
+            Limit: 255f / 128f, ColourLimit: false), "");
 
         InitBattleDialogue(disc, _mount.EffectsOverlay, aField, formation);
         InitBattleHudExtras(disc);
@@ -307,7 +306,7 @@ public sealed class PortableBattleStage : IDisposable
         };
 
         _hudPresenter = new PortableMenuFramePresenter(_mount.EffectsOverlay,
-            $"battle_hud_{aField}_{formation}", layerOrder: 25) { Vram = Vram };
+            $"battle_hud_{aField}_{formation}", order: 25) { Vram = Vram };
         // These are subscribed before WirePlayback uploads the resident pictures, so those writes
         // reach the HUD and mark live pictures stale.
         Vram.Written += _hudWrites.Record;
@@ -362,15 +361,15 @@ public sealed class PortableBattleStage : IDisposable
         // Ambient bytes are 128-based, so 64 is half. Directional colour words are read unsigned
         // over 2048. The angle words stay signed 12-bit angles.
         Ps1GteLight.ConvertedLight lit = Ps1GteLight.Convert(
-            ambient: (
+            back: (
                 configuration[1140] / 128.0,
                 configuration[1141] / 128.0,
                 configuration[1142] / 128.0),
-            directional: (
+            colour: (
                 (ushort)S(1132) / 2048.0,
                 (ushort)S(1134) / 2048.0,
                 (ushort)S(1136) / 2048.0),
-            angle: new Vector3(
+            direction: new Vector3(
                 S(1124),
                 S(1126),
                 S(1128)));
@@ -944,7 +943,7 @@ public sealed class PortableBattleStage : IDisposable
                     }
                 }
             }
-            return new RasterImage(256, 256, RasterFormat.Rgba32, pixels);
+            return new RasterImage(256, 256, RasterFormat.Rgba8, pixels);
         });
     }
 
@@ -998,7 +997,7 @@ public sealed class PortableBattleStage : IDisposable
                     }
                 }
             }
-            return new RasterImage(w, h, RasterFormat.Rgba32, pixels);
+            return new RasterImage(w, h, RasterFormat.Rgba8, pixels);
         });
     }
 
@@ -1021,7 +1020,7 @@ public sealed class PortableBattleStage : IDisposable
                     }
                 }
             }
-            return new RasterImage(8, 8, RasterFormat.Rgba32, pixels);
+            return new RasterImage(8, 8, RasterFormat.Rgba8, pixels);
         });
     }
 
@@ -1850,7 +1849,7 @@ public sealed class PortableBattleStage : IDisposable
     /// </summary>
     private void PresentArenaTint(BattleEffectVm vm)
     {
-        PortableGeometryTintTarget target = PortableGeometryTintTarget.None;
+        PortableGeometryTintTarget? target = null;
         int order = 0;
         PortableGeometryTintOffset? offset = null;
         (bool Configured, int Target, int Order, int R, int G, int B) slot =
@@ -1861,11 +1860,12 @@ public sealed class PortableBattleStage : IDisposable
         {
             // A slot order of 8 becomes 24, and anything 32 or above becomes 0.
             order = 32 - Math.Min(32, slot.Order);
+            // Both fade the arena's own colours; the offset's base, the target itself, tells them
+            // apart.
             target = slot.Target switch
             {
-                3 => PortableGeometryTintTarget.Object,
-                4 => PortableGeometryTintTarget.Geometry,
-                _ => PortableGeometryTintTarget.None,
+                3 or 4 => PortableGeometryTintTarget.Own,
+                _ => null,
             };
             // Each channel is a signed byte times 8: 0xF0 gives -128 and 0x10 gives 128.
             offset = TintOffset(slot);
@@ -1879,7 +1879,7 @@ public sealed class PortableBattleStage : IDisposable
         // before any gear or effect model loaded.
         if (!_tintPrepared)
         {
-            if (!_mount.Field.PrepareGeometryTint(_arenaModelCount, wholeStage: false))
+            if (!_mount.Field.PrepareGeometryTint(_arenaModelCount))
             {
                 throw new InvalidOperationException(
                     "Cannot prepare the arena tint.");
@@ -1892,8 +1892,9 @@ public sealed class PortableBattleStage : IDisposable
             throw new InvalidOperationException(
                 $"Cannot set the arena tint target ({offset}).");
         }
+        // An untinted arena shows its colours whole, at weight 32.
         if (!_mount.Field.SetGeometryTint(
-                order, 0, target, 32, descending: true))
+                target is null ? 32 : order, 0, PortableGeometryTintTarget.Own, 32))
         {
             throw new InvalidOperationException(
                 $"Cannot tint the arena ({target} {order}).");
@@ -1907,7 +1908,7 @@ public sealed class PortableBattleStage : IDisposable
     private static PortableGeometryTintOffset TintOffset((bool Configured, int Target, int Order,
         int Red, int Green, int Blue) slot) => new(Math.Min(slot.Target, 4),
             (sbyte)slot.Red << 3, (sbyte)slot.Green << 3,
-            (sbyte)slot.Blue << 3, Opacity: 255, TopOpacity: 255);
+            (sbyte)slot.Blue << 3, Unit: 255, Ceiling: 255);
 
     /// <summary>
     /// The backdrop the battle effect VM prepared: a source colour retinted by the
@@ -1949,7 +1950,7 @@ public sealed class PortableBattleStage : IDisposable
         FieldVram.UploadShared(_dialogueVram, shared.SharedBundle, shared.Placements);
         FieldWindowPackets.UploadTextPalette(_dialogueVram, disc.Executable());
         _dialoguePresenter = new PortableMenuFramePresenter(overlay,
-            $"battle_dlg_{aField}_{formation}", layerOrder: 35) { Vram = _dialogueVram };
+            $"battle_dlg_{aField}_{formation}", order: 35) { Vram = _dialogueVram };
         _dialogueVram.Written += _dialogueWrites.Record;
     }
 
@@ -2294,7 +2295,7 @@ public sealed class PortableBattleStage : IDisposable
                     && gear.MaxHp >= 10
                     && GearCommandPanel.Latch(out GearPanelValues values, mountedSlot,
                         gear.Status7c, gear.Status80, (int)gear.Fuel, (int)gear.MaxFuel,
-                        gear.EngineId, gear.EngineScale, gearCommandFlags: 0, menu: 0,
+                        gear.EngineId, gear.EngineScale, powerTrait0: 0, powerTrait2: 0,
                         character.Id, gear.EngineResponse, gear.WeightPenalty,
                         (uint)gear.Hp, (uint)gear.MaxHp, participant.HyperGauge,
                         _world.AdvancedDeathblows, character.Level,
@@ -2310,7 +2311,7 @@ public sealed class PortableBattleStage : IDisposable
         }
         _cockpitTurnSlot = -1;
         _cockpitTurnMounted = false;
-        _hud.Cockpit.Set(opened: false, closing: false, fuel: 0, maxFuel: 1);
+        _hud.Cockpit.Set(shown: false, decorated: false, fuel: 0, maxFuel: 1);
     }
 
     private void SyncTargetArrows(BattleState state)
@@ -2763,7 +2764,7 @@ public sealed class PortableBattleStage : IDisposable
             if (!string.IsNullOrEmpty(group.Texture) && !textures.ContainsKey(group.Texture))
             {
                 RgbaImage image = pictures.Render(group.Texture);
-                textures[group.Texture] = new RasterImage(image.Width, image.Height, RasterFormat.Rgba32, image.Pixels);
+                textures[group.Texture] = new RasterImage(image.Width, image.Height, RasterFormat.Rgba8, image.Pixels);
             }
         }
         // The index is the next loaded slot. A load that does not add exactly one model throws.
@@ -2852,7 +2853,7 @@ public sealed class PortableBattleStage : IDisposable
                         throw new InvalidOperationException(
                             $"Effect model actor {actor.Actor} cannot take model {model}.");
                     }
-                    _mount.Field.SetModelOrder(actor.Actor, PortableModelOrder.Effect, null);
+                    _mount.Field.SetModelOrder(actor.Actor, PortableModelOrder.Average, null);
                 }
                 _modelActors[task] = actor;
             }
@@ -3106,7 +3107,7 @@ public sealed class PortableBattleStage : IDisposable
     {
         var layer = new OverlayLayer { VirtualWidth = 320f, VirtualHeight = 224f, Order = 1000 };
         layer.Pin(OverlayPin.Stretch);
-        layer.Rect(0f, 0f, 320f, 224f, new Rgba32(0, 0, 0, 255), OverlayBlend.Alpha);
+        layer.Rect(0f, 0f, 320f, 224f, new Rgba32(0, 0, 0, 255), OverlayBlend.Normal);
         return layer;
     }
 
@@ -3124,7 +3125,7 @@ public sealed class PortableBattleStage : IDisposable
                 }
             }
         }
-        _mount.EffectsOverlay.RegisterAtlas(WarpAtlas, new RasterImage(320, 224, RasterFormat.Rgba32, pixels));
+        _mount.EffectsOverlay.RegisterAtlas(WarpAtlas, new RasterImage(320, 224, RasterFormat.Rgba8, pixels));
         OverlayLayer layer = BlackFrame();
         (GteMatrix matrix, List<BattleScreenWarp.Triangle> triangles) = warp.Draw();
         var quads = new List<(int Depth, int Index, Vector2[] Corners, Vector2[] Uv, Vector4[] Colours)>(triangles.Count);
@@ -3162,7 +3163,7 @@ public sealed class PortableBattleStage : IDisposable
         quads.Sort((a, b) => a.Depth != b.Depth ? b.Depth.CompareTo(a.Depth) : b.Index.CompareTo(a.Index));
         foreach ((_, _, Vector2[] corners, Vector2[] uv, Vector4[] colours) in quads)
         {
-            layer.Quad(WarpAtlas, corners, uv, colours, OverlayBlend.Alpha);
+            layer.Quad(WarpAtlas, corners, uv, colours, OverlayBlend.Normal);
         }
         return layer;
     }
@@ -3252,7 +3253,7 @@ public sealed class PortableBattleStage : IDisposable
                 (int lines, int longest) = BramezoText.WindowCells(
                     stage.Encounter.EventMessages, message);
                 FieldDialogueMeasure measure = style.Measure(lines, longest,
-                    borderless: true, hasPortrait: portraitShown);
+                    battle: true, portrait: portraitShown);
                 int width = measure.Width;
                 int physical = measure.Lines;
                 // Each cell is 4 pixels, after 16 pixels of border. A window 200 wide wraps at 46.
@@ -3270,18 +3271,21 @@ public sealed class PortableBattleStage : IDisposable
                 window.State = 1;
                 window.Flags = 0;
                 window.Age = 0;
+                // Window 0 wraps at wrapAt columns over the physical lines, opening from the
+                // anchor point with no owner or anchor actor; the input mode and open flags are
+                // its flag bits.
                 var request = new FieldDialogueRequest(
                     firstLeft,
                     top + 8,
                     message,
-                    FirstCharacter: 0,
-                    WrapAt: wrapAt,
-                    PhysicalLines: physical,
-                    StartLine: 0,
-                    ClosedStartLine: 0,
-                    PendingLineDeltas: 3,
-                    InputMode: inputMode,
-                    OpenMask: openFlags);
+                    Window: 0,
+                    Width: wrapAt,
+                    Height: physical,
+                    Owner: 255,
+                    Anchor: 255,
+                    Mode: 0,
+                    Facing: 0,
+                    Flags: inputMode | openFlags);
                 stage._dialogueWindows.Open(in request, stage._dialogueOwner, 0u,
                     () => (160, top),
                     8,
@@ -3349,7 +3353,7 @@ public sealed class PortableBattleStage : IDisposable
             stage.Playback.PlayChoreography(handle, clip);
         }
 
-        public override (int Handle, int Storage) BindChoreography(
+        public override (int Resource, int Unit) BindChoreography(
             int participant, int asset)
         {
             Note($"BindChoreography participant={participant} asset={asset}");

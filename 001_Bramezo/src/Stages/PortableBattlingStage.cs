@@ -1,5 +1,4 @@
 using System.Numerics;
-using CalnoDex.Core;
 using CalnoDex.Host;
 using CalnoDex.World;
 using Bramezo.Battling;
@@ -46,16 +45,16 @@ public sealed class PortableBattlingStage : IDisposable
         _content = new BattlingContent(_program);
         _terrain = _program.Terrain();
 
-        _mount = host.CreateStageMount("BattlingArena", keepWallClockSong: false);
+        _mount = host.CreateStageMount("BattlingArena", false);
         _mount.Field.SetAffineTextures(320, 224);
         _mount.Field.LoadField(new PortableFieldDocument(), new Dictionary<string, CalnoDex.Imaging.RasterImage>());
         PortableFieldStage.ConfigurePs1Stage(
             _mount.Field,
-            characterYawOffsetDegrees: 60f,
-            portableBlockHeightFix: true,
-            bedrockBindTriangleRepair: true);
+            60f,
+            true,
+            true);
 
-        _overlayPresenter = new PortableMenuFramePresenter(_mount.EffectsOverlay, "battling_hud", layer: 25)
+        _overlayPresenter = new PortableMenuFramePresenter(_mount.EffectsOverlay, "battling_hud", 25)
         {
             Vram = Vram,
         };
@@ -65,11 +64,13 @@ public sealed class PortableBattlingStage : IDisposable
             _content,
             _terrain,
             Vram,
-            randomSource: static (_, _) => 0);
+            arenaPalette: static (_, _) => 0,
+            text: null,
+            sound: sound);
 
         Session.Start(request, seed);
-        _mount.Field.AddActor("fighter_0");
-        _mount.Field.AddActor("fighter_1");
+        _mount.Field.AddActor("fighter_0", -1, Vector3.Zero);
+        _mount.Field.AddActor("fighter_1", -1, Vector3.Zero);
         // Actors are added first so the initial frame can place them before any Process call.
         PresentFrame();
     }

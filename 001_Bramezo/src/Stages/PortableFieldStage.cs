@@ -100,7 +100,7 @@ public sealed class PortableFieldStage : UnboundFieldHost, IFieldHost, IDisposab
         _onWorldMap = onWorldMap;
         _onBattling = onBattling;
 
-        _mount = host.CreateStageMount($"Field_{fieldId}");
+        _mount = host.CreateStageMount($"Field_{fieldId}", false);
         _screenPicture = new PortableScreenPicture(_mount.EffectsOverlay);
         _sceneData = FieldSceneSource.Load(disc, fieldId, FieldSharedResources.For(disc));
         _archive = _sceneData.Archive;
@@ -472,7 +472,7 @@ public sealed class PortableFieldStage : UnboundFieldHost, IFieldHost, IDisposab
                 _w = request.Width;
                 _h = request.Height;
             } else {
-                _stage._host.SetStageLayout(false, false, false, true, false);
+                _stage._host.SetStageLayout(false, false, false, true, false, false);
             }
             _player.Play(src,
                 _intoVram ? null : BramezoMovieSubtitles.TryLoad(_stage._disc, file));
@@ -518,7 +518,7 @@ public sealed class PortableFieldStage : UnboundFieldHost, IFieldHost, IDisposab
             // layout.
             if (!_intoVram) {
                 _stage._host.ClearMoviePicture();
-                _stage._host.SetStageLayout(false, false, false, false, true);
+                _stage._host.SetStageLayout(false, false, false, false, true, false);
             }
         }
     }
@@ -545,7 +545,7 @@ public sealed class PortableFieldStage : UnboundFieldHost, IFieldHost, IDisposab
     public byte[] TriggerBlock => _archive.Triggers;
     public IFieldSound Sound => _sound ?? base.Sound;
     public ScriptVariables RecordVariables => _world.Variables;
-    public (int, int, int) PlayClock => _world.PlayClock();
+    public (int Hours, int Minutes, int Seconds) PlayClock => _world.PlayClock();
     public int ClockMode { get => _world.ClockMode; set => _world.ClockMode = value; }
     public int ClockTicks { get => _world.ClockTicks; set => _world.ClockTicks = value; }
     public int ResultByte { get => _world.ResultByte; set => _world.ResultByte = value & 0xFF; }
@@ -785,7 +785,7 @@ public sealed class PortableFieldStage : UnboundFieldHost, IFieldHost, IDisposab
     /// </summary>
     private sealed class SpriteObjects : BattleEffectHostBase {
         private readonly PortableFieldStage _world;
-        public SpriteObjects(PortableFieldStage world) => _world = world;
+        public SpriteObjects(PortableFieldStage world) : base(world._world.NextRandom) => _world = world;
         public override void Drew(BattleEffectTask task) {
             if (_world._spriteActors.TryGetValue(task, out int actor))
                 _world._spritesDrew.Add(actor);
@@ -1269,7 +1269,7 @@ public sealed class PortableFieldStage : UnboundFieldHost, IFieldHost, IDisposab
             // 112 is half the screen height. A projection of 112 gives 2 * atan(1), which is 90
             // degrees, and the result is clamped to 5 to 120 degrees.
             float fov = 2 * MathF.Atan(112f / State.Camera.Projection) * (180f / MathF.PI);
-            _mount.Field.SetCameraPerspective(Math.Clamp(fov, 5f, 120f));
+            _mount.Field.SetCameraPerspective(Math.Clamp(fov, 5f, 120f), 0.05f, 2000f);
         }
     }
 
@@ -1282,7 +1282,7 @@ public sealed class PortableFieldStage : UnboundFieldHost, IFieldHost, IDisposab
         // Layer 0 is the fade layer. When it is inactive, the fade is cleared immediately.
         if (layer == 0) {
             if (effect.Active == 0) {
-                _mount.Field.FadeScreen(true);
+                _mount.Field.FadeScreen(true, 0);
                 return;
             }
             // A positive signed tick count fades from the current red towards 0 or 1, by the sign
@@ -1293,7 +1293,7 @@ public sealed class PortableFieldStage : UnboundFieldHost, IFieldHost, IDisposab
                 _mount.Field.SetScreenFade(default(ScreenFadeMode), value, (target - value) / effect.Ticks);
                 return;
             }
-            _mount.Field.FadeScreen(effect.Red == 0);
+            _mount.Field.FadeScreen(effect.Red == 0, 0);
             return;
         }
         (PortableScreenBlend blend, float surfaceScale, float alpha) = ScreenBlend(effect.Mode);

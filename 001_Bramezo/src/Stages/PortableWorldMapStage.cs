@@ -1,5 +1,3 @@
-using CalnoDex.Core;
-using CalnoDex.PS1;
 using CalnoDex.Host;
 using CalnoDex.Imaging;
 using CalnoDex.World;

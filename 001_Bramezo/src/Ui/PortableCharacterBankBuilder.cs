@@ -38,19 +38,19 @@ public static class PortableCharacterBankBuilder
             string key = source.ToString(CultureInfo.InvariantCulture);
             string textureId = namePrefix + "_f" + key;
             textures[textureId] = new RasterImage(frame.Image.Width, frame.Image.Height,
-                RasterFormat.Rgba8888, frame.Image.Pixels);
+                RasterFormat.Rgba8, frame.Image.Pixels);
             if (reads != null)
                 foreach ((int offset, int length, int sourceSheet, int sourceFrame) in frame.Reads)
                     reads.Add((offset, length, sourceSheet, sourceFrame));
             Vector2 spriteOffset = new(frame.Left, frame.Top);
             Vector2 spriteSize = new(frame.Image.Width, frame.Image.Height);
             frames.Add(new PortableCharacterFrame(key, textureId, spriteOffset, spriteSize,
-                TranslucentMode: "mix"));
-            // The mirrored frame shares the same texture and only sets FlipHorizontal, so no
+                Blend: "mix"));
+            // The mirrored frame shares the same texture and only sets FlipH, so no
             // second image is stored.
             string mirrorId = key + ".m";
             frames.Add(new PortableCharacterFrame(mirrorId, textureId, spriteOffset, spriteSize,
-                FlipHorizontal: true, TranslucentMode: "mix"));
+                FlipH: true, Blend: "mix"));
             clips.Add(new PortableCharacterClip("frame." + source, [key], [1]));
             clips.Add(new PortableCharacterClip("frame." + source + ".m", [mirrorId], [1]));
             animatedFrames.Add(source);
@@ -109,6 +109,6 @@ public static class PortableCharacterBankBuilder
 
         // A MotionHz of zero or below falls back to 30.
         return (new PortableCharacterBank(pixelSize, animations.MotionHz > 0 ? animations.MotionHz : 30f,
-            ScaleMovementToPixelSize: true, RemapLegacyRasterColors: true, frames, clips), textures);
+            GroundOrigin: true, CameraFacing: true, frames, clips), textures);
     }
 }

@@ -2,7 +2,6 @@ using System;
 using CalnoDex.Display;
 using Bramezo.Disc;
 using Bramezo.Menu;
-using Bramezo.Render;
 
 namespace Bramezo.Ui
 {

@@ -97,7 +97,7 @@ public sealed class PortableMenuFramePresenter : IDisposable
                             origin + new Vector2(width, 0),
                             origin + new Vector2(0, height),
                             origin + new Vector2(width, height) },
-                            rectUv, new[] { white, white, white, white }, OverlayBlend.None);
+                            rectUv, new[] { white, white, white, white }, OverlayBlend.Normal);
                     }
                     i += 4; continue;
                 }
@@ -175,10 +175,10 @@ public sealed class PortableMenuFramePresenter : IDisposable
                         if (mode == 2 || tints[0].W > 0.5f)
                             layer.Quad(Sprite(page, 0, clut, minU, minV, widthBase, height, false),
                                 corners, graphics,
-                                isRaw ? tints : Unblended(tints, mode), OverlayBlend.None);
+                                isRaw ? tints : Unblended(tints, mode), OverlayBlend.Normal);
                     }
                     layer.Quad(texture, corners, graphics, tints,
-                        isSemi ? Blend(mode) : OverlayBlend.None);
+                        isSemi ? Blend(mode) : OverlayBlend.Normal);
                     i += isShaded ? 12 : 9;
                 }
                 else if (command is >= 0x20 and <= 0x23)
@@ -188,7 +188,7 @@ public sealed class PortableMenuFramePresenter : IDisposable
                     // The fourth corner repeats the third so the triangle draws as a quad.
                     layer.Quad(null, new[] { Point(i + 1), Point(i + 2), Point(i + 3), Point(i + 3) },
                         zeroUv, new[] { colour, colour, colour, colour },
-                        semi ? Blend(texp >> 5 & 3) : OverlayBlend.None);
+                        semi ? Blend(texp >> 5 & 3) : OverlayBlend.Normal);
                     i += 4;
                 }
                 else if (command is >= 0x28 and <= 0x2b)
@@ -197,7 +197,7 @@ public sealed class PortableMenuFramePresenter : IDisposable
                     var colour = Flat(words[i], semi, texp);
                     layer.Quad(null, new[] { Point(i + 1), Point(i + 2), Point(i + 3), Point(i + 4) },
                         zeroUv, new[] { colour, colour, colour, colour },
-                        semi ? Blend(texp >> 5 & 3) : OverlayBlend.None);
+                        semi ? Blend(texp >> 5 & 3) : OverlayBlend.Normal);
                     i += 5;
                 }
                 else if (command is >= 0x30 and <= 0x33)
@@ -209,7 +209,7 @@ public sealed class PortableMenuFramePresenter : IDisposable
                     layer.Quad(null, new[] { Point(i + 1), Point(i + 3), Point(i + 5), Point(i + 5) },
                         zeroUv, new[] { Flat(words[i], semi, texp), Flat(words[i + 2], semi, texp),
                             last, last },
-                        semi ? Blend(texp >> 5 & 3) : OverlayBlend.None);
+                        semi ? Blend(texp >> 5 & 3) : OverlayBlend.Normal);
                     i += 6;
                 }
                 else if (command is >= 0x38 and <= 0x3b)
@@ -219,7 +219,7 @@ public sealed class PortableMenuFramePresenter : IDisposable
                     layer.Quad(null, new[] { Point(i + 1), Point(i + 3), Point(i + 5), Point(i + 7) },
                         zeroUv, new[] { Flat(words[i], semi, texp), Flat(words[i + 2], semi, texp),
                             Flat(words[i + 4], semi, texp), Flat(words[i + 6], semi, texp) },
-                        semi ? Blend(texp >> 5 & 3) : OverlayBlend.None);
+                        semi ? Blend(texp >> 5 & 3) : OverlayBlend.Normal);
                     i += 8;
                 }
                 else if (command is >= 0x40 and <= 0x4f)
@@ -230,7 +230,7 @@ public sealed class PortableMenuFramePresenter : IDisposable
                     int next = shaded ? i + 1 : i + 3;
                     if (shaded)
                         while (next < words.Length && (words[next] & 0xf000f000u) != 0x50005000u) ++next;
-                    var blend = semi ? Blend(texp >> 5 & 3) : OverlayBlend.None;
+                    var blend = semi ? Blend(texp >> 5 & 3) : OverlayBlend.Normal;
                     // One segment per adjacent vertex pair; the forms below 0x48 have exactly two
                     // vertices.
                     for (int point = i + 1; point + 1 < next; point++)
@@ -264,7 +264,7 @@ public sealed class PortableMenuFramePresenter : IDisposable
                         if (!semi)
                         {
                             layer.Quad(Sprite(texp, texw, clut, u, v, width, height, null),
-                                corners, rectUv, new[] { tint, tint, tint, tint }, OverlayBlend.None);
+                                corners, rectUv, new[] { tint, tint, tint, tint }, OverlayBlend.Normal);
                         }
                         else
                         {
@@ -275,7 +275,7 @@ public sealed class PortableMenuFramePresenter : IDisposable
                                 _ => tint,
                             };
                             layer.Quad(Sprite(texp, texw, clut, u, v, width, height, false),
-                                corners, rectUv, new[] { tint, tint, tint, tint }, OverlayBlend.None);
+                                corners, rectUv, new[] { tint, tint, tint, tint }, OverlayBlend.Normal);
                             layer.Quad(Sprite(texp, texw, clut, u, v, width, height, true),
                                 corners, rectUv, new[] { blended, blended, blended, blended }, Blend(mode));
                         }
@@ -295,7 +295,7 @@ public sealed class PortableMenuFramePresenter : IDisposable
                         layer.Quad(null, new[] { origin, origin + new Vector2(width, 0),
                             origin + new Vector2(0, height), origin + new Vector2(width, height) },
                             zeroUv, new[] { colour, colour, colour, colour },
-                            semi ? Blend(texp >> 5 & 3) : OverlayBlend.None);
+                            semi ? Blend(texp >> 5 & 3) : OverlayBlend.Normal);
                     i += 3;
                 }
                 else
@@ -341,7 +341,7 @@ public sealed class PortableMenuFramePresenter : IDisposable
     private static OverlayBlend Blend(int rate) => rate switch
     {
         2 => OverlayBlend.Subtract, 1 or 3 => OverlayBlend.Add,
-        _ => OverlayBlend.None,
+        _ => OverlayBlend.Normal,
     };
     /// <summary>
     /// 128 is neutral (1.0), so vertex colours above it brighten the texture; e.g. 0x40 gives 0.5.

@@ -1,6 +1,5 @@
 using CalnoDex.Display;
 using CalnoDex.Flow;
-using Bramezo.Game;
 
 namespace Bramezo.Ui;
 public sealed class PortableNameEntryMenu : IDisposable
@@ -36,7 +35,7 @@ public sealed class PortableNameEntryMenu : IDisposable
         Status = status;
         if (_state is null) { _overlay.ClearLayer("name_entry"); return; }
         var layer = new OverlayLayer { VirtualWidth = 320, VirtualHeight = 224, Order = 65 };
-        layer.Pin(OverlayPin.BottomLeft);
+        layer.Pin(OverlayPin.Left);
         layer.Rect(0, 0, 320, 224, new(4, 6, 18, 250));
         layer.Rect(24, 24, 272, 176, new(16, 26, 64, 240));
         _overlay.SetLayer("name_entry", layer);

@@ -1,7 +1,6 @@
 using CalnoDex.Display;
 using CalnoDex.Flow;
 using Bramezo.Disc;
-using Bramezo.Game;
 using Bramezo.Menu;
 
 namespace Bramezo.Ui;

@@ -109,16 +109,16 @@ public sealed class PortableScreenPicture : IDisposable
 
         RgbaImage image = vram.DecodeDirect(PictureX, PictureY, PictureWidth, PictureHeight);
         _overlay.RegisterAtlas(_atlasId, new RasterImage(image.Width, image.Height,
-            RasterFormat.Rgba8888, image.Pixels));
+            RasterFormat.Rgba8, image.Pixels));
         OverlayLayer layer = new() { VirtualWidth = 320f, VirtualHeight = 224f, Order = 40 };
-        layer.Pin(OverlayPin.Centre);
+        layer.Pin(OverlayPin.Center);
         if (backdropBlack) layer.Rect(0, 0, 320, 224, new Rgba32(0, 0, 0, 255));
         if (Brightness > 0)
         {
             float fade = Brightness / 128f;
             // The fade scales only the colour channels; alpha stays 1.
             layer.Sprite(_atlasId, 0, 0, 320, 224, 0, 0, 320, 224, new Vector4(fade, fade, fade, 1f),
-                OverlayBlend.Linear);
+                OverlayBlend.Normal);
         }
         _overlay.SetLayer(_layerId, layer);
     }

@@ -2,7 +2,6 @@ using CalnoDex.Display;
 using CalnoDex.Flow;
 using CalnoDex.Imaging;
 using Bramezo.Disc;
-using Bramezo.Game;
 using Bramezo.Menu;
 
 namespace Bramezo.Ui;

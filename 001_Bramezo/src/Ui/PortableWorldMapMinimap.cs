@@ -25,10 +25,10 @@ public sealed class PortableWorldMapMinimap : IDisposable
 
         // Each call re-registers the atlas under the same id, replacing the previous image.
         _overlay.RegisterAtlas(_atlasId, new RasterImage(image.Width, image.Height,
-            RasterFormat.Rgba8888, image.Pixels));
+            RasterFormat.Rgba8, image.Pixels));
         // Position and size are in 320x224 virtual units pinned to the centre.
         OverlayLayer layer = new() { VirtualWidth = 320f, VirtualHeight = 224f, Order = 30 };
-        layer.Pin(OverlayPin.Centre);
+        layer.Pin(OverlayPin.Center);
         layer.Sprite(_atlasId, 0, 0, image.Width, image.Height,
             screenPos.X, screenPos.Y, size.X, size.Y);
         if (playerMarker is { } marker)

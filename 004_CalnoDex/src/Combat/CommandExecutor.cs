@@ -9,7 +9,7 @@ namespace CalnoDex.Combat;
 /// <summary>Owns the staged command lifecycle over a caller-designated rule set.</summary>
 /// <remarks>Each stage publishes a new serial. A pending command may be interrupted before it is
 /// committed; commitment then resolves it as cancelled.</remarks>
-public sealed class CommandExecutor<TWorld, TCommand>
+public sealed partial class CommandExecutor<TWorld, TCommand>
     where TWorld : class
     where TCommand : struct
 {

@@ -3,7 +3,7 @@ namespace CalnoDex.Combat;
 public enum SequencePhase : byte { Idle, Prepared, Playing, Complete }
 
 /// <summary>Bounded caller-owned sequence with a prepared plan and one playback cursor.</summary>
-public sealed class CommandSequence<TAction> where TAction : struct
+public sealed partial class CommandSequence<TAction> where TAction : struct
 {
     List<TAction> _actions;
     public SequencePhase Phase { get; private set; }

@@ -6,6 +6,7 @@ using System.Text.Json;
 using Godot;
 using CalnoDex.Audio;
 using CalnoDex.Controls;
+using CalnoDex.Host;
 using CalnoDex.Install;
 using CalnoDex.Models;
 
@@ -182,7 +183,7 @@ public partial class GameSettingsDialog : AcceptDialog {
 
 	/// <param name="inField">From the pause menu; the content packs are greyed out.</param>
 	/// <param name="gameOptions">The game's toggles, shown on the General tab when there are any.</param>
-	public void OpenSettings(bool inField, IReadOnlyList<GameToggleOption> gameOptions = null) {
+	public void OpenSettings(bool inField, IReadOnlyList<PortableToggleOption> gameOptions = null) {
 		_fromField = inField;
 		// Null means no pack toggle has been touched since opening, so the rows show the store's
 		// own enabled set.
@@ -287,17 +288,17 @@ public partial class GameSettingsDialog : AcceptDialog {
 		PacksApplied?.Invoke();
 	}
 
-	void ShowGameOptions(IReadOnlyList<GameToggleOption> options) {
-		foreach (GameToggleOption opt in options) {
+	void ShowGameOptions(IReadOnlyList<PortableToggleOption> options) {
+		foreach (PortableToggleOption opt in options) {
 			_game.AddChild(new Label { Text = opt.Name });
-			_game.AddChild(new Label { Text = opt.Help, AutowrapMode = TextServer.AutowrapMode.WordSmart });
+			_game.AddChild(new Label { Text = opt.Description, AutowrapMode = TextServer.AutowrapMode.WordSmart });
 			OptionButton toggle = new() { Name = opt.Name.Replace(' ', '_') };
 			toggle.AddItem(opt.OnLabel);
 			toggle.AddItem(opt.OffLabel);
 			Label help = new() { AutowrapMode = TextServer.AutowrapMode.WordSmart };
 			// Item 0 is on and item 1 is off.
-			toggle.Selected = opt.Initial ? 0 : 1;
-			void Activate(long index) { bool enabled = index == 0; opt.OnChanged(enabled); help.Text = enabled ? opt.OnHelp : opt.OffHelp; }
+			toggle.Selected = opt.Value ? 0 : 1;
+			void Activate(long index) { bool enabled = index == 0; opt.OnChanged(enabled); help.Text = enabled ? opt.OnDesc : opt.OffDesc; }
 			// Setting Selected emits no signal, so this call passes the initial value to OnChanged
 			// and fills the help text.
 			Activate(toggle.Selected);

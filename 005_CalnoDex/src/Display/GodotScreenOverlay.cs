@@ -351,7 +351,7 @@ public sealed partial class GodotScreenOverlay : Control, IScreenOverlay
 
             // The pin resets to Centre for every layer. A pin command only affects the commands
             // that follow it within the same layer.
-            var pin = OverlayPin.Centre;
+            var pin = OverlayPin.Center;
             var pinTopLeft = PinTopLeft(pin);
             var pinScale = PinScale(pin);
             foreach (var command in layer.Commands)
@@ -531,7 +531,7 @@ public sealed partial class GodotScreenOverlay : Control, IScreenOverlay
             return pin switch
             {
                 OverlayPin.Left => new Vector2(0f, spare.Y * 0.5f),
-                OverlayPin.Centre => new Vector2(spare.X * 0.5f, spare.Y * 0.5f),
+                OverlayPin.Center => new Vector2(spare.X * 0.5f, spare.Y * 0.5f),
                 OverlayPin.Right => new Vector2(spare.X, spare.Y * 0.5f),
                 _ => Vector2.Zero
             };

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 /// </summary>
 public interface IContentPackStore
 {
-    Engine.Install.ContentPackSet Packs { get; }
+    CalnoDex.Install.ContentPackSet Packs { get; }
     string InstallPack(string zipPath);
     void RemovePack(string id);
     void EnablePacks(IReadOnlyList<string> ids);

@@ -499,11 +499,11 @@ public partial class GodotGameHost : Control, IGameHost
     {
         var canvasLayer = new CanvasLayer { Name = name + "Layer", Layer = layer };
         var overlay = new GodotScreenOverlay { Name = name };
-        // Any blend other than Normal or Additive is drawn with subtract blending.
+        // Any blend other than Normal or Add is drawn with subtract blending.
         if (blend != OverlayBlend.Normal)
             overlay.Material = new CanvasItemMaterial
             {
-                BlendMode = blend == OverlayBlend.Additive ? CanvasItemMaterial.BlendModeEnum.Add : CanvasItemMaterial.BlendModeEnum.Sub
+                BlendMode = blend == OverlayBlend.Add ? CanvasItemMaterial.BlendModeEnum.Add : CanvasItemMaterial.BlendModeEnum.Sub
             };
         overlay.SetAnchorsPreset(LayoutPreset.FullRect);
         canvasLayer.AddChild(overlay);

@@ -26,7 +26,7 @@ public sealed class MediaTools : IMediaTools
         }
 
         // Both the bare name and the .exe name are tried in each PATH folder on every system.
-        foreach (string ffmpegFolder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
+        foreach (string ffmpegFolder in (System.Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
         {
             foreach (string executable in new[] { name, name + ".exe" })
             {

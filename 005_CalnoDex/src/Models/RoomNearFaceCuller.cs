@@ -113,7 +113,7 @@ public sealed class RoomNearFaceCuller
                         // Keeps the deepest corner, so the whole cluster is dropped only when even
                         // that corner lies nearer than the threshold.
                         largestWSquared2 = Math.Max(largestWSquared2, -p.Z);
-                        projected[v] = project(new System.Numerics.Vector3(p.X, p.Y, p.Z), projection, screenHalf, 0f).UV;
+                        projected[v] = project(new System.Numerics.Vector3(p.X, p.Y, p.Z), projection, screenHalf, 0f).Screen;
                     }
                     // With disableCulling every flag becomes false, so switching it on brings
                     // every face back on the next rebuild.

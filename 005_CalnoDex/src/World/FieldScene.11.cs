@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Godot;
 using CalnoDex;
 using CalnoDex.Flow;
-using CalnoDex.Interpreter;
-using CalnoDex.Runtimes;
 
 namespace CalnoDex.World;
 
@@ -146,7 +144,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
         if (!float.IsFinite(distance) || !float.IsFinite(height)) return Error.InvalidParameter;
         bool found = false;
         foreach (var layer in BackgroundLayers)
-            if (layer.Mode is BackgroundMode.Panorama or BackgroundMode.Solid)
+            if (layer.Mode is BackgroundMode.Panorama or BackgroundMode.Plane)
             {
                 // A negative distance mirrors the panorama. For example, BaseTurns 0.25 with
                 // distance -10 gives Distance 10 and Turns -0.25.
@@ -156,7 +154,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
                     layer.Turns = layer.BaseTurns * (distance < 0f ? -1f : 1f);
                 found = true;
             }
-        // Unconfigured when no panorama or solid layer exists.
+        // Unconfigured when no panorama or plane layer exists.
         return found ? Error.Ok : Error.Unconfigured;
     }
     public Error SetBackgroundColors(BackgroundLayer layer,
@@ -343,8 +341,8 @@ public partial class FieldScene : Node3D, IFieldPresentation
         CameraShakePattern pattern = CameraShakePattern.Random, int period = 2,
         CameraShakeSpace space = CameraShakeSpace.World)
     {
-        if (!amplitude.IsFinite() || pattern is not (CameraShakePattern.Random or CameraShakePattern.Pulse)
-            || space is not (CameraShakeSpace.World or CameraShakeSpace.Screen))
+        if (!amplitude.IsFinite() || pattern is not (CameraShakePattern.Random or CameraShakePattern.Alternate)
+            || space is not (CameraShakeSpace.World or CameraShakeSpace.View))
             return Error.InvalidParameter;
         // The phase restarts only when no shake is running or easing out.
         if (CameraShakeAmplitude.IsZeroApprox() && !CameraShakeTrack.Active)
@@ -456,7 +454,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     {
         if (component is not (CameraPart.Eye or CameraPart.LookAt)
             || !position.IsFinite() || !float.IsFinite(height)
-            || curve is not (CameraCurve.Deterministic or CameraCurve.Linear)
+            || curve is not (CameraCurve.Approach or CameraCurve.Linear)
             || period < 1 || group < 0)
             return Error.InvalidData;
         if (!string.IsNullOrEmpty(actor) && !Actors.ContainsKey(actor)
@@ -479,7 +477,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
         int period = 1, int group = 0)
     {
         // Only channels 0 to 6 are valid.
-        if ((int)channel >= 7 || curve is not (CameraCurve.Deterministic or CameraCurve.Linear)
+        if ((int)channel >= 7 || curve is not (CameraCurve.Approach or CameraCurve.Linear)
             || !float.IsFinite(start) || !float.IsFinite(end) || !float.IsFinite(quantum)
             || quantum < 0f || !float.IsFinite(basisOffset) || period < 1 || group < 0)
             return Error.InvalidData;

@@ -4,8 +4,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Godot;
-using CalnoDex.Core;
-using CalnoDex.Cutscene;
 
 namespace CalnoDex.World;
 
@@ -46,7 +44,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
                     // SpriteStates must hold every camera-facing character without a playing
                     // animation; the indexer throws otherwise.
                     string clip = AnimationStates.TryGetValue(staged.Key, out var playing)
-                        ? playing.state : SpriteStates[staged.Key].Clip;
+                        ? playing.Clip : SpriteStates[staged.Key].Clip;
                     UpdateCharacterDirection(staged.Key, clip.StartsWith("walk.", StringComparison.Ordinal));
                 }
             CharacterCameraYaw = yaw;
@@ -124,7 +122,8 @@ public partial class FieldScene : Node3D, IFieldPresentation
         ShowCompletedRounding();
         // Screen HDR is a live fact; the additive emitter glow follows it
         // itself.
-        float output = GetViewport().UseHdr2D ? GetWindow().GetOutputMaxLinearValue() : 1f;
+        float output = GetViewport().UseHdr2D
+            ? (float)(GetNodeOrNull<Display.DisplaySettings>("/root/DisplaySettings")?.HdrHeadroom ?? 1.0) : 1f;
         // The gain stays within [1, max(1, limit)]. For example, an output of 4 with a limit of
         // 2.5 gives 2.5, an output of 0.8 gives 1, and a non-finite limit gives 1.
         float gain = float.IsFinite(AdditiveHighlightLimit)
@@ -561,7 +560,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
                     Model = model, Sources = sources, Materials = materials,
                     Surfaces = sources.Length, Scale = ProfileScale(model),
                     Previous = _roundedModels.TryGetValue(model, out var held)
-                        ? held.bucket : null
+                        ? held.Key : null
                 });
             }
         }
@@ -663,7 +662,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     /// The shape a model currently shows: the rounded replacement, or the
     /// loaded one.
     public ArrayMesh DisplayedModelMesh(int model) =>
-        _roundedModels.TryGetValue(model, out var held) ? held.mesh : ModelMeshes[model];
+        _roundedModels.TryGetValue(model, out var held) ? held.Mesh : ModelMeshes[model];
 
     /// The loaded shape behind a shown mesh: the model's original when the
     /// shown mesh is its rounded replacement, otherwise the shown mesh itself.

@@ -79,7 +79,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
         {
             // Only flipped views that still show this rounded mesh go back to the original. Their
             // depth cue and ordering are released before the mesh swap.
-            if (view.Flip && view.View is MeshInstance3D mesh && mesh.Mesh == previous.Mesh)
+            if (view.Primary && view.Node is MeshInstance3D mesh && mesh.Mesh == previous.Mesh)
             {
                 ReleaseDepthCue(mesh);
                 ReleaseOrdering(mesh);

@@ -2,7 +2,6 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using Solderen;
 
 namespace CalnoDex.World
 {
@@ -143,7 +142,7 @@ namespace CalnoDex.World
                 {
                     foreach (int vertex in profile.Vertices) rim.Add(vertex);
                 }
-                // Cosine threshold handed to VertexNormal. The angle grows with the largest
+                // Cosine threshold handed to BandNormal. The angle grows with the largest
                 // segment turn and is capped at 75°: a 20° turn gives 30°, cos ≈ 0.866.
                 float soft = Mathf.Cos(Mathf.DegToRad(Mathf.Min(75f,
                     report.MaxSegmentTurn * 1.25f + 5f)));
@@ -188,12 +187,12 @@ namespace CalnoDex.World
                     ModelTriangle triangle = triangles[index];
                     triangles[index] = triangle with
                     {
-                        A = triangle.A with { Normal = VertexNormal(index, triangle.A.Vertex,
-                            triangles, positions, tubes, faceNormals, areas, incident, soft) },
-                        B = triangle.B with { Normal = VertexNormal(index, triangle.B.Vertex,
-                            triangles, positions, tubes, faceNormals, areas, incident, soft) },
-                        C = triangle.C with { Normal = VertexNormal(index, triangle.C.Vertex,
-                            triangles, positions, tubes, faceNormals, areas, incident, soft) }
+                        A = triangle.A with { Normal = BandNormal(index, triangle.A.Vertex,
+                            triangles, faceNormals, areas, incident, soft) },
+                        B = triangle.B with { Normal = BandNormal(index, triangle.B.Vertex,
+                            triangles, faceNormals, areas, incident, soft) },
+                        C = triangle.C with { Normal = BandNormal(index, triangle.C.Vertex,
+                            triangles, faceNormals, areas, incident, soft) }
                     };
                 }
             }
@@ -217,10 +216,10 @@ namespace CalnoDex.World
             float fine = Mathf.Cos(Mathf.DegToRad(7.5f));
             for (int iteration = 0; iteration < subdivisions; iteration++)
             {
-                // splitTubes is only checked for null below and passed to PreserveConstant. The
+                // splitTubes is only checked for null below and passed to IsHardEdge. The
                 // flip pass rebuilds the pairing from the split triangles.
                 Dictionary<(int, int), (int, int)> splitTubes = report != null && smoothing && tubes.Count > 0 ?
-                    Triangulation(triangles, circleEdges) : null;
+                    PairTubeEdges(triangles, circleEdges) : null;
                 Dictionary<(int, int), (int First, int Second, int Count, Vector3 Normal,
                     bool Soft)> edges = new Dictionary<(int, int), (int, int, int,
                     Vector3, bool)>();
@@ -296,8 +295,8 @@ namespace CalnoDex.World
                 List<(int, int)> subdividable = new List<(int, int)>();
                 foreach ((int, int) key in edges.Keys)
                 {
-                    if (PreserveConstant(key, triangles, positions, circleEdges,
-                        splitTubes, tubeEdges, fine))
+                    if (IsHardEdge(key, smoothing, positions, circleEdges, circles, tubes, fine,
+                        tubeEdges, splitTubes, smoothEdges))
                     {
                         subdividable.Add(key);
                     }
@@ -439,9 +438,9 @@ namespace CalnoDex.World
                         next.Add(triangle);
                         continue;
                     }
-                    ModelCorner? ab = Midpoint(a, b, a, midpoints);
-                    ModelCorner? bc = Midpoint(b, c, a, midpoints);
-                    ModelCorner? ca = Midpoint(c, a, a, midpoints);
+                    ModelCorner? ab = EdgeMidpoint(a, b, a, midpoints);
+                    ModelCorner? bc = EdgeMidpoint(b, c, a, midpoints);
+                    ModelCorner? ca = EdgeMidpoint(c, a, a, midpoints);
                     // Splits by which edges got a midpoint, keeping the a, b, c winding in every
                     // child; children inherit all other fields of the parent.
                     if (ab.HasValue && bc.HasValue && ca.HasValue)
@@ -516,7 +515,7 @@ namespace CalnoDex.World
                     // keep the orientation.  Split edges are the quad
                     // boundary and never alternate; see
                     // docs/SOLDEREN_BOUNDARY_TOPOLOGY.md.
-                    foreach (KeyValuePair<(int, int), (int, int)> pair in Triangulation(next, nextCircleEdges))
+                    foreach (KeyValuePair<(int, int), (int, int)> pair in PairTubeEdges(next, nextCircleEdges))
                     {
                         (int left, int right) = pair.Key;
                         (int first, int second) = pair.Value;
@@ -546,9 +545,9 @@ namespace CalnoDex.World
                             rightTriangle.C;
                         Vector3 p0 = smoothed[out0.Vertex], p1 = smoothed[out1.Vertex];
                         Vector3 p2 = smoothed[out2.Vertex], p3 = smoothed[in2.Vertex];
-                        // The flip is skipped when the new diagonal fits the tube worse by more
-                        // than 1e-4; ties flip.
-                        if (SplitError(leftTriangle.Tube, p2, p3, tubes) > SplitError(leftTriangle.Tube, p0, p1, tubes) + 1e-4f) continue;
+                        // The flip is skipped when the new diagonal fits the tube worse, turning
+                        // further around the tube axis by more than 1e-4 in cosine; ties flip.
+                        if (TubeAngleCosine(leftTriangle.Tube, p2, p3, tubes) < TubeAngleCosine(leftTriangle.Tube, p0, p1, tubes) - 1e-4f) continue;
                         Vector3 normal = (p1 - p0).Cross(p2 - p0);
                         Vector3 diagonal = (p3 - p0).Cross(p2 - p0);
                         // The flip is rejected if either new triangle would face against the left

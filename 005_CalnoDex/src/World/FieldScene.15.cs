@@ -1,7 +1,6 @@
 using Godot;
 using System;
 using System.Collections.Generic;
-using CalnoDex.Core;
 namespace CalnoDex.World
 {
     /// <summary>Prepared 3D field presentation backed by generic surfaceful collision state.</summary>
@@ -44,13 +43,13 @@ namespace CalnoDex.World
             var source=ModelMeshes[model];
             // Only surfaces carrying Custom0 light data re-register light normals. They reuse the
             // material and actor of the entry for the same source mesh and surface index.
-            for(int surface=0;surface<rounded.GetSurfaceCount();surface++)if((rounded.SurfaceGetFormat(surface)&(long)Mesh.ArrayFormat.FormatCustom0)!=0){
+            for(int surface=0;surface<rounded.GetSurfaceCount();surface++)if(((long)rounded.SurfaceGetFormat(surface)&(long)Mesh.ArrayFormat.FormatCustom0)!=0){
                     var entry=_lightNormalSurfaces.Find(light=>ReferenceEquals(light.Mesh,source)&&light.Surface==surface);
                     if(entry.Material!=null) RegisterLightNormals(rounded,surface,entry.Material,entry.Actor);
                 }
             // Both views still showing the source mesh and views showing an earlier rounded mesh
             // are switched. Depth cue and ordering are released before the mesh is replaced.
-            foreach(var view in _modelViews)if(view.Exposed&&view.View is MeshInstance3D mesh&&(ReferenceEquals(mesh.Mesh,source)||(previous.Mesh!=null&&ReferenceEquals(mesh.Mesh,previous.Mesh)))){ReleaseDepthCue(mesh);ReleaseOrdering(mesh);mesh.Mesh=rounded;}
+            foreach(var view in _modelViews)if(view.Primary&&view.Node is MeshInstance3D mesh&&(ReferenceEquals(mesh.Mesh,source)||(previous.Mesh!=null&&ReferenceEquals(mesh.Mesh,previous.Mesh)))){ReleaseDepthCue(mesh);ReleaseOrdering(mesh);mesh.Mesh=rounded;}
             _roundedModels[model]=(rounded,key);
             // Light entries for the replaced rounded mesh are dropped. The mesh is disposed only
             // after every exposed view has been moved off it.
@@ -64,7 +63,7 @@ namespace CalnoDex.World
             if(!Actors.ContainsKey(actor)) return Error.DoesNotExist;
             if(_presentation==null) return Error.Unavailable;
             Node3D view=null;Transform3D restTransform;
-            foreach(var candidate in _modelViews)if(candidate.Actor==actor&&candidate.Exposed){view=candidate.View;break;}
+            foreach(var candidate in _modelViews)if(candidate.Actor==actor&&candidate.Primary){view=candidate.Node;break;}
             if(view==null) return Error.DoesNotExist;
             // On a repeated call the first captured base transform is kept, so the already scaled
             // transform never becomes the new rest pose.
@@ -150,7 +149,7 @@ namespace CalnoDex.World
             if(!Actors.TryGetValue(actorId,out var actor))return Error.DoesNotExist;
             // Destination and DestinationFromActor are mutually exclusive. Every supplied number
             // must be finite.
-            if(update.Ticks<1||!float.IsFinite(update.PositionQuantum)||update.PositionQuantum<0.0f||(update.Integration.HasValue&&update.Integration.Value!=MotionIntegration.SemiImplicit&&update.Integration.Value!=MotionIntegration.ExplicitEuler)||update.Destination!=null&&update.DestinationFromActor!=null||update.Destination?.IsFinite()==false||update.DestinationOffset?.IsFinite()==false||update.VelocityRotation?.IsFinite()==false||update.DestinationY!=null&&!float.IsFinite(update.DestinationY.Value)||update.HeadingOffset!=null&&!float.IsFinite(update.HeadingOffset.Value))return Error.InvalidParameter;
+            if(update.Ticks<1||!float.IsFinite(update.PositionQuantum)||update.PositionQuantum<0.0f||(update.Integration.HasValue&&update.Integration.Value!=MotionIntegration.SemiImplicit&&update.Integration.Value!=MotionIntegration.Explicit)||update.Destination!=null&&update.DestinationFromActor!=null||update.Destination?.IsFinite()==false||update.DestinationOffset?.IsFinite()==false||update.VelocityRotation?.IsFinite()==false||update.DestinationY!=null&&!float.IsFinite(update.DestinationY.Value)||update.HeadingOffset!=null&&!float.IsFinite(update.HeadingOffset.Value))return Error.InvalidParameter;
             _presentation?.RestorePresentationPoses();
             ActorMotion.TryGetValue(actorId,out var previous);
             // The update starts from the previous state. Null components in the update keep the

@@ -421,7 +421,7 @@ namespace CalnoDex.World {
 				// shaders still need their authored sampler, so keep conservative
 				// handling until that input can be proved safe in another phase.
 				if (!IsDisplayable(material) && !IsLitStandard(material)) return;
-				binding = new OrderBinding { Source = material, Ordered = new ShaderMaterial(), Mesh = view.Mesh };
+				binding = new OrderBinding { Source = material, Ordered = new ShaderMaterial(), Override = material, Mesh = view.Mesh };
 				_orderBindings[key] = binding;
 				// Source keeps the authored material while the view draws the ordered copy.
 				view.MaterialOverride = binding.Ordered;

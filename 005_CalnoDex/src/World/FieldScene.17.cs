@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using Godot;
 using CalnoDex.Display;
-using CalnoDex.Lighting;
-using static CalnoDex.Core.GodotExtensions;
 
 namespace CalnoDex.World;
 
@@ -259,7 +257,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
             : BaseMaterial3D.CullModeEnum.Disabled,
             material.DepthDrawMode is BaseMaterial3D.DepthDrawModeEnum.Always or BaseMaterial3D.DepthDrawModeEnum.Disabled
             ? material.DepthDrawMode
-            : BaseMaterial3D.DepthDrawModeEnum.Opaque,
+            : BaseMaterial3D.DepthDrawModeEnum.OpaqueOnly,
             material.TextureFilter >= BaseMaterial3D.TextureFilterEnum.Nearest
             && material.TextureFilter <= BaseMaterial3D.TextureFilterEnum.LinearWithMipmapsAnisotropic
                 ? material.TextureFilter

@@ -7,6 +7,72 @@ namespace CalnoDex.World;
 public partial class FieldScene : Node3D, IFieldPresentation
 {
 	/// <summary>
+	/// The ordering vertex step. Rule 0 keeps the renderer's own placement. For rule 1 and up, the
+	/// primitive's four corners are read from CUSTOM1..3, and equal third and fourth corners mark a
+	/// triangle; a refused vertex goes to clip (2, 2, 2, 1), outside the visible volume. It is the
+	/// whole body of an appended vertex(), or the end of an existing one.
+	/// </summary>
+	private const string OrderVertex =
+		"// Writing POSITION anywhere makes the renderer take it for every vertex (its default is vec4(1.0), nothing drawn):\r\n" +
+		"// rule 0 places the vertex as the renderer itself would.\r\n" +
+		"POSITION = PROJECTION_MATRIX * (MODELVIEW_MATRIX * vec4(VERTEX, 1.0));\r\n" +
+		"if (solderen_order_rule > 0.5) {\r\n" +
+		"    vec3 solderen_c0 = CUSTOM1.xyz, solderen_c1 = vec3(CUSTOM1.w, CUSTOM2.xy), solderen_c2 = vec3(CUSTOM2.zw, CUSTOM3.x), solderen_c3 = CUSTOM3.yzw;\r\n" +
+		"    bool solderen_tri = all(equal(solderen_c2, solderen_c3));\r\n" +
+		"    vec4 solderen_v0 = MODELVIEW_MATRIX * vec4(solderen_c0, 1.0), solderen_v1 = MODELVIEW_MATRIX * vec4(solderen_c1, 1.0), solderen_v2 = MODELVIEW_MATRIX * vec4(solderen_c2, 1.0), solderen_v3 = MODELVIEW_MATRIX * vec4(solderen_c3, 1.0);\r\n" +
+		"    mat4 solderen_z = mat4(solderen_v0, solderen_v1, solderen_v2, solderen_v3);\r\n" +
+		"    bool solderen_refused = false, solderen_touch_x = false, solderen_touch_y = false;\r\n" +
+		"    vec2 solderen_ndc[4];\r\n" +
+		"    // NDC y points down the shown picture where the projection flips y (PROJECTION_MATRIX[1][1] < 0: Compatibility's\r\n" +
+		"    // render target, Vulkan's clip space), up otherwise. The corners are kept as (x, screen-down y); the screen rectangle\r\n" +
+		"    // is y up, the winding test screen-down.\r\n" +
+		"    float solderen_down = PROJECTION_MATRIX[1][1] < 0.0 ? 1.0 : -1.0;\r\n" +
+		"    for (int solderen_i = 0; solderen_i < 4; solderen_i++) {\r\n" +
+		"        vec4 solderen_v = solderen_z[solderen_i];\r\n" +
+		"        float solderen_sz = -solderen_v.z * solderen_order_table.x;\r\n" +
+		"        if (solderen_sz < 0.0 || solderen_sz > 65535.0 || abs(solderen_v.x * solderen_order_table.x) > solderen_order_lateral || abs(solderen_v.y * solderen_order_table.x) > solderen_order_lateral) { solderen_refused = true; break; }\r\n" +
+		"        vec4 solderen_p = PROJECTION_MATRIX * solderen_v;\r\n" +
+		"        vec2 solderen_n = solderen_p.xy / solderen_p.w; solderen_n.y *= solderen_down;\r\n" +
+		"        solderen_ndc[solderen_i] = solderen_n;\r\n" +
+		"        if (solderen_p.w <= 0.0 || solderen_n.x < solderen_order_screen.x || solderen_n.x > solderen_order_screen.y || -solderen_n.y < solderen_order_screen.z || -solderen_n.y > solderen_order_screen.w) { solderen_refused = true; break; }\r\n" +
+		"        // The touch area (x0, x1, y0, y1; screen-down y): some corner's x and some corner's y must fall inside it.\r\n" +
+		"        if (solderen_n.x >= solderen_order_touch.x && solderen_n.x < solderen_order_touch.y) solderen_touch_x = true;\r\n" +
+		"        if (solderen_n.y >= solderen_order_touch.z && solderen_n.y < solderen_order_touch.w) solderen_touch_y = true;\r\n" +
+		"    }\r\n" +
+		"    if (!solderen_refused && solderen_order_touch.x < solderen_order_touch.y && !(solderen_touch_x && solderen_touch_y)) solderen_refused = true;\r\n" +
+		"    // Back faces: NCLIP of the first three corners on the shown picture (x right, y down) not positive.\r\n" +
+		"    if (!solderen_refused && solderen_order_lateral > 0.0 && solderen_order_screen.x < solderen_order_screen.y) {\r\n" +
+		"        vec2 solderen_d1 = solderen_ndc[1] - solderen_ndc[0], solderen_d2 = solderen_ndc[2] - solderen_ndc[0];\r\n" +
+		"        if (solderen_order_rule > 0.5 && solderen_cull > 0.5 && solderen_d1.x * solderen_d2.y - solderen_d2.x * solderen_d1.y <= 0.0) solderen_refused = true;\r\n" +
+		"    }\r\n" +
+		"    float solderen_s0 = floor(-solderen_v0.z * solderen_order_table.x), solderen_s1 = floor(-solderen_v1.z * solderen_order_table.x), solderen_s2 = floor(-solderen_v2.z * solderen_order_table.x), solderen_s3 = floor(-solderen_v3.z * solderen_order_table.x);\r\n" +
+		"    if (solderen_tri) solderen_s3 = solderen_s2;\r\n" +
+		"    float solderen_order;\r\n" +
+		"    if (solderen_order_rule < 1.5) solderen_order = solderen_tri ? floor((solderen_s0 + solderen_s1 + solderen_s2) * solderen_order_table.y) : floor((solderen_s0 + solderen_s1 + solderen_s2 + solderen_s3) * solderen_order_table.z);\r\n" +
+		"    else if (solderen_order_rule < 2.5) solderen_order = floor(max(max(solderen_s0, solderen_s1), max(solderen_s2, solderen_s3)) * solderen_order_table.w);\r\n" +
+		"    else solderen_order = floor(min(min(solderen_s0, solderen_s1), min(solderen_s2, solderen_s3)) * solderen_order_table.w);\r\n" +
+		"    if (floor(solderen_order / solderen_order_entry.x) > solderen_order_last) solderen_refused = true;\r\n" +
+		"    // Within an entry the table draws the primitive linked last first, so an earlier primitive of the surface stands nearer.\r\n" +
+		"    float solderen_depth = (solderen_order_entry.z + (max(floor(solderen_order / solderen_order_entry.x), 0.0) + min(float(VERTEX_ID / 3) * 0.0005, 0.45)) * solderen_order_entry.w) * solderen_order_entry.y;\r\n" +
+		"    vec4 solderen_at = PROJECTION_MATRIX * vec4(0.0, 0.0, -max(solderen_depth, 1e-4), 1.0);\r\n" +
+		"    POSITION = PROJECTION_MATRIX * (MODELVIEW_MATRIX * vec4(VERTEX, 1.0));\r\n" +
+		"    POSITION.z = solderen_at.z / solderen_at.w * POSITION.w;\r\n" +
+		"    // The model's screen bound (frame.z 1 when set): the corners A = centre + (-h, +h) and B = centre + (h, -h) (view\r\n" +
+		"    // axes, y up; h the half size) at the centre's view depth (no nearer than frame.w) projected; drawn only while A's x\r\n" +
+		"    // and screen-down y lie before the far screen edges and B's beyond the near ones, each widened by the margin. For\r\n" +
+		"    // h > 0 that is \"the square meets the screen\"; for h < 0 (A and B trade places) \"the square lies within it\".\r\n" +
+		"    // Screen-down y is -NDC y, or NDC y where the projection flips y (Compatibility's render target).\r\n" +
+		"    if (solderen_order_frame.z > 0.5) {\r\n" +
+		"        vec4 solderen_b = MODELVIEW_MATRIX * vec4(solderen_order_bound.xyz, 1.0);\r\n" +
+		"        float solderen_bz = -max(-solderen_b.z, solderen_order_frame.w);\r\n" +
+		"        vec4 solderen_a = PROJECTION_MATRIX * vec4(solderen_b.x - solderen_order_bound.w, solderen_b.y + solderen_order_bound.w, solderen_bz, 1.0), solderen_e = PROJECTION_MATRIX * vec4(solderen_b.x + solderen_order_bound.w, solderen_b.y - solderen_order_bound.w, solderen_bz, 1.0);\r\n" +
+		"        vec2 solderen_na = solderen_a.xy / solderen_a.w, solderen_ne = solderen_e.xy / solderen_e.w;\r\n" +
+		"        if (!(solderen_na.x < 1.0 + solderen_order_frame.x && solderen_ne.x > -1.0 - solderen_order_frame.x && solderen_down * solderen_na.y < 1.0 + solderen_order_frame.y && solderen_down * solderen_ne.y > -1.0 - solderen_order_frame.y)) solderen_refused = true;\r\n" +
+		"    }\r\n" +
+		"    if (solderen_refused) POSITION = vec4(2.0, 2.0, 2.0, 1.0);\r\n" +
+		"}\r\n";
+
+	/// <summary>
 	/// Injects the ordering uniforms into shader source and adds the ordering vertex step. Every
 	/// uniform defaults to rule 0, so a material that never sets them draws as usual.
 	/// </summary>
@@ -41,65 +107,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
 			// table.w; rule 3: the nearest corner times table.w. The key divided by entry.x gives
 			// the entry; an entry past the last one is refused. A refused vertex goes to clip (2,
 			// 2, 2, 1), outside the visible volume.
-			return code + "\nvoid vertex() {\r\n" +
-				"// Writing POSITION anywhere makes the renderer take it for every vertex (its default is vec4(1.0), nothing drawn):\r\n" +
-				"// rule 0 places the vertex as the renderer itself would.\r\n" +
-				"POSITION = PROJECTION_MATRIX * (MODELVIEW_MATRIX * vec4(VERTEX, 1.0));\r\n" +
-				"if (solderen_order_rule > 0.5) {\r\n" +
-				"    vec3 solderen_c0 = CUSTOM1.xyz, solderen_c1 = vec3(CUSTOM1.w, CUSTOM2.xy), solderen_c2 = vec3(CUSTOM2.zw, CUSTOM3.x), solderen_c3 = CUSTOM3.yzw;\r\n" +
-				"    bool solderen_tri = all(equal(solderen_c2, solderen_c3));\r\n" +
-				"    vec4 solderen_v0 = MODELVIEW_MATRIX * vec4(solderen_c0, 1.0), solderen_v1 = MODELVIEW_MATRIX * vec4(solderen_c1, 1.0), solderen_v2 = MODELVIEW_MATRIX * vec4(solderen_c2, 1.0), solderen_v3 = MODELVIEW_MATRIX * vec4(solderen_c3, 1.0);\r\n" +
-				"    mat4 solderen_z = mat4(solderen_v0, solderen_v1, solderen_v2, solderen_v3);\r\n" +
-				"    bool solderen_refused = false, solderen_touch_x = false, solderen_touch_y = false;\r\n" +
-				"    vec2 solderen_ndc[4];\r\n" +
-				"    // NDC y points down the shown picture where the projection flips y (PROJECTION_MATRIX[1][1] < 0: Compatibility's\r\n" +
-				"    // render target, Vulkan's clip space), up otherwise. The corners are kept as (x, screen-down y); the screen rectangle\r\n" +
-				"    // is y up, the winding test screen-down.\r\n" +
-				"    float solderen_down = PROJECTION_MATRIX[1][1] < 0.0 ? 1.0 : -1.0;\r\n" +
-				"    for (int solderen_i = 0; solderen_i < 4; solderen_i++) {\r\n" +
-				"        vec4 solderen_v = solderen_z[solderen_i];\r\n" +
-				"        float solderen_sz = -solderen_v.z * solderen_order_table.x;\r\n" +
-				"        if (solderen_sz < 0.0 || solderen_sz > 65535.0 || abs(solderen_v.x * solderen_order_table.x) > solderen_order_lateral || abs(solderen_v.y * solderen_order_table.x) > solderen_order_lateral) { solderen_refused = true; break; }\r\n" +
-				"        vec4 solderen_p = PROJECTION_MATRIX * solderen_v;\r\n" +
-				"        vec2 solderen_n = solderen_p.xy / solderen_p.w; solderen_n.y *= solderen_down;\r\n" +
-				"        solderen_ndc[solderen_i] = solderen_n;\r\n" +
-				"        if (solderen_p.w <= 0.0 || solderen_n.x < solderen_order_screen.x || solderen_n.x > solderen_order_screen.y || -solderen_n.y < solderen_order_screen.z || -solderen_n.y > solderen_order_screen.w) { solderen_refused = true; break; }\r\n" +
-				"        // The touch area (x0, x1, y0, y1; screen-down y): some corner's x and some corner's y must fall inside it.\r\n" +
-				"        if (solderen_n.x >= solderen_order_touch.x && solderen_n.x < solderen_order_touch.y) solderen_touch_x = true;\r\n" +
-				"        if (solderen_n.y >= solderen_order_touch.z && solderen_n.y < solderen_order_touch.w) solderen_touch_y = true;\r\n" +
-				"    }\r\n" +
-				"    if (!solderen_refused && solderen_order_touch.x < solderen_order_touch.y && !(solderen_touch_x && solderen_touch_y)) solderen_refused = true;\r\n" +
-				"    // Back faces: NCLIP of the first three corners on the shown picture (x right, y down) not positive.\r\n" +
-				"    if (!solderen_refused && solderen_order_lateral > 0.0 && solderen_order_screen.x < solderen_order_screen.y) {\r\n" +
-				"        vec2 solderen_d1 = solderen_ndc[1] - solderen_ndc[0], solderen_d2 = solderen_ndc[2] - solderen_ndc[0];\r\n" +
-				"        if (solderen_order_rule > 0.5 && solderen_cull > 0.5 && solderen_d1.x * solderen_d2.y - solderen_d2.x * solderen_d1.y <= 0.0) solderen_refused = true;\r\n" +
-				"    }\r\n" +
-				"    float solderen_s0 = floor(-solderen_v0.z * solderen_order_table.x), solderen_s1 = floor(-solderen_v1.z * solderen_order_table.x), solderen_s2 = floor(-solderen_v2.z * solderen_order_table.x), solderen_s3 = floor(-solderen_v3.z * solderen_order_table.x);\r\n" +
-				"    if (solderen_tri) solderen_s3 = solderen_s2;\r\n" +
-				"    float solderen_order;\r\n" +
-				"    if (solderen_order_rule < 1.5) solderen_order = solderen_tri ? floor((solderen_s0 + solderen_s1 + solderen_s2) * solderen_order_table.y) : floor((solderen_s0 + solderen_s1 + solderen_s2 + solderen_s3) * solderen_order_table.z);\r\n" +
-				"    else if (solderen_order_rule < 2.5) solderen_order = floor(max(max(solderen_s0, solderen_s1), max(solderen_s2, solderen_s3)) * solderen_order_table.w);\r\n" +
-				"    else solderen_order = floor(min(min(solderen_s0, solderen_s1), min(solderen_s2, solderen_s3)) * solderen_order_table.w);\r\n" +
-				"    if (floor(solderen_order / solderen_order_entry.x) > solderen_order_last) solderen_refused = true;\r\n" +
-				"    // Within an entry the table draws the primitive linked last first, so an earlier primitive of the surface stands nearer.\r\n" +
-				"    float solderen_depth = (solderen_order_entry.z + (max(floor(solderen_order / solderen_order_entry.x), 0.0) + min(float(VERTEX_ID / 3) * 0.0005, 0.45)) * solderen_order_entry.w) * solderen_order_entry.y;\r\n" +
-				"    vec4 solderen_at = PROJECTION_MATRIX * vec4(0.0, 0.0, -max(solderen_depth, 1e-4), 1.0);\r\n" +
-				"    POSITION = PROJECTION_MATRIX * (MODELVIEW_MATRIX * vec4(VERTEX, 1.0));\r\n" +
-				"    POSITION.z = solderen_at.z / solderen_at.w * POSITION.w;\r\n" +
-				"    // The model's screen bound (frame.z 1 when set): the corners A = centre + (-h, +h) and B = centre + (h, -h) (view\r\n" +
-				"    // axes, y up; h the half size) at the centre's view depth (no nearer than frame.w) projected; drawn only while A's x\r\n" +
-				"    // and screen-down y lie before the far screen edges and B's beyond the near ones, each widened by the margin. For\r\n" +
-				"    // h > 0 that is \"the square meets the screen\"; for h < 0 (A and B trade places) \"the square lies within it\".\r\n" +
-				"    // Screen-down y is -NDC y, or NDC y where the projection flips y (Compatibility's render target).\r\n" +
-				"    if (solderen_order_frame.z > 0.5) {\r\n" +
-				"        vec4 solderen_b = MODELVIEW_MATRIX * vec4(solderen_order_bound.xyz, 1.0);\r\n" +
-				"        float solderen_bz = -max(-solderen_b.z, solderen_order_frame.w);\r\n" +
-				"        vec4 solderen_a = PROJECTION_MATRIX * vec4(solderen_b.x - solderen_order_bound.w, solderen_b.y + solderen_order_bound.w, solderen_bz, 1.0), solderen_e = PROJECTION_MATRIX * vec4(solderen_b.x + solderen_order_bound.w, solderen_b.y - solderen_order_bound.w, solderen_bz, 1.0);\r\n" +
-				"        vec2 solderen_na = solderen_a.xy / solderen_a.w, solderen_ne = solderen_e.xy / solderen_e.w;\r\n" +
-				"        if (!(solderen_na.x < 1.0 + solderen_order_frame.x && solderen_ne.x > -1.0 - solderen_order_frame.x && solderen_down * solderen_na.y < 1.0 + solderen_order_frame.y && solderen_down * solderen_ne.y > -1.0 - solderen_order_frame.y)) solderen_refused = true;\r\n" +
-				"    }\r\n" +
-				"    if (solderen_refused) POSITION = vec4(2.0, 2.0, 2.0, 1.0);\r\n" +
-				"}\r\n}\n";
+			return code + "\nvoid vertex() {\r\n" + OrderVertex + "}\n";
 		}
 		// When vertex() already exists, OrderVertex is placed at the end of its body. BodyEnd is
 		// given the body's opening brace.

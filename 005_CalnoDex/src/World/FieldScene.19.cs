@@ -20,7 +20,7 @@ namespace CalnoDex.World
 
             foreach (var model in _modelViews)
             {
-                if (model.Actor != actorId || !model.Solid || model.Node is not MeshInstance3D instance ||
+                if (model.Actor != actorId || !model.Primary || model.Node is not MeshInstance3D instance ||
                     instance.Mesh == null)
                     continue;
 
@@ -82,7 +82,7 @@ namespace CalnoDex.World
             height = float.NegativeInfinity;
             foreach (var model in _modelViews)
             {
-                if (model.Actor != actorId || !model.Solid || model.Node is not MeshInstance3D instance ||
+                if (model.Actor != actorId || !model.Primary || model.Node is not MeshInstance3D instance ||
                     instance.Mesh == null)
                     continue;
 

@@ -13,24 +13,6 @@ namespace CalnoDex.World;
 /// </summary>
 public partial class FieldScene : Node3D, IFieldPresentation
 {
-    public readonly List<StandardMaterial3D> Materials = new();
-    public readonly List<ArrayMesh> ModelMeshes = new();
-    public readonly List<MaterialAnimation> MaterialAnimations = new();
-    /// <summary>
-    /// Membership is by reference, so two materials with equal settings stay distinct entries.
-    /// </summary>
-    readonly HashSet<StandardMaterial3D> _levelOnlyMaterials = new(ReferenceEqualityComparer.Instance);
-    readonly ConditionalWeakTable<ArrayMesh, SurfaceSource[]> _modelSources = new();
-    readonly Dictionary<StandardMaterial3D, string> _materialTextures = new();
-    readonly Dictionary<StandardMaterial3D, Vector3> _lightDiffuse = new();
-    readonly Dictionary<StandardMaterial3D, Vector3> _lightSpecular = new();
-    readonly Dictionary<StandardMaterial3D, float> _lightSpecularPower = new();
-    readonly HashSet<StandardMaterial3D> _lightSpecularOwn = new(ReferenceEqualityComparer.Instance);
-    /// <summary>
-    /// Diffuse, specular and reflection entries exist only for surfaces that carry light_normals.
-    /// </summary>
-    readonly Dictionary<StandardMaterial3D, (Vector4, float)> _lightReflection = new();
-    public BaseMaterial3D.TextureFilterEnum TextureFilter { get; set; } = BaseMaterial3D.TextureFilterEnum.Linear;
 
     /// <summary>Builds one ArrayMesh per model, with one StandardMaterial3D per
     /// surface, from the `models` array; `textures` maps an atlas path to the

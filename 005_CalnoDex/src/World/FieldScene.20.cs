@@ -400,7 +400,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     /// The level is darkness, so fading in runs it down. Over 30 ticks it moves 1/30 per tick, and
     /// ticks below 1 count as 1.
     /// </summary>
-    public void FadeScreen(bool fadeIn, int ticks) => SetScreenFade(ScreenFadeMode.Black, ScreenFadeLevel, (fadeIn ? -1 : 1) / float.Max(1, ticks));
+    public void FadeScreen(bool fadeIn, int ticks) => SetScreenFade(ScreenFadeMode.Mix, ScreenFadeLevel, (fadeIn ? -1 : 1) / float.Max(1, ticks));
     public void SetScreenFade(ScreenFadeMode mode, float level, float ratePerTick)
     {
         if (ScreenLayer is null) CreateScreenLayer();
@@ -429,7 +429,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
         // Blanking overrides the level and mode without changing them, so unblanking shows the
         // fade as it was.
         material.SetShaderParameter(ScreenFadeLevelParameter, ScreenBlanked ? 1f : ScreenFadeLevel);
-        material.SetShaderParameter(ScreenFadeModeParameter, ScreenBlanked ? (int)ScreenFadeMode.Black : (int)ScreenFadeMode);
+        material.SetShaderParameter(ScreenFadeModeParameter, ScreenBlanked ? (int)ScreenFadeMode.Mix : (int)ScreenFadeMode);
         material.SetShaderParameter(ScreenFadeLinearParameter, GetTree()?.Root.UseHdr2D == true);
         ScreenFade.Visible = ScreenBlanked || ScreenFadeLevel > 0;
     }

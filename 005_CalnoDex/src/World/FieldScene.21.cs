@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using CalnoDex.Display;
-using CalnoDex.Resources;
 
 namespace CalnoDex.World;
 
@@ -77,7 +76,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
 			layer.Brightness = 0f;
 			// Setting both to zero stops any ease in progress.
 			layer.Tick = layer.Ticks = 0;
-			layer.Blend = ScreenPictureBlend.AboveField;
+			layer.Blend = ScreenPictureBlend.Over;
 		}
 		RedrawPictures();
 	}
@@ -186,7 +185,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
 		{
 			foreach (ScreenPictureLayer layer in _pictures)
 			{
-				if (layer.Canvas?.GetParent() == _picturesFront && (layer.Texture != null || layer.Fill.HasValue) && (layer.Brightness > 0f || layer.Blend == ScreenPictureBlend.Rows))
+				if (layer.Canvas?.GetParent() == _picturesFront && (layer.Texture != null || layer.Fill.HasValue) && (layer.Brightness > 0f || layer.Blend == ScreenPictureBlend.Wipe))
 				{
 					return true;
 				}
@@ -293,9 +292,9 @@ public partial class FieldScene : Node3D, IFieldPresentation
 		{
 			if (layer.Canvas != null)
 			{
-				// Only Additive, and OverField at any brightness other than 1, draw with add. The
+				// Only QuarterAdd, and AddUntilFull at any brightness other than 1, draw with add. The
 				// material is swapped only when that changes.
-				bool additive = layer.Blend == ScreenPictureBlend.Additive || (layer.Blend == ScreenPictureBlend.OverField && layer.Brightness != 1f);
+				bool additive = layer.Blend == ScreenPictureBlend.QuarterAdd || (layer.Blend == ScreenPictureBlend.AddUntilFull && layer.Brightness != 1f);
 				if (additive != (layer.Canvas.Material is CanvasItemMaterial))
 				{
 					layer.Canvas.Material = additive ? new CanvasItemMaterial { BlendMode = CanvasItemMaterial.BlendModeEnum.Add } : null;
@@ -307,9 +306,9 @@ public partial class FieldScene : Node3D, IFieldPresentation
 
 	private void DrawPicture(Control canvas, ScreenPictureLayer layer)
 	{
-		// Rows still draws at zero brightness, because there brightness only chooses direction.
+		// Wipe still draws at zero brightness, because there brightness only chooses direction.
 		// ScreenPicturesCoverRoom follows the same rule.
-		if (layer.Texture == null || (layer.Brightness <= 0f && layer.Blend != ScreenPictureBlend.Rows))
+		if (layer.Texture == null || (layer.Brightness <= 0f && layer.Blend != ScreenPictureBlend.Wipe))
 		{
 			return;
 		}
@@ -321,16 +320,16 @@ public partial class FieldScene : Node3D, IFieldPresentation
 		float scale = Math.Min(continent.X / (320f * pixel), continent.Y / 224f);
 		Vector2 cell = new Vector2(scale * pixel, scale);
 		Vector2 origin = (continent - new Vector2(320, 224) * cell) / 2f;
-		if (layer.Blend == ScreenPictureBlend.AboveField && canvas.GetParent() == _picturesFront && (origin.X > 0 || origin.Y > 0))
+		if (layer.Blend == ScreenPictureBlend.Over && canvas.GetParent() == _picturesFront && (origin.X > 0 || origin.Y > 0))
 		{
 			canvas.DrawRect(new Rect2(0, 0, origin.X, continent.Y), Colors.Black);
 			canvas.DrawRect(new Rect2(continent.X - origin.X, 0, origin.X, continent.Y), Colors.Black);
 			canvas.DrawRect(new Rect2(0, 0, continent.X, origin.Y), Colors.Black);
 			canvas.DrawRect(new Rect2(0, continent.Y - origin.Y, continent.X, origin.Y), Colors.Black);
 		}
-		// In Rows mode, Scale is the progress and Brightness only picks the side. Below 1 the row
+		// In Wipe mode, Scale is the progress and Brightness only picks the side. Below 1 the row
 		// grows in; above 1 it withdraws. At exactly 1 every row is full width.
-		if (layer.Blend == ScreenPictureBlend.Rows)
+		if (layer.Blend == ScreenPictureBlend.Wipe)
 		{
 			float amount = layer.Scale;
 			bool open = layer.Brightness != 0f;
@@ -401,8 +400,8 @@ public partial class FieldScene : Node3D, IFieldPresentation
 		Vector2 drawn = layer.Texture.GetSize() * layer.Scale;
 		// Position offsets the picture's centre from (160, 120) in logical pixels.
 		Vector2 centre = new Vector2(160, 120) + layer.Position;
-		// Tone is capped at 2, and Additive pictures are scaled further by GroundShare.
-		float tone = Math.Min(2f, layer.Brightness) * (layer.Blend == ScreenPictureBlend.Additive ? GroundShare : 1f);
+		// Tone is capped at 2, and QuarterAdd pictures are scaled further by GroundShare (a quarter).
+		float tone = Math.Min(2f, layer.Brightness) * (layer.Blend == ScreenPictureBlend.QuarterAdd ? GroundShare : 1f);
 		Rect2 area = new Rect2(origin + (centre - drawn / 2f) * cell, drawn * cell);
 		Rect2 room = new Rect2(origin, new Vector2(320, 224) * cell);
 		if (layer.Fill is { } paint)

@@ -42,7 +42,7 @@ public partial class FieldScene
         // Only actor-anchored displays capture a presentation pose.
         if(!screenPosition.HasValue)
             _presentation?.CapturePresentationPose(display.Anchor,1.0/PresentationHz,
-                ActorPresentationTick,"actors",Step:true,Animate:false);
+                (ulong)ActorPresentationTick,"actors",Step:true,Animate:false);
         bool display_blend=true;
         for(int index=0;index<drawings.Count;index++)
         {
@@ -277,7 +277,7 @@ public partial class FieldScene
         {
             appearance=new ActorAppearance(false,false,node.Scale,node.Rotation);
             foreach(var entry in _modelViews)
-            if(entry.Actor==actor&&entry.Applied&&entry.Node is ModelInstance model)
+            if(entry.Actor==actor&&entry.Primary&&entry.Node is ModelInstance model)
             {
                 appearance=new ActorAppearance(model.Mirrored,model.Mirrored,
                     model.AppearancePrepared?model.DrawingScale:model.Scale,model.Angles);

@@ -175,7 +175,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
         if (materialChanged)
         {
             RenderingServer.MaterialSetParam(material.GetRid(), SpritePictureParameter,
-                sprite.SpriteFrames.GetFrameTexture(CharacterClips[actorId][state.Clip].Drawing, sprite.Frame).GetRid());
+                sprite.SpriteFrames.GetFrameTexture(CharacterClips[actorId][state.Clip].Row, sprite.Frame).GetRid());
         }
         // Scale is written on every call. With no scale fields set, the stored value is simply
         // pushed again.

@@ -1,14 +1,12 @@
 using Godot;
-using CalnoDex.Portable;
 
 namespace CalnoDex.World;
 
 public partial class FieldScene : Node3D, IFieldPresentation
 {
-    BaseMaterial3D.TextureFilterEnum _textureFilter = BaseMaterial3D.TextureFilterEnum.Nearest;
     /// <summary>
-    /// Exported so the filter can be chosen in the editor. It defaults to Nearest through the
-    /// backing field.
+    /// Exported so the filter can be chosen in the editor. It defaults through the backing field
+    /// _textureFilter.
     /// </summary>
     [Export]
     public BaseMaterial3D.TextureFilterEnum TextureFilter
@@ -32,9 +30,8 @@ public partial class FieldScene : Node3D, IFieldPresentation
     /// </summary>
     public CalnoDex.SceneManager Presentation => _presentation;
 
-    int[] _freeActorConditions = [];
     int _freeActorConditionCount;
-    int _actorConditionCount, _actorConditionHead, _actorConditionTail;
+    int _actorConditionCount;
     bool _notifyingActorConditions;
     /// <summary>
     /// Read once when the field initializers run, so later changes to the solderen/screen/affine_grid_x
@@ -47,14 +44,13 @@ public partial class FieldScene : Node3D, IFieldPresentation
     long _animationWaitOrder;
     bool _notifyingAnimations;
 
-    float _manualOrbitStep; int _manualOrbitTicks; Vector3 _cameraEyeGoal, _cameraTargetGoal;
+    Vector3 _cameraEyeGoal, _cameraTargetGoal;
 
     BackBufferCopy _colourDepthCopy; ColorRect _colourDepthView;
     int _colourDepthBits = -1; BackBufferCopy _colourDepthFirstCopy;
     ColorRect _colourDepthFirst; BackBufferCopy _colourDepthFirstAfter;
 
     // Dialogue frame and transition-blend presentation state.
-    float _dialoguePixelAspect;
     StyleBoxFlat _dialogueFrame; StyleBoxEmpty _dialogueFrameless;
     ShaderMaterial _displayBlend;
 
@@ -62,8 +58,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     bool _notifyingDialogues;
     bool _advancingDialogues;
 
-    int[] _freeDistortionWaits = []; int _freeDistortionWaitCount;
-    int _distortionWaitHead, _distortionWaitTail;
+    int _freeDistortionWaitCount;
     bool _notifyingDistortion;
 
     Texture2Drd _twistHeld; Rid _twistHeldRd;
@@ -71,8 +66,6 @@ public partial class FieldScene : Node3D, IFieldPresentation
 
     MeshInstance3D _dome;
 
-    public float AdditiveHighlightLimit = 32f;
-    float _additiveHighlightGain = 2.0f;
 
     CalnoDex.SceneManager _presentation;
     bool _presentationDirty;
@@ -82,13 +75,10 @@ public partial class FieldScene : Node3D, IFieldPresentation
     int _roundingGeneration;
 
     public float PlayerSlideSpeed = 1.0f;
-    public float SurfacePushScale = 1.0f;
     public float SurfacePushHeading = 1.0f;
     public bool CameraFollowHeightHold;
     bool _cameraHeightHeld;
     float _cameraHeldHeight;
-    public float SurfaceStepHeight = 4.0f;
-    public float SurfaceSupportClearance = 0.5f;
 
     Vector3 _supportPosition;
     float _supportYaw = -1f, _supportRadius = -1f;
@@ -97,33 +87,24 @@ public partial class FieldScene : Node3D, IFieldPresentation
 
     int _particleBank = -1;
     string _particleAttachment;
-    string _particleAnchor;
-    ParticleSpace _particleSpace = ParticleSpace.LevelModel;
+    ParticleSpace _particleSpace = ParticleSpace.Model;
     float _particleHeadingOffset;
     bool _particleStartOrigin = true;
-    int[] _freeParticleGroups = [];
-    int[] _particleGroupBanks = [];
     int _freeParticleCount;
     bool _particlesOnDemand;
     int _warmUpFrames = -1;
-    Vector3[] _ribbonSamples = [];
 
-    int[] _freeRigWaits = []; int _freeRigWaitCount;
+    int _freeRigWaitCount;
     bool _notifyingRigs, _selectingRig;
     ulong _nextRigWaitSequence = 1;
 
     bool _releaseColorEffectWhenZero;
 
-    ScreenEcho _echo;
-    ScreenFilter _filter;
-    ScreenGlow _glow;
     CanvasLayer _picturesFront, _picturesBehind;
     SubViewport _overView;
     Camera3D _overCamera;
     TextureRect _overPicture;
 
-    public int ScreenPicturesFrontLayer = 50;
-    public int ScreenPicturesBehindLayer = -10;
     public uint ScreenPicturesOverMask;
     ImageTexture _screenWhiteTexture;
 

@@ -203,8 +203,8 @@ public partial class FieldScene : Node3D, IFieldPresentation
     Error IFieldPresentation.SetDialogueView(string actorId, in DialogueView view)
         => SetDialogueView(actorId, in view);
 
-    private int FramesToTicks(float frames, ref af a)
-        => FrameTicks(frames, a.ticksPerFrame);
+    private int FramesToTicks(float frames, float ticksPerFrame)
+        => FrameTicks(frames, ticksPerFrame);
 
     internal static Vector3 ToGodot(System.Numerics.Vector3 vector)
         => new(vector.X, vector.Y, vector.Z);
@@ -214,12 +214,14 @@ public partial class FieldScene : Node3D, IFieldPresentation
         ActorAnimationCompletion Completed,
         long Order);
 
-    private Vector3 ActorRelative(string actor, System.Numerics.Vector3 point, bool relative,
-        ref af a)
+    private Vector3 ActorRelative(string actor, System.Numerics.Vector3 point, bool relative)
         => ToGodot(point) + (relative && Actors.TryGetValue(actor, out var node)
             ? node.Position
             : Vector3.Zero);
 
+    /// <summary>
+    /// Record equality compares Components by array reference, not by element.
+    /// </summary>
     private readonly partial record struct CameraWait(
         PresentationReceipt Receipt,
         CameraPart[] Components,
@@ -233,23 +235,24 @@ public partial class FieldScene : Node3D, IFieldPresentation
     /// <summary>
     /// List.Contains scans linearly, so the cost grows with the list length.
     /// </summary>
-    private static bool HasEitherEnd(List<int> list, ref an a)
-        => list.Contains(a.p) || list.Contains(a.q);
+    private static bool HasEitherEnd(List<int> list, int p, int q)
+        => list.Contains(p) || list.Contains(q);
 
-    private static Vector3 BandNormal(int index, int vertex, ref am a, ref ao b)
+    private static Vector3 BandNormal(int index, int vertex, List<ModelTriangle> triangles,
+        Vector3[] faceNormals, float[] areas, Dictionary<int, List<int>> incident, float soft)
     {
-        Vector3 face = b.faceNormals[index];
+        Vector3 face = faceNormals[index];
         // Triangles outside a band keep their flat face normal.
-        if (!a.triangles[index].Band) return face;
+        if (!triangles[index].Band) return face;
         Vector3 sum = Vector3.Zero;
-        foreach (var other in b.incident[vertex])
+        foreach (var other in incident[vertex])
         {
-            float dot = b.faceNormals[other].Dot(face);
+            float dot = faceNormals[other].Dot(face);
             // A neighbour counts when its normal lies within `soft` of this face or of its
             // reverse. Sign flips reversed neighbours onto this side, and area weights them.
             // Example: with soft = 0.8, a neighbour at dot -0.9 adds its negated normal.
-            if (Math.Abs(dot) >= b.soft)
-                sum += b.faceNormals[other] * Math.Sign(dot) * b.areas[other];
+            if (Math.Abs(dot) >= soft)
+                sum += faceNormals[other] * Math.Sign(dot) * areas[other];
         }
         // Falls back to the face normal when nothing qualifies or the contributions cancel.
         return sum.IsZeroApprox() ? face : sum.Normalized();
@@ -264,12 +267,12 @@ public partial class FieldScene : Node3D, IFieldPresentation
             : triangle.B.Vertex == vertex ? triangle.B : triangle.C;
 
     private static float TubeAngleCosine(int tube, Vector3 first, Vector3 second,
-        ref am a)
+        List<(CurvedProfile First, CurvedProfile Last)> tubes)
     {
-        Vector3 axis = (a.tubes[tube].Item2.Center
-            - a.tubes[tube].Item1.Center).Normalized();
-        first -= a.tubes[tube].Item1.Center;
-        second -= a.tubes[tube].Item1.Center;
+        Vector3 axis = (tubes[tube].Item2.Center
+            - tubes[tube].Item1.Center).Normalized();
+        first -= tubes[tube].Item1.Center;
+        second -= tubes[tube].Item1.Center;
         // Strips the component along the tube axis so only the angle around the tube remains.
         first -= axis * first.Dot(axis);
         second -= axis * second.Dot(axis);
@@ -344,36 +347,39 @@ public partial class FieldScene : Node3D, IFieldPresentation
         return pairs;
     }
 
-    private static bool IsHardEdge((int, int) edgeKey, ref am a,
-        ref ap b)
+    private static bool IsHardEdge((int, int) edgeKey, bool smoothing, List<Vector3> positions,
+        Dictionary<(int, int), int> circleEdges, List<CurvedProfile> circles,
+        List<(CurvedProfile First, CurvedProfile Last)> tubes, float fine,
+        Dictionary<(int, int), int> tubeEdges, Dictionary<(int, int), (int, int)> quads,
+        Dictionary<(int, int), (Vector3 Left, Vector3 Right, bool Valid)> smoothEdges)
     {
         // Without smoothing, every edge is hard.
-        if (!a.smoothing) return true;
+        if (!smoothing) return true;
         Vector3 first, second;
         // Circle edges are tested before tube edges, so an edge listed in both is judged around
         // the circle.
-        if (a.circleEdges.TryGetValue(edgeKey, out int circle))
+        if (circleEdges.TryGetValue(edgeKey, out int circle))
         {
-            first = a.positions[edgeKey.Item1] - a.circles[circle].Center;
-            second = a.positions[edgeKey.Item2] - a.circles[circle].Center;
+            first = positions[edgeKey.Item1] - circles[circle].Center;
+            second = positions[edgeKey.Item2] - circles[circle].Center;
             // Only the angle around the circle counts, so the offsets along its normal are
             // removed.
-            first -= a.circles[circle].Normal * first.Dot(a.circles[circle].Normal);
-            second -= a.circles[circle].Normal * second.Dot(a.circles[circle].Normal);
+            first -= circles[circle].Normal * first.Dot(circles[circle].Normal);
+            second -= circles[circle].Normal * second.Dot(circles[circle].Normal);
         }
-        else if (b.tubeEdges.TryGetValue(edgeKey, out int tube))
+        else if (tubeEdges.TryGetValue(edgeKey, out int tube))
         {
             // An edge paired into a quad is always soft, whatever its angle.
-            if (b.quads?.TryGetValue(edgeKey, out var quadPair) == true
+            if (quads?.TryGetValue(edgeKey, out var quadPair) == true
                 && quadPair.Item2 >= 0)
                 return false;
-            Vector3 axis = (a.tubes[tube].Item2.Center - a.tubes[tube].Item1.Center).Normalized();
-            first = a.positions[edgeKey.Item1] - a.tubes[tube].Item1.Center;
-            second = a.positions[edgeKey.Item2] - a.tubes[tube].Item1.Center;
+            Vector3 axis = (tubes[tube].Item2.Center - tubes[tube].Item1.Center).Normalized();
+            first = positions[edgeKey.Item1] - tubes[tube].Item1.Center;
+            second = positions[edgeKey.Item2] - tubes[tube].Item1.Center;
             first -= axis * first.Dot(axis);
             second -= axis * second.Dot(axis);
         }
-        else if (b.smoothEdges.TryGetValue(edgeKey, out var flat) && flat.Item3)
+        else if (smoothEdges.TryGetValue(edgeKey, out var flat) && flat.Item3)
         {
             first = flat.Item1;
             second = flat.Item2;
@@ -383,21 +389,21 @@ public partial class FieldScene : Node3D, IFieldPresentation
         // 0.87) is hard and a 20° turn (≈ 0.94) is soft. An endpoint on the centre or axis gives a
         // zero vector and counts as soft.
         return !first.IsZeroApprox() && !second.IsZeroApprox()
-            && first.Normalized().Dot(second.Normalized()) < a.fine;
+            && first.Normalized().Dot(second.Normalized()) < fine;
     }
 
     private static ModelCorner? EdgeMidpoint(ModelCorner p, ModelCorner q,
-        ref ap a, ref aq b)
+        ModelCorner order, Dictionary<(int, int), int> midpoints)
     {
         var key = p.Vertex < q.Vertex
             ? (p.Vertex, q.Vertex) : (q.Vertex, p.Vertex);
         // Returns null when no midpoint vertex is registered for this edge. The key is ordered
         // low-high, the same way as in PairTubeEdges.
-        if (!a.midpoints.TryGetValue(key, out int midpoint)) return null;
+        if (!midpoints.TryGetValue(key, out int midpoint)) return null;
         // UV and light are averaged and colour is taken halfway, so the midpoint matches linear
         // interpolation along the edge.
         return new ModelCorner(midpoint, (p.Uv + q.Uv) / 2f,
             p.Color.Lerp(q.Color, .5f), Blend(p.Normal, q.Normal),
-            (p.Light + q.Light) / 2f, b.a.Order);
+            (p.Light + q.Light) / 2f, order.Order);
     }
 }

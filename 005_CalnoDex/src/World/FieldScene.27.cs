@@ -2,14 +2,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Godot;
 using Godot.Collections;
-using CalnoDex.Asset;
-using CalnoDex.Context;
-using CalnoDex.Diag;
 using CalnoDex.Flow;
-using CalnoDex.Input;
-using CalnoDex.Savegame;
-using CalnoDex.Script;
-using CalnoDex.Userdata;
 using static Godot.BaseMaterial3D;
 using static Godot.Mesh;
 
@@ -22,19 +15,6 @@ namespace CalnoDex.World
     
     public partial class FieldScene : Node3D, IFieldPresentation
     {
-        /// <summary>
-        /// Record equality compares Components by array reference, not by element.
-        /// </summary>
-        private readonly record struct CameraWait(
-            PresentationReceipt Receipt,
-            CameraPart[] Components,
-            double FitTolerance,
-            bool ActorClock,
-            CameraCompletion Completed,
-            int FrameGroup,
-            int Period,
-            int Tick);
-
         private sealed class ActorWalk
         {
             public Vector3 Destination;

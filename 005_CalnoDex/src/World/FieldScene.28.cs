@@ -1,15 +1,10 @@
 using Godot;
 using System.Threading.Channels;
-using CalnoDex.Assets;
-using CalnoDex.Core;
 
 namespace CalnoDex.World;
 
 public partial class FieldScene : Node3D, IFieldPresentation
 {
-    private readonly record struct ModelCorner(
-        int Vertex, Vector2 Uv, Color Color, Vector3 Normal, Vector3 Light,
-        ModelOrderCorners Order);
     private readonly record struct ModelOrderCorners(
         Vector4 A, Vector4 B, Vector4 C);
     /// <summary>

@@ -4,88 +4,11 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
 using System.Text;
 using Godot;
-using CalnoDex.Assets;
 
 namespace CalnoDex.World;
 
 public partial class FieldScene : Node3D, IFieldPresentation
 {
-    private readonly partial struct OrderedVariant : IEquatable<OrderedVariant>
-    {
-        /// <summary>
-        /// Returning true tells the record printer that members were written.
-        /// </summary>
-        private bool PrintMembers(StringBuilder builder)
-        {
-            builder.Append("Blend = ").Append(Blend.ToString());
-            builder.Append(", Cull = ").Append(Cull.ToString());
-            builder.Append(", Depth = ").Append(Depth.ToString());
-            builder.Append(", Filter = ").Append(Filter.ToString());
-            builder.Append(", Repeat = ").Append(Repeat.ToString());
-            builder.Append(", Cut = ").Append(Cut.ToString());
-            builder.Append(", Lit = ").Append(Lit.ToString());
-            builder.Append(", Billboard = ").Append(Billboard.ToString());
-            builder.Append(", BillboardKeepScale = ").Append(BillboardKeepScale.ToString());
-            builder.Append(", Colour = ").Append(Colour.ToString());
-            return true;
-        }
-
-        public static bool operator !=(OrderedVariant left, OrderedVariant right) => !(left == right);
-
-        public static bool operator ==(OrderedVariant left, OrderedVariant right) => left.Equals(right);
-
-        /// <summary>
-        /// Mixes the same ten fields that Equals compares, in declaration order. Any field added to
-        /// one must be added to the other so equal variants keep equal hashes.
-        /// </summary>
-        public override int GetHashCode()
-        {
-            const int factor = -1521134295;
-            int hash = EqualityComparer<BaseMaterial3D.BlendModeEnum>.Default.GetHashCode(ze);
-            hash = hash * factor + EqualityComparer<BaseMaterial3D.CullModeEnum>.Default.GetHashCode(zf);
-            hash = hash * factor + EqualityComparer<BaseMaterial3D.DepthDrawModeEnum>.Default.GetHashCode(zg);
-            hash = hash * factor + EqualityComparer<BaseMaterial3D.TextureFilterEnum>.Default.GetHashCode(zh);
-            hash = hash * factor + EqualityComparer<bool>.Default.GetHashCode(zi);
-            hash = hash * factor + EqualityComparer<BaseMaterial3D.TransparencyEnum>.Default.GetHashCode(zj);
-            hash = hash * factor + EqualityComparer<bool>.Default.GetHashCode(zk);
-            hash = hash * factor + EqualityComparer<BaseMaterial3D.BillboardModeEnum>.Default.GetHashCode(zl);
-            hash = hash * factor + EqualityComparer<bool>.Default.GetHashCode(zm);
-            hash = hash * factor + EqualityComparer<VertexColour>.Default.GetHashCode(zn);
-            return hash;
-        }
-
-        public override bool Equals(object obj) => obj is OrderedVariant other && Equals(other);
-
-        /// <summary>
-        /// Enum and bool fields compare with ==, and the colour goes through the default comparer.
-        /// This must stay in step with GetHashCode.
-        /// </summary>
-        public bool Equals(OrderedVariant other) =>
-            ze == other.ze && zf == other.zf && zg == other.zg && zh == other.zh && zi == other.zi
-            && zj == other.zj && zk == other.zk && zl == other.zl && zm == other.zm
-            && EqualityComparer<VertexColour>.Default.Equals(zn, other.zn);
-
-        /// <summary>
-        /// The out parameters follow the same order as the properties printed above.
-        /// </summary>
-        public void Deconstruct(out BaseMaterial3D.BlendModeEnum Blend, out BaseMaterial3D.CullModeEnum Cull,
-            out BaseMaterial3D.DepthDrawModeEnum Depth, out BaseMaterial3D.TextureFilterEnum Filter, out bool Repeat,
-            out BaseMaterial3D.TransparencyEnum Cut, out bool Lit, out BaseMaterial3D.BillboardModeEnum Billboard,
-            out bool BillboardKeepScale, out VertexColour Colour)
-        {
-            Blend = this.Blend;
-            Cull = this.Cull;
-            Depth = this.Depth;
-            Filter = this.Filter;
-            Repeat = this.Repeat;
-            Cut = this.Cut;
-            Lit = this.Lit;
-            Billboard = this.Billboard;
-            BillboardKeepScale = this.BillboardKeepScale;
-            Colour = this.Colour;
-        }
-    }
-
     private readonly record struct OrderedValues(int Priority, Color Albedo, Texture2D Texture, Vector3 Uv1Scale,
         Vector3 Uv1Offset, float Scissor, float Roughness, float Metallic, float Specular);
 
@@ -136,9 +59,9 @@ public partial class FieldScene : Node3D, IFieldPresentation
     private sealed class Rim
     {
         /// <summary>
-        /// Each entry pairs a model volume copy with its outline mesh.
+        /// Each entry pairs a source model view with the rim copy drawn beside it.
         /// </summary>
-        public readonly System.Collections.Generic.List<(MeshInstance3D ModelVolume, MeshInstance3D Outline)> Copies = [];
+        public readonly System.Collections.Generic.List<(MeshInstance3D Source, MeshInstance3D Copy)> Copies = [];
         public readonly System.Collections.Generic.List<ShaderMaterial> Materials = [];
     }
 
@@ -250,5 +173,5 @@ public partial class FieldScene : Node3D, IFieldPresentation
         public Particle[] Particles = [];
     }
 
-    private readonly record struct MaterialTexture(StandardMaterial3D Material, Texture2D Texture);
+    private readonly partial record struct MaterialTexture(StandardMaterial3D Material, Texture2D Texture);
 }

@@ -284,7 +284,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
         if (ModelScreenScales.TryGetValue(id, out var screenScale))
         {
             // The screen scale now rests on the new model.
-            screenScale.Transform = node3D.Transform;
+            screenScale.Base = node3D.Transform;
             screenScale.Rest.Item1 = node3D;
             ModelScreenScales[id] = screenScale;
         }
@@ -583,7 +583,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
         if (sequence.Next == sequence.Clips.Length)
         {
             RigSequences.Remove(id);
-            FinishRigWaits(id, RigWaitMode.Sequence, RigAnimationEnd.Finished);
+            FinishRigWaits(id, null, RigAnimationEnd.Finished);
             if (Rigs[id].Queued is { } next) PlayRigAnimation(id, next, default, null);
             return;
         }

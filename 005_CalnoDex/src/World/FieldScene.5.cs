@@ -4,11 +4,8 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using CalnoDex;
-using CalnoDex.Debug;
 using CalnoDex.Display;
 using CalnoDex.Flow;
-using CalnoDex.Meshes;
-using CalnoDex.Runtime;
 
 namespace CalnoDex.World;
 
@@ -22,7 +19,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
         // invokes the completion.
         CameraTracks[(int)component] = default; return true; }
 
-    private Error ReplaceCameraTrack(CameraPart component, in CameraTrack transition, in PresentationReceipt receipt, CameraCompletion? completed)
+    private Error ReplaceCameraTrack(CameraPart component, in CameraTrack transition = default, in PresentationReceipt receipt = default, CameraCompletion? completed = null)
     { if (completed is not null && (!receipt.Awaited || _cameraTrackWaits.ContainsKey(receipt))) return Error.InvalidParameter; CameraTrack old = CameraTracks[(int)component]; if (old.Receipt is PresentationReceipt r) _cameraTrackWaits.Remove(r);
         ref CameraTrack current = ref CameraTracks[(int)component]; current = transition; // One replacement, then one old-track outcome
         if (completed is not null) { current.Receipt = receipt; current.Completed = completed; _cameraTrackWaits.Add(receipt, component); }
@@ -101,7 +98,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
         _ownedActorQueue.EnsureCapacity(Actors.Count); return Error.Ok;
     }
     public Error ApplyCharacterCue(in CharacterCue cue, string defaultActor = "")
-    { if (cue.Kind > CharacterCueKind.ClearOwned || !cue.Offset.IsFinite() || !float.IsFinite(cue.Radians) || !double.IsFinite(cue.Ticks) || cue.Ticks < 0.0 || (cue.Kind == CharacterCueKind.Style && cue.Style is null) || (cue.Kind == CharacterCueKind.Rig && cue.Rig is null)) return Error.InvalidParameter; _presentation?.RestorePresentationPoses(); _presentationDirty = true; string actor = cue.Actor ?? defaultActor; Actors.TryGetValue(actor, out Node3D node);
+    { if (cue.Kind > CharacterCueKind.Retire || !cue.Offset.IsFinite() || !float.IsFinite(cue.Radians) || !double.IsFinite(cue.Ticks) || cue.Ticks < 0.0 || (cue.Kind == CharacterCueKind.Style && cue.Style is null) || (cue.Kind == CharacterCueKind.Rig && cue.Rig is null)) return Error.InvalidParameter; _presentation?.RestorePresentationPoses(); _presentationDirty = true; string actor = cue.Actor ?? defaultActor; Actors.TryGetValue(actor, out Node3D node);
         switch (cue.Kind)
         { case CharacterCueKind.Style: return ApplySpriteStyle(actor, cue.Style);
             case CharacterCueKind.Rig: return PlayRigAnimation(actor, cue.Rig);
@@ -295,7 +292,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     }
     public async System.Threading.Tasks.Task<Error> PrepareSpriteMaterials(IEnumerable<string> actorIds)
     { if (DisplayServer.GetName() == "headless") return Error.Ok;
-      var drawings = new List<(string Actor, Node3D Bounds, AnimatedSprite3D Sprite, Vector3 Position, bool BoundsVisible, bool SpriteVisible, Material Material, (string Blend, SpriteColor Color) Rest)>();
+      var drawings = new List<(string Actor, Node3D Bounds, AnimatedSprite3D Sprite, Vector3 Position, bool BoundsVisible, bool SpriteVisible, Material Material, (string Blend, SpriteColor Color) Restore)>();
       // Capture each actor's ordinary style; measurement below changes it transiently
       foreach (string actorId in actorIds)
       { if (!Actors.TryGetValue(actorId, out Node3D bounds) || !CharacterSprites.TryGetValue(actorId, out AnimatedSprite3D sprite)) return Error.DoesNotExist;
@@ -313,7 +310,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
         }
         return Error.Ok;
       } finally { foreach (var drawing in drawings) { if (GodotObject.IsInstanceValid(drawing.Bounds) && GodotObject.IsInstanceValid(drawing.Sprite)) {
-            if (GodotObject.IsInstanceValid(this) && Actors.ContainsKey(drawing.Actor)) ApplySpriteStyle(drawing.Actor, new() { Blend = drawing.Rest.Blend, Color = drawing.Rest.Color });
+            if (GodotObject.IsInstanceValid(this) && Actors.ContainsKey(drawing.Actor)) ApplySpriteStyle(drawing.Actor, new() { Blend = drawing.Restore.Blend, Color = drawing.Restore.Color });
             // MaterialOverride is restored last because ApplySpriteStyle may have replaced it.
             drawing.Bounds.Position = drawing.Position; drawing.Bounds.Visible = drawing.BoundsVisible; drawing.Sprite.Visible = drawing.SpriteVisible; drawing.Sprite.MaterialOverride = drawing.Material; } } }
     }

@@ -1,5 +1,4 @@
 using Godot;
-using CalnoDex.Core;
 
 namespace CalnoDex.World;
 
@@ -71,8 +70,8 @@ public partial class FieldScene : Node3D, IFieldPresentation
 			if (replay) sprite.Frame = 0;
 			return Error.Ok;
 		}
-		var looping = sprite.SpriteFrames.GetAnimationLoopMode(
-			loaded.Row) != SpriteFrames.LoopMode.None;
+		var looping = sprite.SpriteFrames.GetAnimationLoop(
+			loaded.Row);
 		// A single-frame looping clip with no cues and no meet heights has nothing to advance.
 		// Only the vertical offset is reset.
 		if (loaded.Ticks.Length == 1 && looping
@@ -132,8 +131,8 @@ public partial class FieldScene : Node3D, IFieldPresentation
 				|| loaded.Ticks.Length == 0)
 				return Error.InvalidData;
 			length = loaded.Ticks[^1];
-			looping = sprite.SpriteFrames.GetAnimationLoopMode(
-				loaded.Row) != SpriteFrames.LoopMode.None;
+			looping = sprite.SpriteFrames.GetAnimationLoop(
+				loaded.Row);
 		}
 		// A looping clip wraps back into its loop section, which starts at First, rather than to
 		// tick 0. For example, with First 2, length 10 and position 13, the result is 2 + (11 % 8)

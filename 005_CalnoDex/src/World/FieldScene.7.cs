@@ -1,4 +1,3 @@
-using CalnoDex.Content;
 using CalnoDex.Display;
 using CalnoDex.Flow;
 using Godot;
@@ -177,10 +176,10 @@ public partial class FieldScene : Node3D, IFieldPresentation
     public ActorActivity Activity(string actor) =>
         (ActorJobs.ContainsKey(actor) ? ActorActivity.Walking : 0)
         | (ActorHeadingJobs.ContainsKey(actor) ? ActorActivity.Turning : 0)
-        | (IsRigAnimating(actor) ? ActorActivity.Posing : 0)
-        | (_walks.TryGetValue(actor, out var walk) ? walk.Phase < 3 ? ActorActivity.Walk : ActorActivity.RotateToHeading : 0)
-        | (_routes.ContainsKey(actor) ? ActorActivity.Route : 0)
-        | (_shapes.TryGetValue(actor, out var shape) ? (shape.ScaleTick < shape.ScaleTicks ? ActorActivity.Scale : 0) | (shape.AnglesTick < shape.AnglesTicks ? ActorActivity.Angles : 0) : 0);
+        | (IsRigAnimating(actor) ? ActorActivity.Animating : 0)
+        | (_walks.TryGetValue(actor, out var walk) ? walk.Phase < 3 ? ActorActivity.Travelling : ActorActivity.Arriving : 0)
+        | (_routes.ContainsKey(actor) ? ActorActivity.Routing : 0)
+        | (_shapes.TryGetValue(actor, out var shape) ? (shape.ScaleTick < shape.ScaleTicks ? ActorActivity.Scaling : 0) | (shape.AnglesTick < shape.AnglesTicks ? ActorActivity.Shaping : 0) : 0);
 
     /// <summary>Whole 30 Hz ticks for a number of 30 Hz frames, rounding up — the PSX's unit of time.</summary>
     private static int FrameTicks(float frames, float ticksPerFrame) => (int)System.Math.Round(System.Math.Ceiling(frames - 1e-4) * ticksPerFrame);

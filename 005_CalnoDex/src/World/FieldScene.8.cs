@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using CalnoDex.Field;
 using CalnoDex.Flow;
 
 namespace CalnoDex.World
@@ -24,7 +25,7 @@ namespace CalnoDex.World
             {
                 // ── actors ──
                 case ActorPlace place:
-                    return SetActorPosition(place.Actor, FieldSceneCoords.ToGodot(place.Position));
+                    return SetActorPosition(place.Actor, ToGodot(place.Position));
                 case ActorFace face:
                     if (!Actors.ContainsKey(face.Actor)) return Error.DoesNotExist;
                     // A snap abandons any turn or settle still retreating toward
@@ -47,7 +48,7 @@ namespace CalnoDex.World
                     if (!Actors.ContainsKey(glide.Actor)) return Error.DoesNotExist;
                     // A glide replaces any walk still in flight.
                     _walks.Remove(glide.Actor);
-                    return Glide(glide.Actor, ActorDestination(glide.Actor, glide.Destination, glide.Relative),
+                    return Glide(glide.Actor, ActorRelative(glide.Actor, glide.Destination, glide.Relative),
                         glide.FramesPerUnit, ticksPerFrame);
                 case ActorWalkTo walk:
                 {
@@ -55,7 +56,7 @@ namespace CalnoDex.World
                     if (!Actors.TryGetValue(name, out Node3D actor)) return Error.DoesNotExist;
                     var job = new ActorWalk
                     {
-                        Destination = ActorDestination(name, walk.Destination, walk.Relative),
+                        Destination = ActorRelative(name, walk.Destination, walk.Relative),
                         Heading = walk.Heading,
                         FramesPerUnit = walk.FramesPerUnit,
                         FramesPerTurn = walk.FramesPerTurn,
@@ -133,7 +134,7 @@ namespace CalnoDex.World
                     // 2 per tick.
                     var job = new ActorRoute { Pace = routeCommand.Speed / ticksPerFrame };
                     foreach (System.Numerics.Vector3 point in routeCommand.Points)
-                        job.Points.Add(FieldSceneCoords.ToGodot(point));
+                        job.Points.Add(ToGodot(point));
                     _walks.Remove(routeCommand.Actor);
                     StopActor(routeCommand.Actor);
                     // An empty point list cancels the route. Any walk is dropped and the actor
@@ -150,7 +151,7 @@ namespace CalnoDex.World
                     {
                         shape.AnglesFrom = shape.Angles;
                         // A relative reshape adds to the current angles.
-                        shape.AnglesTo = FieldSceneCoords.ToGodot(angles) +
+                        shape.AnglesTo = ToGodot(angles) +
                             (reshape.Relative ? shape.Angles : Vector3.Zero);
                         Vector3 span = shape.AnglesTo - shape.AnglesFrom;
                         Vector3 spans = span.Abs();
@@ -166,7 +167,7 @@ namespace CalnoDex.World
                     if (reshape.Scale is System.Numerics.Vector3 scale)
                     {
                         shape.ScaleFrom = shape.Scale;
-                        shape.ScaleTo = FieldSceneCoords.ToGodot(scale);
+                        shape.ScaleTo = ToGodot(scale);
                         shape.ScaleTick = 0;
                         // Scale 0.5 over 10 frames at 2 ticks per frame eases for 10 ticks. Zero
                         // ticks snaps it.
@@ -189,7 +190,7 @@ namespace CalnoDex.World
                 case ActorRimCommand rim:
                     if (!Actors.ContainsKey(rim.Actor)) return Error.DoesNotExist;
                     // The tint's W becomes the colour's alpha. With no tint, null is passed on.
-                    return SetActorRim(rim.Actor, FieldSceneCoords.ToGodot(rim.Offset), rim.Push,
+                    return SetActorRim(rim.Actor, ToGodot(rim.Offset), rim.Push,
                         rim.Tint is System.Numerics.Vector4 colour ? new Color(colour.X, colour.Y, colour.Z, colour.W) : (Color?)null);
                 case ActorWait wait:
                     // An actor this host does not stage has nothing to settle:
@@ -201,7 +202,7 @@ namespace CalnoDex.World
                     return Error.Ok;
                 // ── camera ──
                 case CameraStage stage:
-                    return SetCameraPoint(stage.Part, true, FieldSceneCoords.ToGodot(stage.Position));
+                    return SetCameraPoint(stage.Part, true, ToGodot(stage.Position));
                 case CameraSnap snap:
                     // Script camera moves switch the camera to script mode first.
                     SetCameraScriptMode(true);
@@ -218,7 +219,7 @@ namespace CalnoDex.World
                             guide.EndHeight, "", null, default),
                         CameraPathKind.Focus => new CameraPath(CameraPathKind.Focus,
                             default, default, default, default, 0, 0f, 1, 0f,
-                            guide.Actor, cameraAnchor, FieldSceneCoords.ToGodot(guide.Offset)),
+                            guide.Actor, cameraAnchor, ToGodot(guide.Offset)),
                         _ => new CameraPath(guide.Path, default, default, default, default, 0, 0f, 1, 0f, "", null, default),
                     };
                     // An actor-anchored move whose actor is not staged does nothing.
@@ -252,7 +253,7 @@ namespace CalnoDex.World
                         ScriptCurve(projection.Ease));
                 case CameraShake shake:
                     return ShakeCameraWave(shake.Cycles, shake.Amplitude,
-                        FieldSceneCoords.ToGodot(shake.EyeAxes), FieldSceneCoords.ToGodot(shake.TargetAxes),
+                        ToGodot(shake.EyeAxes), ToGodot(shake.TargetAxes),
                         shake.Envelope, FrameTicks(shake.Frames, ticksPerFrame));
                 case CameraAnchorTo anchor:
                     // A name that is not staged is never passed on as the anchor.
@@ -292,7 +293,7 @@ namespace CalnoDex.World
                     var ease = ScriptCurve(echoCommand.Ease);
                     int frames = FrameTicks(echoCommand.Frames, ticksPerFrame);
                     var scale = echoCommand.Scale is System.Numerics.Vector2 scaleVector ? new Godot.Vector2(scaleVector.X, scaleVector.Y) : (Godot.Vector2?)null;
-                    var tint = echoCommand.Tint is System.Numerics.Vector3 tintVector ? FieldSceneCoords.ToGodot(tintVector) : (Godot.Vector3?)null;
+                    var tint = echoCommand.Tint is System.Numerics.Vector3 tintVector ? ToGodot(tintVector) : (Godot.Vector3?)null;
                     var offset = echoCommand.Offset is System.Numerics.Vector2 offsetVector ? new Godot.Vector2(offsetVector.X, offsetVector.Y) : (Godot.Vector2?)null;
                     // Reset clears first, so anything set later in this same command survives.
                     if (echoCommand.Reset) echo.Clear();

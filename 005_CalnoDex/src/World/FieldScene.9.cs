@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.Json;
 using Godot;
 using Godot.Collections;
-using CalnoDex.Assets;
 using CalnoDex.Display;
 using CalnoDex.Field;
 using CalnoDex.Flow;

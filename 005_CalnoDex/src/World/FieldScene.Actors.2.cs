@@ -6,13 +6,6 @@ using System.Text.Json;
 using CalnoDex;
 using CalnoDex.Display;
 using CalnoDex.Flow;
-using CalnoDex.Game;
-using CalnoDex.Game.Characters;
-using CalnoDex.Game.Characters.Animation;
-using CalnoDex.Game.Rendering;
-using CalnoDex.Modules;
-using CalnoDex.Platform;
-using CalnoDex.Text;
 namespace CalnoDex.World;
 #pragma warning disable CA1001
 
@@ -119,7 +112,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
 			ActorHeadings[actorId] = Mathf.Atan2(heading.X, heading.Z);
 		}
 		_presentationDirty = true;
-		UpdateCharacterDirection(actorId, turn: !options.KeepFacing);
+		UpdateCharacterDirection(actorId, walking: !options.KeepFacing);
 		return Error.Ok;
 	}
 
@@ -206,7 +199,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
 		if (result == Error.Ok)
 		{
 			ActorHeadings[actorId] = radians;
-			UpdateCharacterDirection(actorId, turn: true);
+			UpdateCharacterDirection(actorId, walking: true);
 		}
 		return result;
 	}
@@ -255,7 +248,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
 		if (ending == ActorTravelEnd.Arrived && travel.ArrivalFacing is { } facing)
 			SetActorFacing(travel.Actor, facing);
 		if (Actors.ContainsKey(travel.Actor))
-			UpdateCharacterDirection(travel.Actor, turn: false);
+			UpdateCharacterDirection(travel.Actor, walking: false);
 		if (ending == ActorTravelEnd.Arrived && travel.HideOnArrival && Actors.TryGetValue(travel.Actor, out Node3D body))
 			body.Visible = false;
 		if (notify && wait is { } completed && callback is not null)

@@ -56,7 +56,7 @@ public partial class FieldScene
             {
                 // The billboard basis follows the model so the screen-space display turns with it,
                 // and the billboard keeps its own origin.
-                display.BillboardTransform = new Transform3D(model.Basis, display.BillboardTransform.Origin);
+                display.Base = new Transform3D(model.Basis, display.Base.Origin);
                 // The updated entry is stored back into the dictionary.
                 ModelScreenScales[actorId] = display;
             }
@@ -76,8 +76,8 @@ public partial class FieldScene
         _presentation?.RestorePresentationPoses();
         foreach (var view in _modelViews)
         {
-            if (view.Actor != actorId || !view.Independent) continue;
-            var mappedRotation = actor.Basis * view.Rest.Inverse() * view.Model.Basis;
+            if (view.Actor != actorId || !view.Primary) continue;
+            var mappedRotation = actor.Basis * view.Basis.Inverse() * view.Node.Basis;
             // Scale in the combined basis would distort the extracted angles, so it is removed
             // first.
             mappedRotation = mappedRotation.Orthonormalized();
@@ -95,8 +95,8 @@ public partial class FieldScene
         _presentation?.RestorePresentationPoses();
         foreach (var view in _modelViews)
         {
-            if (view.Actor != actorId || !view.Independent) continue;
-            transform = view.Model.GlobalTransform;
+            if (view.Actor != actorId || !view.Primary) continue;
+            transform = view.Node.GlobalTransform;
             return true;
         }
         transform = actor.GlobalTransform;
@@ -208,9 +208,9 @@ public partial class FieldScene
         float? depth = null, float? height = null, float? radius = null)
     {
         if (!Actors.ContainsKey(actorId)) return Error.DoesNotExist;
-        // The shape must lie between Box and Cylinder in enum order. Negative infinity is caught
+        // The shape must lie between Capsule and Box in enum order. Negative infinity is caught
         // by the < 0 test.
-        if (shape is not null && (shape < ActorBoundsShape.Box || shape > ActorBoundsShape.Cylinder) ||
+        if (shape is not null && (shape < ActorBoundsShape.Capsule || shape > ActorBoundsShape.Box) ||
             width is < 0 or float.PositiveInfinity or float.NaN ||
             depth is < 0 or float.PositiveInfinity or float.NaN ||
             height is < 0 or float.PositiveInfinity or float.NaN ||
@@ -522,9 +522,9 @@ public partial class FieldScene
         // The stored index lets a wait be cancelled without searching.
         _animationWaitAddresses.Add(receipt, (actorId, waits.Count));
         waits.Add(wait);
-        // A looping animation never ends on its own, so registering a wait completes every pending
-        // wait for the actor at once.
-        if (AnimationStates.GetValueOrDefault(actorId).Looping)
+        // A finished animation holds its last pose and will not end again, so registering a wait
+        // on it completes every pending wait for the actor at once.
+        if (AnimationStates.GetValueOrDefault(actorId).Finished)
         {
             FinishActorAnimation(actorId, ActorAnimationEnd.Finished);
             NotifyAnimationCompletions();
@@ -564,7 +564,7 @@ public partial class FieldScene
         // After a normal finish the forced animation is released, unless the character holds
         // completion for that animation. Other endings leave it forced.
         if (ending == ActorAnimationEnd.Finished && AnimationStates.TryGetValue(actorId, out var animation) &&
-            !CharacterDefinitions[actorId].HoldCompletion.GetValueOrDefault(animation.Animation))
+            !CharacterDefinitions[actorId].HoldCompletion.GetValueOrDefault(animation.Clip))
         {
             ActorForcedAnimations.Remove(actorId);
             UpdateCharacterDirection(actorId, false);

@@ -213,7 +213,9 @@ public partial class FieldScene : Node3D, IFieldPresentation
         dialogue.Label.AutowrapMode = style.Wrap
             ? TextServer.AutowrapMode.WordSmart
             : TextServer.AutowrapMode.Off;
-        dialogue.Label.AutowrapTrimFlags = TextServer.LineBreakFlag.None;
+        // Spaces at the wrapped line edges are kept. Godot 4.4's Label has no such property and
+        // ignores the set; later versions take it.
+        dialogue.Label.Set("autowrap_trim_flags", (long)TextServer.LineBreakFlag.None);
         dialogue.Label.ClipText = style.Wrap;
         dialogue.Label.HorizontalAlignment = style.Alignment;
         if (!ReferenceEquals(dialogue.Font, font)) {

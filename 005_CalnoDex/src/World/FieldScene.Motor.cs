@@ -496,7 +496,7 @@ public partial class FieldScene: IFieldPresentation
 		{
 			return Error.InvalidParameter;
 		}
-		else if (!Actors.TryGetValue(actorId, out var actor))
+		if (!Actors.TryGetValue(actorId, out var actor))
 		{
 			return Error.DoesNotExist;
 		}
@@ -739,7 +739,7 @@ public partial class FieldScene: IFieldPresentation
 			material.DepthDrawMode = translucent
 				? BaseMaterial3D.DepthDrawModeEnum.Always
 				: original?.DepthDrawMode
-					?? BaseMaterial3D.DepthDrawModeEnum.Opaque;
+					?? BaseMaterial3D.DepthDrawModeEnum.OpaqueOnly;
 		}
 		return Error.Ok;
 	}

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using CalnoDex.Core;
 using Godot;
 using CalnoDex.Flow;
 
@@ -44,12 +43,12 @@ public partial class FieldScene : Node3D, IFieldPresentation
     /// <summary>
     /// Completions leave in the order they were queued, first in, first out.
     /// </summary>
-    private readonly Queue<(PresentationReceipt Receipt, ActorConditionCompletion Completion, ActorConditionResult Result)> _actorConditionCompletions = new();
+    private readonly Queue<(PresentationReceipt Receipt, ActorConditionCompletion Completed, ActorConditionResult Result)> _actorConditionCompletions = new();
     private readonly Dictionary<StandardMaterial3D, Color> _litMaterials = new();
     private readonly Dictionary<string, List<(MeshInstance3D Instance, int Surface, StandardMaterial3D Material, Color Colour, BaseMaterial3D.TransparencyEnum Transparency, ShaderMaterial Shader)>> _actorColours = new();
     private readonly HashSet<MeshInstance3D> _affineViews = new();
     private readonly Dictionary<string, List<AnimationWait>> _animationWaits = new();
-    private readonly Dictionary<PresentationReceipt, (string Name, int Index)> _animationWaitAddresses = new();
+    private readonly Dictionary<PresentationReceipt, (string Actor, int Index)> _animationWaitAddresses = new();
     /// <summary>
     /// PriorityQueue hands out the smallest long priority first. Entries with equal priority come
     /// out in no guaranteed order, so only the priority itself can order completions.
@@ -95,7 +94,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     private readonly Dictionary<string, ActorWalk> _walks = new();
     private readonly Dictionary<string, ActorRoute> _routes = new();
     private readonly Dictionary<string, ActorShape> _shapes = new();
-    private readonly List<(PresentationReceipt Receipt, string Name, ActorActivity Activity, Action<PresentationReceipt> Action)> _activityWaits = new();
+    private readonly List<(PresentationReceipt Receipt, string Actor, ActorActivity Mask, Action<PresentationReceipt> Action)> _activityWaits = new();
     /// <summary>
     /// The key includes the float range, so a clip is reused only when From and To match exactly. A
     /// value that differs even in the last bit builds a new clip.
@@ -106,7 +105,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     // The camera's curve per channel.
     public readonly CameraEase[] CameraCurves = new CameraEase[4];
 
-    private readonly List<(PresentationReceipt Receipt, int Tick, Action<PresentationReceipt> Action)> _cameraStillWaits = new();
+    private readonly List<(PresentationReceipt Receipt, int Still, Action<PresentationReceipt> Action)> _cameraStillWaits = new();
     private readonly List<(PresentationReceipt Receipt, Action<PresentationReceipt> Action)> _fadeWaits = new();
     private readonly List<(PresentationReceipt Receipt, Action<PresentationReceipt> Action)> _pictureWaits = new();
     private readonly Dictionary<string, ActorDeformationState> _actorDeformations = new();
@@ -119,7 +118,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     private readonly Dictionary<string, DialogueChoice> _dialogueChoiceStates = new();
     private readonly Dictionary<string, DialogueShapeView> _dialogueShapes = new();
     private readonly Dictionary<string, List<DialogueWait>> _dialogueWaits = new();
-    private readonly Dictionary<PresentationReceipt, (string Name, int CommandIndex)> _dialogueWaitAddresses = new();
+    private readonly Dictionary<PresentationReceipt, (string Actor, int Index)> _dialogueWaitAddresses = new();
     /// <summary>
     /// Same ordering as the animation completions: the lowest priority comes out first, and equal
     /// priorities have no guaranteed order.
@@ -140,7 +139,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     private int _distortionWaitHead = -1;
     private int _distortionWaitTail = -1;
     private readonly Dictionary<PresentationReceipt, int> _distortionWaitAddresses = new();
-    private readonly Queue<(PresentationReceipt Receipt, ScreenDistortionCompletion Completion)> _distortionCompletions = new();
+    private readonly Queue<(PresentationReceipt Receipt, ScreenDistortionCompletion Completed)> _distortionCompletions = new();
 
     /// <summary>
     /// Five bands, each starting at the zero vector.
@@ -150,11 +149,11 @@ public partial class FieldScene : Node3D, IFieldPresentation
     private float _additiveHighlightGain = 1f;
     private readonly Dictionary<string, OmniLight3D> _pointLights = new();
     private readonly Dictionary<string, DistanceLightColor> _distanceLightColors = new();
-    private readonly List<(string Name, Node3D View, Basis Basis, bool Snap)> _modelViews = new();
+    private readonly List<(string Actor, Node3D Node, Basis Basis, bool Primary)> _modelViews = new();
     private readonly HashSet<string> _presentationSnaps = new();
     private readonly Dictionary<string, (MeshInstance3D, ImmediateMesh)> _lineSets = new();
     private readonly List<ModelFragments> _modelFragments = new();
-    private readonly Dictionary<int, (ArrayMesh Mesh, string Name)> _roundedModels = new();
+    private readonly Dictionary<int, (ArrayMesh Mesh, string Key)> _roundedModels = new();
     private readonly List<Task> _roundingWork = new();
     /// <summary>
     /// ConditionalWeakTable does not keep a mesh alive. Once a mesh is collected, its source array
@@ -254,7 +253,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     public readonly Dictionary<string, SpriteTint> SpriteTints = new();
     public readonly Dictionary<string, SpritePresentationState> SpriteStates = new();
     public readonly Dictionary<string, RigInstance> Rigs = new();
-    private readonly Dictionary<(string Kind, string Name), RigInstance> _rigBanks = new();
+    private readonly Dictionary<(string Actor, string Bank), RigInstance> _rigBanks = new();
     public readonly Dictionary<string, RigSequence> RigSequences = new();
     public string PlayerId = "";
 
@@ -301,7 +300,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     private readonly Dictionary<string, (Vector3[] Positions, Quaternion[] Rotations, float[] Times, double Time, int Index, bool Loop)> TransformTracks = new();
     private readonly Dictionary<string, ActorTransformPlayback> ActorTransformTracks = new();
     private readonly Dictionary<string, ActorTransformPlayback> _actorTransformStates = new();
-    private readonly Dictionary<string, (double, Vector2, double, double, double, double, Transform3D, Node3D)> ModelScreenScales = new();
+    private readonly Dictionary<string, (double Share, Vector2 Floor, double DistanceDivision, double DivisionShare, double FloorLine, double FloorDivision, Transform3D Base, Node3D View)> ModelScreenScales = new();
     public readonly Dictionary<string, float> ActorInteractionAngles = new();
     private readonly HashSet<string> _stoppedVisualActors = new();
     public readonly HashSet<string> ActorCollisionSurfaces = new();
@@ -339,8 +338,8 @@ public partial class FieldScene : Node3D, IFieldPresentation
 
     // One animation schedule serves both surfaces: the character's
     // key-framed sprite and the player's walkmesh model.
-    public readonly Dictionary<string, (string Name, double Time, bool Movement)> AnimationStates = new();     // actor -> (clip, seconds, movement state)
-    private readonly Dictionary<string, Dictionary<string, (int[] Frames, float[] Times, AnimationCue[] Cues, int Pass, StringName Next, bool Play, int Total)>> CharacterClips = new();
+    public readonly Dictionary<string, (string Clip, double Elapsed, bool Finished)> AnimationStates = new();     // actor -> (clip, ticks played, finished)
+    private readonly Dictionary<string, Dictionary<string, (int[] Ticks, float[] Meet, AnimationCue[] Cues, int Views, StringName Row, bool Single, int First)>> CharacterClips = new();
     private readonly Dictionary<string, double> CharacterRates = new();
     private readonly Dictionary<string, float> CharacterDrawingScales = new();
     private readonly Dictionary<string, AnimatedSprite3D> CharacterSprites = new();
@@ -402,14 +401,17 @@ public partial class FieldScene : Node3D, IFieldPresentation
 
     // Per armed wait: the receipt and the actor's travel state.
     private readonly Dictionary<PresentationReceipt, ActorTravelState> _travelWaits = new();
-    private readonly Dictionary<string, (MeshInstance3D, ImmediateMesh)> _triangleSets = new();
+    private readonly Dictionary<string, (MeshInstance3D Node, ImmediateMesh Mesh)> _triangleSets = new();
     private readonly Dictionary<(Texture2D, FieldBlend), ShaderMaterial> _triangleMaterials = new();
     private readonly Dictionary<string, VertexLight> _setLights = new();
-    private readonly List<(ArrayMesh Mesh, int Surface, StandardMaterial3D Base, string Blob)> _lightNormalSurfaces = new();
+    private readonly List<(ArrayMesh Mesh, int Surface, StandardMaterial3D Material, string Actor)> _lightNormalSurfaces = new();
     private readonly Dictionary<StandardMaterial3D, VertexLitMaterial> _vertexLitMaterials = new();
+    /// <summary>
+    /// Diffuse, specular and reflection entries exist only for surfaces that carry light_normals.
+    /// </summary>
     private readonly Dictionary<StandardMaterial3D, Vector3> _lightDiffuse = new();
     private readonly Dictionary<StandardMaterial3D, Vector3> _lightSpecular = new();
     private readonly Dictionary<StandardMaterial3D, float> _lightSpecularPower = new();
     private readonly HashSet<StandardMaterial3D> _lightSpecularOwn = new();
-    private readonly Dictionary<StandardMaterial3D, (Vector4 Info, float CosW)> _lightReflection = new();
+    private readonly Dictionary<StandardMaterial3D, (Vector4 Window, float Strength)> _lightReflection = new();
 }

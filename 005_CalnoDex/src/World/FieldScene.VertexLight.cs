@@ -71,7 +71,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
 		if (!_vertexLitMaterials.TryGetValue(material, out VertexLitMaterial entry))
 		{
 			entry = new VertexLitMaterial {
-				Material = new ShaderMaterial { Shader = VertexLightShader(material, lightmap: false, forceLights: true, distinguishBack: true), RenderPriority = material.RenderPriority },
+				Material = new ShaderMaterial { Shader = VertexLightShader(material, false, true, true), RenderPriority = material.RenderPriority },
 				Source = material };
 			_vertexLitMaterials.Add(material, entry);
 		}
@@ -92,7 +92,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
 		// Caps the limit so an infinite value reaches the shader as a finite number.
 		lit.SetShaderParameter(VertexLightShadeLimit, Math.Min(light.ShadeLimit, 1.0e30f));
 		// Skinning is detected from the surface's bone format bit.
-		lit.SetShaderParameter(VertexLightSkinned, ((long)mesh.SurfaceGetFormat(surface) & (long)Mesh.ArrayFormat.Bones) != 0);
+		lit.SetShaderParameter(VertexLightSkinned, ((long)mesh.SurfaceGetFormat(surface) & (long)Mesh.ArrayFormat.FormatBones) != 0);
 		lit.SetShaderParameter(VertexLightDiffuse, _lightDiffuse.GetValueOrDefault(material, Vector3.One));
 		lit.SetShaderParameter(VertexLightSpecular, _lightSpecular.GetValueOrDefault(material, Vector3.Zero));
 		lit.SetShaderParameter(VertexLightSpecularPower, _lightSpecularPower.GetValueOrDefault(material, 2f));

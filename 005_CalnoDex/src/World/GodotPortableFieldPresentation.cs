@@ -1162,8 +1162,8 @@ public sealed class GodotPortableFieldPresentation : IPortableFieldPresentation 
 
     public void SetModelOrder(string actorId, bool depthOrder) {
         if (_inner is FieldScene field) {
-            // True orders by world depth; false gives the stable screen order.
-            field.SetModelOrder(actorId, depthOrder ? ModelOrder.World : ModelOrder.StableScreen);
+            // True orders by world depth; false gives the ordering table's average-depth screen order.
+            field.SetModelOrder(actorId, depthOrder ? ModelOrder.Depth : ModelOrder.Average);
         }
     }
 
@@ -1705,7 +1705,7 @@ public sealed class GodotPortableFieldPresentation : IPortableFieldPresentation 
 
     public bool SetModelOrder(string actorId, PortableModelOrder order,
             Vector2? layer = null) =>
-        _field?.SetModelOrder(actorId, order,
+        _field?.SetModelOrder(actorId, (ModelOrder)order,
             layer is { } value ? new Godot.Vector2(value.X, value.Y) : null) == Error.Ok;
 
     public bool SetModelScreenBound(string actorId, PortableModelScreenBound? bound) =>
@@ -1838,8 +1838,8 @@ public sealed class GodotPortableFieldPresentation : IPortableFieldPresentation 
             return false;
         }
         var godotBlend = blend switch {
-            PortableScreenBlend.Additive => BlendModeEnum.Add,
-            PortableScreenBlend.Subtractive => BlendModeEnum.Sub,
+            PortableScreenBlend.Add => BlendModeEnum.Add,
+            PortableScreenBlend.Subtract => BlendModeEnum.Sub,
             _ => BlendModeEnum.Mix,
         };
         return _field.SetScreenColorEffect(ToGodot(color), ticks, godotBlend, actorClock, gain, releaseWhenZero) == Error.Ok;
@@ -2045,8 +2045,8 @@ public sealed class GodotPortableFieldPresentation : IPortableFieldPresentation 
             // A null or unregistered texture id draws the triangle untextured.
             Texture2D texture = t.TextureId is not null && _effectTextures.TryGetValue(t.TextureId, out Texture2D found) ? found : null;
             FieldBlend blend = t.Blend switch {
-                PortableFieldBlend.Additive => FieldBlend.Add,
-                PortableFieldBlend.Subtractive => FieldBlend.Subtract,
+                PortableFieldBlend.Add => FieldBlend.Add,
+                PortableFieldBlend.Subtract => FieldBlend.Subtract,
                 _ => FieldBlend.Mix,
             };
             converted[index] = new FieldTriangle(
@@ -2565,7 +2565,7 @@ public sealed class GodotPortableFieldPresentation : IPortableFieldPresentation 
         return true;
     }
 
-    public void LoadScreenPictures(IReadOnlyList<(RasterImage Image, Rgba32? KeyColour)> layers) {
+    public void LoadScreenPictures(IReadOnlyList<(RasterImage Image, Rgba32? Key)> layers) {
         if (_inner is not FieldScene field) {
             return;
         }
@@ -2575,7 +2575,7 @@ public sealed class GodotPortableFieldPresentation : IPortableFieldPresentation 
             using var img = Image.CreateFromData(image.Width, image.Height, false, Image.Format.Rgba8, image.Pixels);
             var texture = ImageTexture.CreateFromImage(img);
             // A null key colour means the picture has no key; channels are divided by 255.
-            Godot.Color? key = layers[i].KeyColour is { } k
+            Godot.Color? key = layers[i].Key is { } k
                 ? new Godot.Color(k.Red / 255f, k.Green / 255f, k.Blue / 255f, k.Alpha / 255f)
                 : null;
             converted[i] = (texture, key);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Godot;
-using CalnoDex.Tools;
 
 namespace CalnoDex.World;
 
@@ -486,9 +485,9 @@ public partial class ModelInstance : MeshInstance3D {
         Mirrored = mirrored; DrawingScale = scale; Angles = angles;
         ScaleBeforeRotation = style.ScaleBeforeRotation ?? ScaleBeforeRotation;
         var basis = Basis.FromEuler(angles, EulerOrder.Xyz);
-        // ScaledLocal scales along the model's own axes before rotating. Scaled applies the scale
-        // after rotation.
-        Basis = ScaleBeforeRotation ? basis.ScaledLocal(scale) : basis.Scaled(scale);
+        // Multiplying by the scale on the right scales along the model's own axes before rotating.
+        // Scaled applies the scale after rotation.
+        Basis = ScaleBeforeRotation ? basis * Basis.FromScale(scale) : basis.Scaled(scale);
         Tint = new SpriteColor(red, green, blue, alpha);
         // Materials are rewritten only when the style carries a colour or blend field. Angle-only
         // steps leave them alone.

@@ -3,7 +3,7 @@ namespace CalnoDex.World;
 using Godot;
 
 public enum RigWaitMode : byte { Clip, Blend }
-public enum RigNodeChannel : byte { Rotation, Position, Scale }
+public enum RigNodeChannel : byte { Position, Scale, Rotation }
 /// <summary>
 /// The values are explicit, so keep them fixed when adding curves.
 /// </summary>

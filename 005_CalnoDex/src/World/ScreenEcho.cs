@@ -92,13 +92,13 @@ void fragment() {
     {
         if (Shaders.TryGetValue(blend, out Shader shader))
             return shader;
-        // Screen maps to the same blend_add as Add; only the weight sent by Blend tells them
-        // apart: 0.25 for Add, 1 for Screen.
+        // QuarterAdd maps to the same blend_add as Add; only the weight sent by Blend tells them
+        // apart: 0.25 for QuarterAdd, 1 for Add.
         Shaders[blend] = shader = new Shader
         {
             Code = Code.Replace("BLEND", blend switch
             {
-                ScreenEchoBlend.Add or ScreenEchoBlend.Screen => "blend_add",
+                ScreenEchoBlend.Add or ScreenEchoBlend.QuarterAdd => "blend_add",
                 ScreenEchoBlend.Subtract => "blend_sub",
                 _ => "blend_mix"
             })
@@ -216,10 +216,10 @@ void fragment() {
         _sentScale = _sentOffset = null;
         _sentTint = null;
         _sentTurn = _sentDepth = null;
-        // Add sums the echo onto the picture, so it is quartered: a white source at tint 1 adds
-        // 0.25. Mix draws at half coverage.
-        _material.SetShaderParameter("weight", blend == ScreenEchoBlend.Add ? 0.25f : 1);
-        _material.SetShaderParameter("coverage", blend == ScreenEchoBlend.Mix ? 0.5f : 1);
+        // QuarterAdd sums the echo onto the picture quartered: a white source at tint 1 adds
+        // 0.25. Half draws at half coverage.
+        _material.SetShaderParameter("weight", blend == ScreenEchoBlend.QuarterAdd ? 0.25f : 1);
+        _material.SetShaderParameter("coverage", blend == ScreenEchoBlend.Half ? 0.5f : 1);
     }
 
     /// <summary>Whether the echo reads the previous frame rather than the current screen.</summary>
@@ -253,14 +253,14 @@ void fragment() {
             _sentTrail = false;
         }
         _stopping = -1;
-        _blend = ScreenEchoBlend.Mix;
+        _blend = ScreenEchoBlend.Half;
         // With ticks 0, each channel jumps straight to rest.
         _scale.Set(Vector3.One, default, 0);
         _tint.Set(Vector3.One, default, 0);
         _offset.Set(Vector3.Zero, default, 0);
         _turn.Set(Vector3.Zero, default, 0);
         _depth = 0;
-        // Blend resets weight and coverage for Mix and forces the next Step to resend every
+        // Blend resets weight and coverage for Half and forces the next Step to resend every
         // parameter.
         Blend(_blend);
     }

@@ -56,9 +56,9 @@ namespace CalnoDex.World {
                     foreach (string key in new[] { "offset", "ticks", "confirmed_ticks", "timeout_choice", "value" })
                         if (token.TryGetValue(key, out Godot.Variant value) && (value.VariantType is not (Godot.Variant.Type.Int or Godot.Variant.Type.Float) || !double.IsFinite(value.AsDouble()) || value.AsDouble() != Math.Truncate(value.AsDouble()) || value.AsDouble() < int.MinValue || value.AsDouble() > int.MaxValue)) return Godot.Error.InvalidData;
                     var kind = DialogueToken.ParseKind(token.GetValueOrDefault("type", "").AsString());
-                    // Speed and Input tokens read their amount from "value". Every other kind
+                    // Rate and CharacterDelay tokens read their amount from "value". Every other kind
                     // reads "ticks".
-                    bool usesValue = kind is DialogueTokenKind.Speed or DialogueTokenKind.Input;
+                    bool usesValue = kind is DialogueTokenKind.Rate or DialogueTokenKind.CharacterDelay;
                     tokens[tokenIndex++] = new DialogueToken(
                         kind,
                         token["offset"].AsInt32(),
@@ -94,7 +94,7 @@ namespace CalnoDex.World {
             var tokens = _content.Tokens;
             var boundaries = new List<int> { 0 };
             foreach (DialogueToken token in tokens)
-                if (token.Kind == DialogueTokenKind.Pause) boundaries.Add(token.Offset);
+                if (token.Kind == DialogueTokenKind.Page) boundaries.Add(token.Offset);
             // The last boundary is offsets.Length - 1, so offsets has one more entry than the text
             // has scalars and ends at the text's end.
             boundaries.Add(offsets.Length - 1);
@@ -106,10 +106,10 @@ namespace CalnoDex.World {
             int rows = Math.Max(1, (int)Math.Floor(size.Y / lineHeight));
             for (var segment = 0; segment < boundaries.Count - 1; segment++) {
                 int start = boundaries[segment], stop = boundaries[segment + 1];
-                // A segment that ends in a blank line before a pause loses those two newlines. The
+                // A segment that ends in a blank line before a page break loses those two newlines. The
                 // final segment is never trimmed.
                 if (segment < boundaries.Count - 2 && Text[offsets[start]..offsets[stop]].EndsWith("\n\n", StringComparison.Ordinal)) stop -= 2;
-                // An empty segment still yields one page, so each pause keeps its own page.
+                // An empty segment still yields one page, so each page break keeps its own page.
                 if (stop <= start) {
                     pages.Add(new DialoguePage { Text = "" });
                     origins.Add((start, start, segment, true));
@@ -167,22 +167,22 @@ namespace CalnoDex.World {
                 (int start, int end, int segment, bool owns) = origins[index];
                 var controls = new List<DialogueToken>();
                 var scalar = 0;
-                // A token's segment is the number of Pause tokens listed before it, not its
+                // A token's segment is the number of Page tokens listed before it, not its
                 // offset.
                 foreach (DialogueToken token in tokens) {
-                    if (token.Kind == DialogueTokenKind.Pause) {
+                    if (token.Kind == DialogueTokenKind.Page) {
                         scalar++;
                         continue;
                     }
                     if (scalar != segment || token.Offset < start || (!owns && token.Offset == start) || token.Offset > end) continue;
-                    // Confirm tokens become the page's confirm window rather than controls. A
+                    // ConfirmWindow tokens become the page's confirm window rather than controls. A
                     // later one on the same page replaces an earlier one.
-                    if (token.Kind == DialogueTokenKind.Confirm)
+                    if (token.Kind == DialogueTokenKind.ConfirmWindow)
                         page.ConfirmWindow = new DialogueConfirmWindow(token.Ticks, token.ConfirmedTicks, token.TimeoutChoice);
                     else controls.Add(token with { Offset = Math.Min(page.ScalarCount, token.Offset - start) });
                 }
-                // A page with a confirm window drops its Input controls.
-                if (page.ConfirmWindow is not null) controls.RemoveAll(control => control.Kind == DialogueTokenKind.Input);
+                // A page with a confirm window drops its CharacterDelay controls.
+                if (page.ConfirmWindow is not null) controls.RemoveAll(control => control.Kind == DialogueTokenKind.CharacterDelay);
                 page.Controls = controls.ToArray();
             }
             DialoguePage[] result = pages.ToArray();

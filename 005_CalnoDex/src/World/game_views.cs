@@ -4,9 +4,6 @@ using UF = System.Runtime.CompilerServices.Unsafe;
 using Vector2 = Godot.Vector2;
 using Rect2 = Godot.Rect2;
 using Color = Godot.Color;
-using CalnoDex.Core;
-using MapCharacterRaw = CalnoDex.Core.MapCharacter;
-using static CalnoDex.Core.CoreApi;
 
 namespace CalnoDex.World;
 
@@ -74,7 +71,7 @@ public sealed class DialogueState
             // A confirm pause caps the jump at its own offset, so text past it stays hidden. Pause
             // tokens passed over in a jump are dropped without waiting.
             if (control.Kind == DialogueTokenKind.ConfirmPause) { count = control.Offset; AwaitingConfirm = true; break; }
-            if (control.Kind == DialogueTokenKind.Speed)
+            if (control.Kind == DialogueTokenKind.Rate)
             {
                 if (control.Ticks == 0) { Speed = SavedSpeed; SavedSpeed = 0; }
                 else { SavedSpeed = Speed; Speed = control.Ticks; }
@@ -83,7 +80,7 @@ public sealed class DialogueState
             {
                 SavedSpeed = Speed; Speed = 1; CharacterDelay = control.Ticks;
             }
-            else if (control.Kind == DialogueTokenKind.AutoCloseArm) AutoClose = control.Ticks;
+            else if (control.Kind == DialogueTokenKind.AutoClose) AutoClose = control.Ticks;
         }
         // A jump clears any pending countdown, so the next AdvanceReveal reveals at once.
         CharacterRemaining = 0;
@@ -110,8 +107,8 @@ public sealed class DialogueState
                         case DialogueTokenKind.Pause: Pause = token.Ticks; return;
                         case DialogueTokenKind.ConfirmPause: AwaitingConfirm = true; return;
                         case DialogueTokenKind.CharacterDelay: SavedSpeed = Speed; Speed = 1; CharacterDelay = CharacterRemaining = token.Ticks; return;
-                        case DialogueTokenKind.AutoCloseArm: AutoClose = token.Ticks; return;
-                        case DialogueTokenKind.Speed:
+                        case DialogueTokenKind.AutoClose: AutoClose = token.Ticks; return;
+                        case DialogueTokenKind.Rate:
                             if (token.Ticks == 0) { Speed = SavedSpeed; SavedSpeed = 0; }
                             else { SavedSpeed = Speed; Speed = token.Ticks; safety += token.Ticks; }
                             // Every speed token, raise or restore, spends one unit of the step's

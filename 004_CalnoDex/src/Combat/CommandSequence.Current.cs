@@ -1,0 +1,7 @@
+namespace CalnoDex.Combat;
+
+public sealed partial class CommandSequence<TAction> where TAction : struct
+{
+    /// <summary>The action at the playback cursor; the default before the first and after the last.</summary>
+    public TAction Current => (uint)_index < (uint)_actions.Count ? _actions[_index] : default;
+}
