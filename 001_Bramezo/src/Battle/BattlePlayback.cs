@@ -1102,6 +1102,162 @@ public sealed class BattlePlayback : IBattleEffectHost
     }
 
     /// <summary>
+    /// One battle frame of the drawing layer: the VM's passes (the camera catching up between
+    /// them), a requested cast, the ability party clearing, travel and the scripted cast, the
+    /// committed action list's current step, the turn-end close, and the bodies' positions.
+    /// With no clock one pass runs and the camera is left alone.
+    /// </summary>
+    public void Frame(BattleFrameClock? clock, Action? catchUpCamera)
+    {
+        Frames++;
+        _gearFrames++;
+        var state = _encounter.State;
+        int passes = clock?.Passes ?? 1;
+        for (int pass = 0; pass < passes; pass++)
+        {
+            UpdatePass(clock);
+            // A step that holds the frame resumes on the next call, before anything else moves.
+            if (Vm.FrameHeld)
+            {
+                return;
+            }
+            if (pass + 1 < passes)
+            {
+                catchUpCamera?.Invoke();
+            }
+        }
+        // A cast requested by a drawing (sub 2f, or a prepared pose) runs for that task.
+        if (Vm.CastRequest is { } caster)
+        {
+            Vm.CastRequest = null;
+            Vm.Actor = caster;
+            RunCast();
+        }
+        ObserveAbilityPartyExit();
+        AdvanceAbilityParty();
+        AdvanceTravel();
+        AdvanceEventCast();
+        // A back press before any input sends the actor home (SetButtons' preview reset): its
+        // body snaps there, outside any action list.
+        if (state.Controls.PreviewReset != _previewResetSeen)
+        {
+            _previewResetSeen = state.Controls.PreviewReset;
+            if (!state.Queue.Playback.AwaitingPlayback && (uint)state.Cycle.Slot < PartyCapacity
+                && Bodies[state.Cycle.Slot] != null)
+            {
+                _driverOwnerSlot = state.Cycle.Slot;
+                CancelPreviewDriver();
+            }
+        }
+        PlaySequence(state);
+        AdvanceTurnEnd();
+        Publish();
+        if (clock != null)
+        {
+            UpdateCamera();
+        }
+    }
+
+    /// <summary>
+    /// The committed action list's step: a new receipt begins its drawing (the first step opens
+    /// the action driver); a finished step is acknowledged, the last only after the list's close
+    /// has run and the driver's tasks have ended.
+    /// </summary>
+    private void PlaySequence(BattleState state)
+    {
+        var playback = state.Queue.Playback;
+        if (!playback.AwaitingPlayback)
+        {
+            return;
+        }
+        if (_receipt != playback.Requested)
+        {
+            _receipt = playback.Requested;
+            if (!_driverOpen)
+            {
+                OpenDriver(state);
+            }
+            _drawing = null;
+            _cycled = false;
+            _travel = null;
+            _gearAction = false;
+            _delay = 0;
+            Begin(state, playback.Current);
+            return;
+        }
+        if (StepBusy())
+        {
+            return;
+        }
+        if (playback.Index >= playback.Count - 1)
+        {
+            if (!_sequenceClosed)
+            {
+                if (!CloseSequence(playback.Current.Kind))
+                {
+                    return;
+                }
+                _sequenceClosed = true;
+            }
+            if (Vm.PendingTasks != 0)
+            {
+                return;
+            }
+            CloseDriver();
+        }
+        _encounter.CompletePlayback(_receipt);
+    }
+
+    /// <summary>Opens the action driver for the acting combatant: its task count and its attack bundle.</summary>
+    private void OpenDriver(BattleState state)
+    {
+        var actor = state.Queue.Actor ?? throw new InvalidOperationException("An action list plays with no acting combatant.");
+        _driverOpen = true;
+        _driverOwnerSlot = actor.Slot;
+        _bundleSlot = actor.Slot;
+        _sequenceClosed = false;
+        _sequenceEndsDriver = false;
+        _fullEndEntered = false;
+        _closeStep = 0;
+        Vm.OpenTaskCount();
+    }
+
+    /// <summary>Ends the action driver once its list has closed.</summary>
+    private void CloseDriver()
+    {
+        EndDriver();
+        Vm.CloseTaskCount();
+        _driverOpen = false;
+        _driverOwnerSlot = -1;
+        _sequenceClosed = false;
+        _sequenceEndsDriver = false;
+        _driverEnded = true;
+    }
+
+    /// <summary>Whether the current step's drawing still runs: a delay, a walk, a Gear action, a drawing's cycle, or the party clearing.</summary>
+    private bool StepBusy()
+    {
+        if (_delay > 0)
+        {
+            _delay--;
+            return true;
+        }
+        if (_travel != null && !_travel.Arrived)
+        {
+            return true;
+        }
+        if (_gearAction && Gears != null && !Gears.ActionEnded)
+        {
+            return true;
+        }
+        if (_drawing != null && !_cycled)
+        {
+            return true;
+        }
+        return AbilityPartyHeld;
+    }
+
+    /// <summary>
     /// Runs one VM frame.
     /// </summary>
     private void UpdatePass(BattleFrameClock? clock)

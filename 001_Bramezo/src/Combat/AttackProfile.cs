@@ -79,9 +79,9 @@ public sealed class AttackProfile
                 var command = operation switch
                 {
                     "physical" => new CombatCommand(CombatOperation.Physical, actor, target, record.GetProperty("power").GetInt32(), record.GetProperty("hit_modifier").GetInt32(), record.TryGetProperty("attack_flags", out var flags) ? flags.GetInt32() : 0, record.TryGetProperty("power_components", out var components) ? components.GetInt32() : 0, record.TryGetProperty("power_mode", out var mode) ? mode.GetInt32() : 0, record.TryGetProperty("defence_mode", out var defence) ? defence.GetInt32() : 0, record.TryGetProperty("element", out var element) ? element.GetInt32() : 0, actor.Slot < 3, false, 0, 0, 0, 0, record.TryGetProperty("resist_mask", out var resist) ? resist.GetInt32() : 0, 0),
-                    "gear_status" => new CombatCommand(CombatOperation.GearStatusRadius, actor, target, record.GetProperty("power").GetInt32(), 0, 0, 0, 0, 0, 0, false, false, 0, 0, record.GetProperty("accuracy").GetInt32(), record.GetProperty("group").GetInt32(), record.GetProperty("mask").GetInt32()),
+                    "gear_status" => new CombatCommand(CombatOperation.GearStatus, actor, target, record.GetProperty("power").GetInt32(), 0, 0, 0, 0, 0, 0, false, false, 0, 0, record.GetProperty("accuracy").GetInt32(), record.GetProperty("group").GetInt32(), record.GetProperty("mask").GetInt32()),
                     "status" => new CombatCommand(CombatOperation.Status, actor, target, record.GetProperty("power").GetInt32(), 0, record.TryGetProperty("attack_flags", out var flags) ? flags.GetInt32() : 0, 0, 0, 0, 0, false, false, 0, 0, record.GetProperty("accuracy").GetInt32(), record.GetProperty("group").GetInt32(), record.GetProperty("mask").GetInt32()),
-                    "status_clear" => new CombatCommand(CombatOperation.StatusClear, actor, target, 0, 0, 0, 0, 0, 0, 0, false, false, 0, 0, record.GetProperty("accuracy").GetByte(), 0, record.GetProperty("mask").GetByte()),
+                    "status_clear" => new CombatCommand(CombatOperation.ClearStatus, actor, target, 0, 0, 0, 0, 0, 0, 0, false, false, 0, 0, record.GetProperty("accuracy").GetByte(), 0, record.GetProperty("mask").GetByte()),
                     "healing" => new CombatCommand(CombatOperation.Healing, actor, target, record.GetProperty("power").GetInt32()),
                     "recovery" => new CombatCommand(CombatOperation.Recovery, actor, target, record.GetProperty("power").GetInt32(), 0, record.TryGetProperty("attack_flags", out var flags) ? flags.GetInt32() : 0),
                     "gear_fuel" => new CombatCommand(CombatOperation.GearFuel, actor, target, record.GetProperty("power").GetInt32(), 0, 0, 0, 0, 0, 0, false, false, record.GetProperty("stat_selector").GetInt32()),
@@ -105,7 +105,7 @@ public sealed class AttackProfile
                 out_[index][target.Slot] = new CommandStep<BramezoWorld, CombatCommand>[]
                 {
                     new(command),
-                    new(new CombatCommand(CombatOperation.ActionResult, actor, target, 0, 0, post | command.AttackFlags & 256, 0, 0, 0, command.Element, actor.Slot < 3, !ReferenceEquals(actor, target), 0, 0, 0, post == 0 ? 0 : record.GetProperty("post_group").GetInt32(), post == 0 ? 0 : record.GetProperty("post_mask").GetInt32()))
+                    new(new CombatCommand(CombatOperation.PostAttack, actor, target, 0, 0, post | command.AttackFlags & 256, 0, 0, 0, command.Element, actor.Slot < 3, !ReferenceEquals(actor, target), 0, 0, 0, post == 0 ? 0 : record.GetProperty("post_group").GetInt32(), post == 0 ? 0 : record.GetProperty("post_mask").GetInt32()))
                 };
             }
         }

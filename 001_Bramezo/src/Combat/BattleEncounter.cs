@@ -70,7 +70,7 @@ namespace Bramezo.Combat
             {
                 return new CommandResult(false, $"800826cc: slot {actor.Slot} calls its Gear while slot {_boardingSlot}'s call is still drawing.");
             }
-            CommandResult result = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.CallGear, Attacker: actor));
+            CommandResult result = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.PrepareBoarding, Attacker: actor));
             if (!result.Succeeded) { return result; }
             // Clearing Ready and recording the slot block further menu input, and PlayerCanAct
             // stays false while the slot is held.
@@ -342,7 +342,7 @@ namespace Bramezo.Combat
                 // The targeting command receives 0x1000 for a combination, and the same value is
                 // kept on the selection.
                 var result = Commands.ExecuteImmediate(World, new CombatCommand(
-                    CombatOperation.TargetSelection, Attacker: actor, Mask: 0x1000));
+                    CombatOperation.SelectAbilityTargets, Attacker: actor, Mask: 0x1000));
                 if (!result.Succeeded) throw new InvalidOperationException(result.Error);
                 selection.Descriptor = 0x1000;
                 selection.Target = State.AbilityTargets.Default;
@@ -362,7 +362,7 @@ namespace Bramezo.Combat
                     targets.Direction = direction;
                     targets.Requested++;
                     var result = Commands.ExecuteImmediate(World, new CombatCommand(
-                        CombatOperation.TargetNavigation));
+                        CombatOperation.NavigateTarget));
                     if (!result.Succeeded) throw new InvalidOperationException(result.Error);
                     // The navigation result is taken only when it lands inside the ability's
                     // target mask. Otherwise the previous target stays.
@@ -399,7 +399,7 @@ namespace Bramezo.Combat
             var controls = State.Controls;
             var actor = State[cycle.Slot];
             CommandResult result = Commands.ExecuteImmediate(World,
-                new CombatCommand(CombatOperation.EnterInput, Attacker: actor, Targets: _opponents[cycle.Slot]));
+                new CombatCommand(CombatOperation.PrioritizeTargets, Attacker: actor, Targets: _opponents[cycle.Slot]));
             if (!result.Succeeded) return result;
             State.Selection.Stage = BattleSelectionStage.Idle;
             State.Navigation.Order = State.Priority.Entries;
@@ -558,7 +558,7 @@ namespace Bramezo.Combat
                     navigation.Direction = direction;
                     navigation.Requested++;
                     CommandResult result = Commands.ExecuteImmediate(World,
-                        new CombatCommand(CombatOperation.TargetNavigation));
+                        new CombatCommand(CombatOperation.NavigateTarget));
                     if (!result.Succeeded)
                     {
                         throw new InvalidOperationException(result.Error);
@@ -722,7 +722,7 @@ namespace Bramezo.Combat
             {
                 // First-aid control runs before every boundary step. If an event takes combat back
                 // during it, the frame stops at once.
-                var response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.AllFirstAidControl));
+                var response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.AdvanceTurn));
                 if (!response.Succeeded) { return response; }
                 var Script = State.Script;
                 if (Script is { CombatActive: false }) { return CommandResult.Success; }
@@ -732,7 +732,7 @@ namespace Bramezo.Combat
                 switch (cycle.Stage)
                 {
                     case TurnStage.Initialized:
-                        response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.Begin));
+                        response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.InitializeReadiness));
                         break;
                     case TurnStage.Time:
                         // The time stage consumes this frame's HUD ticks once; a second visit waits
@@ -743,19 +743,19 @@ namespace Bramezo.Combat
                         for (int tick = 0; tick < hudTicks && response.Succeeded; tick++)
                         {
                             timing.Requested++;
-                            response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.CheckTime));
+                            response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.TickReadiness));
                         }
                         break;
                     case TurnStage.Selected:
-                        response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.Reload));
+                        response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.SelectReady));
                         break;
                     case TurnStage.Status:
                         response = Commands.ExecuteImmediate(
-                            World, new CombatCommand(CombatOperation.AdvanceStatus, Target: State.StatusExpiration.Target));
+                            World, new CombatCommand(CombatOperation.ExpireStatus, Target: State.StatusExpiration.Target));
                         break;
                     case TurnStage.Reloaded:
                         response = Commands.ExecuteImmediate(
-                            World, new CombatCommand(CombatOperation.SetActiveDelay, Target: timing.ReloadTarget));
+                            World, new CombatCommand(CombatOperation.ReloadReadiness, Target: timing.ReloadTarget));
                         break;
                     case TurnStage.Active:
                     case TurnStage.PostWait:
@@ -804,7 +804,7 @@ namespace Bramezo.Combat
                         }
                         // BeginAction runs before Calculate so the calculation sees the started
                         // action.
-                        response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.BeginAction, Attacker: actor));
+                        response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.BeginSequence, Attacker: actor));
                         if (!response.Succeeded) { return response; }
                         response = Calculate(actor.Slot);
                         if (!response.Succeeded) { return response; }
@@ -854,7 +854,7 @@ namespace Bramezo.Combat
                     {
                         return CommandResult.Success;
                     }
-                    response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.AdvanceActive));
+                    response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.AdvanceSequence));
                     if (!response.Succeeded) { return response; }
                     // A plan AdvanceActive left prepared has its text still pending, and the frame
                     // waits for it.
@@ -862,7 +862,7 @@ namespace Bramezo.Combat
                     {
                         return CommandResult.Success;
                     }
-                    response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.FinishAction));
+                    response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.FinishSequence));
                     // A player's turn ends after a technique, combination, approach or return.
                     // After an attack it ends only when the same test as the row check above says
                     // no further input can follow.
@@ -1140,7 +1140,7 @@ namespace Bramezo.Combat
             {
                 return false;
             }
-            CommandResult result = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.ItemSelection));
+            CommandResult result = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.BuildItemInventory));
             if (!result.Succeeded) { throw new InvalidOperationException(result.Error); }
             var selection = State.Selection;
             selection.Kind = BattleSelectionKind.Items;
@@ -1258,7 +1258,7 @@ namespace Bramezo.Combat
                             && (command.AttackFlags & 0x100) != 0
                             && command.Group == 0 && command.Mask == 0x400)
                             return true;
-                        if (damage && command.Operation == CombatOperation.ApplyTechnique
+                        if (damage && command.Operation == CombatOperation.Physical
                             && (command.AttackFlags & 0x100) != 0 && command.PowerMode == 1 && command.DefenceMode == 1)
                             return true;
                     }
@@ -1627,13 +1627,13 @@ namespace Bramezo.Combat
         // Commands 27, 29, 33, 35, 34, 30, 28 in that order.
         private static readonly CommandStep<BramezoWorld, CombatCommand>[] PrepareAwards =
         {
-            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.PartySurvivalCadence)),
-            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.PartyProgressionGates)),
-            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.PrepareExperience)),
-            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.PrepareProgressionUnlocks)),
-            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.PrepareProgressionEncounter)),
-            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.PrepareAp)),
-            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.PrepareNotices)),
+            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.AwardResults)),
+            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.CommitRewardGold)),
+            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.ApplyLevels)),
+            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.ApplyUnlocks)),
+            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.ApplyApLevels)),
+            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.RollDrops)),
+            new CommandStep<BramezoWorld, CombatCommand>(new CombatCommand(CombatOperation.PublishNotices)),
         };
 
         /// <summary>
@@ -1649,7 +1649,7 @@ namespace Bramezo.Combat
                 return new CommandResult(false, "The original result stages have not completed.");
             }
             return Commands.ExecuteImmediate(World, new CombatCommand(
-                CombatOperation.DeliverRewards, Categories: _rewardCategories));
+                CombatOperation.DeliverResults, Categories: _rewardCategories));
         }
 
         /// <summary>Run the original finished-cycle scheduler action once all result output is present.</summary>
@@ -1678,7 +1678,7 @@ namespace Bramezo.Combat
                 }
             }
             if (outcome) { return new CommandResult(false, "The current outcome has not completed result delivery."); }
-            return Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.FinalizeComplete));
+            return Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.FinalizeResults));
         }
 
         /// <summary>Attempt original escape for the current player actor.</summary>
@@ -1689,7 +1689,7 @@ namespace Bramezo.Combat
                 return new CommandResult(false, "No current player turn can attempt escape.");
             }
             return Commands.ExecuteImmediate(World, new CombatCommand(
-                CombatOperation.TryEscape, Attacker: State[State.Cycle.Slot]));
+                CombatOperation.AttemptEscape, Attacker: State[State.Cycle.Slot]));
         }
         private void LoadSpecialOptions(int slot, BattleParticipant actor,
             JsonElement records, JsonElement options)
@@ -1798,7 +1798,7 @@ namespace Bramezo.Combat
                 return false;
             }
             CommandResult result = Commands.ExecuteImmediate(World, new CombatCommand(
-                CombatOperation.TargetSelection, Attacker: State[State.Cycle.Slot], Mask: option.Descriptor));
+                CombatOperation.SelectAbilityTargets, Attacker: State[State.Cycle.Slot], Mask: option.Descriptor));
             if (!result.Succeeded) throw new InvalidOperationException(result.Error);
             selection.Technique = option.Option;
             selection.Descriptor = option.Descriptor;

@@ -1,8 +1,8 @@
 namespace Bramezo.Combat;
 
 /// <summary>
-/// Byte-backed, 57 values from Physical = 0 to GearEtherRepair = 56. Values are implicit, so
-/// inserting a name renumbers every later one.
+/// Byte-backed, 57 values from Physical = 0 to GearEtherRepair = 56, then the enemy script's six
+/// scripted commands from 57. Values are implicit, so inserting a name renumbers every later one.
 /// </summary>
 public enum CombatOperation : byte
 {
@@ -15,5 +15,7 @@ public enum CombatOperation : byte
     ConsumeItem, SelectAbilityTargets, BuildItemInventory, ItemTransaction, Recovery, GearRepair,
     GearStatus, GearFuel, ReloadAllReadiness, SetHidden, ClearStatus, GearFrameRepair,
     ChooseAutomaticCommand, PayAutomaticEther, PrepareBoarding, GearDefenceRestore,
-    GearStatusClear, GearMode4, GearEtherRepair
+    GearStatusClear, GearMode4, GearEtherRepair,
+    ScriptedDecision, ScriptedActor, ScriptedPartyTarget, ScriptedPlan, ScriptedActionState,
+    ScriptedCommand
 }

@@ -268,7 +268,7 @@ public sealed class EnemyAiInterpreter
     void ChooseTarget(bool mounted, TargetRow row)
     {
         Execute(new CombatCommand(
-            CombatOperation.ScriptedTarget, Self, null, 0, 0, 0, 0, 0, 0, 0, false, false, 0, 0, 0, 0, 0, 0,
+            CombatOperation.ChooseTarget, Self, null, 0, 0, 0, 0, 0, 0, 0, false, false, 0, 0, 0, 0, 0, 0,
             null, null, 0, BattleActionKind.Attack, A, 0, row, mounted, B != 0));
     }
 
@@ -358,7 +358,7 @@ public sealed class EnemyAiInterpreter
             return new CommandResult(false, $"Enemy type {type} has no {phase} program.");
 
         ref CombatCommand clear = ref commands.Reserve();
-        clear = new CombatCommand(CombatOperation.ClearEnemyDecisions, null, null,
+        clear = new CombatCommand(CombatOperation.BeginDecision, null, null,
             0, 0, 0, 0, 0, 0, 0, false, false, 0, 0, 0, 0, 0, 0, null, null, 0, BattleActionKind.Attack, 0, 0,
             TargetRow.Any, false, false);
         // Earlier decisions are cleared before the script runs; if that command fails, the script
@@ -514,7 +514,7 @@ public sealed class EnemyAiInterpreter
                 throw new EnemyAiException(
                     $"reaction context {type:x2} (row {row}) would evaluate inside the reaction (80078998 before the player's commit); not modelled", Pc, -1, "");
             // The context row travels in Cursor and the action's owner in ActionKind.
-            var command = new CombatCommand(CombatOperation.EnqueueScriptedAction,
+            var command = new CombatCommand(CombatOperation.AppendAction,
                 Cursor: row, ActionKind: kind.Value);
             ref CombatCommand slot = ref CommandsExecutor.Reserve();
             slot = command;

@@ -702,7 +702,7 @@ public sealed partial class XenogearsCombatRules
                 participant.Slot, 8 + i, demand & 0xFFFF);
             var child = new CombatCommand
             {
-                Operation = CombatOperation.ExecuteAttack,
+                Operation = CombatOperation.ApplyDamage,
             };
             // A failing child stops the rest and leaves ResultSlot at -1.
             CommandResult result = Execute(world, in child, executor);
@@ -1277,7 +1277,7 @@ public sealed partial class XenogearsCombatRules
             {
                 var flush = new CombatCommand
                 {
-                    Operation = CombatOperation.ExecuteAttack,
+                    Operation = CombatOperation.ApplyDamage,
                 };
                 exit = executor.ExecuteChild(
                     world,
@@ -1562,7 +1562,7 @@ public sealed partial class XenogearsCombatRules
 
                 var declaration = new CombatCommand
                 {
-                    Operation = CombatOperation.DeclareResult,
+                    Operation = CombatOperation.StatusDuration,
                     Attacker = caster,
                     Target = recipient,
                     Group = group,

@@ -6,8 +6,8 @@ namespace Bramezo.Disc;
 /// <summary>
 /// Reads the interface's text tables and glyph tables. A text table is a resource container (a
 /// 32-bit count, then one 32-bit offset per entry, 0 for an absent one) whose entries are font
-/// codes up to a 0; a lead byte takes the next byte as its trail, so a 0 trail does not end the
-/// text.
+/// codes up to a 0; a lead byte takes the next byte as its trail and a control its operands, so a
+/// 0 among them does not end the text.
 /// </summary>
 public static class BattleInterfaceSource
 {
@@ -35,10 +35,19 @@ public static class BattleInterfaceSource
             throw new InvalidDataException($"Text entry {index} starts at 0x{offset:x}, outside the {table.Length}-byte table.");
         int end = offset;
         while (end < table.Length && table[end] != 0)
-            end += table[end] >= lead ? 2 : 1;
+            end += ControlLength(table, end, lead);
         // A lead byte in the table's last byte has no trail to take.
         return table[offset..Math.Min(end, table.Length)];
     }
+
+    /// <summary>
+    /// The bytes one code takes: a lead byte and its trail, a control (0f) with its sub-code and
+    /// value (the item-name control 0f 04 has no value), or one byte.
+    /// </summary>
+    internal static int ControlLength(ReadOnlySpan<byte> text, int at, int lead) =>
+        text[at] >= lead ? 2
+        : text[at] == 0x0F ? at + 1 < text.Length && text[at + 1] == 0x04 ? 2 : 3
+        : 1;
 
     /// <summary>
     /// A glyph table's quads over its pictures: the pictures (a container of TIMs) go into VRAM,

@@ -61,6 +61,9 @@ public static class LabelRaster
         return font.Data.AsSpan(font.GlyphOffset + (index - font.Base) * GlyphBytes, GlyphBytes);
     }
 
+    /// <summary>The codes that end a label's one line: the terminator, a line or page break and a pause.</summary>
+    private static bool EndsLine(byte code) => code is 0 or 1 or 2 or 3;
+
     /// <summary>A glyph's advance in 4-pixel columns, by the same rule as the dialogue window.</summary>
     public static int Advance(BramezoFont font, int lead, int code) => lead == 0
         ? code - font.Base < font.Narrow ? 2 : 3
@@ -112,16 +115,22 @@ public static class LabelRaster
     /// <summary>
     /// Lays one line of text into a strip of <paramref name="rowWords"/> words per row, in one
     /// plane, no wider than <paramref name="width"/> pixels: a glyph that would pass it ends the
-    /// line. The text ends at its 0 or its last byte; a lead byte takes the next byte as its
-    /// trail. Returns the printed width, four pixels per column.
+    /// line. The text ends at its 0, a break or pause, or its last byte; a lead byte takes the
+    /// next byte as its trail. Returns the printed width, four pixels per column.
     /// </summary>
     public static int Render(BramezoFont font, ReadOnlySpan<byte> text, BramezoDisc? disc,
         Span<ushort> raster, int rowWords, int plane, int width)
     {
         byte[]? fallback = disc is null ? null : Fallback(disc);
         int limit = width / 4, column = 0;
-        for (int at = 0; at < text.Length && text[at] != 0;)
+        for (int at = 0; at < text.Length && !EndsLine(text[at]);)
         {
+            // A label prints no controls: 0f and its operands are passed over.
+            if (text[at] == 0x0F)
+            {
+                at += BattleInterfaceSource.ControlLength(text, at, font.Lead);
+                continue;
+            }
             int lead = 0, code = text[at], length = 1;
             if (code >= font.Lead)
             {
@@ -147,9 +156,11 @@ public static class LabelRaster
     public static int[,] Cells(BramezoFont font, ReadOnlySpan<byte> text, BramezoDisc? disc, out int advance)
     {
         int columns = 0;
-        for (int at = 0; at < text.Length && text[at] != 0;)
+        for (int at = 0; at < text.Length && !EndsLine(text[at]);)
         {
-            if (text[at] >= font.Lead)
+            if (text[at] == 0x0F)
+                at += BattleInterfaceSource.ControlLength(text, at, font.Lead);
+            else if (text[at] >= font.Lead)
             {
                 if (at + 1 >= text.Length) break;
                 columns += Advance(font, text[at], text[at + 1]);

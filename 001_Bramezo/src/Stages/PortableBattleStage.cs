@@ -491,8 +491,9 @@ public sealed class PortableBattleStage : IDisposable
         {
             Playback.Frame(Clock, CatchUpCamera);
             BattleState finished = Encounter.State;
+            // The outcome becomes the exit once any event closing run has ended.
             if (finished.Queue.Requested == finished.Queue.Completed
-                && !finished.Queue.Playback.AwaitingPlayback)
+                && !finished.Queue.Playback.AwaitingPlayback && Encounter.AdvanceClosing())
             {
                 Clock.End(BattleFrameCost.Elapsed(finished));
                 CompleteFinishedBattle(finished);

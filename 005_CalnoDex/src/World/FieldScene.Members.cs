@@ -347,7 +347,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
                 AdvanceActorMotion(actor, 1);
             foreach (string actor in new List<string>(CharacterSprites.Keys))
                 if (AnimationStates.ContainsKey(actor))
-                    AdvanceCharacterAnimation(actor, ActorTimeScales.GetValueOrDefault(actor, 1f) / PresentationHz);
+                    AdvanceCharacterAnimation(actor, 1.0 / PresentationHz);
             GeometryTint?.Advance(ActorPresentationTick);
             AdvancePlayerTrail();
         }
@@ -630,8 +630,9 @@ public partial class FieldScene : Node3D, IFieldPresentation
             Vector3 target = body.Position + step;
             if (surface != null)
             {
+                // Walking may climb any slope; a jump cannot rise onto a triangle that refuses it.
                 var movement = new SurfaceConstraints(
-                    physics?.MovementClass ?? (player ? MovementClasses.Player : MovementClasses.Actor), airborne, false, false);
+                    physics?.MovementClass ?? (player ? MovementClasses.Player : MovementClasses.Actor), false, !airborne, false);
                 SurfaceHit hit = surface.Project(target, hint, movement);
                 // A refused step slides along whichever axis the walkmesh still accepts.
                 if (!hit.Ok)
