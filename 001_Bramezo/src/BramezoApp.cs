@@ -250,7 +250,8 @@ public sealed class BramezoApp : IGameApp, IDisposable
         _fieldStage = new PortableFieldStage(_host, ActiveDisc, _world, _sound!, fieldWord & 0x3fff, entry,
             (nextField, nextEntry) => EnterField(nextField, nextEntry),
             request => EnterBattle(in request),
-            mode => OpenMainMenu(mode), mode => EnterWorldMapFromField(mode), _fieldWindowOverlay);
+            mode => OpenMainMenu(mode), mode => EnterWorldMapFromField(mode), _fieldWindowOverlay,
+            (battling, finished) => EnterBattling(battling, onFinished: finished));
     }
 
     /// <summary>Creates and enters the battle stage. The field or world-map
@@ -460,7 +461,7 @@ public sealed class BramezoApp : IGameApp, IDisposable
             if (party.Request(_world, receipt))
             {
                 if (_fieldStage != null) _fieldStage.Paused = true;
-                _partyMenu.Present(party, ReturnToField);
+                _partyMenu.OpenDisc(party, receipt, ReturnToField);
                 return;
             }
         }
@@ -470,7 +471,7 @@ public sealed class BramezoApp : IGameApp, IDisposable
             if (entry.Request(_world, receipt, commandAction))
             {
                 if (_fieldStage != null) _fieldStage.Paused = true;
-                _nameEntryMenu.Present(entry, ReturnToField);
+                _nameEntryMenu.OpenDisc(entry, receipt, ReturnToField);
                 return;
             }
         }

@@ -378,6 +378,12 @@ public static partial class WorldMapCutsceneRoutines
         public short Init(WorldMapCutscene map, WorldMapTaskSlot slot)
         {
             Verify(map.Program);
+            return Start(map, slot);
+        }
+
+        /// <summary>The start after the check, which the rising camera's init shares.</summary>
+        internal static short Start(WorldMapCutscene map, WorldMapTaskSlot slot)
+        {
             map.DrawForm = 0;
             // Word 124 is the shake range with 12 fraction bits. At 4096 the shake is random % 1 -
             // 0, which is 0. Its whole part must not be zero, or the modulo divides by zero.

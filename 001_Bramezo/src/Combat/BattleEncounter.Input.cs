@@ -259,18 +259,12 @@ namespace Bramezo.Combat
             }
             if (direction >= 0)
             {
-                var targets = State.Navigation;
-                targets.Order = State.AbilityTargets.Order;
-                targets.Current = selection.Target;
-                targets.Direction = direction;
-                targets.Requested++;
-                CommandResult result = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.NavigateTarget));
-                if (!result.Succeeded) throw new InvalidOperationException(result.Error);
+                int landed = NavigateAbilityTarget(selection.Target, direction);
                 // Only a landing inside the candidates moves the cursor.
-                if ((uint)targets.Selected >= 11 || (State.AbilityTargets.Mask & (1 << targets.Selected)) == 0
-                    || targets.Selected == selection.Target)
+                if ((uint)landed >= 11 || (State.AbilityTargets.Mask & (1 << landed)) == 0
+                    || landed == selection.Target)
                     return false;
-                selection.Target = targets.Selected;
+                selection.Target = landed;
                 selection.Revision++;
                 State.Controls.CameraActor = -1; State.Controls.CameraTarget = selection.Target;
                 State.Controls.TargetMask = 1 << selection.Target;

@@ -356,18 +356,11 @@ namespace Bramezo.Combat
                 if (cancel) { selection.Stage = BattleSelectionStage.List; selection.Revision++; return true; }
                 if (direction >= 0)
                 {
-                    var targets = State.Navigation;
-                    targets.Order = State.AbilityTargets.Order;
-                    targets.Current = selection.Target;
-                    targets.Direction = direction;
-                    targets.Requested++;
-                    var result = Commands.ExecuteImmediate(World, new CombatCommand(
-                        CombatOperation.NavigateTarget));
-                    if (!result.Succeeded) throw new InvalidOperationException(result.Error);
+                    int landed = NavigateAbilityTarget(selection.Target, direction);
                     // The navigation result is taken only when it lands inside the ability's
                     // target mask. Otherwise the previous target stays.
-                    if ((uint)targets.Selected < 11 && (State.AbilityTargets.Mask & (1 << targets.Selected)) != 0)
-                        selection.Target = targets.Selected;
+                    if ((uint)landed < 11 && (State.AbilityTargets.Mask & (1 << landed)) != 0)
+                        selection.Target = landed;
                 }
                 else
                 {
@@ -380,6 +373,23 @@ namespace Bramezo.Combat
             controls.CameraActor = -1; controls.CameraTarget = selection.Target;
             controls.TargetMask = selection.Target >= 0 ? 1 << selection.Target : 0;
             return true;
+        }
+
+        /// <summary>
+        /// Runs the navigation command from <paramref name="current"/> in
+        /// <paramref name="direction"/> over the ability's target order and returns where it lands.
+        /// </summary>
+        private int NavigateAbilityTarget(int current, int direction)
+        {
+            var targets = State.Navigation;
+            targets.Order = State.AbilityTargets.Order;
+            targets.Current = current;
+            targets.Direction = direction;
+            targets.Requested++;
+            var result = Commands.ExecuteImmediate(World, new CombatCommand(
+                CombatOperation.NavigateTarget));
+            if (!result.Succeeded) throw new InvalidOperationException(result.Error);
+            return targets.Selected;
         }
 
         private bool CancelCombo()

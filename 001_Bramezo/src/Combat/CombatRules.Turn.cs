@@ -127,17 +127,7 @@ public sealed partial class XenogearsCombatRules
         ElementModifier(in arguments, attacker, target, ref offence, ref defence, ref hit);
 
         int power = (flags & 1024) != 0 ? 20 : arguments.Power;
-        int amount = defence != 0
-            ? (exchange ? 5 : 4) * offence - (exchange ? 4 : 3) * defence
-            : (exchange ? 5 : 4) * offence;
-        if (arguments.PowerMode < 2)
-            amount = power * amount / 20;
-        if (amount <= 0)
-            amount = 0;
-        else if (amount < 15)
-            amount += Roll(world) % 3;
-        else
-            amount += Roll(world) % (amount / 15 + 2);
+        int amount = RolledAmount(world, in arguments, exchange, offence, defence, power);
 
         switch (hit)
         {
@@ -1111,7 +1101,7 @@ public sealed partial class XenogearsCombatRules
         BattleRewards rewards = battle.Rewards;
         if (!rewards.GoldCommitted)
         {
-            world.Gold = (uint)Math.Min(99_999_999L, (long)world.Gold + rewards.Gold);
+            world.Gold = (uint)Math.Min(9_999_999L, (long)world.Gold + rewards.Gold);
             rewards.GoldCommitted = true;
         }
         rewards.GoldAfter = world.Gold;

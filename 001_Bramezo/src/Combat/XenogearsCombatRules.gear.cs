@@ -794,6 +794,32 @@ public sealed partial class XenogearsCombatRules
     }
 
     /// <summary>
+    /// Offence against defence, scaled by power, plus the spread roll: the part of the attack
+    /// formula that the Gear and the on-foot attack share.
+    /// </summary>
+    static int RolledAmount(BramezoWorld world, in CombatCommand arguments, bool exchange, int offence, int defence, int power)
+    {
+        // Offence 300 against defence 200 gives 1200 - 600 = 600, or 1500 - 800 = 700 for
+        // exchange.
+        int amount = defence != 0
+                     ? ((exchange ? 5 : 4) * offence - (exchange ? 4 : 3) * defence)
+                     : ((exchange ? 5 : 4) * offence);
+        // Power mode 2 was already scaled by power inside Offence.
+        if (arguments.PowerMode < 2)
+            amount = power * amount / 20;
+
+        // Zero or less draws no roll. Under 15 adds 0..2; otherwise adds 0..amount/15 + 1, so 600
+        // adds up to 41.
+        if (amount <= 0)
+            amount = 0;
+        else if (amount < 15)
+            amount += Roll(world) % 3;
+        else
+            amount += Roll(world) % (amount / 15 + 2);
+        return amount;
+    }
+
+    /// <summary>
     /// A Gear physical or exchange attack on one target. The steps run in a fixed order because
     /// each one rounds or wraps, and the hit roll is drawn first.
     /// </summary>
@@ -924,23 +950,7 @@ public sealed partial class XenogearsCombatRules
         if ((flags & 1024) != 0)
             power = 20;
 
-        // Offence 300 against defence 200 gives 1200 - 600 = 600, or 1500 - 800 = 700 for
-        // exchange.
-        int amount = defence != 0
-                     ? ((exchange ? 5 : 4) * offence - (exchange ? 4 : 3) * defence)
-                     : ((exchange ? 5 : 4) * offence);
-        // Power mode 2 was already scaled by power inside Offence.
-        if (arguments.PowerMode < 2)
-            amount = power * amount / 20;
-
-        // Zero or less draws no roll. Under 15 adds 0..2; otherwise adds 0..amount/15 + 1, so 600
-        // adds up to 41.
-        if (amount <= 0)
-            amount = 0;
-        else if (amount < 15)
-            amount += Roll(world) % 3;
-        else
-            amount += Roll(world) % (amount / 15 + 2);
+        int amount = RolledAmount(world, in arguments, exchange, offence, defence, power);
 
         if (arguments.Mask != 0)
         {

@@ -350,14 +350,7 @@ public sealed partial class FieldInterpreter
         FieldActor actor = Host.Actor(Actor);
         FieldScriptSlot slot = e.Current;
 
-        // Flags4 bit 0x2000 always overrides ModelSpeed. Otherwise only a zero is filled in.
-        if ((e.Flags4 & 0x00002000) != 0)
-            actor.ModelSpeed = 0x08000000 / Speed(actor);
-        else if (actor.ModelSpeed == 0)
-            actor.ModelSpeed = 0x04000000 / Speed(actor);
-        // With ModelSpeed 0x4000000, the shift gives 0x800, and an integer root gives a tolerance
-        // of 2049.
-        int tolerance = Root(actor.ModelSpeed >> 15) + 1;
+        int tolerance = WalkTolerance(e, actor);
 
         int arrive = 0;
         Fixed3 here = Host.ActorPosition(Actor);
@@ -412,13 +405,33 @@ public sealed partial class FieldInterpreter
 
         int dx = x - tx, dz = z - tz;
         int distance = Root(dx, dz);
+        return WalkToward(e, actor, slot, dx, dz, tolerance + arrive < distance, arrival);
+    }
+
+    // The arrival tolerance, from the walk speed.
+    private int WalkTolerance(FieldScriptEntity e, FieldActor actor)
+    {
+        // Flags4 bit 0x2000 always overrides ModelSpeed. Otherwise only a zero is filled in.
+        if ((e.Flags4 & 0x00002000) != 0)
+            actor.ModelSpeed = 0x08000000 / Speed(actor);
+        else if (actor.ModelSpeed == 0)
+            actor.ModelSpeed = 0x04000000 / Speed(actor);
+        // With ModelSpeed 0x4000000, the shift gives 0x800, and an integer root gives a tolerance
+        // of 2049.
+        return Root(actor.ModelSpeed >> 15) + 1;
+    }
+
+    // One walk tick toward the goal at (dx, dz) from the actor: far (outside the tolerance)
+    // yields and heads for it, otherwise the walk arrives.
+    private bool WalkToward(FieldScriptEntity e, FieldActor actor, FieldScriptSlot slot, int dx, int dz, bool far, int arrival)
+    {
         e.Flags0 |= 0x00400000;
         // PsyQ's ratan2 argument order: (z, x).
         ushort heading = (ushort)(-Host.Ratan2(dz, dx) & 0xFFF);
 
         // A State of 0 ends the walk even while far away. For example, State 3 allows at most
         // three yielded ticks.
-        if (slot.State != 0 && tolerance + arrive < distance)
+        if (slot.State != 0 && far)
         {
             // Yield one tick and head for the goal.
             --slot.State;

@@ -55,11 +55,7 @@ public sealed partial class FieldInterpreter
         FieldActor actor = Host.Actor(Actor);
         FieldScriptSlot slot = e.Current;
 
-        if ((e.Flags4 & 0x00002000) != 0)
-            actor.ModelSpeed = 0x08000000 / Speed(actor);
-        else if (actor.ModelSpeed == 0)
-            actor.ModelSpeed = 0x04000000 / Speed(actor);
-        int tolerance = Root(actor.ModelSpeed >> 15) + 1;
+        int tolerance = WalkTolerance(e, actor);
 
         Fixed3 here = Host.ActorPosition(Actor);
         int tx = (short)(here.X >> 16), ty = (short)(here.Y >> 16), tz = (short)(here.Z >> 16);
@@ -75,27 +71,6 @@ public sealed partial class FieldInterpreter
         int dx = x - tx, dy = y - ty, dz = z - tz;
         // The components are cut to 16 bits before squaring, as Root does in the plane.
         int distance = Battling.BattlingMath.SquareRoot0((short)dx * (short)dx + (short)dy * (short)dy + (short)dz * (short)dz);
-        e.Flags0 |= 0x00400000;
-        ushort heading = (ushort)(-Host.Ratan2(dz, dx) & 0xFFF);
-
-        if (slot.State != 0 && tolerance < distance)
-        {
-            --slot.State;
-            Yielded = true;
-            actor.Direction = heading;
-            actor.Direction106 = heading;
-            Host.ActorChanged(Actor, ActorChange.Direction);
-            return false;
-        }
-
-        ushort final = arrival != 0
-            ? (ushort)(((e.Flags0 & 0x8000) != 0 ? actor.Direction11C : actor.Direction106) | 0x8000)
-            : heading;
-        actor.Direction = final; actor.Direction106 = final;
-        Host.ActorChanged(Actor, ActorChange.Direction);
-        slot.State = Unlimited;
-        slot.Flags &= ~0x1800000u;
-        e.Flags0 &= ~0x02200800u;
-        return true;
+        return WalkToward(e, actor, slot, dx, dz, tolerance < distance, arrival);
     }
 }

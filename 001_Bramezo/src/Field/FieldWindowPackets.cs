@@ -43,12 +43,9 @@ public sealed class FieldWindowPackets(
 
 	/// <summary>The window tables as the field overlay (disc 0/14) holds them.</summary>
 	/// <remarks>No file of this drop says where in the overlay the frame-piece, cursor, marker,
-	/// text-strip and fill tables lie, so the stages that build the windows from the overlay
-	/// stop here until those addresses are known.</remarks>
-	public FieldWindowPackets(byte[] overlay) : this(PiecesOf(overlay), [], [], [], [], default) { }
-
-	private static Rectangle[] PiecesOf(byte[] overlay) =>
-		throw new InvalidDataException("The field overlay's window tables are not located in this drop.");
+	/// portrait, text-strip and fill tables lie, so they stay empty: a stage runs, and the first
+	/// framed window it draws stops at its missing frame piece until those addresses are known.</remarks>
+	public FieldWindowPackets(byte[] overlay) : this([], [], [], [], [], default) { }
 
 	/// <summary>Uploads the window's two text palettes to their fixed spot.</summary>
 	public static void UploadTextPalette(PsxVram vram, byte[] executable)

@@ -37,11 +37,8 @@ public sealed partial class CommandExecutor<TWorld, TCommand>
                 if (step.When is { } when && !when(world)) {
                     continue;
                 }
-                // Every step costs one from the budget, as a child does.
-                if (--_remaining < 0) {
-                    return new CommandResult(false, "Combat command sequence budget exceeded.");
-                }
-                var result = _rules.Execute(world, step.Command, this);
+                // Every step runs as a child, costing one from the shared budget.
+                var result = ExecuteChild(world, step.Command);
                 if (!result.Succeeded) {
                     return result;
                 }
