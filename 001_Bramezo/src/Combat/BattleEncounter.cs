@@ -873,13 +873,14 @@ namespace Bramezo.Combat
                         return CommandResult.Success;
                     }
                     response = Commands.ExecuteImmediate(World, new CombatCommand(CombatOperation.FinishSequence));
-                    // A player's turn ends after a technique, combination, approach or return.
+                    // A player's turn ends after a technique, combination or return; an approach
+                    // leaves the attack page open for the turn's inputs.
                     // After an attack it ends only when the same test as the row check above says
                     // no further input can follow.
                     if (cycle.Stage == TurnStage.Active && cycle.Slot < 3)
                     {
                         if (queue.Program is BattleProgram.PlayerTechnique or BattleProgram.PlayerCombo
-                                or BattleProgram.PlayerApproach or BattleProgram.PlayerReturn
+                                or BattleProgram.PlayerReturn
                                 || (queue.Program == BattleProgram.PlayerAttack && (State.RemainingAp <= 0
                                || State[cycle.Slot].Hp <= 0 || State.SelectedTarget is < 0 or >= 11
                                || State[State.SelectedTarget].Hp <= 0 || InputEndsTurn(State[cycle.Slot]))))
