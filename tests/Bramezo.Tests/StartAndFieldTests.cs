@@ -344,7 +344,7 @@ public sealed class StartAndFieldTests : IDisposable
     [Fact]
     public void DialogueWindowTypesItsTextThenStoresTheChoiceOnItsOwner()
     {
-        byte[] text = [.. Text("Hi "), 0x0F, 0x05, 0x80, 0x00];
+        byte[] text = [.. Text("Hi "), 0x0F, 0x0B, Text("x")[0], 0x0F, 0x05, 0x80, 0x00];
         var source = new FieldTextSource(Font(), new byte[8], slot => BramezoText.Encode(slot == 2 ? "Fei" : "?"),
             party => party == 0 ? 2 : 0xFF, new byte[256]);
         var windows = new FieldDialogueWindows();
@@ -358,7 +358,9 @@ public sealed class StartAndFieldTests : IDisposable
         for (int frame = 0; frame < 30 && window.Text.Stopped == 0; frame++)
             Frame();
 
+        // The mark control takes its operand with it: nothing of it is printed.
         Assert.Equal("Hi Fei", window.Text.Shown().TrimEnd());
+        Assert.Equal(Text("x")[0], window.Text.Mark);
         (window.Choice, window.ChoiceFirst, window.ChoiceCount) = (0, 1, 3);
         Frame(repeated: 0x1000);
         Assert.Equal(3, window.Text.Highlight);

@@ -450,7 +450,7 @@ public sealed class FieldTextWindow
             }
             case 0x0b:
                 Mark = Cursor[2];
-                Cursor = Cursor.Advance(2);
+                Cursor = Cursor.Advance(3);
                 count--;
                 return false;
             case 0x0d:
