@@ -17,7 +17,7 @@ using Bramezo.Ui;
 namespace Bramezo;
 
 /// The Xenogears binding to shared .NET presentation hosts.
-public sealed class BramezoApp : IGameApp, IDisposable
+public sealed class BramezoApp : IGameApp, IMenuSaveSlots, IDisposable
 {
     /// <summary>
     /// The eight labels line up with the first eight action names. Every action name here must
@@ -147,7 +147,7 @@ public sealed class BramezoApp : IGameApp, IDisposable
             _titleMenu.NewGameRequested += StartNewGame;
             _titleMenu.ContinueRequested += ContinueSavedGame;
             _titleMenu.SettingsRequested += host.OpenSettings;
-            _mainMenu = new PortableMainMenu(_menuOverlay);
+            _mainMenu = new PortableMainMenu(_menuOverlay, this);
             _mainMenu.Prepare(DiscMenuCatalogs.For(ActiveDisc).MainMenu, ActiveDisc);
             _shopMenu = new PortableShopMenu(_menuOverlay, () => ActiveDisc, host.LogError);
             _gearShopMenu = new PortableGearShopMenu(_menuOverlay, () => ActiveDisc);
@@ -177,8 +177,7 @@ public sealed class BramezoApp : IGameApp, IDisposable
     {
         for (int slot = 0; slot < 15; slot++)
         {
-            // The card names a file "bu00:" plus its title; on this computer it is a file of that title.
-            string path = Path.Combine(_host.UserDataRoot, BramezoMemoryCard.FileName(slot, ActiveDisc.Region)["bu00:".Length..]);
+            string path = CardPath(slot);
             if (!File.Exists(path))
                 continue;
             byte[] record = new byte[BramezoSaveRecord.Size];
@@ -191,6 +190,39 @@ public sealed class BramezoApp : IGameApp, IDisposable
             return;
         }
         _host.Log("No saved game was found.");
+    }
+
+    /// <summary>The card names a file "bu00:" plus its title; on this computer it is a file of that title in the user data folder.</summary>
+    private string CardPath(int slot) => Path.Combine(_host.UserDataRoot, BramezoMemoryCard.FileName(slot, ActiveDisc.Region)["bu00:".Length..]);
+
+    // The main menu's File screen works on the same card files that Continue reads.
+    int IMenuSaveSlots.Count => BramezoMemoryCard.Slots;
+
+    bool IMenuSaveSlots.Occupied(int slot) => File.Exists(CardPath(slot));
+
+    byte[] IMenuSaveSlots.CardFile(int slot) => File.ReadAllBytes(CardPath(slot));
+
+    string IMenuSaveSlots.SaveFromMenu(int slot)
+    {
+        BramezoWorld world = _world ?? throw new InvalidOperationException("There is no campaign to save.");
+        File.WriteAllBytes(CardPath(slot), BramezoMemoryCard.Save(ActiveDisc, world,
+            [world.PartyIdentity(0), world.PartyIdentity(1), world.PartyIdentity(2)], slot, _discNumber, out _));
+        return $"Saved to slot {slot + 1}.";
+    }
+
+    string IMenuSaveSlots.Delete(int slot)
+    {
+        File.Delete(CardPath(slot));
+        return $"Slot {slot + 1} is deleted.";
+    }
+
+    string IMenuSaveSlots.Copy(int source, int destination)
+    {
+        // A copy needs a saved file and a free slot to take it.
+        if ((uint)destination >= BramezoMemoryCard.Slots || !File.Exists(CardPath(source)))
+            return "There is no file to copy or no free slot.";
+        File.Copy(CardPath(source), CardPath(destination));
+        return $"Slot {source + 1} is copied to slot {destination + 1}.";
     }
 
     public void StartNewGame()

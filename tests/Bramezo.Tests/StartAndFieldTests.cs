@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -209,6 +210,53 @@ public sealed class StartAndFieldTests : IDisposable
         Assert.Throws<InvalidDataException>(() => BramezoNewGame.World(state));
         state[0x1D34] = state[0x1D35] = state[0x1D36] = 255;
         Assert.Contains("empty", Assert.Throws<InvalidDataException>(() => BramezoNewGame.World(state)).Message);
+    }
+
+    // Issue 14: the File screen saves the campaign to a card file that Continue resumes, and deletes it
+    [Fact]
+    public void FileScreenSavesWhatContinueResumesAndDeletesIt()
+    {
+        var icon = new byte[0xC0];
+        (icon[0], icon[4]) = (0x10, 8);
+        var disc = Disc(1, files: new()
+        {
+            [4] = Packed(Font().Data),                        // directory 1: the font, then the system
+            [5] = Packed([28, .. new byte[115]]),             // texts (28 empty parts)
+            [19] = [1, 0, 0, 0, 8, 0, 0, 0, .. Packed(icon)], // directory 16: the bundle, its icon first,
+            [20] = [1, 0, 0, 0, 0, 0, 0, 0],                  // then the menu tables
+        });
+        var app = App(out var calls, disc, Disc(2));
+        var world = BramezoNewGame.Create(disc);
+        (world.Gold, world.Resume.Field, world.Resume.Entry, world.PartyFrameMask) = (555, 7, 3, 1);
+        typeof(BramezoApp).GetField("_world", Private)!.SetValue(app, world);
+        var menu = new PortableMainMenu(Fake<IScreenOverlay>(out _), app);
+        typeof(PortableMainMenu).GetProperty("Catalog")!.SetValue(menu, RuntimeHelpers.GetUninitializedObject(typeof(MainMenuCatalog)));
+        void Press(params string[] actions)
+        {
+            foreach (var action in actions)
+            {
+                menu.HandleInputAction(action);
+                menu.PhysicsProcess(8 / 60.0); // a message takes input after 8 frames
+            }
+        }
+        var card = Path.Combine(_dir, "BASLUS-006640");
+
+        Assert.True(menu.Present(world, 1, () => { })); // a field's save request: File, then Save
+        Press("ui_accept", "ui_accept", "ui_accept", "ui_right", "ui_accept"); // the first block, yes
+        Assert.True(File.Exists(card));
+
+        // Continue begins behind the menu catalogues' retail checks, and stops at the field stage,
+        // which needs a whole field.
+        var catalogs = (ConditionalWeakTable<BramezoDisc, DiscMenuCatalogs>)typeof(DiscMenuCatalogs)
+            .GetField("Cache", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        catalogs.Add(disc, (DiscMenuCatalogs)RuntimeHelpers.GetUninitializedObject(typeof(DiscMenuCatalogs)));
+        Assert.Throws<TargetInvocationException>(() => typeof(BramezoApp).GetMethod("ContinueSavedGame", Private)!.Invoke(app, null));
+        Assert.NotSame(world, app.World);
+        Assert.Equal((555u, 7, 3), (app.World!.Gold, app.World.Resume.Field, app.World.Resume.Entry));
+        Assert.Contains("CreateStageMount Field_7 False", calls);
+
+        Press("ui_accept", "ui_up", "ui_up", "ui_accept", "ui_accept", "ui_right", "ui_accept"); // Delete it
+        Assert.False(File.Exists(card));
     }
 
     // ---------- field ----------
@@ -459,12 +507,14 @@ public sealed class StartAndFieldTests : IDisposable
     {
         public readonly List<string> Calls = [];
         public string[] Arguments = [];
+        public string UserDataRoot = "";
 
         protected override object? Invoke(MethodInfo? method, object?[]? args)
         {
             Calls.Add(string.Join(' ', new[] { method!.Name }.Concat((args ?? []).Select(a => a?.ToString()))));
             if (method.Name == "ShowFatalDialog") ((Action)args![3]!)();
             if (method.Name == "get_CommandLineArgs") return Arguments;
+            if (method.Name == "get_UserDataRoot") return UserDataRoot;
             return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
         }
     }
@@ -486,6 +536,23 @@ public sealed class StartAndFieldTests : IDisposable
 
     private static bool IsDisposed(BramezoApp app) =>
         (bool)typeof(BramezoApp).GetField("_disposed", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app)!;
+
+    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    /// <summary>An app as Start leaves it before the sound-driver check: the host, whose user data
+    /// folder is the test's, and the two discs.</summary>
+    private BramezoApp App(out List<string> calls, params BramezoDisc[] discs)
+    {
+        var app = new BramezoApp();
+        var host = Host(out calls);
+        ((Recorder)(object)host).UserDataRoot = _dir;
+        typeof(BramezoApp).GetField("_host", Private)!.SetValue(app, host);
+        typeof(BramezoApp).GetField("_discs", Private)!.SetValue(app, Activator.CreateInstance(typeof(BramezoDiscSet), Private, null, [Root, discs, 0L], null));
+        return app;
+    }
+
+    /// <summary>Bytes as the disc packs them, each one a literal.</summary>
+    private static byte[] Packed(byte[] data) => [.. BitConverter.GetBytes(data.Length), .. data.Chunk(8).SelectMany(chunk => chunk.Prepend((byte)0))];
 
     private static string Identifier(int disc) => $"DS0{disc}_" + BramezoApp.AppDescriptor.Title.ToUpperInvariant();
 
@@ -564,11 +631,11 @@ public sealed class StartAndFieldTests : IDisposable
     }
 
     /// <summary>An opened disc whose kernel directory (16) holds the state as file 1 and whose
-    /// movie directory (25) is headed by a directory row counting the given movies.</summary>
-    private static BramezoDisc Disc(int number, int movies = 0, byte[]? state = null) =>
-        new(new MemoryDisc(Identifier(number), movies, state ?? KernelState()));
+    /// movie directory (25) is headed by a directory row counting the given movies; other files by their entry.</summary>
+    private static BramezoDisc Disc(int number, int movies = 0, byte[]? state = null, Dictionary<int, byte[]>? files = null) =>
+        new(new MemoryDisc(Identifier(number), movies, state ?? KernelState(), files ?? []));
 
-    private sealed class MemoryDisc(string identifier, int movies, byte[] state) : IBramezoDiscSource
+    private sealed class MemoryDisc(string identifier, int movies, byte[] state, Dictionary<int, byte[]> files) : IBramezoDiscSource
     {
         public string Identifier => identifier;
         public IReadOnlyList<(int Offset, int Size)> Entries { get; } =
@@ -576,7 +643,7 @@ public sealed class StartAndFieldTests : IDisposable
         public IReadOnlyList<short> Directories { get; } =
             [.. Enumerable.Range(0, 61).Select(d => (short)(d == 25 ? 10 : d == 16 ? 20 : 0))];
         public bool IsStream(int index) => false;
-        public byte[] File(int index) => index == 21 ? state : [];
+        public byte[] File(int index) => index == 21 ? state : files.GetValueOrDefault(index, []);
         public byte[] RawStream(int index) => throw new InvalidDataException("No streams here.");
         public byte[] Executable() => new byte[2048];
         public void Dispose() { }

@@ -45,16 +45,20 @@ namespace Bramezo.Ui
         private AbilitiesScreenState _abilities;
         private GearScreenState _gear;
         private FileScreenState _file;
+        /// <summary>The File screen's pick of a card block for its chosen option; null while the options show.</summary>
+        private FileSaveChoice _save;
+        private readonly IMenuSaveSlots _slots;
 
         public MainMenuState State { get; } = new MainMenuState();
 
         /// <summary>True while the menu state is open.</summary>
         public bool IsOpen => State.IsOpen;
 
-        /// <summary>Presents frames through the supplied screen overlay.</summary>
-        public PortableMainMenu(IScreenOverlay overlay)
+        /// <summary>Presents frames through the supplied screen overlay; the File screen works on the given save slots.</summary>
+        public PortableMainMenu(IScreenOverlay overlay, IMenuSaveSlots slots)
         {
             _presenter = new PortableMenuFramePresenter(overlay, "main_menu", 60);
+            _slots = slots;
         }
 
         /// <summary>
@@ -159,6 +163,7 @@ namespace Bramezo.Ui
             _gear?.Abandon();
             _gear = null;
             _file = null;
+            _save = null;
             _sub = SubScreen.None;
             _fromStatus = false;
         }
@@ -181,6 +186,13 @@ namespace Bramezo.Ui
                 _accumulator -= 1;
                 _menuTicks++;
                 stepped = true;
+                // The block pick counts its message frames, and its finished stage closes after
+                // enough frames without input.
+                if (_save != null)
+                {
+                    _save.Frame();
+                    SavePress(KeySettle);
+                }
             }
             // Draws at most once per call, and only if the tick count lands on a multiple of six.
             // A call that steps from 5 to 7 skips past 6 and draws nothing. At a steady one tick
@@ -459,15 +471,63 @@ namespace Bramezo.Ui
                     }
                     break;
                 case SubScreen.File:
-                    if (_file != null && _file.Press(code) == FileScreenResult.Closed)
+                    if (_save != null)
                     {
-                        _file = null;
-                        _sub = SubScreen.None;
+                        SavePress(code);
+                    }
+                    else if (_file != null)
+                    {
+                        var result = _file.Press(code);
+                        if (result == FileScreenResult.Closed)
+                        {
+                            _file = null;
+                            _sub = SubScreen.None;
+                        }
+                        else if (result == FileScreenResult.Chosen)
+                        {
+                            // Delete, Copy and Save each pick a block among the card's files.
+                            _save = MenuFileView.SaveChoice(Occupied().Length);
+                            _save.Open();
+                        }
                     }
                     break;
             }
             Draw();
             return true;
+        }
+
+        /// <summary>The slots holding a file, in the order the card lists them.</summary>
+        private int[] Occupied() => Enumerable.Range(0, _slots.Count).Where(_slots.Occupied).ToArray();
+
+        /// <summary>
+        /// One code into the File screen's block pick. Its writing stage saves, deletes or copies
+        /// through the slots; once the pick ends, the options show again.
+        /// </summary>
+        private void SavePress(int code)
+        {
+            switch (_save.Press(code))
+            {
+                case FileSaveResult.Write:
+                {
+                    // A file's block stands for its slot, and a free block for the first free slot,
+                    // where a copy goes too.
+                    var free = Enumerable.Range(0, _slots.Count).FirstOrDefault(slot => !_slots.Occupied(slot), -1);
+                    var chosen = _save.ChosenFile == FileSaveChoice.Free ? free : Occupied()[_save.ChosenFile];
+                    _ = _file.Option switch
+                    {
+                        FileOption.Save => _slots.SaveFromMenu(chosen),
+                        FileOption.Delete => _slots.Delete(chosen),
+                        _ => _slots.Copy(chosen, free),
+                    };
+                    _save.Written();
+                    break;
+                }
+                case FileSaveResult.Cancelled:
+                case FileSaveResult.Closed:
+                    _save = null;
+                    _file.Open(State);
+                    break;
+            }
         }
 
         /// <summary>
@@ -558,9 +618,9 @@ namespace Bramezo.Ui
                     MenuGearScreen.Draw(_program, view, drawn);
                     break;
                 }
-                case SubScreen.File when _file is { IsOpen: true }:
+                case SubScreen.File when _file is { IsOpen: true } || _save != null:
                 {
-                    var view = MenuFileView.Of(State, _file, Array.Empty<byte[]>(), _menuTicks, null);
+                    var view = MenuFileView.Of(State, _file, Array.ConvertAll(Occupied(), _slots.CardFile), _menuTicks, _save);
                     _menuVram.CardIcons(view);
                     MenuFileScreen.Draw(_program, view, drawn, _font);
                     break;
