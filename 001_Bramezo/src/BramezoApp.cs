@@ -273,6 +273,14 @@ public sealed class BramezoApp : IGameApp, IMenuSaveSlots, IDisposable
         _battlingStage = null;
         _fieldStage?.Dispose();
         _fieldStage = null;
+        // A field whose slot on the active disc is the CDMAKE placeholder is on the other disc:
+        // play goes on there, with the sound and the menu reading it too.
+        if (FieldArchive.Classify(ActiveDisc.Field(fieldWord & 0x3fff)) == FieldArchive.SlotKind.Placeholder)
+        {
+            _discNumber = 3 - _discNumber;
+            if (_sound != null) _sound.Disc = ActiveDisc;
+            _mainMenu?.Prepare(DiscMenuCatalogs.For(ActiveDisc).MainMenu, ActiveDisc);
+        }
         // This keeps an existing campaign and only creates one when none is loaded.
         _world ??= BramezoNewGame.Create(ActiveDisc);
         _moviePlayer?.Stop();

@@ -259,6 +259,20 @@ public sealed class StartAndFieldTests : IDisposable
         Assert.False(File.Exists(card));
     }
 
+    // Issue 14: a field that only disc 2 holds moves play onto disc 2
+    [Fact]
+    public void EnteringAFieldOnlyDiscTwoHoldsSwitchesToDiscTwo()
+    {
+        var app = App(out var calls, Disc(1, files: new() { [182 + 3 * 2] = "CDMAKE Dummy"u8.ToArray() }), Disc(2));
+        Assert.Equal(1, app.ActiveDisc.DiscNumber);
+
+        // The field stage needs a whole field, which the test does not make.
+        Assert.ThrowsAny<Exception>(() => app.EnterField(3, 1));
+
+        Assert.Equal(2, app.ActiveDisc.DiscNumber);
+        Assert.Contains("CreateStageMount Field_3 False", calls);
+    }
+
     // ---------- field ----------
 
     // Job 12
