@@ -1,0 +1,7 @@
+namespace Godot;
+
+public partial class AudioEffectStereoEnhance : AudioEffect
+{
+    public AudioEffectStereoEnhance() { }
+    public float PanPullout { get; set; }
+}

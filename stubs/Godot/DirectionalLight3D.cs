@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class DirectionalLight3D : Light3D
+{
+    public DirectionalLight3D() { }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class ExportAttribute : System.Attribute
+{
+    public ExportAttribute(PropertyHint @hint = (PropertyHint)(0), string @hintString = "") { }
+}

@@ -1,0 +1,12 @@
+namespace Godot;
+
+public enum JoyButton : long
+{
+    A = 0,
+    B = 1,
+    X = 2,
+    DpadUp = 11,
+    DpadDown = 12,
+    DpadLeft = 13,
+    DpadRight = 14,
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class MustBeVariantAttribute : System.Attribute
+{
+    public MustBeVariantAttribute() { }
+}

@@ -1,0 +1,7 @@
+namespace Godot;
+
+public partial class NavigationRegion3D : Node3D
+{
+    public NavigationRegion3D() { }
+    public NavigationMesh NavigationMesh { get; set; }
+}

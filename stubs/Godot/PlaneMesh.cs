@@ -1,0 +1,7 @@
+namespace Godot;
+
+public partial class PlaneMesh : Mesh
+{
+    public PlaneMesh() { }
+    public Vector2 Size { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace Godot;
+
+public partial class RenderingServerInstance : GodotObject
+{
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class ScriptPathAttribute : System.Attribute
+{
+    public ScriptPathAttribute(string @path) { }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class StaticBody3D : Node3D
+{
+    public StaticBody3D() { }
+}

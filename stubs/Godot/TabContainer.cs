@@ -1,0 +1,7 @@
+namespace Godot;
+
+public partial class TabContainer : Control
+{
+    public TabContainer() { }
+    public int CurrentTab { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public enum VerticalAlignment : long
+{
+    Center = 1,
+}

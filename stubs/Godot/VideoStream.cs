@@ -1,0 +1,7 @@
+namespace Godot;
+
+public partial class VideoStream : Resource
+{
+    public string File { get; set; }
+    public VideoStream() { }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class ViewportTexture : Texture2D
+{
+    public ViewportTexture() { }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class World3D : Resource
+{
+    public World3D() { }
+}

@@ -1,0 +1,7 @@
+namespace Godot;
+
+public partial class WorldEnvironment : Node
+{
+    public WorldEnvironment() { }
+    public Environment Environment { get; set; }
+}
