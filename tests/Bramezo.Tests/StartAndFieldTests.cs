@@ -573,12 +573,14 @@ public sealed class StartAndFieldTests : IDisposable
     private void Install() =>
         Assert.Equal("", new BramezoApp().InstallFromDiscs(Root, [Bin(1), Bin(2)], null!, _ => { }));
 
+    private string Bin(int disc, bool japan = false) => Bin(_dir, disc, japan);
+
     /// <summary>
-    /// A raw disc image: the identifier at sector 23, a file table (entry 0 a 100-byte file,
-    /// entry 1 a two-sector stream) and a boot volume whose executable is large enough to reach
-    /// the sound-driver check.
+    /// A raw disc image in the folder: the identifier at sector 23, a file table (entry 0 a
+    /// 100-byte file, entry 1 a two-sector stream) and a boot volume whose executable is large
+    /// enough to reach the sound-driver check.
     /// </summary>
-    private string Bin(int disc, bool japan = false)
+    internal static string Bin(string dir, int disc, bool japan = false)
     {
         const int Raw = 2352, ExecutableSize = 0x3E800, ExecutableSector = 44;
         var image = new byte[(ExecutableSector + ExecutableSize / 2048) * Raw];
@@ -624,7 +626,7 @@ public sealed class StartAndFieldTests : IDisposable
         Encoding.ASCII.GetBytes(japan ? "for Japan area" : "for North America area").CopyTo(executable, 76);
         Put(ExecutableSector, executable);
 
-        var path = Path.Combine(_dir, $"d{disc}{(japan ? "j" : "")}.bin");
+        var path = Path.Combine(dir, $"d{disc}{(japan ? "j" : "")}.bin");
         File.WriteAllBytes(path, image);
         return path;
     }
