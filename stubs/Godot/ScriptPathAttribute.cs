@@ -1,6 +1,8 @@
+// The engine's stand-in (see stubs/README.md): names the res:// script file a C# class stands for.
 namespace Godot;
 
-public partial class ScriptPathAttribute : System.Attribute
+[AttributeUsage(AttributeTargets.Class)]
+public partial class ScriptPathAttribute(string path) : System.Attribute
 {
-    public ScriptPathAttribute(string @path) { }
+    public string Path { get; } = path;
 }
