@@ -82,8 +82,8 @@ public partial class ConfigFile : GodotObject
 /// <summary>
 /// Godot's text form of values, as in project.godot, ConfigFile files and .tscn scenes: reads
 /// sections and key=value entries (a value may run over several lines while a bracket is open),
-/// parses a value to plain C# values (null, bool, long, double, string, arrays, List of values,
-/// ordered dictionaries, objects, vectors, colours, resource references), and writes a Variant back.
+/// parses a value to plain C# values (null, bool, long, double, string, packed arrays, List of values,
+/// ordered dictionaries, objects, Vector2, Vector3, Color, resource references), and writes a Variant back.
 /// </summary>
 internal static class VariantText
 {
@@ -185,14 +185,10 @@ internal static class VariantText
             case string[] strings: return strings;
             case byte[] bytes: return bytes;
             case int[] ints: return ints;
-            case long[] longs: return longs;
             case float[] floats: return floats;
-            case double[] doubles: return doubles;
             case Vector2 v: return v;
-            case Vector2I v: return v;
             case Vector3 v: return v;
             case Color c: return c;
-            case Rect2 r: return r;
             case GodotObject o: return o;
             case List<object?> list:
                 var array = new Godot.Collections.Array();
@@ -478,14 +474,10 @@ internal static class VariantText
                     "PackedByteArray" when args is [string base64] => Convert.FromBase64String(base64),
                     "PackedByteArray" => args.Select(a => Convert.ToByte(a, CultureInfo.InvariantCulture)).ToArray(),
                     "PackedInt32Array" => args.Select(a => Convert.ToInt32(a, CultureInfo.InvariantCulture)).ToArray(),
-                    "PackedInt64Array" => args.Select(a => Convert.ToInt64(a, CultureInfo.InvariantCulture)).ToArray(),
                     "PackedFloat32Array" => args.Select(a => Convert.ToSingle(a, CultureInfo.InvariantCulture)).ToArray(),
-                    "PackedFloat64Array" => args.Select(a => Convert.ToDouble(a, CultureInfo.InvariantCulture)).ToArray(),
                     "Vector2" when args.Count == 2 => new Vector2(F(0), F(1)),
-                    "Vector2i" when args.Count == 2 => new Vector2I((int)F(0), (int)F(1)),
                     "Vector3" when args.Count == 3 => new Vector3(F(0), F(1), F(2)),
                     "Color" when args.Count is 3 or 4 => new Color(F(0), F(1), F(2), args.Count == 4 ? F(3) : 1f),
-                    "Rect2" when args.Count == 4 => new Rect2(F(0), F(1), F(2), F(3)),
                     "ExtResource" when args is [string id] => new ResourceReference(true, id),
                     "SubResource" when args is [string id] => new ResourceReference(false, id),
                     _ => throw Fail("Unknown value " + word + "(...)"),

@@ -76,12 +76,17 @@ public static partial class ResourceLoader
                 try { types = assembly.GetTypes(); }
                 catch (ReflectionTypeLoadException e) { types = e.Types; }
                 foreach (Type? type in types)
-                    if (type?.GetCustomAttribute<ScriptPathAttribute>(false)?.Path == resPath)
+                    if (type != null && ScriptPath(type) == resPath)
                         return Scripts[resPath] = type;
             }
             return null;
         }
     }
+
+    /// <summary>The path given to the class's own [ScriptPath], read from the attribute's data.</summary>
+    private static string? ScriptPath(Type type) => type.GetCustomAttributesData()
+        .FirstOrDefault(a => a.AttributeType == typeof(ScriptPathAttribute) && a.ConstructorArguments.Count == 1)
+        ?.ConstructorArguments[0].Value as string;
 
     /// <summary>Loads at once; the status then reads Loaded, or Failed when the path did not load.</summary>
     public static Error LoadThreadedRequest(string @path, string @typeHint = "", bool @useSubThreads = false, ResourceLoader.CacheMode @cacheMode = (ResourceLoader.CacheMode)(1))
