@@ -1,8 +1,9 @@
+// The engine's stand-in (see stubs/README.md): the named colours the Godot layer uses.
 namespace Godot;
 
 public static partial class Colors
 {
-    public static Color Black { get; private set; } = default!;
-    public static Color Transparent { get; private set; } = default!;
-    public static Color White { get; private set; } = default!;
+    public static Color Black => new(0f, 0f, 0f, 1f);
+    public static Color Transparent => new(1f, 1f, 1f, 0f);
+    public static Color White => new(1f, 1f, 1f, 1f);
 }

@@ -1,23 +1,31 @@
+// The engine's stand-in (see stubs/README.md): a 4D vector of ints, a value Variant can hold.
+using System.Globalization;
+
 namespace Godot;
 
-public partial struct Vector4I
+public partial struct Vector4I : IEquatable<Vector4I>
 {
-    public static Vector4I operator +(Vector4I @left, Vector4I @right) => default!;
-    public static Vector4I operator -(Vector4I @left, Vector4I @right) => default!;
-    public static Vector4I operator -(Vector4I @vec) => default!;
-    public static Vector4I operator *(Vector4I @vec, int @scale) => default!;
-    public static Vector4I operator *(int @scale, Vector4I @vec) => default!;
-    public static Vector4I operator *(Vector4I @left, Vector4I @right) => default!;
-    public static Vector4I operator /(Vector4I @vec, int @divisor) => default!;
-    public static Vector4I operator /(Vector4I @vec, Vector4I @divisorv) => default!;
-    public static Vector4I operator %(Vector4I @vec, int @divisor) => default!;
-    public static Vector4I operator %(Vector4I @vec, Vector4I @divisorv) => default!;
-    public static bool operator ==(Vector4I @left, Vector4I @right) => default!;
-    public static bool operator !=(Vector4I @left, Vector4I @right) => default!;
-    public static bool operator <(Vector4I @left, Vector4I @right) => default!;
-    public static bool operator >(Vector4I @left, Vector4I @right) => default!;
-    public static bool operator <=(Vector4I @left, Vector4I @right) => default!;
-    public static bool operator >=(Vector4I @left, Vector4I @right) => default!;
-    public static implicit operator Vector4(Vector4I @value) => default!;
-    public static explicit operator Vector4I(Vector4 @value) => default!;
+    public int X;
+    public int Y;
+    public int Z;
+    public int W;
+
+    public Vector4I(int x, int y, int z, int w)
+    {
+        X = x;
+        Y = y;
+        Z = z;
+        W = w;
+    }
+
+    public static bool operator ==(Vector4I left, Vector4I right) => left.Equals(right);
+    public static bool operator !=(Vector4I left, Vector4I right) => !left.Equals(right);
+
+    public readonly bool Equals(Vector4I other) => X == other.X && Y == other.Y && Z == other.Z && W == other.W;
+    public override readonly bool Equals(object? obj) => obj is Vector4I other && Equals(other);
+    public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z, W);
+
+    public override readonly string ToString() =>
+        $"({X.ToString(CultureInfo.InvariantCulture)}, {Y.ToString(CultureInfo.InvariantCulture)}, " +
+        $"{Z.ToString(CultureInfo.InvariantCulture)}, {W.ToString(CultureInfo.InvariantCulture)})";
 }
