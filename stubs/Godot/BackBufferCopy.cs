@@ -1,3 +1,5 @@
+// The engine's stand-in (see stubs/README.md): a 2D node that would copy the screen for shaders to
+// read; its mode is held.
 namespace Godot;
 
 public partial class BackBufferCopy : Node2D
@@ -9,5 +11,6 @@ public partial class BackBufferCopy : Node2D
     }
 
     public BackBufferCopy() { }
+
     public BackBufferCopy.CopyModeEnum CopyMode { get; set; }
 }

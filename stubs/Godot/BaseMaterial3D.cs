@@ -1,3 +1,5 @@
+// The engine's stand-in (see stubs/README.md): the settings of the standard 3D material; they are
+// held (starting at the engine's defaults) and nothing is drawn.
 namespace Godot;
 
 public partial class BaseMaterial3D : Material
@@ -71,9 +73,9 @@ public partial class BaseMaterial3D : Material
         PixelDither = 2,
     }
 
-    public Color AlbedoColor { get; set; }
+    public Color AlbedoColor { get; set; } = new(1f, 1f, 1f, 1f);
     public Texture2D AlbedoTexture { get; set; }
-    public float AlphaScissorThreshold { get; set; }
+    public float AlphaScissorThreshold { get; set; } = 0.5f;
     public bool BillboardKeepScale { get; set; }
     public BaseMaterial3D.BillboardModeEnum BillboardMode { get; set; }
     public BaseMaterial3D.BlendModeEnum BlendMode { get; set; }
@@ -81,22 +83,22 @@ public partial class BaseMaterial3D : Material
     public BaseMaterial3D.DepthDrawModeEnum DepthDrawMode { get; set; }
     public BaseMaterial3D.DiffuseModeEnum DiffuseMode { get; set; }
     public bool DisableFog { get; set; }
-    public float DistanceFadeMaxDistance { get; set; }
+    public float DistanceFadeMaxDistance { get; set; } = 10f;
     public float DistanceFadeMinDistance { get; set; }
     public BaseMaterial3D.DistanceFadeModeEnum DistanceFadeMode { get; set; }
-    public Color Emission { get; set; }
+    public Color Emission { get; set; } = new(0f, 0f, 0f, 1f);
     public bool EmissionEnabled { get; set; }
     public Texture2D EmissionTexture { get; set; }
     public float Metallic { get; set; }
-    public float MetallicSpecular { get; set; }
-    public float Roughness { get; set; }
-    public BaseMaterial3D.ShadingModeEnum ShadingMode { get; set; }
+    public float MetallicSpecular { get; set; } = 0.5f;
+    public float Roughness { get; set; } = 1f;
+    public BaseMaterial3D.ShadingModeEnum ShadingMode { get; set; } = ShadingModeEnum.PerPixel;
     public BaseMaterial3D.SpecularModeEnum SpecularMode { get; set; }
-    public BaseMaterial3D.TextureFilterEnum TextureFilter { get; set; }
-    public bool TextureRepeat { get; set; }
+    public BaseMaterial3D.TextureFilterEnum TextureFilter { get; set; } = TextureFilterEnum.LinearWithMipmaps;
+    public bool TextureRepeat { get; set; } = true;
     public BaseMaterial3D.TransparencyEnum Transparency { get; set; }
     public Vector3 Uv1Offset { get; set; }
-    public Vector3 Uv1Scale { get; set; }
+    public Vector3 Uv1Scale { get; set; } = new(1f, 1f, 1f);
     public bool VertexColorIsSrgb { get; set; }
     public bool VertexColorUseAsAlbedo { get; set; }
 }

@@ -1,3 +1,4 @@
+// The engine's stand-in (see stubs/README.md): a 2D material; its blend mode is held.
 namespace Godot;
 
 public partial class CanvasItemMaterial : Material
@@ -10,5 +11,6 @@ public partial class CanvasItemMaterial : Material
     }
 
     public CanvasItemMaterial() { }
+
     public CanvasItemMaterial.BlendModeEnum BlendMode { get; set; }
 }

@@ -1,3 +1,5 @@
+// The engine's stand-in (see stubs/README.md): drawing settings of a visual node; they are held,
+// and per-instance shader values are accepted and dropped.
 namespace Godot;
 
 public partial class GeometryInstance3D : VisualInstance3D
@@ -7,6 +9,8 @@ public partial class GeometryInstance3D : VisualInstance3D
         Off = 0,
     }
 
+    public GeometryInstance3D() { }
+
     public GeometryInstance3D.ShadowCastingSetting CastShadow { get; set; }
     public Aabb CustomAabb { get; set; }
     public float ExtraCullMargin { get; set; }
@@ -15,5 +19,4 @@ public partial class GeometryInstance3D : VisualInstance3D
     public Material MaterialOverride { get; set; }
     public void SetInstanceShaderParameter(StringName @name, Variant @value) { }
     public float Transparency { get; set; }
-    public GeometryInstance3D() { }
 }

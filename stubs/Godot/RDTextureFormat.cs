@@ -1,8 +1,10 @@
+// The engine's stand-in (see stubs/README.md): the description of a device texture; it is held.
 namespace Godot;
 
 public partial class RDTextureFormat : GodotObject
 {
     public RDTextureFormat() { }
+
     public RenderingDevice.DataFormat Format { get; set; }
     public uint Height { get; set; }
     public RenderingDevice.TextureType TextureType { get; set; }

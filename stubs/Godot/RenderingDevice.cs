@@ -1,3 +1,5 @@
+// The engine's stand-in (see stubs/README.md): the GPU device; RenderingServer offers none here, so
+// these calls are accepted and answer nothing.
 namespace Godot;
 
 public partial class RenderingDevice : GodotObject
@@ -19,7 +21,7 @@ public partial class RenderingDevice : GodotObject
     }
 
     public void FreeRid(Rid @rid) { }
-    public Error TextureCopy(Rid @fromTexture, Rid @toTexture, Vector3 @fromPos, Vector3 @toPos, Vector3 @size, uint @srcMipmap, uint @dstMipmap, uint @srcLayer, uint @dstLayer) => default!;
-    public Rid TextureCreate(RDTextureFormat @format, RDTextureView @view, Godot.Collections.Array<byte[]> @data = null) => default!;
-    public RDTextureFormat TextureGetFormat(Rid @texture) => default!;
+    public Error TextureCopy(Rid @fromTexture, Rid @toTexture, Vector3 @fromPos, Vector3 @toPos, Vector3 @size, uint @srcMipmap, uint @dstMipmap, uint @srcLayer, uint @dstLayer) => Error.Unavailable;
+    public Rid TextureCreate(RDTextureFormat @format, RDTextureView @view, Godot.Collections.Array<byte[]> @data = null) => default;
+    public RDTextureFormat TextureGetFormat(Rid @texture) => new();
 }

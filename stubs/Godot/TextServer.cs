@@ -1,3 +1,4 @@
+// The engine's stand-in (see stubs/README.md): the text server's enumerations used by text layout.
 namespace Godot;
 
 public partial class TextServer : GodotObject
@@ -45,5 +46,4 @@ public partial class TextServer : GodotObject
         WordBound = 2,
         Adaptive = 8,
     }
-
 }

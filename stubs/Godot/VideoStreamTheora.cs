@@ -1,3 +1,4 @@
+// The engine's stand-in (see stubs/README.md): an Ogg Theora video file (see VideoStream).
 namespace Godot;
 
 public partial class VideoStreamTheora : VideoStream
