@@ -29,6 +29,9 @@ public partial class Array : System.IDisposable, IEnumerable<Variant>
         return sum;
     }
 
+    /// <summary>The items as str() writes them: [1, "two", 3.0].</summary>
+    public override string ToString() => ((Variant)this).AsString();
+
     public IEnumerator<Variant> GetEnumerator() => _items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

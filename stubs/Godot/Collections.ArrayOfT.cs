@@ -1,29 +1,48 @@
-// The engine's stand-in (see stubs/README.md): Godot's typed array as a plain list.
+// The engine's stand-in (see stubs/README.md): Godot's typed array, a typed view of an untyped
+// Godot array that it shares, as in the engine (converting to Array or Variant gives that array).
 using System.Collections;
 
 namespace Godot.Collections;
 
-public partial class Array<T> : IEnumerable<T>
+/// <summary>What a typed array shares with Variant: its untyped array.</summary>
+internal interface IGodotTypedArray
 {
-    private readonly List<T> _items = new();
+    Godot.Collections.Array Untyped { get; }
+}
 
-    public Array() { }
-    public Array(IEnumerable<T> @collection) => _items.AddRange(@collection);
-    public void Add(T @item) => _items.Add(@item);
-    public int Count => _items.Count;
-    public T this[int @index] { get => _items[@index]; set => _items[@index] = value; }
+public partial class Array<[MustBeVariant] T> : IEnumerable<T>, IGodotTypedArray
+{
+    private readonly Godot.Collections.Array _underlying;
 
-    public static explicit operator Godot.Collections.Array(Godot.Collections.Array<T> @from)
+    public Array() => _underlying = new Godot.Collections.Array();
+
+    public Array(IEnumerable<T> @collection) : this()
     {
-        var array = new Godot.Collections.Array();
-        foreach (T item in @from._items) array.Add(Variant.From(item));
-        return array;
+        System.ArgumentNullException.ThrowIfNull(@collection);
+        foreach (T item in @collection) Add(item);
     }
 
+    /// <summary>A typed view of <paramref name="array"/>, sharing its items.</summary>
+    public Array(Godot.Collections.Array @array) => _underlying = @array ?? throw new System.ArgumentNullException(nameof(@array));
+
+    Godot.Collections.Array IGodotTypedArray.Untyped => _underlying;
+
+    public void Add(T @item) => _underlying.Add(Variant.From(@item));
+    public int Count => _underlying.Count;
+    public T this[int @index] { get => _underlying[@index].As<T>(); set => _underlying[@index] = Variant.From(value); }
+
+    public static explicit operator Godot.Collections.Array(Godot.Collections.Array<T> @from) => @from?._underlying!;
     public static explicit operator Godot.Collections.Array<T>(Variant @from) => @from.AsGodotArray<T>();
-    public static Godot.Collections.Array<T> operator +(Godot.Collections.Array<T> @left, Godot.Collections.Array<T> @right) => new(@left._items.Concat(@right._items));
+    public static Godot.Collections.Array<T> operator +(Godot.Collections.Array<T> @left, Godot.Collections.Array<T> @right) =>
+        new(@left._underlying + @right._underlying);
     public static implicit operator Variant(Godot.Collections.Array<T> @from) => (Godot.Collections.Array)@from;
 
-    public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
+    public override string ToString() => _underlying.ToString();
+
+    public IEnumerator<T> GetEnumerator()
+    {
+        for (int i = 0; i < _underlying.Count; i++) yield return _underlying[i].As<T>();
+    }
+
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -1,4 +1,5 @@
 // The engine's stand-in (see stubs/README.md): Godot's variant dictionary, keeping insertion order.
+// Keys compare as the engine's do (Variant.Equals: same type and value, String equals StringName).
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
 
@@ -7,9 +8,10 @@ namespace Godot.Collections;
 public partial class Dictionary : System.IDisposable, IReadOnlyDictionary<Variant, Variant>
 {
     private readonly List<KeyValuePair<Variant, Variant>> _entries = new();
+    private readonly System.Collections.Generic.Dictionary<Variant, int> _index = new();
 
     public Dictionary() { }
-    public bool ContainsKey(Variant @key) => IndexOf(@key) >= 0;
+    public bool ContainsKey(Variant @key) => _index.ContainsKey(@key);
     public void Dispose() { }
     public int Count => _entries.Count;
     public IEnumerable<Variant> Keys => _entries.Select(entry => entry.Key);
@@ -20,20 +22,24 @@ public partial class Dictionary : System.IDisposable, IReadOnlyDictionary<Varian
         get => TryGetValue(@key, out Variant value) ? value : throw new KeyNotFoundException(@key.ToString());
         set
         {
-            int index = IndexOf(@key);
-            if (index >= 0) _entries[index] = new(@key, value);
-            else _entries.Add(new(@key, value));
+            if (_index.TryGetValue(@key, out int index)) _entries[index] = new(_entries[index].Key, value);
+            else
+            {
+                _index.Add(@key, _entries.Count);
+                _entries.Add(new(@key, value));
+            }
         }
     }
 
     public bool TryGetValue(Variant @key, [MaybeNullWhen(false)] out Variant @value)
     {
-        int index = IndexOf(@key);
-        @value = index >= 0 ? _entries[index].Value : default;
-        return index >= 0;
+        bool found = _index.TryGetValue(@key, out int index);
+        @value = found ? _entries[index].Value : default;
+        return found;
     }
 
-    private int IndexOf(Variant key) => _entries.FindIndex(entry => entry.Key.Equals(key));
+    /// <summary>The entries as str() writes them: { "a": 1, "b": 2 }.</summary>
+    public override string ToString() => ((Variant)this).AsString();
 
     public IEnumerator<KeyValuePair<Variant, Variant>> GetEnumerator() => _entries.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

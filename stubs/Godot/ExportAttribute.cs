@@ -1,6 +1,14 @@
 namespace Godot;
 
-public partial class ExportAttribute : System.Attribute
+[System.AttributeUsage(System.AttributeTargets.Field | System.AttributeTargets.Property)]
+public sealed partial class ExportAttribute : System.Attribute
 {
-    public ExportAttribute(PropertyHint @hint = (PropertyHint)(0), string @hintString = "") { }
+    public ExportAttribute(PropertyHint @hint = PropertyHint.None, string @hintString = "")
+    {
+        Hint = @hint;
+        HintString = @hintString;
+    }
+
+    public PropertyHint Hint { get; }
+    public string HintString { get; }
 }

@@ -1,6 +1,10 @@
 namespace Godot;
 
-public partial class ScriptPathAttribute : System.Attribute
+/// <summary>The res:// path of the script a class is, by which scenes and project.godot name it.</summary>
+[System.AttributeUsage(System.AttributeTargets.Class)]
+public sealed partial class ScriptPathAttribute : System.Attribute
 {
-    public ScriptPathAttribute(string @path) { }
+    public ScriptPathAttribute(string @path) => Path = @path;
+
+    public string Path { get; }
 }

@@ -1,5 +1,0 @@
-namespace Godot;
-
-public partial struct Signal
-{
-}
