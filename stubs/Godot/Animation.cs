@@ -57,7 +57,7 @@ public partial class Animation : Resource
     {
         if (Keys(@trackIdx, TrackType.Rotation3D) is not { } track) return Quaternion.Identity;
         (int from, int to, float weight) = Span(track, @timeSec);
-        return Slerp(track.Rotations[from], track.Rotations[to], weight);
+        return track.Rotations[from].Slerp(track.Rotations[to], weight);
     }
 
     public int ScaleTrackInsertKey(int @trackIdx, double @time, Vector3 @scale) =>
@@ -117,22 +117,6 @@ public partial class Animation : Resource
         if (at >= 0) return (at, at, 0f);
         int to = ~at;
         return (to - 1, to, (float)((time - times[to - 1]) / (times[to] - times[to - 1])));
-    }
-
-    internal static Quaternion Slerp(Quaternion from, Quaternion to, float weight)
-    {
-        if (weight <= 0f) return from;
-        // The dot product, from the lengths of the sum and the difference.
-        float dot = ((from + to).LengthSquared() - (from - to).LengthSquared()) / 4f;
-        if (dot < 0f)
-        {
-            to = -to;
-            dot = -dot;
-        }
-        if (dot > 0.9995f) return (from * (1f - weight) + to * weight).Normalized();
-        float angle = MathF.Acos(Math.Min(dot, 1f));
-        float sine = MathF.Sin(angle);
-        return (from * (MathF.Sin((1f - weight) * angle) / sine) + to * (MathF.Sin(weight * angle) / sine)).Normalized();
     }
 
     // Sets each track's value at time on its target under root: a node's position, rotation or

@@ -28,7 +28,11 @@ public partial class Camera3D : Node3D
 
     // The lens as a matrix taking camera space to clip space (see Columns). Projection offers no
     // way yet to be built from its columns, so this answers the default for now.
-    public Projection GetCameraProjection() => default;
+    public Projection GetCameraProjection()
+    {
+        var (x, y, z, w) = Columns();
+        return new Projection(x, y, z, w);
+    }
 
     // The global transform moved by the horizontal and vertical offsets.
     public Transform3D GetCameraTransform()
