@@ -7,9 +7,16 @@ public partial class Resource : GodotObject
 
     public string ResourceName { get; set; } = "";
 
-    /// <summary>A copy that shares the fields' referenced objects; a type that holds its own data copies it too by overriding this.</summary>
-    public virtual Resource Duplicate(bool @subresources = false) => (Resource)MemberwiseClone();
+    private Rid _rid;
 
-    /// <summary>No rendering server here: resources have no server-side id.</summary>
-    public Rid GetRid() => default;
+    /// <summary>A copy that shares the fields' referenced objects, with an id of its own; a type that holds its own data copies it too by overriding this.</summary>
+    public virtual Resource Duplicate(bool @subresources = false)
+    {
+        var copy = (Resource)MemberwiseClone();
+        copy._rid = default;
+        return copy;
+    }
+
+    /// <summary>The id under which the rendering server's stand-in finds this resource, given on first use.</summary>
+    public Rid GetRid() => _rid.IsValid ? _rid : _rid = Rid.Allocate();
 }
