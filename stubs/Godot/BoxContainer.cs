@@ -1,3 +1,5 @@
+// The engine's stand-in (see stubs/README.md): a row or column of controls; without a layout pass
+// each child is given the container's whole rectangle.
 namespace Godot;
 
 public partial class BoxContainer : Control
@@ -7,6 +9,9 @@ public partial class BoxContainer : Control
         Center = 1,
     }
 
-    public BoxContainer.AlignmentMode Alignment { get; set; }
     public BoxContainer() { }
+
+    public BoxContainer.AlignmentMode Alignment { get; set; }
+
+    private protected override Rect2? PlaceChild(Control child) => Whole();
 }

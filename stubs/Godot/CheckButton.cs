@@ -1,6 +1,7 @@
+// The engine's stand-in (see stubs/README.md): an on/off switch, a toggle button.
 namespace Godot;
 
 public partial class CheckButton : Button
 {
-    public CheckButton() { }
+    public CheckButton() => ToggleMode = true;
 }

@@ -1,3 +1,4 @@
+// The engine's stand-in (see stubs/README.md): horizontal text alignment.
 namespace Godot;
 
 public enum HorizontalAlignment : long

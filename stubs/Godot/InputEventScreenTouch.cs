@@ -1,8 +1,10 @@
+// The engine's stand-in (see stubs/README.md): a finger touching or leaving the screen.
 namespace Godot;
 
 public partial class InputEventScreenTouch : InputEvent
 {
+    public InputEventScreenTouch() { }
+
     public Vector2 Position { get; set; }
     public bool Pressed { get; set; }
-    public InputEventScreenTouch() { }
 }

@@ -1,3 +1,4 @@
+// The engine's stand-in (see stubs/README.md): joypad buttons as Godot numbers them (the ones callers name).
 namespace Godot;
 
 public enum JoyButton : long

@@ -1,3 +1,4 @@
+// The engine's stand-in (see stubs/README.md): key codes as Godot numbers them (the keys callers name).
 namespace Godot;
 
 public enum Key : long

@@ -1,3 +1,5 @@
+// The engine's stand-in (see stubs/README.md): a control showing a texture; what it shows and how
+// are kept (nothing is drawn).
 namespace Godot;
 
 public partial class TextureRect : Control
@@ -13,6 +15,7 @@ public partial class TextureRect : Control
     }
 
     public TextureRect() { }
+
     public TextureRect.ExpandModeEnum ExpandMode { get; set; }
     public bool FlipH { get; set; }
     public bool FlipV { get; set; }

@@ -1,3 +1,4 @@
+// The engine's stand-in (see stubs/README.md): vertical text alignment.
 namespace Godot;
 
 public enum VerticalAlignment : long
