@@ -53,6 +53,7 @@ internal static class ControlsExample
             "touch-cross",
             "frames 2",
             "open-settings",
+            "tab Packs",
             "button Install pack…",
             $"choose {zip}",
             "button Example pack (example)",

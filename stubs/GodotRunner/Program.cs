@@ -108,8 +108,8 @@ internal static class Program
 
 /// <summary>
 /// The user's hands, one command a line, applied between frames in order:
-/// <c>frames N</c>, <c>action NAME</c>, <c>touch X Y</c>, <c>button TEXT</c>, <c>choose PATH...</c>,
-/// <c>screen</c>. The end of the input closes the window.
+/// <c>frames N</c>, <c>action NAME</c>, <c>touch X Y</c>, <c>button TEXT</c>, <c>tab NAME</c>,
+/// <c>choose PATH...</c>, <c>screen</c>. The end of the input closes the window.
 /// </summary>
 internal sealed class Commands(SceneTree tree)
 {
@@ -170,6 +170,11 @@ internal sealed class Commands(SceneTree tree)
                 if (button == null) Console.Error.WriteLine($"button: no visible, enabled button \"{rest}\"");
                 else button.Press();
                 break;
+            case "tab":
+                TabContainer? tabs = Shown<TabContainer>().FirstOrDefault(t => t.GetNodeOrNull(rest) != null);
+                if (tabs == null) Console.Error.WriteLine($"tab: no visible tab \"{rest}\"");
+                else tabs.CurrentTab = tabs.GetNode(rest).GetIndex();
+                break;
             case "choose":
                 FileDialog? dialog = Shown<FileDialog>().FirstOrDefault();
                 if (dialog == null) Console.Error.WriteLine("choose: no file dialog is open");
@@ -229,7 +234,8 @@ internal sealed class Commands(SceneTree tree)
                     break;
                 case Label label: text.Append("label: ").AppendLine(OneLine(label.Text)); break;
                 case Button button:
-                    text.Append(button.Disabled ? "button (disabled): " : "button: ").AppendLine(OneLine(button.Text));
+                    text.Append("button").Append(button.Disabled ? " (disabled)" : "")
+                        .Append(button is CheckButton { ButtonPressed: true } ? " (on)" : "").Append(": ").AppendLine(OneLine(button.Text));
                     break;
                 case LineEdit edit:
                     text.Append(string.IsNullOrEmpty(edit.PlaceholderText) ? "edit: " : $"edit ({edit.PlaceholderText}): ")

@@ -40,6 +40,8 @@ public sealed class HostStandInTests : IDisposable
         string screen = run.Screen(text => text.Contains("dialog: Bramezo"));
         Assert.Contains("text: The boot executable does not contain the verified Xenogears sound driver.\n", screen);
         Assert.DoesNotContain("Install from discs", screen);
+        // The frame, the settings dialog and the audio host were built: the one error is Start's.
+        Assert.StartsWith("ERROR: Bramezo.Sound.BramezoSoundDriverException:", Assert.Single(run.Err.Split('\n'), line => line.StartsWith("ERROR: ")));
         Assert.True(File.Exists(Path.Combine(DefaultRoot, "disc1", "disc.json")));
         Assert.True(File.Exists(Path.Combine(DefaultRoot, "disc2", "executable.bin")));
         run.Send("button Quit");
@@ -79,7 +81,7 @@ public sealed class HostStandInTests : IDisposable
     /// <summary>The runner as a process: user arguments after --, command lines in, stdout and stderr kept.</summary>
     private sealed class Run : IDisposable
     {
-        private static readonly TimeSpan Limit = TimeSpan.FromSeconds(60);
+        private static readonly TimeSpan Limit = TimeSpan.FromSeconds(30);
         private readonly Process _process;
         private readonly StringBuilder _out = new(), _err = new();
 
