@@ -12,7 +12,7 @@ public partial class Resource : GodotObject
     /// <summary>A copy that shares the fields' referenced objects, with an id of its own; a type that holds its own data copies it too by overriding this.</summary>
     public virtual Resource Duplicate(bool @subresources = false)
     {
-        var copy = (Resource)MemberwiseClone();
+        var copy = (Resource)MemberwiseCopy();
         copy._rid = default;
         return copy;
     }

@@ -100,6 +100,7 @@ public partial class SceneTree : GodotObject
             if (node is CanvasItem item && item.GetTree() == this)
                 try { item.DrawIfQueued(); } catch (Exception error) { Report(error); }
         if (RenderingServer.Singleton is GodotObject server) server.RaiseSignal(RenderingServer.SignalName.FramePostDraw);
+        RenderingServer.FrameDrawn();
 
         FlushFrees();
         Engine.ProcessFrames++;
