@@ -11,8 +11,10 @@ public sealed class HostStandInTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("standin-").FullName;
 
-    /// <summary>user://xenogears, the default install root, under the run's own XDG_DATA_HOME.</summary>
-    private string DefaultRoot => Path.Combine(_dir, "data", "godot", "app_userdata", "Bramezo", "xenogears");
+    private static string Title => BramezoApp.AppDescriptor.Title;
+
+    /// <summary>The default install root in user://, under the run's own XDG_DATA_HOME.</summary>
+    private string DefaultRoot => Path.Combine(_dir, "data", "godot", "app_userdata", "Bramezo", BramezoApp.AppDescriptor.DefaultInstallSubdir);
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
@@ -22,7 +24,7 @@ public sealed class HostStandInTests : IDisposable
     {
         using var run = new Run(_dir);
         string screen = run.Screen(text => text.Contains("Install from discs"));
-        Assert.Contains("label: Xenogears\n", screen);
+        Assert.Contains($"label: {Title}\n", screen);
         Assert.Contains("edit (Disc 1): \n", screen);
         Assert.Contains("button: Choose Disc 2…\n", screen);
         Assert.Contains("button (disabled): Install from discs\n", screen);
@@ -38,7 +40,7 @@ public sealed class HostStandInTests : IDisposable
         run.Send("button Choose Disc 1…", "choose " + StartAndFieldTests.Bin(_dir, 2),
             "button Choose Disc 2…", "choose " + StartAndFieldTests.Bin(_dir, 1), "button Install from discs");
         string screen = run.Screen(text => text.Contains("dialog: Bramezo"));
-        Assert.Contains("text: The boot executable does not contain the verified Xenogears sound driver.\n", screen);
+        Assert.Contains($"text: The boot executable does not contain the verified {Title} sound driver.\n", screen);
         Assert.DoesNotContain("Install from discs", screen);
         // The frame, the settings dialog and the audio host were built: the one error is Start's.
         Assert.StartsWith("ERROR: Bramezo.Sound.BramezoSoundDriverException:", Assert.Single(run.Err.Split('\n'), line => line.StartsWith("ERROR: ")));
@@ -54,7 +56,7 @@ public sealed class HostStandInTests : IDisposable
     {
         using var run = new Run(_dir, "--install-disc=" + StartAndFieldTests.Bin(_dir, 1));
         Assert.Equal(1, run.Exit(closeInput: false));
-        Assert.Contains("INSTALL_REJECTED: Xenogears requires both Disc 1 and Disc 2 images.", run.Err);
+        Assert.Contains($"INSTALL_REJECTED: {Title} requires both Disc 1 and Disc 2 images.", run.Err);
     }
 
     // Job 5
