@@ -1,3 +1,4 @@
+// The engine's stand-in (see stubs/README.md): the script registry has nothing to look up here.
 namespace Godot.Bridge;
 
 public static partial class ScriptManagerBridge

@@ -1,3 +1,4 @@
+// The engine's stand-in (see stubs/README.md): marks a property the editor shows and a node's copy keeps.
 namespace Godot;
 
 [System.AttributeUsage(System.AttributeTargets.Field | System.AttributeTargets.Property)]

@@ -1,3 +1,4 @@
+// The engine's stand-in (see stubs/README.md): a marker the code generators read; nothing reads it here.
 namespace Godot;
 
 /// <summary>Marks a generic parameter whose type must convert to and from Variant.</summary>

@@ -1,3 +1,4 @@
+// The engine's stand-in (see stubs/README.md): the hints an exported property can carry.
 namespace Godot;
 
 public enum PropertyHint : long

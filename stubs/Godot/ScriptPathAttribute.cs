@@ -1,3 +1,4 @@
+// The engine's stand-in (see stubs/README.md): the script path by which scenes and project.godot name a class.
 namespace Godot;
 
 /// <summary>The res:// path of the script a class is, by which scenes and project.godot name it.</summary>
