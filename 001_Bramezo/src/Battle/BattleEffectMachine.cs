@@ -145,7 +145,8 @@ public static class BattleEffectDecoder
                 // These flows do not fall through, so code after them is decoded only if another
                 // path reaches it.
                 if (instruction.Flow is EffectFlow.Jump or EffectFlow.Return or EffectFlow.Call
-                    or EffectFlow.Loop or EffectFlow.Callback)
+                    or EffectFlow.Loop or EffectFlow.Callback
+                    || instruction.Opcode is 0x80 or 0x8e or 0x8f)
                     break;
 
                 // Every other flow falls through to the next instruction.
