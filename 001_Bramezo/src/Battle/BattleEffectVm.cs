@@ -2311,7 +2311,7 @@ public sealed class BattleEffectVm
                 var camera = Camera ?? throw new BattleEffectException($"Battle effect task {task.Name} is a camera controller (drawing type {type:x}, 80024730 -> 800bc158) but the interpreter has no battle camera.");
                 // Types 10..13 drive the camera: odd types move the target, even types the eye.
                 // The task starts at the controller's current position.
-                bool target = type == 11;
+                bool target = (type & 1) != 0;
                 if (type >= 12)
                 {
                     task.Set16(52, 1);
