@@ -406,7 +406,14 @@ public sealed partial class BattleEventInterpreter
         return 0;
     }
 
-    private static int Call( BattleEventInterpreter ev ) => ev.Request();
+    private static int Call( BattleEventInterpreter ev )
+    {
+        // A plain call leaves the actor's waiting record as it was.
+        var requested = ev.Self.Requested;
+        int move = ev.Request();
+        ev.Self.Requested = requested;
+        return move;
+    }
 
     private static int Dialogue( BattleEventInterpreter ev )
     {
