@@ -406,8 +406,8 @@ public sealed class GearVm
             // Zeroes this opcode's own two bytes in the program array, so a later pass that
             // reaches this offset reads opcode 0 and waits. Every controller holding the same
             // array sees the change.
-            f.Program[f.Cursor] = 0;
-            f.Program[f.Cursor + 1] = 0;
+            f.Program[f.Start] = 0;
+            f.Program[f.Start + 1] = 0;
             f.Cursor += 2;
         });
         Set(49, (_, f) =>
@@ -1043,7 +1043,7 @@ public sealed class GearVm
             {
                 live = (ushort)camera.TrackValues[track];
                 int scale = (short)Host.ArenaWord(836);
-                from = (short)from * scale >>> 12;
+                from = (short)from * scale >> 12;
                 to = (short)to * scale >> 12;
             }
             else

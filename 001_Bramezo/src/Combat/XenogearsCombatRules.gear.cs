@@ -365,7 +365,7 @@ public sealed partial class XenogearsCombatRules
         int evade = t.CombatEvade;
         int targetAim = GearAim(target);
         if (targetAim != 0)
-            evade += (targetAim + (targetAim < 0 ? 1 : 0)) >>> 1;
+            evade += (targetAim + (targetAim < 0 ? 1 : 0)) >> 1;
         // Loadout 4 misses outright when a selected primary (0x80) or tertiary (0x20) weapon has
         // no ammunition.
         if (a.CommandLoadout == 4)
@@ -406,7 +406,7 @@ public sealed partial class XenogearsCombatRules
         else
         {
             // On-foot targets halve the accuracy.
-            accuracy = ((short)accuracy + ((short)accuracy < 0 ? 1 : 0)) >>> 1;
+            accuracy = ((short)accuracy + ((short)accuracy < 0 ? 1 : 0)) >> 1;
             if (((t.Status84 | t.Status86) & 0x800) != 0)
             {
                 int positive = (short)evade;
