@@ -458,6 +458,8 @@ public sealed class KernelHeap
     {
         uint header = block - 8,
              next = this.Next(header);
+        // Rounds up to a word, as Allocate does: 0x2d gives 0x30.
+        size = (size + 3) & ~3u;
         // Capacity 0x40 stays whole for size 0x30 (0x40 >= 0x40); size 0x2c splits off a free
         // block of 0x40 - 0x2c - 8 = 0xc bytes.
         if (size + 16 >= next - header - 16)
