@@ -139,7 +139,7 @@ public static class BattlingAttackRules
                 {
                     if (current.Next == -1)
                     {
-                        fighter.Flags &= ~BattlingFighterFlags.AnimationFinished;
+                        fighter.Flags |= BattlingFighterFlags.AnimationFinished;
                     }
                     else
                     {
