@@ -343,8 +343,8 @@ public static class BattlingOpponent
         }
 
         // With the rival at or under 32/255 of its maximum, the attack goes ahead only when the
-        // rival's HP is at least this fighter's.
-        return rival.Hp >= fighter.Hp;
+        // rival's HP is below this fighter's.
+        return rival.Hp < fighter.Hp;
     }
 
     /// <summary>
@@ -1185,9 +1185,9 @@ public static class BattlingOpponent
             case 11:
             case 12:
             case 13:
-                // Behaviours 11, 12 and 13 give levels 0, 1 and 2 and hand the round to Step. This
-                // call's own rewrite is skipped.
-                state.Level = (byte)(behaviour - 11);
+                // Behaviours 11, 12 and 13 give levels 0, 1 and 2 and hand the round to Step, which
+                // takes the level from the computer. This call's own rewrite is skipped.
+                computer.Level = (byte)(behaviour - 11);
                 Step(fighter, state, match);
                 return;
             default:
