@@ -389,7 +389,7 @@ public sealed class BattlingOverlay : IFieldWindowSink
             var x = portrait.X + (portrait.Side != 0 ? 211 : 51);
             var u = 416 + 32 * (gear / 7);
             var v = 64 * (gear % 7);
-            var doubled = u * 2;
+            var doubled = u * 2 & 0xff;
             var topLeft = (uint)((doubled | v << 8) & 0xffff);
             var topRight = (uint)((doubled + 59 | v << 8) & 0xffff);
             var bottomLeft = (uint)((doubled | (v + 63) << 8) & 0xffff);
