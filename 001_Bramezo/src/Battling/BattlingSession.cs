@@ -472,7 +472,7 @@ public sealed class BattlingSession
         BattlingFighter f = _resultWinner ?? Match.First;
         // Exit and text toggling follow the human winner's pad. The spin in ResultModel always
         // reads the first pad.
-        ushort pressed = Match.HumanWinner == 1 ? samples[0].Second.Pressed : samples[0].First.Pressed;
+        ushort pressed = samples.IsEmpty ? (ushort)0 : Match.HumanWinner == 1 ? samples[0].Second.Pressed : samples[0].First.Pressed;
         // Bit 32 leaves the results via program 3, and the next frame runs the match's end.
         if ((pressed & 32) != 0)
         {
@@ -485,7 +485,7 @@ public sealed class BattlingSession
         }
         // _resultText starts at 1 (odd, shown), so the first press of bit 1 hides the text.
         if ((pressed & 1) != 0) _resultText++;
-        ResultModel(samples[0].First.Held);
+        ResultModel(samples.IsEmpty ? (ushort)0 : samples[0].First.Held);
         if ((_resultText & 1) != 0)
         {
             int kind = Match.State.GameKind;
