@@ -22,6 +22,7 @@ public sealed class BattlingSound
         public byte Active;
         public byte Channel;
         public byte Tag;
+        public byte Started;
         public ushort Age;
         public int Sound;
         public int Mask;
@@ -90,8 +91,9 @@ public sealed class BattlingSound
         if (point is { } position) dest.Point = position;
         else if (anchor is not null) dest.Point = anchor();
         dest.Age = 0;
+        dest.Started = (byte)(kind == 0 ? 1 : 0);
         // Unpositioned sounds start at once at volume 0x7F and pan 0x40. Positional ones wait for
-        // Update to see age 0.
+        // Update to see them not yet started.
         if (kind == 0) _output.PlayOnChannel(sound, dest.Channel, 0x7F, 0x40);
     }
 
@@ -199,14 +201,18 @@ public sealed class BattlingSound
             // negative z is clamped to 127.
             int volume = Math.Clamp((12288 - projected.Z) * 0x7F / 12288, 0x28, 0x7F);
             int pan = x * 0x7F / 320;
-            // Age 0 means the slot was requested after the last aging. It is started here; older
-            // slots are only retuned.
-            if (slot.Age != 0)
+            // A slot not yet started was requested since the last update. It is started here;
+            // started slots are only retuned.
+            if (slot.Started != 0)
             {
                 _output.PanChannel(slot.Channel, pan);
                 _output.SetChannelVolume(slot.Channel, volume);
             }
-            else _output.PlayOnChannel(slot.Sound, slot.Channel, volume, pan);
+            else
+            {
+                _output.PlayOnChannel(slot.Sound, slot.Channel, volume, pan);
+                slot.Started = 1;
+            }
         }
         Age();
     }
