@@ -120,7 +120,7 @@ public sealed class BattlingTerrain
             BattlingMath.Apply(undo, local, out delta);
             int overshoot = Reach(position.X + delta.X - Centre, position.Z + delta.Z - Centre) - radius;
             if (overshoot <= 0) return rounds;
-            local.Z = local.Z + 8 - overshoot;
+            local.Z = local.Z - 8 - overshoot;
         }
         // After 4096 rounds without getting inside the radius, the slide throws.
         throw new InvalidOperationException("The Battling wall slide does not settle for this radius; retail would not return either.");
