@@ -415,6 +415,7 @@ public sealed class BramezoApp : IGameApp, IMenuSaveSlots, IDisposable
         _fieldStage?.Dispose();
         _fieldStage = null;
         _battlingStage?.Dispose();
+        _battlingStage = null;
         _worldMapStage?.Dispose();
         _world ??= BramezoNewGame.Create(ActiveDisc);
         _host.SetStageLayout(false, false, false, false, true, false);
