@@ -176,7 +176,7 @@ public sealed class BattleState
         int row = _participants[target].Row;
         // If the combatant is already in the target's row, it is a success with no change.
         if (participant.Row == row) return CalnoDex.Combat.CommandResult.Success;
-        int band = slot >= 3 && target < 3 ? 8 : 0;
+        int band = slot >= 3 ? 8 : 0;
         if ((uint)(row + band) >= (uint)Formations.Length)
             return new(false, $"80087edc: slot {target}'s row byte {row} names no row (800d301c + {row + band:x}h*4).");
         // A full row (four fighters) is also reported as success, and the combatant stays where it
