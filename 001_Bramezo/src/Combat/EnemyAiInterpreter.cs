@@ -110,7 +110,7 @@ public sealed class EnemyAiInterpreter
 
         // One ordered claim per slot: this row's word, then the following row's — the two
         // consecutive 8007b35c draws retail walks block by block with 80077370.
-        On(0x3d, ai => { ai.SetRowContext(ai.A, ai.B); ai.SetRowContext(ai.A + 1, ai.C); });
+        On(0x3d, ai => { ai.SetRowContext(ai.A, ai.B); ai.SetRowContext(ai.A + 8, ai.C); });
 
         On(0x3e, ai =>
         {
@@ -488,13 +488,14 @@ public sealed class EnemyAiInterpreter
     }
 
     /// <summary>
-    /// Skips the remaining clauses, then every instruction until a code in 0x80–0xef. For example,
+    /// Skips the remaining clauses, then every instruction until a code in 0x80–0xef or a
+    /// terminator (0xfd or 0xff). For example,
     /// 0x85 gives (0x85 - 0x80) &amp; 0xff = 0x05 and stops, while 0x40 gives 0xc0 and is skipped.
     /// </summary>
     void SkipGroup()
     {
-        while (Byte(0) >= 0x80) Pc += 4;
-        while (((Byte(0) - 0x80) & 0xff) >= 0x70) Pc += 4;
+        while (Byte(0) >= 0x80 && Byte(0) is not (0xfd or 0xff)) Pc += 4;
+        while (((Byte(0) - 0x80) & 0xff) >= 0x70 && Byte(0) is not (0xfd or 0xff)) Pc += 4;
     }
 
     CommandResult PublishPlan()
