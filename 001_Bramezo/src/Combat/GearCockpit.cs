@@ -328,8 +328,6 @@ public sealed class GearCommandPanel
         }
         else buffer[count++] = new(0xa2, 0x11a, 78, 1);
         panel._chance = count;
-        if (panel._offence - panel._levelSub == 5)
-            buffer[panel._offence - 1] = buffer[panel._offence];
         int lossDigits = Digits(buffer, ref count, values.DefenceLoss, 3, 86);
         buffer[count++] = new(0x9d, 0x11a + 6 * lossDigits, 86, 1);
         panel._loss = count;
