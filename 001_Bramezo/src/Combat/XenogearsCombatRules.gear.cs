@@ -1095,15 +1095,17 @@ public sealed partial class XenogearsCombatRules
         GearState g = actor.Gear;
         var durations = actor.StatusTimers;
         void Expire(int timer, int mask, bool second,
-            bool pilot = false)
+            bool pilot = false, bool tier = false)
         {
-            if (((second ? g.Status80 : g.Status7c) & mask) is 0)
+            if (((tier ? g.Status84 : second ? g.Status80 : g.Status7c) & mask) is 0)
                 return;
             int remaining = (durations[timer - 1] - 1) & 255;
             durations[timer - 1] = remaining;
             if (remaining is not 0)
                 return;
-            if (second)
+            if (tier)
+                g.Status84 &= ~mask & 65535;
+            else if (second)
                 g.Status80 &= ~mask & 65535;
             else
                 g.Status7c &= ~mask & 65535;
@@ -1116,8 +1118,8 @@ public sealed partial class XenogearsCombatRules
         Expire(3, 128, false);
         Expire(4, 32, false, true);
         Expire(5, 16, false);
-        Expire(7, 0xF000, false);
-        Expire(8, 0x0F00, false);
+        Expire(7, 0xF000, false, tier: true);
+        Expire(8, 0x0F00, false, tier: true);
         Expire(10, 4096, true);
         Expire(11, 64, true);
         Expire(12, 32, true);
