@@ -196,8 +196,8 @@ public sealed class BattleLayout
         for (var team = 0; team < 8; team++)
         {
             positions[team] = new (double X, double Z)[8];
-            // Eight teams of eight rows, 4 bytes each: team 1 row 2 is at 0x04 + 32 + 8 = 0x2c.
-            for (var row = 0; row < 8; row++) positions[team][row] = Position(0x04 + team * 32 + row * 4);
+            // Eight teams of eight rows, 4 bytes each: team 1 row 2 is at 32 + 8 = 0x28.
+            for (var row = 0; row < 8; row++) positions[team][row] = Position(team * 32 + row * 4);
         }
         var gear = new (double X, double Z)[8][];
         // Two Gear positions per team, 8 bytes a team: team 3 reads 0x118 and 0x11c.
