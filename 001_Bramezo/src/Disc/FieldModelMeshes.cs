@@ -603,6 +603,7 @@ public static class FieldModelMeshes
                 existing.OrderCorners.AddRange(group.OrderCorners);
                 existing.Uv.AddRange(group.Uv);
                 existing.Colors.AddRange(group.Colors);
+                existing.PacketCorners.AddRange(group.PacketCorners);
                 // Environment is part of the key, so when this group has environment normals the
                 // existing one does too.
                 if (group.EnvironmentNormals is not null)
