@@ -179,7 +179,7 @@ public sealed class MenuTables
                 exact[character][cell]=(active,name);
                 ether.Add(new JsonObject
                 {["Name"]=name,["Description"]=string.Join(' ',Enumerable.Range(0,2).Select(row=>Line(etherText,(character*16+cell)*2+row)).Where(text=>text.Length!=0)),
-                 ["Cost"]=block[880+cell*40+19],["Party"]=active,["Power"]=block[cell*40+17]});
+                 ["Cost"]=block[880+cell*40+19],["Party"]=active,["Power"]=block[880+cell*40+17]});
             }
             etherRows.Add(ether);
             JsonArray requirementRows=[];
@@ -425,9 +425,8 @@ public sealed class MenuTables
         JsonArray items=new();
         foreach (var (kind,offset) in new[]{(0,20),(1,0),(2,40),(3,80),(4,60)})
         {
-            var raw=file.AsSpan(merchant*100+offset,20); int count=0;
-            foreach(var item in raw) if(item!=0) count++;
-            foreach(var item in raw[..count]) items.Add(new JsonObject{["Kind"]=kind,["Item"]=item});
+            var raw=file.AsSpan(merchant*100+offset,20);
+            foreach(var item in raw) if(item!=0) items.Add(new JsonObject{["Kind"]=kind,["Item"]=item});
         }
         return JsonSerializer.SerializeToElement(new JsonObject{["Merchant"]=merchant,["Stock"]=items});
     }
