@@ -62,8 +62,8 @@ public sealed class SpriteBank
 		// The low 9 bits give up to 511 frames; bit 15 marks pictures that are already in VRAM.
 		FrameCount = frameHeader & 0x01ff;
 		SheetPictures = (frameHeader & 0x8000) != 0;
-		PaletteCount = U16(PaletteTable);
-		PaletteVariants = U16(PaletteTable + 2);
+		PaletteCount = PaletteTable == 0 ? 0 : U16(PaletteTable);
+		PaletteVariants = PaletteTable == 0 ? 0 : U16(PaletteTable + 2);
 	}
 
 	public uint U32(int at)
@@ -476,6 +476,8 @@ public sealed class SpriteBank
 		var frameUploads = new List<SpriteUpload>();
 		if (palettes && PaletteCount != 0)
 			frameUploads.Add(new(place.Clut.X, place.Clut.Y, PaletteCount * 16, 1, PaletteWords(variant)));
+		// Frame 0 is the empty frame: it has no pieces, but the palette is still uploaded.
+		if (frame == 0) { uploads.AddRange(frameUploads); return 0; }
 		int header = FrameTable + U16(FrameTable + frame * 2);
 		int first = U8(header), count = first & 0x3f;
 		height = PsxMath.Scale12(U8(header + 3), scale);
