@@ -312,13 +312,14 @@ public sealed class FieldCamera
         {
             if ((SectorBits[(Heading & 0xfff) >> 9] & RotationAvoid) != 0)
             {
-                // If a step direction is already set it is kept and only the eight frames re-arm;
-                // HeadingGoal moves only when no direction was set.
+                // If a step direction is already set it is kept and the eight frames re-arm;
+                // HeadingGoal moves one sector in the step's direction.
                 if (RotationStep != -(64 << 16) && RotationStep != 64 << 16)
                 {
                     RotationStep = 64 << 16;
-                    HeadingGoal += 0x200;
                 }
+
+                HeadingGoal += RotationStep < 0 ? -0x200 : 0x200;
 
                 RotationFrames = 8;
             }
