@@ -691,7 +691,7 @@ public sealed partial class FieldInterpreter
     // Modes other than 0 and 1 leave the script position unchanged.
     switch ((short)camera.Mode)
     {
-      case 1: int speed = ImmediateOrVariable(1); if (speed == 0) { camera.Mode = 0; camera.FollowFlags &= 0x7fff; camera.Release = 2; Advance(3); }
+      case 1: int speed = ImmediateOrVariable(1); if (speed == 0) { camera.Mode = 0; camera.FollowFlags &= 0x7fff; camera.Release = 2; }
           else { camera.Mode = 2; camera.TargetRate = speed; camera.EyeRate = speed; }
           Advance(3); break;
       case 0: camera.FollowFlags &= 0x7fff; Advance(3); break;
