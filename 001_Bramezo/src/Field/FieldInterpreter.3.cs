@@ -111,7 +111,7 @@ public sealed partial class FieldInterpreter {
         // Going from 0 to a strength of 8 over 4 ticks steps 2 << 16 a tick.
         camera.ShakeStep = new(Divide((strengthX << 16) - camera.Shake.X, ticks),
                                Divide((strengthY << 16) - camera.Shake.Y, ticks),
-                               Divide((strengthZ << 16) - camera.Shake.Y, ticks));
+                               Divide((strengthZ << 16) - camera.Shake.Z, ticks));
         camera.ShakeTicks = (short)ticks;
         camera.ShakeActive = 1;
         // An all-zero strength call is a stop: it is stored in the end flag and
