@@ -480,7 +480,7 @@ public sealed partial class FieldInterpreter
                 Advance(3);
                 return;
             }
-            actor.Slots[entity.WaitedSlot].Reserved = true;
+            actor.Slots[free].Reserved = true;
             request.Script = (byte)script;
             entity.WaitedSlot = (byte)free;
             entity.Current.Status = 1;
