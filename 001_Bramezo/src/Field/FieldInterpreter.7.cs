@@ -15,7 +15,7 @@ public sealed partial class FieldInterpreter
         FieldActor actor = Host.Actor(index);
         if ((e.Flags4 & 0x1000000) != 0 && (e.Flags0 & 0x10000) == 0)
         {
-            if (actor.Animation == actor.WalkAnimation)
+            if (actor.Animation == 2 && actor.WalkAnimation == 2)
                 return;
             actor.WalkAnimation = 2;
             actor.Animation = 2;
@@ -41,7 +41,10 @@ public sealed partial class FieldInterpreter
 
         // Settle the locomotion state the step consumes.
         if ((e.Flags0 & 0x1000000) != 0)
+        {
+            actor.Motion40 = default;
             return;
+        }
         int direction = actor.Direction;
         int speed = 1;
         // The && terms bind looser than ^, so InvertRunButton flips the read button. With it set,
