@@ -687,7 +687,7 @@ public sealed partial class FieldInterpreter
             actor.Frames--;
             Host.MoveActorTo(Actor, position);
         }
-        ApplyWalkAnimation(Actor, actor, entity.Flags0, idle);
+        ApplyWalkAnimation(Actor, actor, entity.Flags4, idle);
         Host.FaceDirection(Actor, unchecked((short)actor.Direction));
     }
 
