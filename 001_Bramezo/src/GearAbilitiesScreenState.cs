@@ -121,7 +121,7 @@ public sealed class GearAbilitiesScreenState
         {
             case 5: _phase = Phase.Leave; break;
             case 4:
-                var source = Gear; var user = _world!.Roster.Get(_party[Cursor]).Gear;
+                var source = Gear; var user = _world!.Roster.Get(_party[Member]).Gear;
                 bool changed = false;
                 for (int slot = 0; slot < _party.Length; slot++)
                     if ((TargetMask & 1 << slot) != 0 && _world.Roster.Get(_party[slot]).Gear.Hp != user.MaxHp)
