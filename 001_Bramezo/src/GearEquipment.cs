@@ -196,7 +196,7 @@ public sealed class GearEquipmentCatalog
         // The linked Gear always shares accessories; weapons are copied only from Gears 4 and 5.
         gear.Accessories.CopyTo(linkedState.Accessories,0);MenuAccessories(linkedState,world.Roster.Get(Pilot(linked,patched)));
         if(gear.Id==4){linkedState.WeaponId=gear.WeaponId;MenuWeapons(linkedState);}
-        if(gear.Id==5){linkedState.WeaponId=gear.WeaponId;linkedState.SecondGunId=gear.SecondGunId;linkedState.PrimaryWeaponId=gear.PrimaryWeaponId;linkedState.TertiaryWeaponId=gear.TertiaryWeaponId;MenuWeapons(linkedState);}
+        if(gear.Id==5){linkedState.WeaponId=gear.WeaponId;linkedState.SecondGunId=gear.SecondGunId;linkedState.PrimaryWeaponId=gear.PrimaryWeaponId;linkedState.SecondaryWeaponId=gear.SecondaryWeaponId;linkedState.TertiaryWeaponId=gear.TertiaryWeaponId;MenuWeapons(linkedState);}
     }
     private void MenuAccessories(GearState gear,CharacterState pilot)=>ApplyAccessories(gear,pilot,0xfb6f,true,true);
     private void MenuWeapons(GearState gear)=>ApplyWeapons(gear);
