@@ -462,7 +462,7 @@ public sealed partial class GearShopState
     {
         // Only the receipt that opened the shop closes it.
         if (Receipt != receipt) return false;
-        Receipt = null; Campaign = null; Pilot = null; return true;
+        Receipt = null; Campaign = null; Pilot = null; List = null; Sale = null; Question = null; return true;
     }
     public bool Finish(in PresentationReceipt receipt) => Cancel(in receipt);
     /// <summary>A part's price from its equipment table.</summary>
