@@ -151,7 +151,11 @@ public static class Mdec
                     var off = n == 0
                         ? (by * 16 + (plane_ & 2) * 4) * pw + bx * 16 + (plane_ & 1) * 8
                         : (by * 8) * pw + bx * 8;
-                    Idct.Put(block, p[off..], pw);
+                    var x0 = n == 0 ? bx * 16 + (plane_ & 1) * 8 : bx * 8;
+                    var y0 = n == 0 ? by * 16 + (plane_ & 2) * 4 : by * 8;
+                    var ph = n == 0 ? height : height / 2;
+                    if (x0 + 8 <= pw && y0 + 8 <= ph) Idct.Put(block, p[off..], pw);
+                    else PutClipped(block, p, x0, y0, pw, ph);
                     // Checked after every block. On a corrupt frame the rest of the planes keep
                     // whatever they held before.
                     if (bits.Overrun) return;
@@ -238,6 +242,15 @@ public static class Mdec
                 block[k] = (short)value;
             }
         }
+    }
+
+    static void PutClipped(Span<short> block, Span<byte> plane, int x0, int y0, int pw, int ph)
+    {
+        Span<byte> tmp = stackalloc byte[64];
+        Idct.Put(block, tmp, 8);
+        for (var y = 0; y < 8 && y0 + y < ph; y++)
+            for (var x = 0; x < 8 && x0 + x < pw; x++)
+                plane[(y0 + y) * pw + x0 + x] = tmp[y * 8 + x];
     }
 
     static int DcSize(ref Bits bits, (string Code, int Count)[] table)
