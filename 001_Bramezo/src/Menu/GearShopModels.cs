@@ -163,8 +163,9 @@ public sealed class GearShopCamera
         int dh = _to[2] - _from[2];
         _down[2] = _to[2] < _from[2];
         // No move at all, or a larger range of 16 units or fewer, leaves frame at 0.
+        // The heading then completes its move in a single frame.
         if (frame == 0)
-            throw new InvalidOperationException("801cb690: a camera move of no frames divides by zero.");
+            frame = 1;
         // The heading covers its whole range in frame steps of one per frame. 1024 over 31 frames
         // is about 33 units a frame.
         _step[2] = (Math.Abs(dh) << Steps) / frame;
