@@ -254,6 +254,10 @@ public static class PortableFieldDiscDocument
                     EnvironmentNormals = group.EnvironmentNormals,
                     EnvironmentOrigin = group.EnvironmentOrigin,
                     EnvironmentSize = group.EnvironmentSize,
+                    LightNormals = group.LightNormals,
+                    OrderCorners = group.OrderCorners,
+                    MatrixLit = group.MatrixLit,
+                    DepthCued = group.DepthCued,
                 });
             models[i] = BuildModels(new[] { new Bramezo.Disc.MeshModel
             {
