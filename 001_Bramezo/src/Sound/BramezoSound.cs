@@ -21,7 +21,8 @@ public sealed class BramezoSound : IBattlingSoundOutput, IFieldSound, ICdVolume
         if (overlay.Length < cues + SynchronousSteps)
             throw new InvalidDataException("The field overlay is truncated; its music bank table cannot be read.");
         _overlay = overlay;
-        // Two bytes per tune, the bank and then the private flag, for tunes 0..255.
+        // Two bytes per tune, the bank and then the private flag; the table ends where the movie
+        // cue table starts.
         _musicBanks = overlay.AsSpan(FieldVram.OverlayOffset(overlay, MusicBankTable), 512).ToArray();
     }
 
@@ -581,7 +582,7 @@ public sealed class BramezoSound : IBattlingSoundOutput, IFieldSound, ICdVolume
         ReleaseMusic();
         // 0xff means no music: the request completes at once with nothing opened.
         if (music == 0xff) { PendingMusic = 0; return; }
-        if (music is < 0 or >= SynchronousSteps) throw new ArgumentOutOfRangeException(nameof(music));
+        if (music < 0 || music * 2 >= MovieCueTable - MusicBankTable) throw new ArgumentOutOfRangeException(nameof(music));
         var (bank, privateMusic) = MusicBank(music);
         // A private tune first frees the common bank.
         if (privateMusic && !_commonBankFreed)
