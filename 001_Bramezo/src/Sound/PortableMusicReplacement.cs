@@ -37,6 +37,7 @@ public sealed class PortableMusicReplacement : IMusicReplacement
         // Start always stops the current stream first. The throw covers a source that answered Has
         // but no longer has a path.
         Stop();
+        CloseHeld();
         string path = _sourcePath(music)
             ?? throw new InvalidOperationException($"Music {music} lost its replacement.");
         _volume = Math.Clamp(volume, 0f, 1f);
