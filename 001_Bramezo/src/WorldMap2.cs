@@ -220,7 +220,7 @@ namespace Bramezo
                         if (_target.Send(4))
                         {
                             Hidden = true;
-                            State = 2;
+                            State = _target is WorldMapShip ? 2 : 64;
                             Emitters?.Invoke(false, X, 0, Z, Heading);
                         }
                         return false;
