@@ -382,7 +382,7 @@ public static partial class WorldMapCutsceneRoutines
             map.Pitch = (short)Signed(program, 0x80077578, 9);
             map.Yaw = (short)Signed(program, 0x80077588, 9);
             map.Roll = 0;
-            map.Distance = Unsigned(program, 0x80077594, 15) << 16;
+            map.Distance = (int)Unsigned(program, 0x80077594, 15) << 16;
             slot.Word(40, (int)Unsigned(program, 0x800775A4, 15) << 16);
             map.CentreY = Signed(program, 0x800775B0, 9);
             slot.Word(44, map.Yaw << 12);
