@@ -323,7 +323,7 @@ public sealed class WorldMapYggdrasil
 		}
 		else if (State == SailReaching && --Timer < 0) // (800934c0)
 			Done = true;
-		if (Move() == 3) // (80093054)
+		if (Move() == 3 && State < SailReaching) // (80093054)
 			State--;
 		Turn();
 		int y = Sea(X, Z) + HolderLift; // 80027ba4: the ship drapes over the wave (frame 1)
@@ -339,9 +339,11 @@ public sealed class WorldMapYggdrasil
 		int turn = Aim - _saved;
 		if (Math.Abs(turn) > 2048)
 			turn += turn < 0 ? 4096 : -4096;
-		// A turn within the limit leaves Heading as AimAt set it.
+		// A turn within the limit takes Heading straight to Aim.
 		if (Math.Abs(turn) > _rules.Turn) // 8008eae0
 			Heading = _saved + (turn >= 0 ? _rules.Turn : -_rules.Turn);
+		else
+			Heading = Aim;
 		Heading &= 0xFFF;
 		_saved = Heading;
 	}
