@@ -115,6 +115,11 @@ public sealed class Ps1StrStream
                 throw new InvalidDataException($"STR sector {sectorIndex}: invalid video chunk header.");
             if (number < _firstFrame)
                 continue;
+            if (number > LastFrame)
+            {
+                _sector = Sectors;
+                return null;
+            }
             // A new frame number drops any chunks still missing from the previous frame.
             if (number != _frameNumber)
             {

@@ -100,6 +100,10 @@ public sealed class StrStream {
                 throw new System.IO.InvalidDataException($"STR sector {here}: invalid video chunk header.");
             // Audio is still decoded for frames dropped here.
             if (number3 < _firstFrame) continue;
+            if (number3 > LastFrame) {
+                _sector = Sectors;
+                return null;
+            }
             // A new frame number drops any frame still partly received.
             if (number3 != _frameNumber) {
                 _frame = new byte[chunks * ChunkData];
