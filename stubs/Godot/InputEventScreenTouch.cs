@@ -5,6 +5,7 @@ public partial class InputEventScreenTouch : InputEvent
 {
     public InputEventScreenTouch() { }
 
+    public int Index { get; set; }
     public Vector2 Position { get; set; }
     public bool Pressed { get; set; }
 }

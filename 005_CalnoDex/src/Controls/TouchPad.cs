@@ -37,6 +37,11 @@ public partial class TouchPad : Control
     /// </summary>
     private readonly Dictionary<string, int> _held = new();
 
+    /// <summary>
+    /// Action pressed by each touch index, so a lift releases what that finger pressed.
+    /// </summary>
+    private readonly Dictionary<int, string> _touchAction = new();
+
     public bool Showing => Visible;
 
     public override void _Ready()
@@ -51,8 +56,8 @@ public partial class TouchPad : Control
     {
         if (@event is InputEventScreenTouch touch)
         {
-            if (touch.Pressed) Press(ButtonAt(touch.Position));
-            else Release(ButtonAt(touch.Position));
+            if (touch.Pressed) Press(_touchAction[touch.Index] = ButtonAt(touch.Position));
+            else if (_touchAction.Remove(touch.Index, out var action)) Release(action);
             ShowPad();
         }
         else if (@event is InputEventJoypadButton or InputEventJoypadMotion)
