@@ -191,6 +191,12 @@ public sealed partial class GodotScreenOverlay : Control, IScreenOverlay
         // the registry.
         if (_atlases.Remove(atlasId, out var texture) && texture is ImageTexture imageTexture)
         {
+            if (ReferenceEquals(_activeAtlas, imageTexture))
+            {
+                _activeAtlas = null;
+                QueueRedraw();
+            }
+
             imageTexture.Dispose();
         }
     }
