@@ -425,8 +425,10 @@ public partial class GodotGameHost : Control, IGameHost
         {
             // After a successful install the disc is checked again before booting, so a finished
             // but unusable install returns to the installer with the recheck message.
-            string failure = _installWorker.Result;
+            Task<string> worker = _installWorker;
             _installWorker = null;
+            string failure = worker.IsCompletedSuccessfully ? worker.Result
+                : worker.Exception?.GetBaseException().Message ?? "Installation failed.";
             if (failure.Length != 0)
             {
                 if (_installerMessage != null) _installerMessage.Text = "Installation was not completed.\n\n" + failure;
@@ -1061,7 +1063,7 @@ public partial class GodotGameHost : Control, IGameHost
                 || !ProjectSettings.GetSetting("application/boot_splash/show_image", false).AsBool())
                 throw new InvalidOperationException(
                     "The player must use the shared SoldeRen launch splash and window icon.");
-            if (_app!.IsInstalled(_installRoot, _cliDiscPath, out string failure))
+            if (!_app!.IsInstalled(_installRoot, _cliDiscPath, out string failure))
                 throw new InvalidOperationException("The player started without a verified disc.");
             GD.Print("PACKAGE_VERIFY_OK");
             GetTree().Quit(0);
