@@ -72,5 +72,5 @@ public sealed class GodotInstallHost : IInstallHost, IPs2GraphicsLayout
     public byte[] Unpack(int format, int bufferWidth, int width, int height, byte[] memory) =>
         ClassDB.ClassCallStatic("NativePs2GraphicsLayout", "unpack", format, bufferWidth, width, height, memory).AsByteArray();
     public byte[] Palette(int paletteBlock, byte[] memory) =>
-        ClassDB.ClassCallStatic("NativePs2GraphicsLayout", "Palette", paletteBlock, memory).AsByteArray();
+        ClassDB.ClassCallStatic("NativePs2GraphicsLayout", "palette", paletteBlock, memory).AsByteArray();
 }
