@@ -16,7 +16,7 @@ namespace CalnoDex.Models;
 public sealed class RigNearProjector {
     // Source channels copied unchanged onto the stand-in.
     static readonly Mesh.ArrayType[] StandInChannels = [
-        Mesh.ArrayType.TexUV, Mesh.ArrayType.Bones, Mesh.ArrayType.Weights, Mesh.ArrayType.Tangent,
+        Mesh.ArrayType.TexUV, Mesh.ArrayType.Bones, Mesh.ArrayType.Weights,
     ];
 
     public delegate (Vector2 Screen, Vector3 View) ProjectVertex(Vector3 local, float projection, float least, float nearest);
@@ -39,6 +39,11 @@ public sealed class RigNearProjector {
             }
             _surfaces = null;  // a part was rebuilt; re-scan
         }
+
+        // A stand-in freed along with its camera is dropped so a new one is built.
+        if (_surfaces is not null)
+            foreach (var e in _surfaces)
+                if (e.Stand is not null && !GodotObject.IsInstanceValid(e.Stand)) e.Stand = null;
 
         void Restore() {
             foreach (var e in _surfaces) {
@@ -233,6 +238,23 @@ public sealed class RigNearProjector {
                     var source = item.Arrays[surface];
                     data[(int)Mesh.ArrayType.Vertex] = placed;
                     foreach (var keep in StandInChannels) using (var channel = source[(int)keep]) data[(int)keep] = channel;
+                    using (var tangents = source[(int)Mesh.ArrayType.Tangent]) {
+                        if (tangents.VariantType != Variant.Type.Nil) {
+                            // Tangents follow the same bone as their vertex, then turn into camera space.
+                            var rest = tangents.AsFloat32Array();
+                            var posedTangents = new float[rest.Length];
+                            for (int i = 0; i < rest.Length / 4; i++) {
+                                int bind = item.Bones[surface][i];
+                                var basis = inverse.Basis * (item.Poses[Math.Max(0, item.BindBones[bind])] * item.BindPoses[bind]).Basis;
+                                var t = (basis * new GVector3(rest[i * 4], rest[i * 4 + 1], rest[i * 4 + 2])).Normalized();
+                                posedTangents[i * 4] = t.X;
+                                posedTangents[i * 4 + 1] = t.Y;
+                                posedTangents[i * 4 + 2] = t.Z;
+                                posedTangents[i * 4 + 3] = rest[i * 4 + 3];
+                            }
+                            data[(int)Mesh.ArrayType.Tangent] = posedTangents;
+                        }
+                    }
                     using (var tangent = source[(int)Mesh.ArrayType.Normal]) {
                         if (tangent.VariantType != Variant.Type.Nil) {
                             var turned = item.Turned[surface];
