@@ -96,8 +96,9 @@ public partial class FieldScene : Node3D, IFieldPresentation
             prepass.Add("depth_prepass_alpha");
         }
 
-        // Invariant culture keeps the decimal point a period in the generated shader code.
-        string threshold = material.AlphaScissorThreshold.ToString(CultureInfo.InvariantCulture);
+        // Invariant culture keeps the decimal point a period in the generated shader code, and the
+        // format keeps one for a whole threshold such as 0 or 1, so it stays a float literal.
+        string threshold = material.AlphaScissorThreshold.ToString("0.0########", CultureInfo.InvariantCulture);
         string filter = material.TextureFilter switch
         {
             BaseMaterial3D.TextureFilterEnum.Linear => "filter_linear",
@@ -109,7 +110,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
         {
             BaseMaterial3D.TransparencyEnum.Alpha => "\tALPHA = albedo.a * texel.a;\n",
             BaseMaterial3D.TransparencyEnum.AlphaScissor =>
-                "\tALPHA = albedo.a * texel.a;\n\tALPHA_SCISSOR_THRESHOLD = 0.5;\n",
+                $"\tALPHA = albedo.a * texel.a;\n\tALPHA_SCISSOR_THRESHOLD = {threshold};\n",
             BaseMaterial3D.TransparencyEnum.AlphaDepthPrePass =>
                 $"\tALPHA = albedo.a * texel.a >= {threshold} ? 1.0 : albedo.a * texel.a;\n",
             _ => "",

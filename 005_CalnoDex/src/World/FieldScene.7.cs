@@ -61,8 +61,8 @@ public partial class FieldScene : Node3D, IFieldPresentation
         if (material.ShadingMode == BaseMaterial3D.ShadingModeEnum.Unshaded) flags.Add("unshaded");
         if (material.DisableFog) flags.Add("fog_disabled");
         var filter = material.TextureFilter switch { BaseMaterial3D.TextureFilterEnum.Linear => "filter_linear", BaseMaterial3D.TextureFilterEnum.NearestWithMipmaps => "filter_nearest_mipmap", BaseMaterial3D.TextureFilterEnum.LinearWithMipmaps => "filter_linear_mipmap", _ => "filter_nearest" };
-        // Alpha scissor uses a fixed threshold of 0.5.
-        var alpha = material.Transparency switch { BaseMaterial3D.TransparencyEnum.Alpha => "\tALPHA = albedo.a * texel.a;\n", BaseMaterial3D.TransparencyEnum.AlphaScissor => "\tALPHA = albedo.a * texel.a;\n\tALPHA_SCISSOR_THRESHOLD = 0.5;\n", _ => "" };
+        // Alpha scissor uses the material's threshold, written with a '.' decimal point.
+        var alpha = material.Transparency switch { BaseMaterial3D.TransparencyEnum.Alpha => "\tALPHA = albedo.a * texel.a;\n", BaseMaterial3D.TransparencyEnum.AlphaScissor => $"\tALPHA = albedo.a * texel.a;\n\tALPHA_SCISSOR_THRESHOLD = {material.AlphaScissorThreshold.ToString("0.0########", System.Globalization.CultureInfo.InvariantCulture)};\n", _ => "" };
         var code = string.Format(TransformCode, string.Join(", ", flags), filter,
             material.DistanceFadeMode != BaseMaterial3D.DistanceFadeModeEnum.Disabled ? "\tif (-VERTEX.z < distance_fade_min) { discard; }\n" : "",
             material.VertexColorIsSrgb ? "\tif (!OUTPUT_IS_SRGB) { colour.rgb = mix(pow((colour.rgb + vec3(0.055)) * (1.0 / (1.0 + 0.055)), vec3(2.4)), colour.rgb * (1.0 / 12.92), lessThan(colour.rgb, vec3(0.04045))); }\n" : "",
