@@ -234,8 +234,6 @@ public partial class FieldScene : Node3D, IFieldPresentation
         // A radius of 0 still gives a tiny positive range.
         light.OmniRange = Math.Max(radius, 0.001f);
         light.Visible = enabled;
-        // Disabling the light also hides the actor's model.
-        model.Visible = enabled;
         return Error.Ok;
     }
     public void PrepareDirectionalLight(string id)
