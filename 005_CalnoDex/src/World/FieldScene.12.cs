@@ -194,9 +194,10 @@ public partial class FieldScene : Node3D, IFieldPresentation
                 factor = Math.Max(floorLine, Math.Floor(factor / floorLine) * floorLine);
             double adjustment = 1f / factor;
             // Example: an adjustment of 0.333 with floorDivision 0.25 floors to 0.25. Any
-            // adjustment below floorDivision floors to zero.
+            // adjustment below floorDivision is held at floorDivision.
             if (floorDivision > 0)
-                adjustment = Math.Floor(adjustment / floorDivision) * floorDivision;
+                adjustment = Math.Max(floorDivision,
+                    Math.Floor(adjustment / floorDivision) * floorDivision);
             _presentation.ApplyPresentationPose(rest, new Transform3D(
                 above.Basis.Scaled(Vector3.One * (float)adjustment), above.Origin));
         }
