@@ -83,6 +83,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
                     {
                         Godot.Collections.Array uvs = group["uv"].AsGodotArray();
                         Godot.Collections.Array colors = group["colors"].AsGodotArray();
+                        if (uvs.Count < v.Length || colors.Count < v.Length) return Error.InvalidData;
                         for (int i = 0; i < v.Length; i++)
                         {
                             Godot.Collections.Array p = unpacked[i].AsGodotArray();
@@ -140,6 +141,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
                         // Consecutive vertex triples form one triangle, and all three corners
                         // share its face normal. The cross-product order (v1-v0)×(v2-v0) sets
                         // which side the normal faces.
+                        if (v.Length % 3 != 0) return Error.InvalidData;
                         for (int i = 0; i < v.Length; i += 3)
                         {
                             Vector3 normal = (v[i + 1] - v[i]).Cross(v[i + 2] - v[i]).Normalized();
@@ -181,6 +183,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
                         if (m < morphsv.Count)
                         {
                             Godot.Collections.Array d = morphsv[m].AsGodotArray();
+                            if (d.Count < v.Length) return Error.InvalidData;
                             for (int i = 0; i < v.Length; i++)
                             {
                                 Godot.Collections.Array p = d[i].AsGodotArray();
