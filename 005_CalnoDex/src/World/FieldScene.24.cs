@@ -58,13 +58,14 @@ public partial class FieldScene : Godot.Node3D, IFieldPresentation
         // blend_mix|filter_linear|False|False|0.5|False|True|True".
         var key = cull + mode + depth + fog + "|" + filter + "|" + cut + "|" + hashed
             + "|" + material.AlphaScissorThreshold + "|" + fading + "|"
-            + ownLight + "|" + actorSpecular;
+            + ownLight + "|" + actorSpecular + (fading && triangles ? "|opaque" : "");
         if (VertexLightShaders.TryGetValue(key, out var cached)) return cached;
         // The threshold is written into the shader source, so it needs a '.' decimal point
         // whatever the current culture is. A culture that writes "0,5" would break the shader's
         // compile.
         var threshold = material.AlphaScissorThreshold.ToString(
             System.Globalization.CultureInfo.InvariantCulture);
+        if (!threshold.Contains('.') && !threshold.Contains('E')) threshold += ".0";
         var shader = new Godot.Shader
         {
             Code =
