@@ -125,7 +125,7 @@ namespace CalnoDex.World
             Vector3 local = Geometry.ToLocal(anchor.ToGlobal(offset)), restPosition = subject.Position;
             // With a position actor, the base moves from the anchor to that actor while the offset
             // is kept. Example: anchor at (2,0,0) and position actor at (5,0,1) add (3,0,1).
-            if (positionActor != "") local += Actors[positionActor].Position - Geometry.ToLocal(anchor.GlobalPosition);
+            if (positionActor != "") local += Geometry.ToLocal(Actors[positionActor].GlobalPosition) - Geometry.ToLocal(anchor.GlobalPosition);
             if (targetDrawingAnchor >= 0)
             {
                 if (!TryGetDrawingAnchor(target, targetDrawingAnchor, out var anchorOffset)) return Error.DoesNotExist;
@@ -142,7 +142,7 @@ namespace CalnoDex.World
                 // Example: quantum 0.5 and base X 1.3 give 2.6 cells. Nearest rounds to 1.5 and
                 // adds 0.2, while Floor gives 1.0 and adds -0.3. Any rounding other than Nearest
                 // or Ceiling floors.
-                var gridAnchor = positionActor != "" ? Actors[positionActor].Position : Geometry.ToLocal(anchor.GlobalPosition);
+                var gridAnchor = positionActor != "" ? Geometry.ToLocal(Actors[positionActor].GlobalPosition) : Geometry.ToLocal(anchor.GlobalPosition);
                 for (var axis = 0; axis < 3; axis++)
                 {
                     var cells = gridAnchor[axis] / quantum;
