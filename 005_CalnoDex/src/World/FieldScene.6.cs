@@ -622,7 +622,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
 				presentation.SelectingClip = false;
 			}
 			current = clip;
-			if (keepPlayhead)
+			if (keepPlayhead && prepared)
 			{
 				playback.Item1 = clip;
 				AnimationStates[id] = playback;
