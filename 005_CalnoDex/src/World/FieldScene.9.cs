@@ -392,7 +392,7 @@ public partial class FieldScene : Godot.Node3D, IFieldPresentation
         {
             if (!primary || node is not MeshInstance3D view)
                 continue;
-            Mesh mesh = view.Mesh;
+            Mesh mesh = GodotObject.IsInstanceValid(view) ? view.Mesh : null;
             if (mesh == null || !GodotObject.IsInstanceValid(view))
                 continue;
 
