@@ -403,6 +403,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     private readonly Dictionary<PresentationReceipt, ActorTravelState> _travelWaits = new();
     private readonly Dictionary<string, (MeshInstance3D Node, ImmediateMesh Mesh)> _triangleSets = new();
     private readonly Dictionary<(Texture2D, FieldBlend), ShaderMaterial> _triangleMaterials = new();
+    private readonly Dictionary<(string Key, Texture2D Texture), ShaderMaterial> _triangleBoostMaterials = new();
     private readonly Dictionary<string, VertexLight> _setLights = new();
     private readonly List<(ArrayMesh Mesh, int Surface, StandardMaterial3D Material, string Actor)> _lightNormalSurfaces = new();
     private readonly Dictionary<StandardMaterial3D, VertexLitMaterial> _vertexLitMaterials = new();

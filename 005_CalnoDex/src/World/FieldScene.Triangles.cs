@@ -40,6 +40,13 @@ public partial class FieldScene : Node3D, IFieldPresentation
 		foreach ((Texture2D texture, FieldBlend blend) in groups)
 		{
 			ShaderMaterial material = TriangleMaterial(texture, blend);
+			// Boost is set per key, so each key's additive triangles draw with a copy of their own.
+			if (blend == FieldBlend.Add)
+			{
+				if (!_triangleBoostMaterials.TryGetValue((key, texture), out var own))
+					_triangleBoostMaterials[(key, texture)] = own = (ShaderMaterial)material.Duplicate();
+				material = own;
+			}
 			// The shader clamps pulled depth to no nearer than -near. Sitting just past the
 			// camera's near plane keeps pulled triangles from being clipped.
 			material.SetShaderParameter(TriangleNearParameter, Camera.Near * 1.01f);
@@ -79,6 +86,8 @@ public partial class FieldScene : Node3D, IFieldPresentation
 	{
 		if (_triangleSets.Remove(key, out var set))
 			set.Node.QueueFree();
+		foreach (var own in _triangleBoostMaterials.Keys.Where(entry => entry.Key == key).ToList())
+			_triangleBoostMaterials.Remove(own);
 	}
 
 	private ShaderMaterial TriangleMaterial(Texture2D texture, FieldBlend blend)
