@@ -466,8 +466,8 @@ public partial class FieldScene : Node3D, IFieldPresentation
                 background.ReferenceSize = new Vector2(reference[0].AsSingle(), reference[1].AsSingle());
                 background.Width = size[0].AsSingle();
                 background.PixelHeight = size[1].AsSingle();
-                background.Distance = layer["distance"].AsSingle();
-                background.Height = layer["height"].AsSingle();
+                background.Distance = layer.GetValueOrDefault("distance", 0).AsSingle();
+                background.Height = layer.GetValueOrDefault("height", 0).AsSingle();
                 background.Turns = layer.GetValueOrDefault("turns", 0).AsSingle();
                 if (layer.TryGetValue("distance_scale", out var distanceScaleValue))
                 {
