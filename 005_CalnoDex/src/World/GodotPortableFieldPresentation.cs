@@ -1992,11 +1992,16 @@ public sealed class GodotPortableFieldPresentation : IPortableFieldPresentation 
             return null;
         }
         // Lookup order: images passed with this call first, then field textures, then effect
-        // textures. A passed image always makes a new texture and replaces the field entry of that
-        // name.
+        // textures. A passed image updates the field texture of that name when the sizes match;
+        // otherwise it makes a new texture and replaces the field entry of that name.
         if (textures is not null && textures.TryGetValue(name, out RasterImage image)) {
             using var texture = Image.CreateFromData(
                 image.Width, image.Height, false, Image.Format.Rgba8, image.Pixels);
+            if (_fieldTextures.TryGetValue(name, out ImageTexture existing)
+                    && existing.GetWidth() == image.Width && existing.GetHeight() == image.Height) {
+                existing.Update(texture);
+                return existing;
+            }
             ImageTexture imageTexture = ImageTexture.CreateFromImage(texture);
             _fieldTextures[name] = imageTexture;
             return imageTexture;
