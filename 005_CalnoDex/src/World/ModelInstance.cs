@@ -234,6 +234,7 @@ public partial class ModelInstance : MeshInstance3D {
 
     public Error StartMotion(SpriteStyle step, int steps, int period, int actorTick) {
         if (!AppearancePrepared || !step.IsValid || steps < 1 || period < 1) return Error.InvalidData;
+        if (step.AlignVelocity || step.FacingFromHeading) return Error.InvalidData;
         _motion = step; _motionRemaining = steps; _motionPeriod = period;
         // The first step is due on the tick after the start. With a start at tick 10, a period of
         // 3 and 2 steps, steps apply at ticks 11 and 14.
@@ -269,6 +270,7 @@ public partial class ModelInstance : MeshInstance3D {
     private int[] _textureAt = Array.Empty<int>();
     private bool[] _textureVertexWrap = Array.Empty<bool>();
     private bool[] _textureRewrite = Array.Empty<bool>();
+    private ArrayMesh? _textureMesh;
     public Vector2 TextureOffset => _textureOffset;
 
     /// <summary>
@@ -365,6 +367,9 @@ public partial class ModelInstance : MeshInstance3D {
                 System.Buffers.Binary.BinaryPrimitives.WriteSingleLittleEndian(target, wrapped.X);
                 System.Buffers.Binary.BinaryPrimitives.WriteSingleLittleEndian(target[4..], wrapped.Y);
             }
+            // Vertex rewrites go to a node-owned mesh, so other users of the source mesh are untouched.
+            if (Mesh != _vertexColourMesh && Mesh != _textureMesh)
+                Mesh = _textureMesh = (ArrayMesh)Mesh.Duplicate(false);
             ((ArrayMesh)Mesh).SurfaceUpdateAttributeRegion(surface, 0, attributes);
         }
         return Error.Ok;
