@@ -154,7 +154,7 @@ void fragment() {
         else
         {
             // A copy from an earlier frame exists, so the trail may read it: while asked to, or while the echo is turning.
-            bool reads = _reads || _turn.Value.X != 0 || _turn.End.X != 0;
+            bool reads = _reads || _turn.Value.X != 0 || (_turn.Tick < _turn.Ticks && _turn.End.X != 0);
             if (_sentTrail != reads)
             {
                 _material.SetShaderParameter(TrailParameter, reads);
