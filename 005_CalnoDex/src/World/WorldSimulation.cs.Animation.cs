@@ -118,6 +118,8 @@ public sealed class RigAnimation
                 animation.RootDeltas[i] = new Vector3(triple[0].GetSingle(), triple[1].GetSingle(), triple[2].GetSingle());
             }
             animation.RootPeriod = root.TryGetProperty("ticks_per_sample", out var period) ? period.GetSingle() : 1f;
+            if (animation.RootDeltas.Length == 0 || animation.RootPeriod <= 0f)
+                throw new ArgumentException("Root motion needs samples and a positive period.");
             animation.RootHeading = root.TryGetProperty("heading_offset", out var heading) ? heading.GetSingle() : 0f;
             animation.RootLoop = root.TryGetProperty("loop", out var rootLoop) && rootLoop.GetBoolean();
         }
