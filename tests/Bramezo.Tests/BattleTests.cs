@@ -81,6 +81,26 @@ public class BattlingRoundTests
     }
 }
 
+public class KernelHeapTests
+{
+    private sealed class Owner : IKernelHeapContents
+    {
+        public string Name => "owner";
+        public byte? Byte(int offset) => 0;
+    }
+
+    [Fact]
+    public void ShrinkingToAnOddSizeLeavesAWordAlignedRemainderThatLaterAllocationsWalk()
+    {
+        var heap = new KernelHeap(0x1000, 0x2000);
+        uint block = heap.Allocate(0x80, 0, 0x1010, new Owner());
+        heap.Shrink(block, 0x2d);
+        Assert.Equal(0x30u, heap.Capacity(block));
+        uint next = heap.Allocate(0x10, 0, 0x1010, new Owner());
+        Assert.Equal(block + 0x38, next);
+    }
+}
+
 public class BattleRuleTests
 {
     /// <summary>An encounter over the given party of characters 0.. (50 of 100 HP), with one on-foot enemy per entry.</summary>
