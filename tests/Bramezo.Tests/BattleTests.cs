@@ -175,6 +175,22 @@ public class BattleRuleTests
     }
 
     [Fact]
+    public void AFalseLastClauseStopsTheEnemyProgramAtItsEndCode()
+    {
+        var world = new BramezoWorld();
+        var battle = Battle(world, 1, new CharacterState(0x100) { Hp = 10, MaxHp = 10 });
+        battle[3].EnemyType = 0;
+        byte[] code = [0x81, 0, 1, 0, 0x04, 1, 7, 0, 0xff, 0, 0, 0]; // byte 0 == 1 fails: the program ends
+        var file = new byte[24 + code.Length];
+        file[0] = 16;
+        BinaryPrimitives.WriteUInt64LittleEndian(file.AsSpan(16), 0xFFFF_FFFF_FFFF_0008);
+        code.CopyTo(file, 24);
+
+        Assert.True(EnemyAiInterpreter.Decide(world, Rules(), new EnemyAiScript(file), 3, BattleProgram.Turn).Succeeded);
+        Assert.Equal(0, battle.Decisions.Enemies[0].Bytes[1]);
+    }
+
+    [Fact]
     public void DeathblowPatternsNameLearnedRowsAndCombosSpendTheStockedAp()
     {
         byte[] codes = [2, 3, 0];
