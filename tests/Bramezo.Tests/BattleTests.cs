@@ -191,6 +191,16 @@ public class BattleRuleTests
     }
 
     [Fact]
+    public void AFiveDigitGearOffenceShowsAllItsDigits()
+    {
+        Assert.True(GearCommandPanel.TryBuild(new GearPanelValues(0, false, 4, 12345, 0, 0, 0), out var panel));
+        var glyphs = new CockpitGlyph[GearCockpit.Capacity];
+        int count = 0;
+        Assert.True(GearCockpit.Append(glyphs, ref count, false, true, panel, [], null));
+        Assert.Equal(new[] { 5, 4, 3, 2, 1 }, glyphs[..count].Where(g => g.Y == 70).Select(g => g.Glyph - 0x92));
+    }
+
+    [Fact]
     public void DeathblowPatternsNameLearnedRowsAndCombosSpendTheStockedAp()
     {
         byte[] codes = [2, 3, 0];
