@@ -201,6 +201,18 @@ public class BattleRuleTests
     }
 
     [Fact]
+    public void AGearsElementTierRunsOutOnItsOwnTimer()
+    {
+        var world = new BramezoWorld();
+        var battle = Battle(world, 1, new CharacterState(0x100));
+        battle[0].SetBody(true);
+        var member = world.Roster.Get(0);
+        (member.Gear.Status84, member.Gear.Status7c, member.StatusTimers[6]) = (0x1000, 0x1000, 1);
+        Assert.True(Rules().ExecuteImmediate(world, new CombatCommand(CombatOperation.ExpireStatus, Target: battle[0])).Succeeded);
+        Assert.Equal((0, 0x1000), (member.Gear.Status84, member.Gear.Status7c));
+    }
+
+    [Fact]
     public void DeathblowPatternsNameLearnedRowsAndCombosSpendTheStockedAp()
     {
         byte[] codes = [2, 3, 0];
