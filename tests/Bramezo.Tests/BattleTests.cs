@@ -461,4 +461,26 @@ public class BattleEncounterTests
         Assert.True(encounter.State.Script.EndRequested);
         Assert.True(encounter.State.Script.CombatActive);
     }
+
+    [Fact]
+    public void AWaitingEventCallRunsItsRoutineEvenAfterAPlainCallOfIt()
+    {
+        var program = new byte[0x64 + 27];
+        program[0x40] = 2; // actor 0 starts at 0; actor 1's routines 0 and 1 at 20, routine 2 at 23
+        new byte[] { 20, 0, 20, 0, 23 }.CopyTo(program, 0x54);
+        new byte[]
+        {
+            0x03, 1, 2, // call actor 1's routine 2
+            0x02, 2, 0, 1, 0, 0x44, 3, 0, // wait until variable 1 >= 1
+            0x05, 1, 2, 0x0D, 4, 0, 0x01, 17, 0, // call routine 2 again and wait for it, then variable 2 += 1
+            0x01, 20, 0, // actor 1 idles
+            0x0D, 2, 0, 0x00, // routine 2: variable 1 += 1
+        }.CopyTo(program, 0x64);
+        var state = new BattleCinematicState();
+        var events = new BattleEventInterpreter(new BattleEventProgram(program), state, DispatchProxy.Create<IBattleEventHost, EventHost>());
+        Assert.True(events.BeginCall());
+        for (int frame = 0; frame < 20; frame++) events.Frame();
+
+        Assert.Equal((2, 1), (state.Variables[1], state.Variables[2]));
+    }
 }
