@@ -64,6 +64,15 @@ public class BattlingMathTests
         Assert.Equal(0, arctangent.Atan2(0, 0));
         Assert.Throws<InvalidDataException>(() => BattlingArctangent.FromExecutable(Executable(table: false)));
     }
+
+    [Fact]
+    public void WallSlideStepsAFighterPastTheArenaEdgeBackInside()
+    {
+        var delta = new BattlingVector(0, 0, 10); // along the wall, from just past it
+        int rounds = BattlingTerrain.WallSlide(new BattlingVector(BattlingTerrain.Centre + 1005, 0, BattlingTerrain.Centre), ref delta, 1000, 0);
+        Assert.True(rounds > 0);
+        Assert.InRange(BattlingMath.DistanceXZ(new BattlingVector(1005 + delta.X, 0, delta.Z), default), 0, 1000);
+    }
 }
 
 public class BattlingRoundTests
