@@ -110,6 +110,20 @@ public class KernelHeapTests
     }
 }
 
+public class BattlingFrameTests
+{
+    [Fact]
+    public void AClipWithNoNextLinkFinishesAtItsLastFrame()
+    {
+        var gear = new BattlingGearData { Motions = [new BattlingMotionClip { Frames = 2 }] };
+        gear.Animations[0] = new BattlingAnimationSlot { BlendFrames = 1, Rate = 16 }; // one frame a call
+        var fighter = new BattlingFighter(0, new BattlingGearRules()) { Body = new BattlingBody(gear), AnimationSpeed = 256, StartedAnimation = 0xFF };
+        for (int frame = 0; frame < 3; frame++)
+            BattlingAttackRules.AnimationClock(fighter, null!, [new BattlingAnimationType(0, -1)]);
+        Assert.True(fighter.Flags.HasFlag(BattlingFighterFlags.AnimationFinished));
+    }
+}
+
 public class BattleRuleTests
 {
     /// <summary>An encounter over the given party of characters 0.. (50 of 100 HP), with one on-foot enemy per entry.</summary>
