@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Bramezo.Battle;
 using Bramezo.Battling;
@@ -121,6 +122,18 @@ public class BattlingFrameTests
         for (int frame = 0; frame < 3; frame++)
             BattlingAttackRules.AnimationClock(fighter, null!, [new BattlingAnimationType(0, -1)]);
         Assert.True(fighter.Flags.HasFlag(BattlingFighterFlags.AnimationFinished));
+    }
+
+    [Fact]
+    public void PositionalSoundsRequestedInOneFrameAllStart()
+    {
+        var output = DispatchProxy.Create<IBattlingSoundOutput, BattleEncounterTests.EventHost>();
+        var sounds = new BattlingSound((BattlingProgram)RuntimeHelpers.GetUninitializedObject(typeof(BattlingProgram)), output);
+        sounds.Reset();
+        sounds.Request(BattlingSound.SetIdentifier << 16 | 1, 1, default(BattlingVector), null, 1);
+        sounds.Request(BattlingSound.SetIdentifier << 16 | 2, 1, default(BattlingVector), null, 2);
+        sounds.Update(new BattlingListener(new BattlingVector(0, -500, -2000), default));
+        Assert.Equal(2, ((BattleEncounterTests.EventHost)(object)output).Calls.Count(c => c.StartsWith("PlayOnChannel")));
     }
 }
 
