@@ -294,6 +294,9 @@ public class Ps1MovieTests
         Assert.Null(new Ps1StrStream(raw, 0, 2, -1).Next(audio)); // frames before the first are skipped
         Assert.Null(new Ps1StrStream(raw, 2, 0, -1).Next(audio)); // from sector 2 the frame stays incomplete
         Assert.Equal(2, new Ps1StrStream(Stream(Video(0, 2, 1, 2116, 0), Video(0, 2, 2, 2116, 0), Video(1, 2, 2, 2116, 0))).Next(audio).Number);
+        var cut = new Ps1StrStream(Stream(Video(0, 1, 1, 8, 0), Video(0, 1, 2, 8, 0))) { LastFrame = 1 };
+        Assert.Equal(1, cut.Next(audio).Number);
+        Assert.Null(cut.Next(audio)); // frames after the last are not read
 
         Assert.Throws<InvalidDataException>(() => new Ps1StrStream(Stream(Audio(0x10))).Next(audio));
         Assert.Throws<InvalidDataException>(() => new Ps1StrStream(Stream(Audio(), Audio(1))).Next(audio));

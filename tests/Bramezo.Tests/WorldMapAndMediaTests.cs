@@ -182,6 +182,12 @@ public class WorldMapAndMediaTests
         Assert.True(finished);
         Assert.False(player.Playing);
         Assert.Throws<InvalidDataException>(() => player.Play(new byte[100]));
+
+        var next = sector.ToArray();
+        next[32] = 1; // frame 1
+        var cut = new StrStream([.. sector, .. next]) { LastFrame = 0 };
+        Assert.Equal(0, cut.Next([]).Number);
+        Assert.Null(cut.Next([])); // frames after the last are not read
     }
 
     // Job 43
