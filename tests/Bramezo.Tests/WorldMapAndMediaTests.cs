@@ -188,6 +188,11 @@ public class WorldMapAndMediaTests
         var cut = new StrStream([.. sector, .. next]) { LastFrame = 0 };
         Assert.Equal(0, cut.Next([]).Number);
         Assert.Null(cut.Next([])); // frames after the last are not read
+
+        // An 8x8 frame takes only the part of the macroblock that lies inside its planes.
+        var planes = new byte[8 * 8 * 3 / 2];
+        Mdec.Decode(frame, 8, 8, planes.AsSpan(0, 64), planes.AsSpan(64, 16), planes.AsSpan(80, 16));
+        Assert.All(planes, sample => Assert.Equal(128, sample));
     }
 
     // Job 43
