@@ -292,6 +292,18 @@ public sealed class StartAndFieldTests : IDisposable
         Assert.Equal(6, vm.Entity.Pc);
     }
 
+    [Fact]
+    public void CameraReleaseAtSpeedZeroStepsOverItsThreeBytesOnly()
+    {
+        var (vm, host) = Script(0x99, 0x9A, 0x00, 0x80, 0x00);
+
+        vm.Step();
+        vm.Step();
+
+        Assert.Equal(0, host.Camera.Mode);
+        Assert.Equal(4, vm.Entity.Pc);
+    }
+
     // Job 13
     [Fact]
     public void GearButtonMarksTheSeatsThatChangeForm()
