@@ -304,6 +304,25 @@ public sealed class StartAndFieldTests : IDisposable
         Assert.Equal(4, vm.Entity.Pc);
     }
 
+    [Fact]
+    public void WaitedRequestReservesOnlyTheSlotItFills()
+    {
+        // Slot 0 runs the requester; the request for script 1 fills slot 1 and waits until done.
+        var (vm, _) = Script(0x09, 0x00, 0x21);
+        var slots = vm.Entity.Slots;
+        slots[0].Priority = 0;
+
+        vm.Step();
+        Assert.Equal(1, vm.Entity.WaitedSlot);
+        Assert.True(slots[1].Reserved);
+        slots[1].Priority = FieldScriptSlot.Free;
+        vm.Step();
+        vm.Step();
+
+        Assert.Equal(3, vm.Entity.Pc);
+        Assert.DoesNotContain(slots, slot => slot.Reserved);
+    }
+
     // Job 13
     [Fact]
     public void GearButtonMarksTheSeatsThatChangeForm()
