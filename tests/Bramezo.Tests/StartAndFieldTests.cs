@@ -323,6 +323,19 @@ public sealed class StartAndFieldTests : IDisposable
         Assert.DoesNotContain(slots, slot => slot.Reserved);
     }
 
+    [Fact]
+    public void CameraTurnsOnPastAnAvoidedSector()
+    {
+        // A pad turn clockwise into sector 5, which is avoided: the camera moves on to sector 6.
+        var camera = new FieldCamera { RotationAvoid = 0x02 };
+        camera.Rotate(0x8);
+        for (int frame = 1; frame < 16; frame++)
+            camera.Rotate(0);
+
+        Assert.Equal(0xC00, camera.Heading);
+        Assert.Equal(0xC00, camera.HeadingFixed >> 16);
+    }
+
     // Job 13
     [Fact]
     public void GearButtonMarksTheSeatsThatChangeForm()
