@@ -41,7 +41,7 @@ public class BattlingMathTests
     /// A boot executable loaded at 0x8004B000 whose ratan2 builds the table address 0x8004C000 with
     /// lui/addiu and reads it with lh; the table is the rounded arctangent of i/1024.
     /// </summary>
-    private static byte[] Executable(bool table = true)
+    internal static byte[] Executable(bool table = true)
     {
         var exe = new byte[0x1800 + BattlingArctangent.Entries * 2];
         BinaryPrimitives.WriteUInt32LittleEndian(exe.AsSpan(24), 0x8004B000);

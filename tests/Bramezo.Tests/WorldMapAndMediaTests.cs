@@ -118,6 +118,24 @@ public class WorldMapAndMediaTests
         Assert.Throws<InvalidOperationException>(() => new WorldMapPartyTrail(Controls(12), 0, 0, 0));
     }
 
+    [Fact]
+    public void ScriptedYggdrasilTurnEndsOnItsAim()
+    {
+        // The only waypoint lies a quarter turn away; a limit of 300 takes 0, 300, 600, 900, then the rest.
+        var rules = new WorldMapYggdrasilRules
+        {
+            Speeds = [2], Arrive = 1, Turn = 300, Octant = [],
+            Arctangent = Battling.BattlingArctangent.FromExecutable(BattlingMathTests.Executable()),
+            Departures = new() { [3] = new WorldMapDeparture([(100, 0)], 10, 0, 0) },
+        };
+        var ship = new WorldMapYggdrasil(rules, 3, 0, 0, 0, 0);
+        for (int frame = 0; frame < 5; frame++)
+            ship.Advance();
+
+        Assert.Equal(1024, ship.Aim);
+        Assert.Equal(1024, ship.Heading);
+    }
+
     // Job 41
     [Fact]
     public void CutsceneSplineAndApproachSteps()
