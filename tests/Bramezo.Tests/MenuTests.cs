@@ -251,6 +251,23 @@ public class MenuTests
         Assert.Equal(GearScreenResult.Closed, gear.Press((int)MenuCode.Cancel));
     }
 
+    [Fact]
+    public void GearRepairOfAFullGearInTheSecondSlotSpendsNoFuel()
+    {
+        var world = World(0, 1);
+        world.AssignGear(world.Roster.Get(1), 0);
+        world.Roster.Get(1).GearCommandFlags = 0x8000; // the repair in row 0 is learned
+        var gear = world.Roster.Get(1).Gear;
+        gear.MaxHp = gear.Hp = 900; gear.Fuel = 500;
+        var abilities = new GearAbilitiesScreenState(GearMenu(), 2);
+        Assert.True(abilities.Open(Menu(world), 1));
+
+        abilities.Frame((int)MenuCode.Confirm);
+        Assert.True(abilities.Targeting);
+        abilities.Frame((int)MenuCode.Confirm);
+        Assert.Equal((AbilitiesScreenSound.Buzz, 500L), (abilities.Sound, gear.Fuel));
+    }
+
     // Job 27
     [Fact]
     public void FileScreenOffersTwoOrThreeOptionsAndOnlyChooses()
