@@ -376,7 +376,13 @@ public class MenuTests
         Assert.Null(shop.List);
         Assert.Equal(700u, world.Gold);
         Assert.Equal(1, world.Inventory.Quantity(0x404));
+        // A shop closed while a purchase question is up keeps nothing to confirm afterwards.
+        Assert.True(shop.OpenList());
+        shop.ListPress(0);
+        shop.ListPress(4);
         Assert.True(shop.Finish(Receipt));
+        Assert.False(shop.ListPress(4));
+        Assert.Equal(700u, world.Gold);
     }
 
     [Fact]
