@@ -259,6 +259,15 @@ public class WorldMapAndMediaTests
         music.Stop();
         Assert.Equal(["ogg bramezo_bgm_active /packs/seven.ogg -6.0", "paused True", "db -80.0", "paused False",
             "db -6.0", "db 0.0", "stop bramezo_bgm_active"], audio.Calls);
+
+        // A track started over a held one is itself held, not stopped, by the next Hold.
+        audio.Calls.Clear();
+        music.Start(7, 1);
+        music.Hold();
+        music.Start(7, 1);
+        music.Hold();
+        Assert.Equal(["ogg bramezo_bgm_active /packs/seven.ogg 0.0", "paused True", "stop bramezo_bgm_active",
+            "ogg bramezo_bgm_active /packs/seven.ogg 0.0", "paused True"], audio.Calls);
     }
 
     // Job 45
