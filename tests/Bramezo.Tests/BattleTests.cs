@@ -415,6 +415,16 @@ public class BattleEncounterTests
         }
     }
 
+    [Fact]
+    public void ArenaPositionsAreReadFromTheConfigurationWithoutItsHeader()
+    {
+        // The loader has already dropped the 4-byte header, so team 1 row 2 lies at 32 + 8.
+        var config = new byte[0x514];
+        BinaryPrimitives.WriteInt16LittleEndian(config.AsSpan(0x28), 128);
+        BinaryPrimitives.WriteInt16LittleEndian(config.AsSpan(0x2a), -64);
+        Assert.Equal((2.0, -1.0), Bramezo.Disc.BattleLayout.Read(config, true).Positions[1][2]);
+    }
+
     // Job 32
     [Fact]
     public void OnFootBattleIsFoughtThroughApproachAttacksAndTheEnemysStrikes()
