@@ -425,6 +425,19 @@ public class BattleEncounterTests
         Assert.Equal((2.0, -1.0), Bramezo.Disc.BattleLayout.Read(config, true).Positions[1][2]);
     }
 
+    [Fact]
+    public void SpriteFrameZeroBuildsNoPartsAndStillUploadsThePalette()
+    {
+        var data = new byte[64];
+        data[0] = 3; data[4] = 16; data[8] = 20; data[12] = 24; // sections, animation, frame and palette tables
+        data[21] = 1; // 256 frames, more than this bank holds
+        data[24] = 1; data[26] = 1; // one palette, one variant
+        var uploads = new List<Bramezo.Disc.SpriteUpload>();
+        Assert.Equal(0, new Bramezo.Disc.SpriteBank(data).BuildParts(0, new byte[Bramezo.Disc.SpriteBank.PartSize],
+            new Bramezo.Disc.SpritePlace((0, 0), (0, 480)), 0, 0, 4096, true, 0, null, uploads, out _, out _));
+        Assert.Equal((0, 480, 16), (uploads.Single().X, uploads.Single().Y, uploads.Single().Width));
+    }
+
     // Job 32
     [Fact]
     public void OnFootBattleIsFoughtThroughApproachAttacksAndTheEnemysStrikes()
