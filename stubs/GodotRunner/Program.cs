@@ -108,7 +108,7 @@ internal static class Program
 
 /// <summary>
 /// The user's hands, one command a line, applied between frames in order:
-/// <c>frames N</c>, <c>action NAME</c>, <c>touch X Y</c>, <c>button TEXT</c>, <c>tab NAME</c>,
+/// <c>frames N</c>, <c>action NAME</c>, <c>touch X Y [X2 Y2]</c>, <c>button TEXT</c>, <c>tab NAME</c>,
 /// <c>choose PATH...</c>, <c>screen</c>. The end of the input closes the window.
 /// </summary>
 internal sealed class Commands(SceneTree tree)
@@ -163,7 +163,8 @@ internal sealed class Commands(SceneTree tree)
             case "action": PressAction(rest); break;
             case "touch":
                 string[] xy = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                Touch(new Vector2(float.Parse(xy[0]), float.Parse(xy[1])));
+                Touch(new Vector2(float.Parse(xy[0]), float.Parse(xy[1])),
+                    xy.Length >= 4 ? new Vector2(float.Parse(xy[2]), float.Parse(xy[3])) : null);
                 break;
             case "button":
                 Button? button = Shown<Button>().FirstOrDefault(b => !b.Disabled && b.Text == rest);
@@ -188,11 +189,11 @@ internal sealed class Commands(SceneTree tree)
         }
     }
 
-    /// <summary>A finger down at a point, and up a frame later.</summary>
-    public void Touch(Vector2 at)
+    /// <summary>A finger down at a point, and up a frame later there or, when given, where it slid to.</summary>
+    public void Touch(Vector2 at, Vector2? liftAt = null)
     {
         tree.PushInput(new InputEventScreenTouch { Position = at, Pressed = true });
-        Wait(1, () => tree.PushInput(new InputEventScreenTouch { Position = at, Pressed = false }));
+        Wait(1, () => tree.PushInput(new InputEventScreenTouch { Position = liftAt ?? at, Pressed = false }));
     }
 
     /// <summary>Pushes the action's first event pressed, and released a frame later.</summary>

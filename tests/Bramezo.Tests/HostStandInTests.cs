@@ -80,6 +80,18 @@ public sealed class HostStandInTests : IDisposable
         Assert.Equal(0, run.Exit());
     }
 
+    // The engine's TouchPad, on the controls example: the example touches Cross once itself.
+    [Fact]
+    public void AFingerThatSlidesOffAPadButtonReleasesItWhereItLifts()
+    {
+        using var run = new Run(["--example-controls"], _dir);
+        // Down on Cross (0.87, 0.66 of 1280x720), up over the empty middle of the screen.
+        run.Send("touch 1114 475 640 360", "frames 3");
+        Assert.Equal(0, run.Exit());
+        Assert.Equal(2, run.Out.Split('\n').Count(line => line == "example: ps_cross pressed"));
+        Assert.Equal(2, run.Out.Split('\n').Count(line => line == "example: ps_cross released"));
+    }
+
     /// <summary>The runner as a process: user arguments after --, command lines in, stdout and stderr kept.</summary>
     private sealed class Run : IDisposable
     {
@@ -87,7 +99,10 @@ public sealed class HostStandInTests : IDisposable
         private readonly Process _process;
         private readonly StringBuilder _out = new(), _err = new();
 
-        public Run(string dir, params string[] userArgs)
+        public Run(string dir, params string[] userArgs) : this([], dir, userArgs) { }
+
+        /// <summary>The runner with engine arguments before the --, such as --example-controls.</summary>
+        public Run(string[] engineArgs, string dir, params string[] userArgs)
         {
             string repo = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "Bramezo.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'))!;
@@ -95,7 +110,7 @@ public sealed class HostStandInTests : IDisposable
             Assert.True(File.Exists(runner), "Build the runner first: dotnet build stubs/GodotRunner -p:GodotStandIn=true");
             var start = new ProcessStartInfo("dotnet")
             { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string argument in (string[])[runner, "--path", Path.Combine(repo, "003_Bramezo"), "--", .. userArgs])
+            foreach (string argument in (string[])[runner, "--path", Path.Combine(repo, "003_Bramezo"), .. engineArgs, "--", .. userArgs])
                 start.ArgumentList.Add(argument);
             start.Environment["XDG_DATA_HOME"] = Path.Combine(dir, "data");
             _process = Process.Start(start)!;
