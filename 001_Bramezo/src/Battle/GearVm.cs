@@ -2063,9 +2063,9 @@ public sealed class GearVm
     public static void RotMatrixYxz(int x, int y, int z, ref BattlingMatrix m)
     {
         // Fixed point with 4096 = 1; each product is shifted back by 12.
-        var (sinX, cosX) = byt(x);
-        var (sinY, cosY) = byt(y);
-        var (sinZ, cosZ) = byt(z);
+        var (sinX, cosX) = SinCos(x);
+        var (sinY, cosY) = SinCos(y);
+        var (sinZ, cosZ) = SinCos(z);
         m.M12 = (short)-sinX;
         m.M02 = (short)(sinY * cosX >> 12);
         m.M22 = (short)(cosY * cosX >> 12);
@@ -2583,7 +2583,7 @@ public sealed class GearVm
         => c.Set16(0x8e, Math.Abs(PoseS16(pose, 0x10) * (c.MotionScale * c.Skeleton.S16(0, 0x50) >> 12) >> 12));
     #endregion
 
-    internal static (int, int) byt(int angle)
+    internal static (int, int) SinCos(int angle)
     {
         short signed = (short)angle;
         // Angles are signed 16-bit values in 4096ths of a turn. A negative angle uses sin(-a) =
