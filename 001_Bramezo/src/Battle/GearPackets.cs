@@ -749,7 +749,7 @@ public static class GearPackets
             return false;
         }
 
-        var d = new Draw { O = obj, P = packets, Work = state.Work, K = kernel, Name = name, Prim = obj.Mesh,
+        var d = new Draw { Object = obj, Packets = packets, Work = state.Work, Kernel = kernel, Name = name, Prim = obj.Mesh,
                            Packet = half, WorkAt = 0 };
         for (var group = obj.Groups - 1; group != -1; group--)
         {
@@ -776,29 +776,29 @@ public static class GearPackets
     /// and work cursors.</summary>
     private sealed class Draw
     {
-        public required ModelObject O;
-        public required GearPacketMemory P;
+        public required ModelObject Object;
+        public required GearPacketMemory Packets;
         public GearPacketMemory? Work;
-        public required GearPacketKernel K;
+        public required GearPacketKernel Kernel;
         public required string Name;
         public int Prim, Packet, WorkAt;
 
-        public GteRegisters G => K.Gte;
+        public GteRegisters Gte => Kernel.Gte;
 
-        public int Index(int prim, int k) => O.S16(prim + 2 * k);
+        public int Index(int prim, int k) => Object.S16(prim + 2 * k);
 
         public void Vertex(int n, int prim, int k)
         {
-            var at = O.Vertices + Index(prim, k) * 8;
-            G.WriteData(n * 2, O.U32(at));
-            G.WriteData(n * 2 + 1, O.U32(at + 4));
+            var at = Object.Vertices + Index(prim, k) * 8;
+            Gte.WriteData(n * 2, Object.U32(at));
+            Gte.WriteData(n * 2 + 1, Object.U32(at + 4));
         }
 
         public void Normal(int n, int prim, int k)
         {
-            var at = O.Normals + Index(prim, k) * 8;
-            G.WriteData(n * 2, O.U32(at));
-            G.WriteData(n * 2 + 1, O.U32(at + 4));
+            var at = Object.Normals + Index(prim, k) * 8;
+            Gte.WriteData(n * 2, Object.U32(at));
+            Gte.WriteData(n * 2 + 1, Object.U32(at + 4));
         }
 
         /// <summary>Whether any screen word lies inside the Y bound and any inside the X bound.</summary>
@@ -811,7 +811,7 @@ public static class GearPackets
             var inX = false;
             foreach (var v in xy)
             {
-                if (v < K.YBound)
+                if (v < Kernel.YBound)
                 {
                     inY = true;
                     break;
@@ -825,7 +825,7 @@ public static class GearPackets
 
             foreach (var v in xy)
             {
-                if ((v & 65535) < K.XBound)
+                if ((v & 65535) < Kernel.XBound)
                 {
                     inX = true;
                     break;
@@ -839,9 +839,9 @@ public static class GearPackets
         public void Link(int at, int length)
         {
             // The next-tag pointer bytes are written with state 2; only the length byte is known.
-            P.Put16(at, 0, 2);
-            P.Put8(at + 2, 0, 2);
-            P.Put8(at + 3, (byte)length, 0);
+            Packets.Put16(at, 0, 2);
+            Packets.Put8(at + 2, 0, 2);
+            Packets.Put8(at + 3, (byte)length, 0);
         }
 
         /// <summary>
@@ -850,20 +850,20 @@ public static class GearPackets
         /// </summary>
         public void Colour(int at, uint highFrom, bool highKnown, int fifo, bool inputs = true)
         {
-            var high = G.Data[20 + fifo];
-            var ignore = K.LightsKnown && inputs ? (byte)0 : (byte)5;
-            P.Put8(at, (byte)high, ignore);
-            P.Put8(at + 1, (byte)(high >> 8), ignore);
-            P.Put8(at + 2, (byte)(high >> 16), ignore);
-            P.Put8(at + 3, (byte)(highFrom >> 24), highKnown ? (byte)0 : (byte)3);
+            var high = Gte.Data[20 + fifo];
+            var ignore = Kernel.LightsKnown && inputs ? (byte)0 : (byte)5;
+            Packets.Put8(at, (byte)high, ignore);
+            Packets.Put8(at + 1, (byte)(high >> 8), ignore);
+            Packets.Put8(at + 2, (byte)(high >> 16), ignore);
+            Packets.Put8(at + 3, (byte)(highFrom >> 24), highKnown ? (byte)0 : (byte)3);
         }
 
         /// <summary>Loads a work vector or errors over a missing work buffer.</summary>
         public bool WorkVector(int n, int at)
         {
             var work = Work ?? throw new GearProgramException(
-                           $"{Name}: object {O.Index} draws from its work buffer (+18) and has none (retail reads through the model's placeholder 35353535h).");
-            return LoadVector(G, work, n, at);
+                           $"{Name}: object {Object.Index} draws from its work buffer (+18) and has none (retail reads through the model's placeholder 35353535h).");
+            return LoadVector(Gte, work, n, at);
         }
 
         /// <summary>One work word and whether its bytes are known; a missing buffer errors as in
@@ -871,11 +871,11 @@ public static class GearPackets
         public uint WorkWord(int at, out bool known)
         {
             var work = Work ?? throw new GearProgramException(
-                           $"{Name}: object {O.Index} draws from its work buffer (+18) and has none (retail reads through the model's placeholder 35353535h).");
+                           $"{Name}: object {Object.Index} draws from its work buffer (+18) and has none (retail reads through the model's placeholder 35353535h).");
             if (at < 0 || at + 4 > work.Length)
             {
                 throw new GearProgramException(
-                    $"{Name}: object {O.Index}'s work word +{at:x} lies past its {work.Length:x}-byte work buffer.");
+                    $"{Name}: object {Object.Index}'s work word +{at:x} lies past its {work.Length:x}-byte work buffer.");
             }
 
             known = work.Known32(at);
@@ -945,7 +945,7 @@ public static class GearPackets
     /// screen words at the given stride and, with a non-zero depth, its tag.</summary>
     private static void GenericTriangle(Draw d, int count, int stride, int length, int size)
     {
-        var g = d.G;
+        var g = d.Gte;
         var prim = d.Prim;
         // packet starts one packet back, so the first pass lands on d.Packet. After count passes
         // the cursor has moved count × size, for example 3 × 20 = 60.
@@ -979,9 +979,9 @@ public static class GearPackets
                 {
                     // stride is the gap between screen words: 4 for plain triangles (8, 12, 16)
                     // and 8 for textured ones (8, 16, 24).
-                    d.P.Put32(packet + 8, t1, 0);
-                    d.P.Put32(packet + 8 + stride, t2, 0);
-                    d.P.Put32(packet + 8 + 2 * stride, t3, 0);
+                    d.Packets.Put32(packet + 8, t1, 0);
+                    d.Packets.Put32(packet + 8 + stride, t2, 0);
+                    d.Packets.Put32(packet + 8 + 2 * stride, t3, 0);
                     // Data 7 holds the averaged depth from avsz3. A zero depth leaves the tag
                     // unwritten.
                     if (g.ReadData(7) != 0)
@@ -997,7 +997,7 @@ public static class GearPackets
 
     private static bool ProjectTriangle(Draw d, out uint t1, out uint t2, out uint t3, out int mac0)
     {
-        var g = d.G;
+        var g = d.Gte;
         t1 = g.ReadData(12);
         t2 = g.ReadData(13);
         t3 = g.ReadData(14);
@@ -1016,7 +1016,7 @@ public static class GearPackets
 
     private static bool ProjectTriangleLit(Draw d, int s3, int off1, int off2)
     {
-        var g = d.G;
+        var g = d.Gte;
         if (!ProjectTriangle(d, out var t1, out var t2, out var t3, out var mac0))
         {
             return false;
@@ -1025,24 +1025,24 @@ public static class GearPackets
         // The first two screen words are stored for any triangle inside the bounds. The third word
         // and the lighting that follows need a front-facing triangle with a non-zero depth. off1
         // and off2 place corners 1 and 2, for example 16 and 24 in a 32-byte packet.
-        d.P.Put32(s3 + 8, t1, 0);
-        d.P.Put32(s3 + off1, t2, 0);
+        d.Packets.Put32(s3 + 8, t1, 0);
+        d.Packets.Put32(s3 + off1, t2, 0);
         if (mac0 <= 0)
         {
             return false;
         }
 
         g.Command(0x4b58002d); // avsz3
-        d.P.Put32(s3 + off2, t3, 0);
+        d.Packets.Put32(s3 + off2, t3, 0);
         return g.ReadData(7) != 0;
     }
 
     private static bool ProjectQuad(Draw d, int cur, out uint t1, out uint t2, out uint t3, out uint t4)
     {
-        var g = d.G;
+        var g = d.Gte;
         /* nclip */ g.Command(0x4b400006);
         t1 = g.ReadData(12);
-        if ((int)d.G.ReadData(24) <= 0)
+        if ((int)d.Gte.ReadData(24) <= 0)
         {
             int zero = 0;
             t4 = (uint)(t2 = (uint)(t3 = (uint)zero));
@@ -1062,7 +1062,7 @@ public static class GearPackets
 
     private static void GenericQuad(Draw d, int count, int stride, int length, int size)
     {
-        var g = d.G;
+        var g = d.Gte;
         var prim = d.Prim;
         int packet = d.Packet - size;
         d.Vertex(1, prim, 1);
@@ -1086,10 +1086,10 @@ public static class GearPackets
             if (ProjectQuad(d, cur, out var t1, out var t2, out var t3, out var t4))
             {
                 d.Link(packet, length);
-                d.P.Put32(packet + 8, t1, 0);
-                d.P.Put32(packet + 8 + stride, t2, 0);
-                d.P.Put32(packet + 8 + 2 * stride, t3, 0);
-                d.P.Put32(packet + 8 + 3 * stride, t4, 0);
+                d.Packets.Put32(packet + 8, t1, 0);
+                d.Packets.Put32(packet + 8 + stride, t2, 0);
+                d.Packets.Put32(packet + 8 + 2 * stride, t3, 0);
+                d.Packets.Put32(packet + 8 + 3 * stride, t4, 0);
             }
         }
 
@@ -1099,7 +1099,7 @@ public static class GearPackets
     /// <summary>The textured triangle: 32-byte packets lit from each primitive's work vector.</summary>
     private static void TexturedTriangle(Draw d, int count)
     {
-        var g = d.G;
+        var g = d.Gte;
         var prim = d.Prim;
         int packet = d.Packet - 32;
         var work = d.WorkAt;
@@ -1128,7 +1128,7 @@ public static class GearPackets
                 g.Command(0x4ac8041e); // ncs
                 // The code byte is taken from byte 7, written by Build, along with its known
                 // state.
-                d.Colour(packet + 4, (uint)(d.P.Bytes[packet + 7] << 24), d.P.State[packet + 7] == 0, 2, known);
+                d.Colour(packet + 4, (uint)(d.Packets.Bytes[packet + 7] << 24), d.Packets.State[packet + 7] == 0, 2, known);
                 d.Link(packet, 7);
             }
         }
@@ -1140,7 +1140,7 @@ public static class GearPackets
     /// <summary>The flat triangle: 20-byte packets coloured from each primitive's work word and work vector.</summary>
     private static void FlatTriangle(Draw d, int count)
     {
-        var g = d.G;
+        var g = d.Gte;
         var prim = d.Prim;
         int packet = d.Packet - 20;
         var work = d.WorkAt;
@@ -1166,10 +1166,10 @@ public static class GearPackets
             {
                 // Screen words are stored for any triangle inside the bounds. Colour and tag are
                 // written only for a front-facing one, whatever its depth.
-                d.P.Put32(packet + 8, t1, 0);
+                d.Packets.Put32(packet + 8, t1, 0);
                 g.Command(0x4b58002d); // avsz3
-                d.P.Put32(packet + 12, t2, 0);
-                d.P.Put32(packet + 16, t3, 0);
+                d.Packets.Put32(packet + 12, t2, 0);
+                d.Packets.Put32(packet + 16, t3, 0);
                 if (mac0 > 0)
                 {
                     var _w = d.WorkWord(work - 12, out var known);
@@ -1190,7 +1190,7 @@ public static class GearPackets
 
     private static void GouraudTexturedTriangle(Draw d, int count)
     {
-        var g = d.G;
+        var g = d.Gte;
         var prim = d.Prim;
         int packet = d.Packet - 40;
         for (var triangles = count; ; triangles--)
@@ -1217,7 +1217,7 @@ public static class GearPackets
                 d.Normal(1, prim1, 1);
                 d.Normal(2, prim1, 2);
                 g.Command(0x4ad80420); // nct
-                d.Colour(packet + 4, (uint)(d.P.Bytes[packet + 7] << 24), d.P.State[packet + 7] == 0, 0, true);
+                d.Colour(packet + 4, (uint)(d.Packets.Bytes[packet + 7] << 24), d.Packets.State[packet + 7] == 0, 0, true);
                 StoreFifo(d, 1, packet + 16, true);
                 StoreFifo(d, 2, packet + 28, true);
                 d.Link(packet, 9);
@@ -1231,19 +1231,19 @@ public static class GearPackets
     /// byte known as the GTE reports it.</summary>
     private static void StoreFifo(Draw d, int fifo, int at, bool inputs = true)
     {
-        var high = d.G.Data[20 + fifo];
-        var ignore = d.K.LightsKnown && inputs ? (byte)0 : (byte)5;
-        d.P.Put8(at, (byte)high, ignore);
-        d.P.Put8(at + 1, (byte)(high >> 8), ignore);
-        d.P.Put8(at + 2, (byte)(high >> 16), ignore);
-        d.P.Put8(at + 3, (byte)(high >> 24), d.G.ColourCodeKnown[fifo] ? (byte)0 : (byte)3);
+        var high = d.Gte.Data[20 + fifo];
+        var ignore = d.Kernel.LightsKnown && inputs ? (byte)0 : (byte)5;
+        d.Packets.Put8(at, (byte)high, ignore);
+        d.Packets.Put8(at + 1, (byte)(high >> 8), ignore);
+        d.Packets.Put8(at + 2, (byte)(high >> 16), ignore);
+        d.Packets.Put8(at + 3, (byte)(high >> 24), d.Gte.ColourCodeKnown[fifo] ? (byte)0 : (byte)3);
     }
 
     /// <summary>The gouraud triangle: 28-byte packets with per-corner colours from the normals and each primitive's
     /// work word.</summary>
     private static void GouraudTriangle(Draw d, int count)
     {
-        var g = d.G;
+        var g = d.Gte;
         var prim = d.Prim;
         int packet = d.Packet - 28;
         var work = d.WorkAt;
@@ -1286,7 +1286,7 @@ public static class GearPackets
 
     private static void FlatQuad(Draw d, int count)
     {
-        var g = d.G;
+        var g = d.Gte;
         var prim = d.Prim;
         int packet = d.Packet - 24;
         var work = d.WorkAt;
@@ -1314,10 +1314,10 @@ public static class GearPackets
                 var knownV = d.WorkVector(0, work - 8) & known;
                 g.WriteData(6, _w);
                 g.Command(0x4b08041b); // nccs
-                d.P.Put32(packet + 8, t1, 0);
-                d.P.Put32(packet + 12, t2, 0);
-                d.P.Put32(packet + 16, t3, 0);
-                d.P.Put32(packet + 20, t4, 0);
+                d.Packets.Put32(packet + 8, t1, 0);
+                d.Packets.Put32(packet + 12, t2, 0);
+                d.Packets.Put32(packet + 16, t3, 0);
+                d.Packets.Put32(packet + 20, t4, 0);
                 d.Colour(packet + 4, _w, known, 2, knownV);
                 d.Link(packet, 5);
             }
@@ -1329,7 +1329,7 @@ public static class GearPackets
 
     private static void TexturedQuad(Draw d, int count)
     {
-        var g = d.G;
+        var g = d.Gte;
         var prim = d.Prim;
         int packet = d.Packet - 40;
         var work = d.WorkAt;
@@ -1355,11 +1355,11 @@ public static class GearPackets
             {
                 var known = d.WorkVector(0, work - 8);
                 g.Command(0x4ac8041e); // ncs
-                d.P.Put32(packet + 8, t1, 0);
-                d.P.Put32(packet + 16, t2, 0);
-                d.P.Put32(packet + 24, t3, 0);
-                d.P.Put32(packet + 32, t4, 0);
-                d.Colour(packet + 4, (uint)(d.P.Bytes[packet + 7] << 24), d.P.State[packet + 7] == 0, 2, known);
+                d.Packets.Put32(packet + 8, t1, 0);
+                d.Packets.Put32(packet + 16, t2, 0);
+                d.Packets.Put32(packet + 24, t3, 0);
+                d.Packets.Put32(packet + 32, t4, 0);
+                d.Colour(packet + 4, (uint)(d.Packets.Bytes[packet + 7] << 24), d.Packets.State[packet + 7] == 0, 2, known);
                 d.Link(packet, 9);
             }
         }
@@ -1372,7 +1372,7 @@ public static class GearPackets
     /// its transformed normal as (v &gt;&gt; 6) + 64.</summary>
     private static void Environment(Draw d, int count)
     {
-        var g = d.G;
+        var g = d.Gte;
         var prim = d.Prim;
         int packet = d.Packet - 32;
         d.Vertex(1, prim, 1);
@@ -1404,8 +1404,8 @@ public static class GearPackets
                     var v = g.ReadData(25);
                     var u = g.ReadData(26);
                     // Corner k's UV pair sits at 12 + 8k, after that corner's screen word.
-                    d.P.Put8(packet + 12 + 8 * k, (byte)((v >> 6) + 64), 0);
-                    d.P.Put8(packet + 13 + 8 * k, (byte)((u >> 6) + 64), 0);
+                    d.Packets.Put8(packet + 12 + 8 * k, (byte)((v >> 6) + 64), 0);
+                    d.Packets.Put8(packet + 13 + 8 * k, (byte)((u >> 6) + 64), 0);
                 }
 
                 d.Link(packet, 7);
