@@ -221,59 +221,59 @@ public sealed class GearState
     public void ReadSave(JsonElement source)
     {
         Id = source.GetProperty("Id").GetInt32();
-        FrameId = source.TryGetProperty("FrameId", out var frameId1) ? frameId1.GetInt32() : -1;
-        EngineId = source.TryGetProperty("EngineId", out var engineId2) ? engineId2.GetInt32() : 0;
-        PrimaryWeaponId = source.TryGetProperty("PrimaryWeaponId", out var primaryWeaponId3) ? primaryWeaponId3.GetInt32() : 0;
-        SecondaryWeaponId = source.TryGetProperty("SecondaryWeaponId", out var secondaryWeaponId4) ? secondaryWeaponId4.GetInt32() : 0;
-        TertiaryWeaponId = source.TryGetProperty("TertiaryWeaponId", out var tertiaryWeaponId5) ? tertiaryWeaponId5.GetInt32() : 0;
-        ArmourId = source.TryGetProperty("ArmourId", out var armourId6) ? armourId6.GetInt32() : 0;
-        WeaponId = source.TryGetProperty("WeaponId", out var weaponId7) ? weaponId7.GetInt32() : 0;
-        EngineScale = source.TryGetProperty("EngineScale", out var engineScale8) ? engineScale8.GetInt32() : 0;
-        EngineResponse = source.TryGetProperty("EngineResponse", out var engineResponse9) ? engineResponse9.GetInt32() : 0;
-        ArmourBonus = source.TryGetProperty("ArmourBonus", out var armourBonus10) ? armourBonus10.GetInt32() : 0;
-        EtherDefenceBonus = source.TryGetProperty("EtherDefenceBonus", out var etherDefenceBonus11) ? etherDefenceBonus11.GetInt32() : 0;
-        AccessoryWeight = source.TryGetProperty("AccessoryWeight", out var accessoryWeight12) ? accessoryWeight12.GetInt32() : 0;
-        AbilityFlags = source.TryGetProperty("AbilityFlags", out var abilityFlags13) ? abilityFlags13.GetInt32() : 0;
-        WeightPenalty = source.TryGetProperty("WeightPenalty", out var weightPenalty14) ? weightPenalty14.GetInt32() : 0;
-        AccuracyBonus = source.TryGetProperty("AccuracyBonus", out var accuracyBonus15) ? accuracyBonus15.GetInt32() : 0;
-        PowerBonus = source.TryGetProperty("PowerBonus", out var powerBonus16) ? powerBonus16.GetInt32() : 0;
-        Attribute4e = source.TryGetProperty("Attribute4e", out var attribute4e17) ? attribute4e17.GetInt32() : 0;
-        SpecialOptions = source.TryGetProperty("SpecialOptions", out var specialOptions18) ? specialOptions18.GetInt32() : 0;
-        ElementFire = source.TryGetProperty("ElementFire", out var elementFire19) ? elementFire19.GetInt32() : 0;
-        ElementWater = source.TryGetProperty("ElementWater", out var elementWater20) ? elementWater20.GetInt32() : 0;
-        ElementWind = source.TryGetProperty("ElementWind", out var elementWind21) ? elementWind21.GetInt32() : 0;
-        ElementEarth = source.TryGetProperty("ElementEarth", out var elementEarth22) ? elementEarth22.GetInt32() : 0;
-        Attribute54 = source.TryGetProperty("Attribute54", out var attribute5423) ? attribute5423.GetInt32() : 0;
-        Attribute55 = source.TryGetProperty("Attribute55", out var attribute5524) ? attribute5524.GetInt32() : 0;
-        Attribute56 = source.TryGetProperty("Attribute56", out var attribute5625) ? attribute5625.GetInt32() : 0;
-        Attribute57 = source.TryGetProperty("Attribute57", out var attribute5726) ? attribute5726.GetInt32() : 0;
-        WeaponFlags0 = source.TryGetProperty("WeaponFlags0", out var weaponFlags027) ? weaponFlags027.GetInt32() : 0;
-        WeaponFlags1 = source.TryGetProperty("WeaponFlags1", out var weaponFlags128) ? weaponFlags128.GetInt32() : 0;
-        WeaponFlags2 = source.TryGetProperty("WeaponFlags2", out var weaponFlags229) ? weaponFlags229.GetInt32() : 0;
-        WeaponFlags3 = source.TryGetProperty("WeaponFlags3", out var weaponFlags330) ? weaponFlags330.GetInt32() : 0;
-        Weight = source.TryGetProperty("Weight", out var weight31) ? weight31.GetInt32() : 0;
-        AilmentMask = source.TryGetProperty("AilmentMask", out var ailmentMask32) ? ailmentMask32.GetInt32() : 0;
-        EtherDefence = source.TryGetProperty("EtherDefence", out var etherDefence33) ? etherDefence33.GetInt32() : 0;
-        WeightCapacity = source.TryGetProperty("WeightCapacity", out var weightCapacity34) ? weightCapacity34.GetInt32() : 0;
+        FrameId = source.TryGetProperty("FrameId", out var frameId) ? frameId.GetInt32() : -1;
+        EngineId = source.TryGetProperty("EngineId", out var engineId) ? engineId.GetInt32() : 0;
+        PrimaryWeaponId = source.TryGetProperty("PrimaryWeaponId", out var primaryWeaponId) ? primaryWeaponId.GetInt32() : 0;
+        SecondaryWeaponId = source.TryGetProperty("SecondaryWeaponId", out var secondaryWeaponId) ? secondaryWeaponId.GetInt32() : 0;
+        TertiaryWeaponId = source.TryGetProperty("TertiaryWeaponId", out var tertiaryWeaponId) ? tertiaryWeaponId.GetInt32() : 0;
+        ArmourId = source.TryGetProperty("ArmourId", out var armourId) ? armourId.GetInt32() : 0;
+        WeaponId = source.TryGetProperty("WeaponId", out var weaponId) ? weaponId.GetInt32() : 0;
+        EngineScale = source.TryGetProperty("EngineScale", out var engineScale) ? engineScale.GetInt32() : 0;
+        EngineResponse = source.TryGetProperty("EngineResponse", out var engineResponse) ? engineResponse.GetInt32() : 0;
+        ArmourBonus = source.TryGetProperty("ArmourBonus", out var armourBonus) ? armourBonus.GetInt32() : 0;
+        EtherDefenceBonus = source.TryGetProperty("EtherDefenceBonus", out var etherDefenceBonus) ? etherDefenceBonus.GetInt32() : 0;
+        AccessoryWeight = source.TryGetProperty("AccessoryWeight", out var accessoryWeight) ? accessoryWeight.GetInt32() : 0;
+        AbilityFlags = source.TryGetProperty("AbilityFlags", out var abilityFlags) ? abilityFlags.GetInt32() : 0;
+        WeightPenalty = source.TryGetProperty("WeightPenalty", out var weightPenalty) ? weightPenalty.GetInt32() : 0;
+        AccuracyBonus = source.TryGetProperty("AccuracyBonus", out var accuracyBonus) ? accuracyBonus.GetInt32() : 0;
+        PowerBonus = source.TryGetProperty("PowerBonus", out var powerBonus) ? powerBonus.GetInt32() : 0;
+        Attribute4e = source.TryGetProperty("Attribute4e", out var attribute4e) ? attribute4e.GetInt32() : 0;
+        SpecialOptions = source.TryGetProperty("SpecialOptions", out var specialOptions) ? specialOptions.GetInt32() : 0;
+        ElementFire = source.TryGetProperty("ElementFire", out var elementFire) ? elementFire.GetInt32() : 0;
+        ElementWater = source.TryGetProperty("ElementWater", out var elementWater) ? elementWater.GetInt32() : 0;
+        ElementWind = source.TryGetProperty("ElementWind", out var elementWind) ? elementWind.GetInt32() : 0;
+        ElementEarth = source.TryGetProperty("ElementEarth", out var elementEarth) ? elementEarth.GetInt32() : 0;
+        Attribute54 = source.TryGetProperty("Attribute54", out var attribute54) ? attribute54.GetInt32() : 0;
+        Attribute55 = source.TryGetProperty("Attribute55", out var attribute55) ? attribute55.GetInt32() : 0;
+        Attribute56 = source.TryGetProperty("Attribute56", out var attribute56) ? attribute56.GetInt32() : 0;
+        Attribute57 = source.TryGetProperty("Attribute57", out var attribute57) ? attribute57.GetInt32() : 0;
+        WeaponFlags0 = source.TryGetProperty("WeaponFlags0", out var weaponFlags0) ? weaponFlags0.GetInt32() : 0;
+        WeaponFlags1 = source.TryGetProperty("WeaponFlags1", out var weaponFlags1) ? weaponFlags1.GetInt32() : 0;
+        WeaponFlags2 = source.TryGetProperty("WeaponFlags2", out var weaponFlags2) ? weaponFlags2.GetInt32() : 0;
+        WeaponFlags3 = source.TryGetProperty("WeaponFlags3", out var weaponFlags3) ? weaponFlags3.GetInt32() : 0;
+        Weight = source.TryGetProperty("Weight", out var weight) ? weight.GetInt32() : 0;
+        AilmentMask = source.TryGetProperty("AilmentMask", out var ailmentMask) ? ailmentMask.GetInt32() : 0;
+        EtherDefence = source.TryGetProperty("EtherDefence", out var etherDefence) ? etherDefence.GetInt32() : 0;
+        WeightCapacity = source.TryGetProperty("WeightCapacity", out var weightCapacity) ? weightCapacity.GetInt32() : 0;
         // This goes through the Status7e setter, so it is stored according to InEncounter at load
         // time. The same holds for Status7c and Status80 to Status86 below.
-        Status7e = source.TryGetProperty("Status7e", out var status7e35) ? status7e35.GetInt32() : 0;
-        FrameAttribute9c = source.TryGetProperty("FrameAttribute9c", out var frameAttribute9c36) ? frameAttribute9c36.GetInt32() : 0;
-        FrameAttribute9d = source.TryGetProperty("FrameAttribute9d", out var frameAttribute9d37) ? frameAttribute9d37.GetInt32() : 0;
-        FrameAttribute9e = source.TryGetProperty("FrameAttribute9e", out var frameAttribute9e38) ? frameAttribute9e38.GetInt32() : 0;
-        FrameAttribute9f = source.TryGetProperty("FrameAttribute9f", out var frameAttribute9f39) ? frameAttribute9f39.GetInt32() : 0;
-        WeaponStatusMask0 = source.TryGetProperty("WeaponStatusMask0", out var weaponStatusMask040) ? weaponStatusMask040.GetInt32() : 0;
-        WeaponAccuracy0 = source.TryGetProperty("WeaponAccuracy0", out var weaponAccuracy041) ? weaponAccuracy041.GetInt32() : 0;
-        WeaponStatusChance0 = source.TryGetProperty("WeaponStatusChance0", out var weaponStatusChance042) ? weaponStatusChance042.GetInt32() : 0;
-        WeaponStatusMask1 = source.TryGetProperty("WeaponStatusMask1", out var weaponStatusMask143) ? weaponStatusMask143.GetInt32() : 0;
-        WeaponAccuracy1 = source.TryGetProperty("WeaponAccuracy1", out var weaponAccuracy144) ? weaponAccuracy144.GetInt32() : 0;
-        WeaponStatusChance1 = source.TryGetProperty("WeaponStatusChance1", out var weaponStatusChance145) ? weaponStatusChance145.GetInt32() : 0;
-        WeaponStatusMask2 = source.TryGetProperty("WeaponStatusMask2", out var weaponStatusMask246) ? weaponStatusMask246.GetInt32() : 0;
-        WeaponAccuracy2 = source.TryGetProperty("WeaponAccuracy2", out var weaponAccuracy247) ? weaponAccuracy247.GetInt32() : 0;
-        WeaponStatusChance2 = source.TryGetProperty("WeaponStatusChance2", out var weaponStatusChance248) ? weaponStatusChance248.GetInt32() : 0;
+        Status7e = source.TryGetProperty("Status7e", out var status7e) ? status7e.GetInt32() : 0;
+        FrameAttribute9c = source.TryGetProperty("FrameAttribute9c", out var frameAttribute9c) ? frameAttribute9c.GetInt32() : 0;
+        FrameAttribute9d = source.TryGetProperty("FrameAttribute9d", out var frameAttribute9d) ? frameAttribute9d.GetInt32() : 0;
+        FrameAttribute9e = source.TryGetProperty("FrameAttribute9e", out var frameAttribute9e) ? frameAttribute9e.GetInt32() : 0;
+        FrameAttribute9f = source.TryGetProperty("FrameAttribute9f", out var frameAttribute9f) ? frameAttribute9f.GetInt32() : 0;
+        WeaponStatusMask0 = source.TryGetProperty("WeaponStatusMask0", out var weaponStatusMask0) ? weaponStatusMask0.GetInt32() : 0;
+        WeaponAccuracy0 = source.TryGetProperty("WeaponAccuracy0", out var weaponAccuracy0) ? weaponAccuracy0.GetInt32() : 0;
+        WeaponStatusChance0 = source.TryGetProperty("WeaponStatusChance0", out var weaponStatusChance0) ? weaponStatusChance0.GetInt32() : 0;
+        WeaponStatusMask1 = source.TryGetProperty("WeaponStatusMask1", out var weaponStatusMask1) ? weaponStatusMask1.GetInt32() : 0;
+        WeaponAccuracy1 = source.TryGetProperty("WeaponAccuracy1", out var weaponAccuracy1) ? weaponAccuracy1.GetInt32() : 0;
+        WeaponStatusChance1 = source.TryGetProperty("WeaponStatusChance1", out var weaponStatusChance1) ? weaponStatusChance1.GetInt32() : 0;
+        WeaponStatusMask2 = source.TryGetProperty("WeaponStatusMask2", out var weaponStatusMask2) ? weaponStatusMask2.GetInt32() : 0;
+        WeaponAccuracy2 = source.TryGetProperty("WeaponAccuracy2", out var weaponAccuracy2) ? weaponAccuracy2.GetInt32() : 0;
+        WeaponStatusChance2 = source.TryGetProperty("WeaponStatusChance2", out var weaponStatusChance2) ? weaponStatusChance2.GetInt32() : 0;
         // A saved or missing -1 leaves the lookup to run on the next read of SecondGunId.
-        SecondGunId = source.TryGetProperty("SecondGunId", out var secondGunId49) ? secondGunId49.GetInt32() : -1;
-        Attribute74 = source.TryGetProperty("Attribute74", out var attribute7450) ? attribute7450.GetInt32() : -1;
+        SecondGunId = source.TryGetProperty("SecondGunId", out var secondGunId) ? secondGunId.GetInt32() : -1;
+        Attribute74 = source.TryGetProperty("Attribute74", out var attribute74) ? attribute74.GetInt32() : -1;
         // If the array is missing, the current contents stay. If it is present, it must hold
         // exactly three entries.
         if (source.TryGetProperty("Accessories", out var accessories))
@@ -299,16 +299,16 @@ public sealed class GearState
         MaxFuel = source.GetProperty("MaxFuel").GetInt64();
         Status7c = source.GetProperty("Status7c").GetInt32();
         Agility = source.GetProperty("Agility").GetInt32();
-        EngineOutput = source.TryGetProperty("EngineOutput", out var engineOutput51) ? engineOutput51.GetInt32() : 0;
-        PowerScale = source.TryGetProperty("PowerScale", out var powerScale52) ? powerScale52.GetInt32() : 0;
-        Armour = source.TryGetProperty("Armour", out var armour53) ? armour53.GetInt32() : 0;
-        PowerTrait0 = source.TryGetProperty("PowerTrait0", out var powerTrait054) ? powerTrait054.GetInt32() : 0;
-        PowerTrait1 = source.TryGetProperty("PowerTrait1", out var powerTrait155) ? powerTrait155.GetInt32() : 0;
-        PowerTrait2 = source.TryGetProperty("PowerTrait2", out var powerTrait256) ? powerTrait256.GetInt32() : 0;
-        Status80 = source.TryGetProperty("Status80", out var status8057) ? status8057.GetInt32() : 0;
-        Status82 = source.TryGetProperty("Status82", out var status8258) ? status8258.GetInt32() : 0;
-        Status84 = source.TryGetProperty("Status84", out var status8459) ? status8459.GetInt32() : 0;
-        Status86 = source.TryGetProperty("Status86", out var status8660) ? status8660.GetInt32() : 0;
+        EngineOutput = source.TryGetProperty("EngineOutput", out var engineOutput) ? engineOutput.GetInt32() : 0;
+        PowerScale = source.TryGetProperty("PowerScale", out var powerScale) ? powerScale.GetInt32() : 0;
+        Armour = source.TryGetProperty("Armour", out var armour) ? armour.GetInt32() : 0;
+        PowerTrait0 = source.TryGetProperty("PowerTrait0", out var powerTrait0) ? powerTrait0.GetInt32() : 0;
+        PowerTrait1 = source.TryGetProperty("PowerTrait1", out var powerTrait1) ? powerTrait1.GetInt32() : 0;
+        PowerTrait2 = source.TryGetProperty("PowerTrait2", out var powerTrait2) ? powerTrait2.GetInt32() : 0;
+        Status80 = source.TryGetProperty("Status80", out var status80) ? status80.GetInt32() : 0;
+        Status82 = source.TryGetProperty("Status82", out var status82) ? status82.GetInt32() : 0;
+        Status84 = source.TryGetProperty("Status84", out var status84) ? status84.GetInt32() : 0;
+        Status86 = source.TryGetProperty("Status86", out var status86) ? status86.GetInt32() : 0;
         // This check runs only after every field is assigned, so a rejected save still leaves its
         // values in the object. Zero passes.
         if (Hp < 0 || MaxHp < 0 || Fuel < 0 || MaxFuel < 0)
