@@ -439,21 +439,21 @@ public static class BattleEncounterSource
                 (slot < fighters.Count && fighters[slot].Gear is var g and >= 0 and < 0xff) ? g : 0;
             // CharacterAttacks feeds the character records and GearAttacks the Gear records of the
             // same slot.
-            var common = bank.CharacterAttacks(character);
-            var wlas = bank.GearAttacks(gear);
+            var characterAttacks = bank.CharacterAttacks(character);
+            var gearAttacks = bank.GearAttacks(gear);
             // The record count is fixed at 38 and 42 whatever the bank's length. Offsets past the
             // bank go through CopiedByte instead of throwing.
             for (int record = 0; record < characterRecords / 0x28; record++)
                 delays[slot * 38 + record] =
-                    CopiedByte(common, record * 0x28 + 0x27, above);
+                    CopiedByte(characterAttacks, record * 0x28 + 0x27, above);
             for (int record = 0; record < gearRecords / 0x28; record++)
                 delays[114 + slot * 42 + record] =
-                    CopiedByte(wlas, record * 0x28 + 0x27, above);
+                    CopiedByte(gearAttacks, record * 0x28 + 0x27, above);
         }
         // Delays for the 200 common records fill indices 240..439.
-        var roll = bank.CommonAttacks;
+        var commonAttacks = bank.CommonAttacks;
         for (int record = 0; record < 200; record++)
-            delays[240 + record] = CopiedByte(roll, record * 0x28 + 0x27, above);
+            delays[240 + record] = CopiedByte(commonAttacks, record * 0x28 + 0x27, above);
         w.WriteStartArray("record_delays");
         foreach (var delay in delays)
             if (delay is { } value)
