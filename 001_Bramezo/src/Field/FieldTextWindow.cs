@@ -521,7 +521,7 @@ public sealed class FieldTextWindow
 public sealed class FieldTextSource : IFieldTextSource
 {
     public FieldTextSource(BramezoFont font, byte[] system, Func<int, byte[]> name, Func<int, int> partyName, byte[] buttonMap, byte[]? fallbackGlyph = null)
-    { Font = font; System_ = system; Name_ = name; Party = partyName; _buttonMap = buttonMap; FallbackGlyph = fallbackGlyph; }
+    { Font = font; _systemText = system; _nameText = name; Party = partyName; _buttonMap = buttonMap; FallbackGlyph = fallbackGlyph; }
 
     public ReadOnlySpan<byte> Glyph(int lead, int code) => LabelRaster.Glyph(Font, lead, code, FallbackGlyph);
 
@@ -533,11 +533,11 @@ public sealed class FieldTextSource : IFieldTextSource
     public TextCursor SystemMember(int member)
     {
         // The word at 0 is the member count, and member offsets follow from byte 4.
-        if ((uint)member >= (uint)BramezoBinary.S32(System_, 0))
-            throw new InvalidOperationException($"System text member {member} is outside its {BramezoBinary.S32(System_, 0)} members.");
-        return new(System_, BramezoBinary.S32(System_, 4 + 4 * member));
+        if ((uint)member >= (uint)BramezoBinary.S32(_systemText, 0))
+            throw new InvalidOperationException($"System text member {member} is outside its {BramezoBinary.S32(_systemText, 0)} members.");
+        return new(_systemText, BramezoBinary.S32(_systemText, 4 + 4 * member));
     }
-    public TextCursor Name(int slot) => new(Name_(slot), 0);
+    public TextCursor Name(int slot) => new(_nameText(slot), 0);
     public int PartyName(int code) => Party(code - 128);
     public int ItemName(int code)
     {
@@ -553,8 +553,8 @@ public sealed class FieldTextSource : IFieldTextSource
         return map;
     }
     private BramezoFont Font;
-    private byte[] System_;
-    private Func<int, byte[]> Name_;
+    private byte[] _systemText;
+    private Func<int, byte[]> _nameText;
     private Func<int, int> Party;
     private byte[] _buttonMap;
     private byte[]? FallbackGlyph;
