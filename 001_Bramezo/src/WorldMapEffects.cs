@@ -37,10 +37,10 @@ public sealed class WorldMapEffects
         return new WorldMapEffects(package.Program, section.Slice(0, EmitterCount * EmitterSize).ToArray());
     }
 
-    private short H(byte[] data, int at) => BinaryPrimitives.ReadInt16LittleEndian(data.AsSpan(at));
-    private void H(byte[] data, int at, int value) => BinaryPrimitives.WriteInt16LittleEndian(data.AsSpan(at), (short)value);
-    private int W(byte[] data, int at) => BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at));
-    private void W(byte[] data, int at, int value) => BinaryPrimitives.WriteInt32LittleEndian(data.AsSpan(at), value);
+    private short ReadHalf(byte[] data, int at) => BinaryPrimitives.ReadInt16LittleEndian(data.AsSpan(at));
+    private void WriteHalf(byte[] data, int at, int value) => BinaryPrimitives.WriteInt16LittleEndian(data.AsSpan(at), (short)value);
+    private int ReadWord(byte[] data, int at) => BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at));
+    private void WriteWord(byte[] data, int at, int value) => BinaryPrimitives.WriteInt32LittleEndian(data.AsSpan(at), value);
 
     /// <summary>Clears the counters and vectors of every emitter and zeroes the particle pool.
     /// </summary>
@@ -48,10 +48,10 @@ public sealed class WorldMapEffects
     {
         for (int group = 0; group < EmitterCount; group++)
         {
-            int e = group * EmitterSize; W(Emitters, e + 4, 0);
+            int e = group * EmitterSize; WriteWord(Emitters, e + 4, 0);
             // Flags, limits, intervals and the width at +0x1a are left unchanged.
             foreach (int off in new[] { 0x0a, 0x12, 0x18, 0x16, 0x14, 0x20, 0x1e, 0x1c })
-                H(Emitters, e + off, 0);
+                WriteHalf(Emitters, e + off, 0);
         }
         Array.Clear(Particles);
     }
@@ -70,15 +70,15 @@ public sealed class WorldMapEffects
             int e = (group * GroupSize + emitter) * EmitterSize;
             if (!wasMoving)
             {
-                Emitters[e + 0x4f] |= 0x80; H(Emitters, e + 0x0a, 0);
-                H(Emitters, e + 0x12, H(Emitters, e + 0x10)); // the head reset
+                Emitters[e + 0x4f] |= 0x80; WriteHalf(Emitters, e + 0x0a, 0);
+                WriteHalf(Emitters, e + 0x12, ReadHalf(Emitters, e + 0x10)); // the head reset
                 // The word at +0 holds the starting repeat and delay counters.
-                W(Emitters, e + 0x04, W(Emitters, e));
+                WriteWord(Emitters, e + 0x04, ReadWord(Emitters, e));
             }
-            if (place is { } p) { H(Emitters, e + 0x14, p.X); H(Emitters, e + 0x16, p.Y); H(Emitters, e + 0x18, p.Z); H(Emitters, e + 0x1a, p.Width); }
-            else { W(Emitters, e + 0x14, 0); H(Emitters, e + 0x18, 0); }
-            if (direction is { } d) { H(Emitters, e + 0x1c, (short)-d.X); H(Emitters, e + 0x1e, (short)-d.Y); H(Emitters, e + 0x20, (short)-d.Z); }
-            else { W(Emitters, e + 0x1c, 0); H(Emitters, e + 0x20, 0); }
+            if (place is { } p) { WriteHalf(Emitters, e + 0x14, p.X); WriteHalf(Emitters, e + 0x16, p.Y); WriteHalf(Emitters, e + 0x18, p.Z); WriteHalf(Emitters, e + 0x1a, p.Width); }
+            else { WriteWord(Emitters, e + 0x14, 0); WriteHalf(Emitters, e + 0x18, 0); }
+            if (direction is { } d) { WriteHalf(Emitters, e + 0x1c, (short)-d.X); WriteHalf(Emitters, e + 0x1e, (short)-d.Y); WriteHalf(Emitters, e + 0x20, (short)-d.Z); }
+            else { WriteWord(Emitters, e + 0x1c, 0); WriteHalf(Emitters, e + 0x20, 0); }
         }
     }
 
@@ -112,10 +112,10 @@ public sealed class WorldMapEffects
     {
         for (int p = 0; p < ParticleCount; p++)
         {
-            int pp = p * ParticleSize, owner = H(Particles, pp);
+            int pp = p * ParticleSize, owner = ReadHalf(Particles, pp);
             // A zero lifetime makes the next MoveParticles free the particle and lower its
             // emitter's live count. Owners group*8 to group*8+7 belong to the group.
-            if (owner >= group * GroupSize && owner < group * GroupSize + GroupSize && H(Particles, pp + 6) != 0) H(Particles, pp + 4, 0);
+            if (owner >= group * GroupSize && owner < group * GroupSize + GroupSize && ReadHalf(Particles, pp + 6) != 0) WriteHalf(Particles, pp + 4, 0);
         }
     }
 
@@ -130,7 +130,7 @@ public sealed class WorldMapEffects
             if ((flags & 0x80) == 0) continue;
             if ((flags & 0x10) != 0) // a repeater
             {
-                int time = W(Emitters, e + 4);
+                int time = ReadWord(Emitters, e + 4);
                 _repeats = time >> 16; _delay = (short)time;
                 // Counters are split as repeats in the high half and delay in the low half; the
                 // delay must reach zero before a repeat is used.
@@ -140,23 +140,23 @@ public sealed class WorldMapEffects
                 _repeats--;
                 // falls through to spawning for this tick (the repeat writes back the new counters)
             }
-            int head = H(Emitters, e + 0x12);
-            if (head != 0) { H(Emitters, e + 0x12, head - 1); Store(e); continue; }
+            int head = ReadHalf(Emitters, e + 0x12);
+            if (head != 0) { WriteHalf(Emitters, e + 0x12, head - 1); Store(e); continue; }
             // The countdown reloads before the limit and slot checks, so an interval of 3 spawns
             // at most every 4th tick. A tick that finds no room still waits a full interval.
-            H(Emitters, e + 0x12, H(Emitters, e + 0x10));
-            int live = H(Emitters, e + 8);
-            if (H(Emitters, e + 0x0e) == 0 || live <= 0 || H(Emitters, e + 0x0a) >= live) { Store(e); continue; }
+            WriteHalf(Emitters, e + 0x12, ReadHalf(Emitters, e + 0x10));
+            int live = ReadHalf(Emitters, e + 8);
+            if (ReadHalf(Emitters, e + 0x0e) == 0 || live <= 0 || ReadHalf(Emitters, e + 0x0a) >= live) { Store(e); continue; }
             int freeIndex = -1;
             for (int p = 0; p < ParticleCount; p++)
-                if (H(Particles, p * ParticleSize + 6) == 0) { freeIndex = p; break; }
+                if (ReadHalf(Particles, p * ParticleSize + 6) == 0) { freeIndex = p; break; }
             if (freeIndex >= 0) Spawn(emitter, flags, freeIndex * ParticleSize, random, arctangent);
             Store(e);
         }
         MoveParticles();
     }
 
-    private void Store(int e) { W(Emitters, e + 4, (_repeats << 16) | _delay); }
+    private void Store(int e) { WriteWord(Emitters, e + 4, (_repeats << 16) | _delay); }
 
     // One launch with the emitter's flags: a source point spread around the place and the rotated source
     // offset, a velocity toward a spread target point scaled by the emitter's speed, then the acceleration,
@@ -173,28 +173,28 @@ public sealed class WorldMapEffects
         }
         int Spread(bool fixedSpread, int offset)
         {
-            int s = (ushort)H(Emitters, e + offset);
+            int s = (ushort)ReadHalf(Emitters, e + offset);
             // A fixed spread uses the stored value itself instead of drawing below it.
             if (fixedSpread) return s;
             if (s == 0) throw new InvalidOperationException($"World-map emitter {index} divides a draw by a zero spread (80089748 traps).");
             return random() % s;
         }
-        H(Particles, p, index);
+        WriteHalf(Particles, p, index);
         // The low half is the lifetime; the high half lands on +6, the live flag, and Frame never
         // spawns while emitter +0x0e is zero, so a spawned particle is always live.
-        W(Particles, p + 4, W(Emitters, e + 0x0c));
+        WriteWord(Particles, p + 4, ReadWord(Emitters, e + 0x0c));
         BattlingMatrix matrix = default;
-        BattlingMath.RotMatrixYXZ(H(Emitters, e + 0x1c), H(Emitters, e + 0x1e), H(Emitters, e + 0x20), ref matrix);
-        int sx = H(Emitters, e + 0x14) << 12, sy = H(Emitters, e + 0x16) << 12, sz = H(Emitters, e + 0x18) << 12;
-        var sourceOffset = BattlingMath.ApplyShort(matrix, H(Emitters, e + 0x24), H(Emitters, e + 0x26), H(Emitters, e + 0x28));
+        BattlingMath.RotMatrixYXZ(ReadHalf(Emitters, e + 0x1c), ReadHalf(Emitters, e + 0x1e), ReadHalf(Emitters, e + 0x20), ref matrix);
+        int sx = ReadHalf(Emitters, e + 0x14) << 12, sy = ReadHalf(Emitters, e + 0x16) << 12, sz = ReadHalf(Emitters, e + 0x18) << 12;
+        var sourceOffset = BattlingMath.ApplyShort(matrix, ReadHalf(Emitters, e + 0x24), ReadHalf(Emitters, e + 0x26), ReadHalf(Emitters, e + 0x28));
         var sourceDirection = Direction((flags & 0x20) != 0);
         int sourceRange = Spread((flags & 4) != 0, 0x40);
         int sourceX = sourceDirection.X * sourceRange + (sourceOffset.X << 12) + sx;
         int sourceY = sourceDirection.Y * sourceRange + (sourceOffset.Y << 12) + sy;
         int sourceZ = sourceDirection.Z * sourceRange + (sourceOffset.Z << 12) + sz;
-        W(Particles, p + 8, sourceX); W(Particles, p + 12, sourceY); W(Particles, p + 16, sourceZ);
+        WriteWord(Particles, p + 8, sourceX); WriteWord(Particles, p + 12, sourceY); WriteWord(Particles, p + 16, sourceZ);
 
-        var targetOffset = BattlingMath.ApplyShort(matrix, H(Emitters, e + 0x2c), H(Emitters, e + 0x2e), H(Emitters, e + 0x30));
+        var targetOffset = BattlingMath.ApplyShort(matrix, ReadHalf(Emitters, e + 0x2c), ReadHalf(Emitters, e + 0x2e), ReadHalf(Emitters, e + 0x30));
         var targetDirection = Direction((flags & 0x40) != 0);
         int targetRange = Spread((flags & 8) != 0, 0x42);
         // The shift binds after the additions, so the whole target-minus-source difference drops
@@ -203,16 +203,16 @@ public sealed class WorldMapEffects
         int velocityY = targetDirection.Y * targetRange + (targetOffset.Y << 12) + sy - sourceY >> 12;
         int velocityZ = targetDirection.Z * targetRange + (targetOffset.Z << 12) + sz - sourceZ >> 12;
         BattlingMath.Normalize(velocityX, velocityY, velocityZ, out var unit);
-        int speed = W(Emitters, e + 0x34);
-        W(Particles, p + 0x18, unit.X * speed >> 12); W(Particles, p + 0x1c, unit.Y * speed >> 12); W(Particles, p + 0x20, unit.Z * speed >> 12);
-        H(Particles, p + 2, arctangent.Atan2(unit.Y, unit.X));
-        W(Particles, p + 0x28, H(Emitters, e + 0x38)); W(Particles, p + 0x2c, H(Emitters, e + 0x3a)); W(Particles, p + 0x30, H(Emitters, e + 0x3c));
-        W(Particles, p + 0x40, W(Emitters, e + 0x4c)); W(Particles, p + 0x44, W(Emitters, e + 0x50));
-        W(Particles, p + 0x38, W(Emitters, e + 0x44)); W(Particles, p + 0x3c, W(Emitters, e + 0x48));
+        int speed = ReadWord(Emitters, e + 0x34);
+        WriteWord(Particles, p + 0x18, unit.X * speed >> 12); WriteWord(Particles, p + 0x1c, unit.Y * speed >> 12); WriteWord(Particles, p + 0x20, unit.Z * speed >> 12);
+        WriteHalf(Particles, p + 2, arctangent.Atan2(unit.Y, unit.X));
+        WriteWord(Particles, p + 0x28, ReadHalf(Emitters, e + 0x38)); WriteWord(Particles, p + 0x2c, ReadHalf(Emitters, e + 0x3a)); WriteWord(Particles, p + 0x30, ReadHalf(Emitters, e + 0x3c));
+        WriteWord(Particles, p + 0x40, ReadWord(Emitters, e + 0x4c)); WriteWord(Particles, p + 0x44, ReadWord(Emitters, e + 0x50));
+        WriteWord(Particles, p + 0x38, ReadWord(Emitters, e + 0x44)); WriteWord(Particles, p + 0x3c, ReadWord(Emitters, e + 0x48));
         // The emitter's two low flag bits go to bits 5 and 6; for example flags & 3 = 2 gives
         // 0xdd.
-        H(Particles, p + 0x48, ((flags & 3) << 5) | 0x9d);
-        H(Emitters, e + 0x0a, H(Emitters, e + 0x0a) + 1);
+        WriteHalf(Particles, p + 0x48, ((flags & 3) << 5) | 0x9d);
+        WriteHalf(Emitters, e + 0x0a, ReadHalf(Emitters, e + 0x0a) + 1);
     }
 
     // For every live particle run down its lifetime, freeing it (and its emitter's count) at zero;
@@ -222,38 +222,38 @@ public sealed class WorldMapEffects
         for (int i = 0; i < ParticleCount; i++)
         {
             int p = i * ParticleSize;
-            if (H(Particles, p + 6) == 0) continue;
+            if (ReadHalf(Particles, p + 6) == 0) continue;
             // The lifetime is read as a signed halfword, so negative values also free the slot.
-            if (H(Particles, p + 4) <= 0)
+            if (ReadHalf(Particles, p + 4) <= 0)
             {
-                int owner = H(Particles, p) * EmitterSize;
-                H(Emitters, owner + 0x0a, H(Emitters, owner + 0x0a) - 1);
+                int owner = ReadHalf(Particles, p) * EmitterSize;
+                WriteHalf(Emitters, owner + 0x0a, ReadHalf(Emitters, owner + 0x0a) - 1);
                 // Zeroing the word at +4 clears the live flag at +6 too, which frees the slot for
                 // the next spawn search.
-                H(Particles, p, 0); W(Particles, p + 4, 0);
+                WriteHalf(Particles, p, 0); WriteWord(Particles, p + 4, 0);
                 continue;
             }
-            H(Particles, p + 4, H(Particles, p + 4) - 1);
+            WriteHalf(Particles, p + 4, ReadHalf(Particles, p + 4) - 1);
             for (int axis = 0; axis < 3; axis++) // position by velocity, then velocity by acceleration
             {
-                int velocity = W(Particles, p + 0x18 + axis * 4);
+                int velocity = ReadWord(Particles, p + 0x18 + axis * 4);
                 // The position moves by the old velocity before the acceleration is added.
-                W(Particles, p + 8 + axis * 4, W(Particles, p + 8 + axis * 4) + velocity);
-                W(Particles, p + 0x18 + axis * 4, velocity + W(Particles, p + 0x28 + axis * 4));
+                WriteWord(Particles, p + 8 + axis * 4, ReadWord(Particles, p + 8 + axis * 4) + velocity);
+                WriteWord(Particles, p + 0x18 + axis * 4, velocity + ReadWord(Particles, p + 0x28 + axis * 4));
             }
-            int rgb = W(Particles, p + 0x40), steps = W(Particles, p + 0x44);
+            int rgb = ReadWord(Particles, p + 0x40), steps = ReadWord(Particles, p + 0x44);
             int modified = rgb & unchecked((int)0xff000000);
             for (int channel = 0; channel < 3; channel++)
                 modified |= Math.Clamp((rgb >> (channel * 8) & 0xff) + (sbyte)(steps >> (channel * 8)), 0, 0xff) << (channel * 8);
-            W(Particles, p + 0x40, modified);
-            H(Particles, p + 0x38, H(Particles, p + 0x38) + H(Particles, p + 0x3c));
-            H(Particles, p + 0x3a, H(Particles, p + 0x3a) + H(Particles, p + 0x3e));
+            WriteWord(Particles, p + 0x40, modified);
+            WriteHalf(Particles, p + 0x38, ReadHalf(Particles, p + 0x38) + ReadHalf(Particles, p + 0x3c));
+            WriteHalf(Particles, p + 0x3a, ReadHalf(Particles, p + 0x3a) + ReadHalf(Particles, p + 0x3e));
         }
     }
 
     /// <summary>Live particles.
     /// </summary>
-    public int Live { get { int n = 0; for (int i = 0; i < ParticleCount; i++) if (H(Particles, i * ParticleSize + 6) != 0) n++; return n; } }
+    public int Live { get { int n = 0; for (int i = 0; i < ParticleCount; i++) if (ReadHalf(Particles, i * ParticleSize + 6) != 0) n++; return n; } }
 
     /// <summary>(emitter table, particle pool) 16-hex prefixes, for the baseline comparison harness.
     /// </summary>
