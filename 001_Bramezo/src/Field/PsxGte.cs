@@ -25,9 +25,8 @@ public static class PsxGte
             Ty = m.TY,
             Tz = m.TZ
         };
-    private static BattlingMatrix B(in GteMatrix m) => ToBattlingMatrix(m);
 
-    private static GteMatrix G(in BattlingMatrix m)
+    private static GteMatrix ToGteMatrix(in BattlingMatrix m)
         => new(
             m.M00,
             m.M01,
@@ -46,14 +45,14 @@ public static class PsxGte
     {
         BattlingMatrix p = new();
         BattlingMath.RotMatrix(x, y, z, ref p);
-        return G(p);
+        return ToGteMatrix(p);
     }
 
     public static GteMatrix CompMatrix(in GteMatrix m0, in GteMatrix m1)
     {
-        BattlingMatrix p, a = B(m0), b = B(m1);
+        BattlingMatrix p, a = ToBattlingMatrix(m0), b = ToBattlingMatrix(m1);
         BattlingMath.Compose(in a, in b, out p);
-        return G(p);
+        return ToGteMatrix(p);
     }
 
     /// <summary>
@@ -80,16 +79,16 @@ public static class PsxGte
 
     public static GteMatrix ScaleMatrixRows(in GteMatrix m, int x, int y, int z)
     {
-        BattlingMatrix p = B(m);
+        BattlingMatrix p = ToBattlingMatrix(m);
         BattlingMath.ScaleMatrixRows(ref p, x, y, z);
-        return G(p);
+        return ToGteMatrix(p);
     }
 
     public static GteMatrix ScaleMatrix(in GteMatrix m, int x, int y, int z)
     {
-        BattlingMatrix p = B(m);
+        BattlingMatrix p = ToBattlingMatrix(m);
         BattlingMath.ScaleMatrix(ref p, x, y, z);
-        return G(p);
+        return ToGteMatrix(p);
     }
 
     public static (short X, short Y, short Z) RotTransShort(in GteMatrix m, int x, int y, int z)
@@ -103,7 +102,7 @@ public static class PsxGte
     public static (int X, int Y, int Z) RotTrans(in GteMatrix m, int x, int y, int z)
     {
         BattlingVector v;
-        BattlingMatrix r = B(m);
+        BattlingMatrix r = ToBattlingMatrix(m);
         v = BattlingMath.ApplyShort(r, x, y, z, true);
         return (v.X, v.Y, v.Z);
     }
@@ -125,7 +124,7 @@ public static class PsxGte
         recomputed = NormalizeVector(f);
         right = new((short)side.X, (short)side.Y, (short)side.Z, (short)recomputed.X, (short)recomputed.Y,
             (short)recomputed.Z, (short)forward.X, (short)forward.Y, (short)forward.Z, 0, 0, 0);
-        BattlingMatrix rotation = B(right);
+        BattlingMatrix rotation = ToBattlingMatrix(right);
         // Negating the rotated, tripled eye puts the point at three times the eye's integer
         // position on the origin. The short cast wraps before the multiply.
         BattlingVector translation = BattlingMath.ApplyShort(
