@@ -96,10 +96,10 @@ public sealed class MenuPacket
             0xE2000000u | (window & 0xFFFFFu)]);
 
   /// <summary>A coordinate word as signed x, comma, signed y — parenthesized.</summary>
-  private string V(int i) => $"({(short)Words[i]},{(short)(Words[i] >> 16)})";
+  private string PointText(int i) => $"({(short)Words[i]},{(short)(Words[i] >> 16)})";
 
   /// <summary>A texel word as u, comma, v — parenthesized.</summary>
-  private string T(int i) => $"({Words[i] & 0xFFu},{Words[i] >> 8 & 0xFFu})";
+  private string TexelText(int i) => $"({Words[i] & 0xFFu},{Words[i] >> 8 & 0xFFu})";
 
   /// <summary>The canonical records, one line per command: the opcode byte, the 24-bit
   /// colors in hex, the points as signed pairs, the texels with the CLUT and page words
@@ -114,31 +114,31 @@ public sealed class MenuPacket
       int n;
       if (kind is >= 0x2C and <= 0x2F) // textured quad
       {
-        line.Append($" {head & 0xFFFFFFu:x6} {V(at + 1)}{V(at + 3)}{V(at + 5)}{V(at + 7)}"
-                    + $" {T(at + 2)}{T(at + 4)}{T(at + 6)}{T(at + 8)} clut={Words[at + 2] >> 16:x4}"
+        line.Append($" {head & 0xFFFFFFu:x6} {PointText(at + 1)}{PointText(at + 3)}{PointText(at + 5)}{PointText(at + 7)}"
+                    + $" {TexelText(at + 2)}{TexelText(at + 4)}{TexelText(at + 6)}{TexelText(at + 8)} clut={Words[at + 2] >> 16:x4}"
                     + $" page={Words[at + 4] >> 16 & 0xFFFFu:x4}");
         n = 9;
       }
       else if (kind is >= 0x30 and <= 0x33) // gouraud triangle
       {
         line.Append($" {head & 0xFFFFFFu:x6},{Words[at + 2] & 0xFFFFFFu:x6},{Words[at + 4] & 0xFFFFFFu:x6}"
-                    + $" {V(at + 1)}{V(at + 3)}{V(at + 5)}");
+                    + $" {PointText(at + 1)}{PointText(at + 3)}{PointText(at + 5)}");
         n = 6;
       }
       else if (kind is >= 0x20 and <= 0x23) // flat triangle
       {
-        line.Append($" {head & 0xFFFFFFu:x6} {V(at + 1)}{V(at + 2)}{V(at + 3)}");
+        line.Append($" {head & 0xFFFFFFu:x6} {PointText(at + 1)}{PointText(at + 2)}{PointText(at + 3)}");
         n = 4;
       }
       else if (kind is >= 0x28 and <= 0x2B) // flat quad
       {
-        line.Append($" {head & 0xFFFFFFu:x6} {V(at + 1)}{V(at + 2)}{V(at + 3)}{V(at + 4)}");
+        line.Append($" {head & 0xFFFFFFu:x6} {PointText(at + 1)}{PointText(at + 2)}{PointText(at + 3)}{PointText(at + 4)}");
         n = 5;
       }
       else if (kind is >= 0x38 and <= 0x3B) // gouraud quad
       {
         line.Append($" {head & 0xFFFFFFu:x6},{Words[at + 2] & 0xFFFFFFu:x6},{Words[at + 4] & 0xFFFFFFu:x6},{Words[at + 6] & 0xFFFFFFu:x6}"
-                    + $" {V(at + 1)}{V(at + 3)}{V(at + 5)}{V(at + 7)}");
+                    + $" {PointText(at + 1)}{PointText(at + 3)}{PointText(at + 5)}{PointText(at + 7)}");
         n = 8;
       }
       else if (kind is >= 0x3C and <= 0x3F) // gouraud textured quad
@@ -146,23 +146,23 @@ public sealed class MenuPacket
         // Each vertex is a color word, a point word and a texel word, so the colors sit at +0, +3,
         // +6 and +9.
         line.Append($" {head & 0xFFFFFFu:x6},{Words[at + 3] & 0xFFFFFFu:x6},{Words[at + 6] & 0xFFFFFFu:x6},{Words[at + 9] & 0xFFFFFFu:x6}"
-                    + $" {V(at + 1)}{V(at + 4)}{V(at + 7)}{V(at + 10)} {T(at + 2)}{T(at + 5)}{T(at + 8)}{T(at + 11)}"
+                    + $" {PointText(at + 1)}{PointText(at + 4)}{PointText(at + 7)}{PointText(at + 10)} {TexelText(at + 2)}{TexelText(at + 5)}{TexelText(at + 8)}{TexelText(at + 11)}"
                     + $" clut={Words[at + 2] >> 16:x4} page={Words[at + 5] >> 16 & 0xFFFFu:x4}");
         n = 12;
       }
       else if (kind is >= 0x40 and <= 0x43) // mono line
       {
-        line.Append($" {head & 0xFFFFFFu:x6} {V(at + 1)}{V(at + 2)}");
+        line.Append($" {head & 0xFFFFFFu:x6} {PointText(at + 1)}{PointText(at + 2)}");
         n = 3;
       }
       else if (kind is >= 0x64 and <= 0x67) // textured rect
       {
-        line.Append($" {head & 0xFFFFFFu:x6} {V(at + 1)} {T(at + 2)} clut={Words[at + 2] >> 16:x4} {V(at + 3)}");
+        line.Append($" {head & 0xFFFFFFu:x6} {PointText(at + 1)} {TexelText(at + 2)} clut={Words[at + 2] >> 16:x4} {PointText(at + 3)}");
         n = 4;
       }
       else if (kind is >= 0x60 and <= 0x63) // flat rect
       {
-        line.Append($" {head & 0xFFFFFFu:x6} {V(at + 1)} {V(at + 2)}");
+        line.Append($" {head & 0xFFFFFFu:x6} {PointText(at + 1)} {PointText(at + 2)}");
         n = 3;
       }
       else if (kind is >= 0x48 and <= 0x4B) // polyline
@@ -171,7 +171,7 @@ public sealed class MenuPacket
         line.Append($" {head & 0xFFFFFFu:x6} ");
         // The scan also stops at the end of the words when no terminator is present.
         while (i < Words.Length && (Words[i] & 0xF000F000u) != 0x50005000u)
-          line.Append(V(i++));
+          line.Append(PointText(i++));
         // n counts the terminator word, so the next record starts after it.
         n = i + 1 - at;
       }
