@@ -126,7 +126,7 @@ public sealed class BattlePlayback : IBattleEffectHost
     public int DefeatedPoses;
 
     /// <summary>Slots whose fall has already been expanded.</summary>
-    public int Mask800d2e54;
+    public int ExpandedFalls;
 
     private long _turnEndReceipt;
     private int _turnEndStep;
@@ -2153,7 +2153,7 @@ public sealed class BattlePlayback : IBattleEffectHost
         _falling.Clear();
         // Only bodies defeated since the last expansion are taken. StandUp clears a slot's bit, so
         // a body that rose can fall again.
-        int defeated = battle.DefeatedMask & ~Mask800d2e54;
+        int defeated = battle.DefeatedMask & ~ExpandedFalls;
         int falls = 0;
         // Slots are walked from 10 down to 0, so enemies fall before the party.
         for (int slot = EntityCapacity - 1; slot >= 0; slot--)
@@ -2191,7 +2191,7 @@ public sealed class BattlePlayback : IBattleEffectHost
                 _falling.Add(body);
             }
             falls++;
-            Mask800d2e54 |= 1 << slot;
+            ExpandedFalls |= 1 << slot;
         }
         return falls;
     }
@@ -2607,7 +2607,7 @@ public sealed class BattlePlayback : IBattleEffectHost
             if (LyingPose(pose) && pose != ClassPose[StatusClass(battle[slot])])
             {
                 Vm.StartAnimation(sprite, 16);
-                Mask800d2e54 &= ~(1 << slot); // A new pass expands again.
+                ExpandedFalls &= ~(1 << slot); // A new pass expands again.
             }
         }
     }
