@@ -120,7 +120,7 @@ public sealed class BattleEffectVm
     private readonly List<Pin> _pins = new List<Pin>();
     public BattleClearColour Clear = BattleClearColour.Arena;
     public BattleClearColour SavedClear = BattleClearColour.Arena;
-    public bool Flag800c3b74 = true;
+    public bool GearsDrawn = true;
     private readonly List<long> _otherSerials = new List<long>();
 
     public BattleEffectVm(IBattleEffectHost host)
@@ -4052,12 +4052,12 @@ public sealed class BattleEffectVm
 
         RegisterSub((vm, task, at, o) =>
         {
-            vm.Flag800c3b74 = true;
+            vm.GearsDrawn = true;
         }, 0x57);
 
         RegisterSub((vm, task, at, o) =>
         {
-            vm.Flag800c3b74 = false;
+            vm.GearsDrawn = false;
         }, 0x58);
 
         // Next target, wrapping; a target not in the list becomes the first one.

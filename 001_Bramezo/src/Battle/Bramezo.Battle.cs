@@ -1562,7 +1562,7 @@ public sealed class BattleGears : IGearHost
 
         // A missing effect interpreter counts as drawing allowed. A false flag stops after the
         // lights are placed.
-        if (!(Effects?.Flag800c3b74 ?? true))
+        if (!(Effects?.GearsDrawn ?? true))
         {
             return;
         }
