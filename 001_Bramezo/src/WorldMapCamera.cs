@@ -130,7 +130,7 @@ namespace Bramezo
         {
             // World runs first so that Target is current when the camera looks.
             int sound = World(held, followed, followedHeading);
-            Camera10(followed);
+            UpdateCamera(followed);
             if (DrawForm != 0)
                 throw new NotSupportedException(
                     "The playable map's draw form 1 (80097244, 8009d144 != 0) is not converted.");
@@ -274,7 +274,7 @@ namespace Bramezo
             Looks++;
         }
 
-        private void Camera10(ReadOnlySpan<int> followed)
+        private void UpdateCamera(ReadOnlySpan<int> followed)
         {
             switch (CameraMessage)
             {
@@ -377,7 +377,7 @@ namespace Bramezo
             for (; index < 3; index++)
             {
                 int lowest = 0;
-                // Look overwrites Camera and Up for each probe. Camera10 calls Look again after
+                // Look overwrites Camera and Up for each probe. UpdateCamera calls Look again after
                 // Choose, so the probe views never reach the frame.
                 Look((int)Program.Code(DistanceTable + (uint)index * 4) - (projection << 12),
                     Table(PitchTable, index));
