@@ -102,7 +102,7 @@ public sealed class WorldMapYggdrasil
 	public bool Done { get; private set; }
 	public WorldMapCamera Camera { get; set; }
 	public readonly List<WorldMapCutsceneCall> Calls = new();
-	public readonly List<(int Blah, int Lines)> Messages = new();
+	public readonly List<(int Id, int Number)> Messages = new();
 
 	internal static (int Heading, int X, int Z) AimFrom(WorldMapYggdrasilRules rules,
 		int x, int z, int targetX, int targetZ)
