@@ -51,14 +51,14 @@ public static partial class WorldMapCutsceneRoutines
             int x = slot.Word(40), y = slot.Word(44), z = slot.Word(48);
             // Slots 4 to 8 are the indices Beam.Init accepts. In Beam, message 2 starts the shrink
             // after the frames still held, and message 5 starts it after 30 frames.
-            int[] sapairr = { 4, 5, 6, 7, 8 };
+            int[] beamSlots = { 4, 5, 6, 7, 8 };
             switch (slot.Phase)
             {
                 case 0:
                     if (x < slot.Word(80) && slot.Word(84) < z)
                     {
                         slot.Word(40, slot.Word(80)); slot.Word(48, slot.Word(84));
-                        foreach (int overlook in sapairr) map.Message(overlook, 2);
+                        foreach (int beamSlot in beamSlots) map.Message(beamSlot, 2);
                     }
                     break;
                 case 1:
@@ -107,7 +107,7 @@ public static partial class WorldMapCutsceneRoutines
                     {
                         slot.Word(40, 26857472); slot.Word(48, 104230912);
                         Hide(map);
-                        foreach (int overlook in sapairr) map.Message(overlook, 5);
+                        foreach (int beamSlot in beamSlots) map.Message(beamSlot, 5);
                         result = 3;
                     }
                     break;
@@ -115,7 +115,7 @@ public static partial class WorldMapCutsceneRoutines
                     if (x <= 32198655 && z > 99508224)
                     {
                         Hide(map);
-                        foreach (int overlook in sapairr) map.Message(overlook, 2);
+                        foreach (int beamSlot in beamSlots) map.Message(beamSlot, 2);
                         slot.Phase = 65;
                     }
                     break;
