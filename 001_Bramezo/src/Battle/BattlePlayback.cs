@@ -2072,20 +2072,20 @@ public sealed class BattlePlayback : IBattleEffectHost
     {
         bool registered = _bundleRegistered;
         var banked = _abilityBank ?? throw new BattleEffectException("800c0fac without a cast ability resource.");
-        var aba = banked.Data;
-        int sections = BramezoBinary.S32(aba, 0);
+        var abilityFile = banked.Data;
+        int sections = BramezoBinary.S32(abilityFile, 0);
         // The section count sits at byte 0 and the offsets sit at 4 + 4×section. Sections 0-2 are
         // never bound, and the last section runs to the end of the file.
         for (int d = 3; d < sections; d++)
         {
-            int at = BramezoBinary.S32(aba, 4 + 4 * d);
-            int end = d + 1 < sections ? BramezoBinary.S32(aba, 8 + 4 * d) : aba.Length;
+            int at = BramezoBinary.S32(abilityFile, 4 + 4 * d);
+            int end = d + 1 < sections ? BramezoBinary.S32(abilityFile, 8 + 4 * d) : abilityFile.Length;
             // Sections that begin with either of these two tag words are not bound as sets.
-            if (BramezoBinary.U32(aba, at) is 0x20736477u or 0x73646573u)
+            if (BramezoBinary.U32(abilityFile, at) is 0x20736477u or 0x73646573u)
             {
                 continue;
             }
-            Vm.BoundSet = new Disc.SpriteBank(aba[at..end]);
+            Vm.BoundSet = new Disc.SpriteBank(abilityFile[at..end]);
         }
         // A bundle that is already registered is reused, so the cast does not register its sounds
         // a second time.
