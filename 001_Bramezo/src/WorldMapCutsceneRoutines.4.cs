@@ -304,12 +304,12 @@ public static partial class WorldMapCutsceneRoutines
                 landmark.Z = slot.Word(48) >> 12;
                 landmark.Moved = true;
             }
-            var willow = map.BaseMatrix();
-            BattlingMath.ScaleMatrix(ref willow, slot.Word(80), 4096, slot.Word(80));
-            var oak = map.BaseMatrix();
-            BattlingMath.ScaleMatrix(ref oak, slot.Word(84), 4096, slot.Word(84));
-            map.Instances[9].Rotation = willow; map.Instances[9].Turned = true;
-            map.Instances[10].Rotation = oak; map.Instances[10].Turned = true;
+            var scale9 = map.BaseMatrix();
+            BattlingMath.ScaleMatrix(ref scale9, slot.Word(80), 4096, slot.Word(80));
+            var scale10 = map.BaseMatrix();
+            BattlingMath.ScaleMatrix(ref scale10, slot.Word(84), 4096, slot.Word(84));
+            map.Instances[9].Rotation = scale9; map.Instances[9].Turned = true;
+            map.Instances[10].Rotation = scale10; map.Instances[10].Turned = true;
             // The cap keeps the scale inside a 16-bit value.
             slot.Word(80, Math.Min(slot.Word(80) + 384, 32767));
             slot.Word(84, Math.Min(slot.Word(84) + 384, 32767));
