@@ -93,9 +93,9 @@ public static partial class WorldMapCutsceneRoutines
 					}
 					break;
 				case 2:
-					var woman = Units(slot);
-					Emit(map, B(2147981760L), woman);
-					Emit(map, B(2147981816L), woman);
+					var position = Units(slot);
+					Emit(map, B(2147981760L), position);
+					Emit(map, B(2147981816L), position);
 					gem.RotationX += (short)B(2147981840L);
 					gem.RotationZ += (short)B(2147981844L);
 					slot.Word(48, slot.Word(48) + slot.Word(64));
