@@ -220,10 +220,10 @@ public sealed class WorldMapThames : WorldMapSeaObjectTask
             if ((short)speed > 4096)
             {
                 BattlingMath.Transpose(in body.Rotation, out var matrix);
-                if (!_program.AnglesOf(in matrix, out var her, out var hey, out var herz))
+                if (!_program.AnglesOf(in matrix, out var pitch, out var yaw, out var roll))
                     throw new InvalidOperationException("80097070 over the Thames's frame keeps the scratch angles of an earlier call (row 2 x and z both 0).");
                 Calls.Add(new WorldMapCutsceneCall(0x80089160, new[] { 19, 1,
-                    (short)body.X, (short)body.Y, (short)body.Z, WakeAngles, her, hey, herz }));
+                    (short)body.X, (short)body.Y, (short)body.Z, WakeAngles, pitch, yaw, roll }));
                 ScratchAngles = ((short)body.X, (short)body.Y, (short)body.Z);
             }
             else Calls.Add(new WorldMapCutsceneCall(0x800894c8, new[] { 19 }));
