@@ -423,15 +423,15 @@ public sealed partial class XenogearsCombatRules
             + arguments.HitModifier
             - evade;
 
-        int status82 = t.Status84 | t.Status86;
-        if ((status82 & 0x20) != 0)
+        int hitStatus = t.Status84 | t.Status86;
+        if ((hitStatus & 0x20) != 0)
         {
             // Status 0x20 resolves hit or miss on one roll, and 0x40 resolves hit or graze. Each
             // lands when the roll minus the threshold is under 50.
             int roll = (short)(Roll(world) % 100 - hitThreshold);
             return roll < 50 ? 1 : 3;
         }
-        if ((status82 & 0x40) != 0)
+        if ((hitStatus & 0x40) != 0)
         {
             int roll = (short)(Roll(world) % 100 - hitThreshold);
             return roll < 50 ? 1 : 2;
