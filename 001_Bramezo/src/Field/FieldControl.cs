@@ -5,8 +5,7 @@ namespace Bramezo.Field;
 /// transition through the handoff, then 80072b14 and post the module-exit event. The whole ordered block, which
 /// is field-loop state, lives on <see cref="FieldControl"/>. The battle entry that runs after 8006dcb4 and its
 /// two calls is <see cref="FieldControl.MainLoopExit"/>; the warning frame between the exit fade and the two
-/// readiness writes is the tile-warning state at 8007701c, owned by the field free-camera state section (see
-/// PORTING_NOTES_001 § "The free camera no longer times the handoff").
+/// readiness writes is the tile-warning state at 8007701c, owned by the field free-camera state section.
 /// </summary>
 public sealed class FieldControl
 {
@@ -18,7 +17,7 @@ public sealed class FieldControl
 
     // Screen margins kept in shell state (the screen, describe and sweep subroutines 80062208, 80064f50, 800644ec
     // place these judgements at 8007257c, 8006b660 and 80070a0c; the four sweep bodies are the battle placement
-    // sweep, PORTING_NOTES_001 § "The battling placement uses the low halfwords").
+    // sweep, which uses the low halfwords).
     public int ScreenMarginX;
 
     public int ScreenMarginY;
@@ -56,9 +55,9 @@ public sealed class FieldControl
     public int PauseDisabled;
 
     // The two word views of the camera turn block: the raw -1024 step and the summed direction, the +512 step
-    // the rotate path shifts into the fixed angle (shifted window, PORTING_NOTES_001 § "The shifted guest
-    // windows"). Slot 1 is the roll and doubles as the inner ring radius the placement sweep reads; slot 2 feeds
-    // both the camera's world Z angle and the battle overlay's own render angle.
+    // the rotate path shifts into the fixed angle (shifted window). Slot 1 is the roll and doubles as the inner
+    // ring radius the placement sweep reads; slot 2 feeds both the camera's world Z angle and the battle overlay's
+    // own render angle.
     public readonly short[] TurnSteps = new short[3];
 
     public readonly int[] Turns = new int[3];
@@ -67,15 +66,15 @@ public sealed class FieldControl
 
     public int ParticleResumeFrames = -1;
 
-    // The two 8007cc6c tick shortcuts of the main-loop exit dispatch (PORTING_NOTES_001 § "The main loop
-    // disposition flags exist only in active time").
+    // The two 8007cc6c tick shortcuts of the main-loop exit dispatch (these disposition flags exist only in active
+    // time).
     public int ModuleExit = -1;
 
     public int BattlingExit = -1;
 
     // Freezes the record clock at 800611e4. Record seconds count +512 per frame while the field advances them; a
     // cutscene's timed waits step it per timed frame, so its three movie continuations arrive ~512 frames back at
-    // the weather field's clock+479 (cutscenes/record_mes.md carrier block). Set on entry to the setup frame.
+    // the weather field's clock+479. Set on entry to the setup frame.
     public bool RecordFrozen;
 
     // The keep flag at 800613b4 behind that freeze: the step path 80061150 keeps the frozen second as wall
@@ -96,7 +95,7 @@ public sealed class FieldControl
 
     // != 4095 in 80061ed4: the field draws when the boundary word is not 0xfff and its
     // 80064be8 depth read staged 0.25 units per boundary unit; 0xfff clears the field pass, only the base
-    // branch's 45, 110, 175 passes for bases 11, 13, 15 (route.md, PORTING_NOTES_002 2026-05-06).
+    // branch's 45, 110, 175 passes for bases 11, 13, 15.
     public static float? DrawDistance(int boundary) => boundary != 0xfff ? (boundary + 1) / 4f : null;
 
     // The compute entered from 80062788: a fresh final wins (1, 8 ticks), else a fresh return cue (then 80062df4),
@@ -110,9 +109,8 @@ public sealed class FieldControl
         return returnByte == 1 ? 0 : 32;
     }
 
-    // The suspension counter at 80064b48: the port pulses one tick late there (PORTING_NOTES_001 § "The repeated
-    // row-toggle compare lands on the entry frame", milestone 93), so a six-tick suspension resumes on the tick
-    // after the last suppressed one.
+    // The suspension counter at 80064b48: the port pulses one tick late there (the repeated row-toggle compare
+    // lands on the entry frame), so a six-tick suspension resumes on the tick after the last suppressed one.
     public bool CountParticleResume()
     {
         // Negative means no countdown is armed. Armed at 6, calls one to five return false; the
@@ -138,7 +136,7 @@ public sealed class FieldControl
     }
 
     // The drawing buffer reads nonzero for this block at 800634b0 when the write side's Swap() was held back
-    // behind DrawHeld or this land's two-buffer stagger (PORTING_NOTES_002 2026-06-23). A procedure's direct
+    // behind DrawHeld or this land's two-buffer stagger. A procedure's direct
     // Swap (the weather procedure writes the buffer field at 8007d27c) is its own statement; the port clears
     // the staggered word there and ticks four guest frames when the held flip's drain frame would begin.
     public int MainLoopExit(int drawBuffer, bool busy)
