@@ -47,12 +47,12 @@ public sealed class FieldCamera
     public int WorldScale = 0x3000;
 
     // Scope 9 field zoom factors (unit 4096; 16318/16234/16148/14582/12544, the 961900 shelf); the loaded-world
-    // preset is baked into FieldFreeCamera.StartWorld (cover art ART_045_1.md zoom presets).
+    // preset is baked into FieldFreeCamera.StartWorld.
     public int Zoom = 0x1000;
 
     // The 80072a38 directive values: a movement preset the script builds from the camera states (the follow
     // camera above), and the walkmesh bounding rectangle its per-frame clamp path reads; the field header's
-    // 20-byte camera record supplies both defaults (field archive parse, regions.md).
+    // 20-byte camera record supplies both defaults (field archive parse).
     public short AreaX = 1;
 
     public short AreaZ = 1;
@@ -62,7 +62,7 @@ public sealed class FieldCamera
     public short AreaDepth = 1;
 
     // One 8-byte 80072a38 directive record: two signed pixel vectors, integer-part copied; ticks outside 1..0x7f
-    // fall back to 45 (field-loop.md, mains/field_loop.md).
+    // fall back to 45.
     public Fixed3 TargetStart;
 
     public Fixed3 TargetEnd;
@@ -138,7 +138,7 @@ public sealed class FieldCamera
     // port's view (WorldAngleY) equals the eased state angle now that the runtime times hold in GTE waits and
     // the per-iteration camera frame (ViewHeading collapsed into Heading, 8006e1c0/8006e2c0 verified live).
     // HeadingMoved is the frame's rotate return; the projection return values feed the shake's HorizontalHeight
-    // translation until the projection draw path lands (PORTING_NOTES_002 2026-05-11, 2026-06-07).
+    // translation.
     public bool HeadingMoved
     {
         get;
@@ -167,9 +167,8 @@ public sealed class FieldCamera
 
     // The view the script's position getters return (800b5ee8/.eee), which the general reference reads through at
     // 800a92c0: the HUD markers and the shadow caster read the view presentation. These track the drawn state
-    // offset by the shake, and hold while the state is re-aimed and another camera command runs (8006db30, the
-    // long-run report of 2026-06-05 18:52A); 80072e84 does not refresh them (its caller computed, 2026-06-18
-    // 14:00A).
+    // offset by the shake, and hold while the state is re-aimed and another camera command runs (8006db30);
+    // 80072e84 does not refresh them (its caller computed).
     public Fixed3 ViewEye;
 
     public Fixed3 ViewTarget;
@@ -186,13 +185,12 @@ public sealed class FieldCamera
     // module's light path the field still owns here; the kernel slot still returns undone at 0xff24(0).
     // The view transform chain in launch order: the roll and the state's own angle (800b5edc at 800a917c), the
     // sweep's look-at between them (SnapshotLookAt in the placement trajectory setup), then the roll, world
-    // position, world angle and world scale compositions the global transform stages (800a917c; the four-matrix
-    // note in the field-module report, ST_004 §8). Matrix-owned: zero rotation and offset leave the matrix bit for
-    // bit zero and the stock path unchanged (the button router's per-frame transform reset). Zero has no runtime
-    // evidence (the six-field flag is unmeasured); the request is always non-null, as s_p1 always exists here.
-    // 8007e8c0's caller-state section (left entry 255024: block 8009ba44 +16/18/1a, live 2026-07-02 one-shot; the
-    // chain's own derivation comment mis-assigns its offset 12). Both carriers move only in their own paths
-    // (PORTING_NOTES_002 2026-07-02, super/camera_draw.md § "The caller block behind the chain").
+    // position, world angle and world scale compositions the global transform stages (800a917c). Matrix-owned:
+    // zero rotation and offset leave the matrix bit for bit zero and the stock path unchanged (the button router's
+    // per-frame transform reset). Zero has no runtime evidence (the six-field flag is unmeasured); the request is
+    // always non-null, as s_p1 always exists here.
+    // 8007e8c0's caller-state section (left entry 255024: block 8009ba44 +16/18/1a; the chain's own derivation
+    // comment mis-assigns its offset 12). Both carriers move only in their own paths.
     public short RollX;
 
     public short RollY;
@@ -452,7 +450,7 @@ public sealed class FieldCamera
             int randomY = host.KernelRandom() * (short)(Shake.Y >> 16);
             int randomZ = host.KernelRandom() * (short)(Shake.Z >> 16);
 
-            // Retail only stops a random once it goes negative (verified live 2026-06-20 07:45A: channel 0
+            // Retail only stops a random once it goes negative (channel 0
             // stays negative 651 ticks while X holds 11, ![0x8007dc74,4]=11); the rate stays untouched and
             // the stopped channel's cast offset is zero, not the last nonzero value.
             Shake = new(randomX < 0 ? 0 : Shake.X, randomY < 0 ? 0 : Shake.Y, randomZ < 0 ? 0 : Shake.Z);
@@ -582,7 +580,7 @@ public sealed class FieldCamera
     // Follow a player hold (80074c94): the target tracks the actor position, the eye sits an orbit purely east
     // of it and forward how the heading dictates, both at the walkmesh height of their point: the target from
     // the surface under the point (80074e50 hands the loader's original target node to 8007434c), the eye from
-    // the walk layer fields under its own flags bit 14 (8007434c, 2026-07-02 visual-oracle session).
+    // the walk layer fields under its own flags bit 14 (8007434c).
     // Render walk height: the field file's own MD3 walk words (8006a920) are state, not the local render
     // record's height word; the walk record at 8006a2bc owns the banked variant. The eye walks its ground segment
     // toward the target, not the target's point, so the orbit stays right on the band edge.
@@ -590,7 +588,7 @@ public sealed class FieldCamera
     {
         // The hold's pad stop here (8006e1f8; an armed stop skips the pad sample and the rotate block
         // zeroes the pair at 8006e200, a no-op over zero increments: the rotation sets 0x8006d258/.268,
-        // which nothing sets per PORTING_NOTES_001 § "The script's reads of the shelf").
+        // which nothing sets).
         HeadingMoved = Rotate(host.Buttons & 0xffff);
 
         // There is no fallback: a field without a walkmesh throws.
@@ -601,7 +599,7 @@ public sealed class FieldCamera
         int actorExtended = Actor & 0xffff;
         FollowPoint(walkmesh, host.ActorPosition(actorExtended), host.ActorWalkHeight(actorExtended));
 
-        // Bit 14 set skips the walk-layer height write (keep the-other-placement's own height , the walk layer flags of 2026-07-02).
+        // Bit 14 set skips the walk-layer height write (keep the-other-placement's own height).
         if ((FollowFlags & (1 << 14)) == 0)
         {
             // This runs after FollowPoint has placed the orbit, and only lowers the eye goal's Y
@@ -617,15 +615,15 @@ public sealed class FieldCamera
     // on layer 800afb54 - 1), 0 overhead. Follow's eye-height branch hands it the eye's settled goal words,
     // not the target's; FieldLoop's render pass stages its own walk record height (0x8006a2bc) onto the local
     // pair, which the projection transform then translates, so both readings sit at the same walk heights
-    // because the fields share the band (tracker 12 derivation, verified live 2026-06-18 16:45A).
+    // because the fields share the band.
     private static int Ground(FieldWalkmesh walkmesh, int x, int z)
         => LastLayer(walkmesh).Surface(x, z, out int height) >= 0 ? height : 0;
 
     /// <summary>
     /// The eye's polar position around its target (80074c94, inlined original; the five-argument prototype at
     /// the import table merged its expanded form). 80071e84's inverse spherical placement; every coefficient is a
-    /// verified built-in body. (angleX, heading, angleZ) is the camera's world angle (the hold's roll). The
-    /// 2026-06-27 line test through the real loop measured its margin at ~50 units (eye at the face plane,
+    /// verified built-in body. (angleX, heading, angleZ) is the camera's world angle (the hold's roll). A
+    /// line test through the real loop measured its margin at ~50 units (eye at the face plane,
     /// target under it, one guest frame of trajectory); the follow carries no inward displacement.
     /// </summary>
     public static Fixed3 Orbit(Fixed3 origin, int pitch, int distance, int scale, short angleX, short heading,
@@ -768,7 +766,7 @@ public sealed class FieldCamera
                 case 3:
                     // A corner: the pair's first boundary with the destination behind it wins, B/C over
                     // A/B/C (verified at the base field's exterior edge walk, Ghost Hotel's nine carriers
-                    // and Cotton Lounge, 2026-07-02).
+                    // and Cotton Lounge).
                     if (BattlingMath.NormalClip(b, xz, xzClamped) < 0)
                     {
                         face = triangle.AB;
@@ -895,7 +893,7 @@ public sealed class FieldCamera
                 return drawn;
 
             // $0e0007: only rate 0 traps; rate -1 fits in the HI/LO pair exactly as the NegOverflow probe ran
-            // it (the 2026-01-23 clause, FIELD_DIVIDE_BY_ZERO_TRAP_001).
+            // it.
             if (rate == 0)
                 throw new InvalidOperationException("Field camera easing (80072e84): a response rate of 0 divides by zero.");
 
