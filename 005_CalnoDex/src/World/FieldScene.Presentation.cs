@@ -221,7 +221,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     /// </summary>
     private readonly ScreenPictureLayer[] _pictures = new[] { new ScreenPictureLayer(), new ScreenPictureLayer(), new ScreenPictureLayer() };
 
-    // The fixed planes above and behind the raycast picture cards (§3.53).
+    // The fixed planes above and behind the raycast picture cards.
     public int ScreenPicturesFrontLayer = 9;
     public int ScreenPicturesBehindLayer = -10;
 
@@ -257,14 +257,14 @@ public partial class FieldScene : Node3D, IFieldPresentation
     public readonly Dictionary<string, RigSequence> RigSequences = new();
     public string PlayerId = "";
 
-    // §3.135: the player's last positions feed the particles' effect on the
+    // The player's last positions feed the particles' effect on the
     // main character.
     private readonly ActorTrailPoint[] _playerTrail = new ActorTrailPoint[32];
     private string _trailActor = "";
     private float _controlSpeed = 1f;
 
-    // The field's top-level layer set from the entity record's walkmesh part
-    // (§2.30); empty until a field loads.
+    // The field's top-level layer set from the entity record's walkmesh part;
+    // empty until a field loads.
     public int[] MovementLayers { get; private set; } = System.Array.Empty<int>();
 
     // The movement walkmesh triangle the player stands on; -1 off the mesh. The
@@ -275,13 +275,13 @@ public partial class FieldScene : Node3D, IFieldPresentation
     public int FacingDirection = 4;
 
     // The camera's rotation as a quaternion, kept alongside the pitch and
-    // yaw angles (§2.53).
+    // yaw angles.
     public Quaternion CameraViewRotation { get; private set; } = Quaternion.Identity;
 
     // The screen shake's swing period in ticks (default 2).
     public int CameraShakePeriod = 2;
 
-    // Directional lights (§3.222): each command's slot on a rig.
+    // Directional lights: each command's slot on a rig.
     public readonly Dictionary<string, DirectionalLight3D> DirectionalLights = new();
     /// <summary>
     /// Two points: the first has both vectors at (0, 0, 16), the second both at the origin.
@@ -316,11 +316,11 @@ public partial class FieldScene : Node3D, IFieldPresentation
     // 0x2d), kept apart from mouse orbiting.
     public float OrbitPitch = Mathf.DegToRad(30f);
 
-    // The active camera scale factor (§2.37).
+    // The active camera scale factor.
     public float CameraScale = 1f;
 
     // The full framing rig's perspective depth — the pull-out distance
-    // behind the focus (§3.128).
+    // behind the focus.
     public float CameraDistance = 24f;
     public string CameraFollowId = "";
     private readonly Dictionary<string, RigPoseTransition> RigPoseTransitions = new();
@@ -361,8 +361,8 @@ public partial class FieldScene : Node3D, IFieldPresentation
     // to the actor's position.
     public readonly Dictionary<string, Vector3> ActorInteractionOffsets = new();
 
-    // The shadow's projected size from the shadow size opcode (0x37,
-    // §3.157). Scales the soft-blob shadow's XZ; defaults to ones.
+    // The shadow's projected size from the shadow size opcode (0x37).
+    // Scales the soft-blob shadow's XZ; defaults to ones.
     public Vector2 ShadowSize = Vector2.One;
 
     // Per model actor: whether a triggered interaction may run.
