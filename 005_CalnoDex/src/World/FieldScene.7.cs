@@ -168,7 +168,7 @@ public partial class FieldScene : Node3D, IFieldPresentation
     /// <summary>The camera ease a script's CAMERA command names by code (04–07), or the plain one for another (codes 00–03).</summary>
     public CameraEase ScriptCurve(int ease) => ease < 4 ? new CameraEase((CameraEaseShape)(ease & 3), 0) : CameraCurves[ease - 4 & 3];
 
-    /// <summary>What this scene is waiting on for commands' ticket-0 receipts (its diagnostics line: FIELD_VM_3WAY's watched field).</summary>
+    /// <summary>What this scene is waiting on for commands' ticket-0 receipts (a diagnostics line).</summary>
     public string CommandWaits =>
         $"activity [{string.Join(", ", _activityWaits.ConvertAll(w => $"{w.Actor}:{w.Mask}={Activity(w.Actor)}"))}] camera [{string.Join(", ", _cameraStillWaits.ConvertAll(w => $"{w.Still:x}/{CameraStill:x}"))}] fade {_fadeWaits.Count} pictures {_pictureWaits.Count}";
 
