@@ -68,7 +68,7 @@ namespace CalnoDex.World
                 }
                 // A triangle whose three vertices all lie on exact circles
                 // spans a tube when two coaxial circles in parallel planes
-                // cover its corners; see docs/SOLDEREN_BOUNDARY_TOPOLOGY.md.
+                // cover its corners.
                 Dictionary<int, List<int>> vertexCircles = new Dictionary<int, List<int>>();
                 foreach (KeyValuePair<(int, int), int> edge in circleEdges)
                 {
@@ -132,8 +132,8 @@ namespace CalnoDex.World
                 }
             }
             // Curved support yields a crease-free surface.  It uses
-            // per-vertex normals from the classified topology (see
-            // docs/SOLDEREN_BOUNDARY_TOPOLOGY.md) after the exact circle snap.
+            // per-vertex normals from the classified topology after the
+            // exact circle snap.
             bool smoothing = report != null && strength == 0f;
             if (smoothing)
             {
@@ -371,8 +371,7 @@ namespace CalnoDex.World
                         // Edges on a tube between two coaxial profiles are
                         // projected onto the interpolated cross section:
                         // the axis position and the radius are interpolated
-                        // between both circles; see
-                        // docs/SOLDEREN_BOUNDARY_TOPOLOGY.md.
+                        // between both circles.
                         (CurvedProfile first, CurvedProfile last) = tubes[tubeIndex];
                         Vector3 axis = last.Center - first.Center;
                         float t = Mathf.Clamp((point - first.Center).Dot(axis) /
@@ -392,7 +391,6 @@ namespace CalnoDex.World
                         // in the tangent planes of both endpoint normals.
                         // The midpoint offset is limited by the sagitta of
                         // the circular arc for the turn between the normals.
-                        // See docs/SOLDEREN_BOUNDARY_TOPOLOGY.md.
                         Vector3 first = positions[edge.Left];
                         Vector3 second = positions[edge.Right];
                         // Each handle sits a third of the way along the edge, projected into the
@@ -513,8 +511,7 @@ namespace CalnoDex.World
                     // Flip the diagonal of each tube quad when the flipped
                     // split fits the tube no worse and both new triangles
                     // keep the orientation.  Split edges are the quad
-                    // boundary and never alternate; see
-                    // docs/SOLDEREN_BOUNDARY_TOPOLOGY.md.
+                    // boundary and never alternate.
                     foreach (KeyValuePair<(int, int), (int, int)> pair in PairTubeEdges(next, nextCircleEdges))
                     {
                         (int left, int right) = pair.Key;
@@ -571,8 +568,7 @@ namespace CalnoDex.World
             output = new SurfaceArrays[surfaces];
             // A few malformed native field meshes can supply structurally
             // correct topology orders without any contact/no-contact
-            // distinction.  Treat such an all-zero order set as absent;
-            // see docs/SOLDEREN_FIELD_TOPOLOGY.md.
+            // distinction.  Treat such an all-zero order set as absent.
             bool[] hasOrder = new bool[surfaces];
             foreach (ModelTriangle triangle in triangles)
             {
