@@ -1,6 +1,6 @@
 namespace Bramezo.Battling;
 
-/// <summary>Anchor of a per-tick events entry, <c>ghidra/out/battle/FUN_8001AF64.c:693-714</c>.</summary>
+/// <summary>Anchor of a per-tick events entry, <c>FUN_8001AF64</c>.</summary>
 public enum BattlingAnchor : byte
 {
     /// <summary>

@@ -1,7 +1,7 @@
 namespace Bramezo.Battling;
 
 /// <summary>The animation space at <c>0x801EF40E</c>, and the move numbers the
-/// entity describes (<c>docs/battle-runtime.md</c> section 3).</summary>
+/// entity describes.</summary>
 public static class BattlingAnimation
 {
     public const byte Stand = 0;

@@ -1,6 +1,6 @@
 namespace Bramezo.Battling;
 
-/// <summary>Battle announcements, <c>ghidra/out/battle/FUN_80027C14.c:356-406</c>.</summary>
+/// <summary>Battle announcements, <c>FUN_80027C14</c>.</summary>
 public enum BattlingAnnouncement
 {
     /// <summary>

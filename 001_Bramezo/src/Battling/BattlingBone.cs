@@ -1,7 +1,6 @@
 namespace Bramezo.Battling;
 
-/// <summary>A skeleton bone (<c>FUN_8001F87C</c>,
-/// <c>ghidra/out/battle/FUN_8001F87C.c:230-249</c>).</summary>
+/// <summary>A skeleton bone (<c>FUN_8001F87C</c>).</summary>
 public struct BattlingBone
 {
     /// <summary>

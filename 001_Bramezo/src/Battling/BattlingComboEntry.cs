@@ -1,7 +1,6 @@
 namespace Bramezo.Battling;
 
-/// <summary>One combo-table entry, <c>FUN_8001CF68</c> /
-/// <c>ghidra/out/battle/FUN_8001CF68.c:244-247</c>.</summary>
+/// <summary>One combo-table entry, <c>FUN_8001CF68</c>.</summary>
 public struct BattlingComboEntry
 {
     /// <summary>

@@ -1,8 +1,7 @@
 namespace Bramezo.Battling;
 
 /// <summary>The combo words the status packet for <c>0x801A72DA</c> reads
-/// (<c>FUN_8001CF68</c>,
-/// <c>ghidra/out/battle/FUN_8001CF68.c:254-264</c>).</summary>
+/// (<c>FUN_8001CF68</c>).</summary>
 public struct BattlingComboReadout
 {
     public byte ComboState;

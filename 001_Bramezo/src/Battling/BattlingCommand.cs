@@ -1,7 +1,7 @@
 namespace Bramezo.Battling;
 
 /// <summary>The attacker motion verb the uncapped frame reads at
-/// <c>0x80099128</c> (<c>ghidra/out/battle/FUN_80024B00.c:161-176,487-490</c>).</summary>
+/// <c>0x80099128</c> (<c>FUN_80024B00</c>).</summary>
 public static class BattlingCommand
 {
     /// <summary>

@@ -2,7 +2,7 @@ namespace Bramezo.Battling;
 
 /// <summary>Per-tick events entry kinds, field handlers at
 /// <c>0x80077274-0x800772DC</c>.
-/// <c>ghidra/out/battle/FUN_8001AF64.c:693-719</c>.</summary>
+/// <c>FUN_8001AF64</c>.</summary>
 public enum BattlingEventKind : byte
 {
     /// <summary>

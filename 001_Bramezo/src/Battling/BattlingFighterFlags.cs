@@ -1,7 +1,6 @@
 namespace Bramezo.Battling;
 
-/// <summary>The persistent fighter flag word at <c>+0x02</c>
-/// (<c>docs/battle-runtime.md</c> section 1).</summary>
+/// <summary>The persistent fighter flag word at <c>+0x02</c>.</summary>
 [System.Flags]
 public enum BattlingFighterFlags : uint
 {
@@ -53,7 +52,7 @@ public enum BattlingFighterFlags : uint
     PlayerTwo = 1 << 27,
     AnimationChained = 1 << 28,
     /// <summary>Two bits latched from the move catalogue each animation start
-    /// (<c>ghidra/out/battle/FUN_80024B00.c:482-509</c>).</summary>
+    /// (<c>FUN_80024B00</c>).</summary>
     SurfaceMask = 0b11 << 29,
     /// <summary>Surface code 1 in <see cref="SurfaceMask"/>.</summary>
     Surface1 = 1 << 29,

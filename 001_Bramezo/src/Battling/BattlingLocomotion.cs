@@ -1,7 +1,7 @@
 namespace Bramezo.Battling;
 
 /// <summary>The locomotion categories compared against the move
-/// catalogue (<c>docs/minigame-init-char.md</c> line 1299).</summary>
+/// catalogue.</summary>
 public static class BattlingLocomotion
 {
     /// <summary>

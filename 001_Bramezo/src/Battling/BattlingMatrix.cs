@@ -1,8 +1,7 @@
 namespace Bramezo.Battling;
 
 /// <summary>A rotation matrix with a translation
-/// (<c>FUN_8001F87C</c>,
-/// <c>ghidra/out/battle/FUN_8001F87C.c:251-267</c>).</summary>
+/// (<c>FUN_8001F87C</c>).</summary>
 public struct BattlingMatrix
 {
     /// <summary>

@@ -1,7 +1,7 @@
 namespace Bramezo.Battling;
 
 /// <summary>One published melee volume, cleared at init and at free
-/// (<c>FUN_8001BD20</c>, <c>ghidra/out/battle/FUN_8001BD20.c:242-272</c>).</summary>
+/// (<c>FUN_8001BD20</c>).</summary>
 public struct BattlingMeleeVolume
 {
     public BattlingVector Start, PreviousStart, End, PreviousEnd;

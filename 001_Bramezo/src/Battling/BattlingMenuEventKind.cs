@@ -2,7 +2,7 @@ namespace Bramezo.Battling;
 
 /// <summary>Menu result-event kinds, field handlers at
 /// <c>0x80079334-0x8007939C</c>.
-/// <c>ghidra/out/battle/FUN_8002F6C4.c:576-618</c>.</summary>
+/// <c>FUN_8002F6C4</c>.</summary>
 public enum BattlingMenuEventKind
 {
     /// <summary>

@@ -1,7 +1,6 @@
 namespace Bramezo.Battling;
 
-/// <summary>The menu pad record <c>DAT_8007B560</c>
-/// (<c>ghidra/out/battle/data_8007B560.c:144-151</c>), read by
+/// <summary>The menu pad record <c>DAT_8007B560</c>, read by
 /// <c>FUN_80021614</c>.</summary>
 public struct BattlingMenuPad
 {

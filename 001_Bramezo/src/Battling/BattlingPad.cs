@@ -1,7 +1,6 @@
 namespace Bramezo.Battling;
 
-/// <summary>One pad's six-byte record at <c>0x8007C502</c>
-/// (<c>docs/battle-runtime.md</c> line 1047).</summary>
+/// <summary>One pad's six-byte record at <c>0x8007C502</c>.</summary>
 public struct BattlingPad
 {
     public const ushort Guard = 0x0004;

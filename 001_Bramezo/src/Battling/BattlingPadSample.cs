@@ -1,7 +1,7 @@
 namespace Bramezo.Battling;
 
 /// <summary>Both pads for one contest tick, copied at
-/// <c>ghidra/out/battle/FUN_80024B00.c:617-629</c>.</summary>
+/// <c>FUN_80024B00</c>.</summary>
 public struct BattlingPadSample
 {
     /// <summary>

@@ -1,7 +1,7 @@
 namespace Bramezo.Battling;
 
 /// <summary>One queued presentation request. Fields per entry kind,
-/// <c>ghidra/out/battle/FUN_8001AF64.c:693-704</c>.</summary>
+/// <c>FUN_8001AF64</c>.</summary>
 public struct BattlingPresentationEvent
 {
     /// <summary>

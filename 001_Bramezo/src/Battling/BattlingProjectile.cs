@@ -1,7 +1,6 @@
 namespace Bramezo.Battling;
 
-/// <summary>A projectile slot, <c>0x5C</c> bytes, array at <c>0x801F83A4</c>
-/// (<c>docs/battle-runtime.md</c> section 5).</summary>
+/// <summary>A projectile slot, <c>0x5C</c> bytes, array at <c>0x801F83A4</c>.</summary>
 public struct BattlingProjectile
 {
     public BattlingVector Position;

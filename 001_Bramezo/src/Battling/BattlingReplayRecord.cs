@@ -1,7 +1,6 @@
 namespace Bramezo.Battling;
 
-/// <summary>The 12-byte replay record, <c>FUN_8001EDDC</c>
-/// (<c>ghidra/out/battle/FUN_8001EDDC.c:396-410</c>).</summary>
+/// <summary>The 12-byte replay record, <c>FUN_8001EDDC</c>.</summary>
 public struct BattlingReplayRecord
 {
     /// <summary>

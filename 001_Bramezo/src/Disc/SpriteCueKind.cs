@@ -13,7 +13,7 @@ public enum SpriteCueKind : byte
     Control = 4,
     SpawnChild = 5,
     /// <summary>Cue wire value 6: release every entity the sprite slot owns
-    /// (table-dispatched at 0x80061B70, docs/battle-runtime.md §6).</summary>
+    /// (table-dispatched at 0x80061B70).</summary>
     ClearOwned = 6,
     /// <summary>
     /// Values 0-7 are dense; anything from 8 up fails validation.

@@ -3,7 +3,7 @@ namespace Bramezo.Disc;
 /// <summary>
 /// Which slot table a sprite request targets. Field is <c>0x80062DA8</c>,
 /// battle is <c>0x80062DC0</c> (dispatched at 0x80021A04, entries 80021A2E /
-/// 80021A42, docs/battle-runtime.md §6).
+/// 80021A42).
 /// </summary>
 public enum SpriteHost : byte
 {
