@@ -125,7 +125,7 @@ public sealed class StartAndFieldTests : IDisposable
         Assert.True(IsDisposed(app));
     }
 
-    // Issue 9: a start that fails reports through the host and leaves the app disposed
+    // A start that fails reports through the host and leaves the app disposed
     [Fact]
     public void StartOnAnEmptyRootReportsAFatalErrorAndDisposes()
     {
@@ -212,7 +212,7 @@ public sealed class StartAndFieldTests : IDisposable
         Assert.Contains("empty", Assert.Throws<InvalidDataException>(() => BramezoNewGame.World(state)).Message);
     }
 
-    // Issue 14: the File screen saves the campaign to a card file that Continue resumes, and deletes it
+    // The File screen saves the campaign to a card file that Continue resumes, and deletes it
     [Fact]
     public void FileScreenSavesWhatContinueResumesAndDeletesIt()
     {
@@ -259,7 +259,7 @@ public sealed class StartAndFieldTests : IDisposable
         Assert.False(File.Exists(card));
     }
 
-    // Issue 14: a field that only disc 2 holds moves play onto disc 2
+    // A field that only disc 2 holds moves play onto disc 2
     [Fact]
     public void EnteringAFieldOnlyDiscTwoHoldsSwitchesToDiscTwo()
     {
