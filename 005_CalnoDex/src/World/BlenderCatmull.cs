@@ -9,7 +9,7 @@ public sealed record CurvedProfile(Vector3 Center, Vector3 Normal, float Radius,
     float SegmentTurn, CurvedProfileKind Kind, bool Closed,
     int[] Vertices, (int A, int B)[] Edges);
 
-/// <summary>Diagnostics returned by MakeBlenderCatmull.</summary>
+/// <summary>Diagnostics returned by <see cref="ModelCurvature.Classify"/>.</summary>
 public sealed class ModelCurvatureReport
 {
     /// <summary>Faces passing the cheap generated/adjacent prefilter.</summary>
