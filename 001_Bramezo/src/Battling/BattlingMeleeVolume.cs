@@ -12,7 +12,7 @@ public struct BattlingMeleeVolume
     public byte Kind;
     public byte Damage;
     /// <summary>Alternates over body parity at publish
-    /// (<c>FUN_80024B00.c:740-744</c>).</summary>
+    /// (<c>FUN_80024B00</c>).</summary>
     public byte Parity;
     /// <summary>
     /// An int, wider than the byte fields around it.

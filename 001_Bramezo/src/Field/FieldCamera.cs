@@ -136,7 +136,7 @@ public sealed class FieldCamera
     // The follow-loop increments the view heading word every guest frame (DHHR from 8006e1f8, DHHH at
     // 8006e2c0), so the module's dithered draw pass reads the camera's own angle with no published value; the
     // port's view (WorldAngleY) equals the eased state angle now that the runtime times hold in GTE waits and
-    // the per-iteration camera frame (ViewHeading collapsed into Heading, 8006e1c0/8006e2c0 verified live).
+    // the per-iteration camera frame (ViewHeading collapsed into Heading, 8006e1c0/8006e2c0).
     // HeadingMoved is the frame's rotate return; the projection return values feed the shake's HorizontalHeight
     // translation.
     public bool HeadingMoved

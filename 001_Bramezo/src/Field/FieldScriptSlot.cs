@@ -1,7 +1,6 @@
 namespace Bramezo.Field;
 
-/// <summary>One of an entity's eight cooperative programs, at +<tt>0x1F4</tt>, 12 bytes apiece
-/// (field-interpreter.md).</summary>
+/// <summary>One of an entity's eight cooperative programs, at +<tt>0x1F4</tt>, 12 bytes apiece.</summary>
 public sealed class FieldScriptSlot
 {
     /// <summary>The priority of a free slot.</summary>

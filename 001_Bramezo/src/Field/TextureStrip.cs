@@ -1,6 +1,6 @@
 namespace Bramezo.Field;
 
-/// <summary>80030250.c gradually clears a 32×4-pixel 4bpp image; hold rows or columns 0-31.</summary>
+/// <summary>80030250 gradually clears a 32×4-pixel 4bpp image; hold rows or columns 0-31.</summary>
 public sealed class TextureStrip
 {
     public short X, Y, Width, Height, Rows, Strips, TargetX, TargetY;
