@@ -243,7 +243,7 @@ public static class FieldModelMeshes
                     // One entry per drawn corner, so a quad's two shared corners are recorded
                     // twice. Brightness is 0.25 or 1.0.
                     group.PacketCorners.Add((
-                        primitive.PacketIndex, corner, (double)brightness));
+                        primitive.PacketIndex, corner, brightness));
                 }
                 if (inverts)
                 {
