@@ -2504,8 +2504,7 @@ public sealed class GearVm
         int channel = Math.Min(selector & 7, 2);
         int Live(int axis)
         {
-            int at = channel switch { 0 => s.U16(record, 0x54 + axis * 2), 1 => s.S32(record, 0x5C + axis * 4) & 0xffff, _ => s.U16(record, 0x4C + axis * 2) };
-            return at;
+            return channel switch { 0 => s.U16(record, 0x54 + axis * 2), 1 => s.S32(record, 0x5C + axis * 4) & 0xffff, _ => s.U16(record, 0x4C + axis * 2) };
         }
         var t = s.Track(record, channel) ?? TrackPool.Allocate();
         if (t is not null)
