@@ -398,10 +398,7 @@ public static partial class WorldMapCutsceneRoutines
                 slot.Phase++;
             }
 
-            // s is a ref alias of slot, so changes made through it and through the local functions
-            // hit the same slot.
-            ref WorldMapTaskSlot s = ref slot;
-            switch (s.Phase)
+            switch (slot.Phase)
             {
             case 0:
                 if (!wait())
@@ -437,10 +434,10 @@ public static partial class WorldMapCutsceneRoutines
             case 4:
                 // Phases 4 and 5 count down and call Look themselves, before adding the shake. The
                 // Look at the end skips these two phases.
-                --s.Frames;
+                --slot.Frames;
                 map.Look();
                 Vibration(0, 0x800790A4);
-                if (s.Frames <= 0)
+                if (slot.Frames <= 0)
                 {
                     next(0x80079140);
                     Sound(0x8007916C);
@@ -449,10 +446,10 @@ public static partial class WorldMapCutsceneRoutines
                 }
                 break;
             case 5:
-                --s.Frames;
+                --slot.Frames;
                 map.Look();
                 Vibration(1, 0x80079210);
-                if (s.Frames <= 0)
+                if (slot.Frames <= 0)
                 {
                     next(0x800792A4);
                 }
@@ -470,7 +467,7 @@ public static partial class WorldMapCutsceneRoutines
             case 7:
                 if (!wait())
                 {
-                    s.Frames = 0;
+                    slot.Frames = 0;
                     map.Enabled = 0;
                     map.ExitCode = 0;
                 }
@@ -478,15 +475,15 @@ public static partial class WorldMapCutsceneRoutines
             case 16:
                 // Phase 16 waits for the slot's message flag to become 1 and then clears it, so
                 // one setting of the flag advances only one step.
-                if (s.Message == 1)
+                if (slot.Message == 1)
                 {
                     Fade(0x80079390, 0x80079370);
                     map.Message(0, Signed(program, 0x8007939C, 9));
                     map.FadeStep = Signed(program, 0x800793A4, 9);
                     map.FadeBlend = 1;
-                    s.Frames = (short)Signed(program, 0x800793B0, 9);
-                    s.Message = 0;
-                    s.Phase++;
+                    slot.Frames = (short)Signed(program, 0x800793B0, 9);
+                    slot.Message = 0;
+                    slot.Phase++;
                 }
                 break;
             case 17:
@@ -507,14 +504,14 @@ public static partial class WorldMapCutsceneRoutines
                     map.FadeStep = Signed(program, 0x8007945C, 9);
                     // Phase 18 returns to phase 0, so a start at 16 runs 16, 17 and 18, then 0 to
                     // 7, and ends there.
-                    s.Phase = 0;
-                    s.Frames = (short)Signed(program, 0x80079468, 9);
+                    slot.Phase = 0;
+                    slot.Frames = (short)Signed(program, 0x80079468, 9);
                 }
                 break;
             }
             // The uint cast turns phases below 4 into large values, so only phases 4 and 5 skip
             // this call.
-            if ((uint)(s.Phase - 4) > 1)
+            if ((uint)(slot.Phase - 4) > 1)
             {
                 map.Look();
             }
