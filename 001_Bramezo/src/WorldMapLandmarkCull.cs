@@ -46,9 +46,8 @@ public static class WorldMapLandmarkCull {
         // view.
         var originZ = -vz - targetZ;
         WorldMapSeaObjects.WrapUnits(map, ref originX, ref originZ);
-        ref readonly var m = ref view;
         var local = new BattlingVector(originX, vy, -originZ);
-        Apply(in m, local, out var sum);
+        Apply(in view, local, out var sum);
         // With an identity rotation and this translation, projecting the zero vector projects the
         // landmark's point.
         var transform = new GteMatrix(4096, 0, 0, 0, 4096, 0, 0, 0, 4096, sum.X + view.Tx, sum.Y + view.Ty, sum.Z + view.Tz);
