@@ -95,7 +95,7 @@ public sealed class BattleActionRecords
             Forget("80085388 with an unknown record index");
             return;
         }
-        for (var slot = 0; slot < 11; slot++)
+        for (var slot = 0; slot < BattleState.SlotCount; slot++)
         {
             Set16(_index, 2 * slot, 0);
             Set(_index, Types + slot, 0xFF);
@@ -157,7 +157,7 @@ public sealed class BattleActionRecords
     public DamagePackets ResultPackets(int record, string reader)
     {
         var packets = new DamagePackets();
-        for (var slot = 0; slot < 11; slot++)
+        for (var slot = 0; slot < BattleState.SlotCount; slot++)
         {
             var type = Type(record, slot, reader);
             packets[slot] = new DamagePacket
@@ -213,7 +213,7 @@ public sealed class BattleActionRecords
     private int FlaggedEnemies(int mask)
     {
         var hits = 0;
-        for (var target = 3; target < 11; target++)
+        for (var target = CombatParties.HeroCount; target < CombatParties.PartySize; target++)
         {
             // 0xFFF8 drops slots 0..2, so only slots 3..10 can be reported; the result keeps one
             // bit per slot.
@@ -554,7 +554,7 @@ public sealed class BattleActionRecords
     /// </summary>
     public void CommitTotals(Span<DamagePacket> packets)
     {
-        for (var slot = 0; slot < 11; slot++)
+        for (var slot = 0; slot < BattleState.SlotCount; slot++)
         {
             ref var packet = ref packets[slot];
             var type = packet.Type & 0xFF;
@@ -639,7 +639,7 @@ public sealed class BattleActionRecords
             throw new InvalidOperationException(
                 $"80085454 commits record {record}, past the {Count} action records.");
         }
-        for (var slot = 0; slot < 11; slot++)
+        for (var slot = 0; slot < BattleState.SlotCount; slot++)
         {
             Set16(record, 2 * slot, (int)packets[slot].Amount & 0xFFFF);
             Set(record, Types + slot, packets[slot].Type & 0xFF);

@@ -669,7 +669,7 @@ namespace Bramezo.Combat
         private void BindEnemyPrograms(EnemyAiScript script)
         {
             BattleProgram[] programs = { BattleProgram.Turn, BattleProgram.Reaction, BattleProgram.EndTurn };
-            for (int slot = 3; slot < 11; slot++)
+            for (int slot = CombatParties.HeroCount; slot < CombatParties.PartySize; slot++)
             {
                 BattleParticipant enemy = State[slot];
                 // An empty enemy slot gets no decision and keeps a null entry, which Decide

@@ -151,8 +151,8 @@ public sealed class EnemyAiInterpreter
             CombatOperation.ScriptedPartyTarget, ai.Self, null, 0, 0, 0, 0, 0, 0, 0, false, false, 0, 0, 0, 0, 0, 0,
             null, null, 0, BattleActionKind.Attack, ai.A, 0, TargetRow.Any, false, ai.B != 0)));
         // This counts heroes by status bits alone; unlike 0x59, it does not consult Standing.
-        On(0x58, ai => { int count = 0; for (int i = 0; i < 3; i++) if ((ai.Status7c(i) & 0xc000) == 0) count++; ai.Bytes(ai.A) = (byte)count; });
-        On(0x59, ai => { int count = 0; for (int i = 3; i < 11; i++) if (ai.Standing(i)) count++; ai.Bytes(ai.A) = (byte)count; });
+        On(0x58, ai => { int count = 0; for (int i = 0; i < CombatParties.HeroCount; i++) if ((ai.Status7c(i) & 0xc000) == 0) count++; ai.Bytes(ai.A) = (byte)count; });
+        On(0x59, ai => { int count = 0; for (int i = CombatParties.HeroCount; i < CombatParties.PartySize; i++) if (ai.Standing(i)) count++; ai.Bytes(ai.A) = (byte)count; });
         On(0x62, _ => { });
         On(0x63, ai => ai.Execute(new CombatCommand(
             CombatOperation.ScriptedPlan, ai.Self, null, 0, 0, 0, 0, 0, 0, 0, false, false, 0, 0, 0, ai.A, 0, 0,
