@@ -573,7 +573,7 @@ public sealed class BramezoSoundDriver : IDisposable
         Call(Tick);
         // 44100/240 is not whole, so ticks give 183 or 184 frames and the count
         // over any run is exact.
-        int frames = (int)(((_tick + 1) * 44100 / 240) - (_tick * 44100 / 240));
+        int frames = (int)(((_tick + 1) * SampleRate / TickRate) - (_tick * SampleRate / TickRate));
         // For tick 0, 44100·1/240 = 183; for tick 1, 367 − 183 = 184. Any 240 consecutive ticks
         // sum to exactly 44100.
         _tick++;
@@ -594,7 +594,7 @@ public sealed class BramezoSoundDriver : IDisposable
         Call(Tick);
         // This uses the same frame sequence as Step, so the two can be mixed and the count stays
         // exact.
-        int frames = (int)(((_tick + 1) * 44100 / 240) - (_tick * 44100 / 240));
+        int frames = (int)(((_tick + 1) * SampleRate / TickRate) - (_tick * SampleRate / TickRate));
         _tick++;
         return _sandbox.Render(frames);
     }
