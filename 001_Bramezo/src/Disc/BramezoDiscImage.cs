@@ -165,7 +165,7 @@ public sealed class BramezoDiscImage : IBramezoDiscSource, IDisposable
         return size / XaSector;
     }
     /// <summary>Bytes an entry yields when copied: the data size for files, whole raw sectors for streams.</summary>
-    public long InstalledBytes(int index) => BramezoDisc.IsEmpty(_entries[index]) ? 0 : IsStream(index) ? SectorsOf(index) * 2352L : _entries[index].Size;
+    public long InstalledBytes(int index) => BramezoDisc.IsEmpty(_entries[index]) ? 0 : IsStream(index) ? (long)SectorsOf(index) * RawSector : _entries[index].Size;
     /// <summary>Reads a data file's user data; real-time streams are read with RawStream.</summary>
     public byte[] File(int index)
     {
