@@ -138,8 +138,8 @@ public sealed class EnemyRecord
     /// A record is a 0xa4-byte character block followed by a 0xa4-byte Gear block ending at 0x148.
     /// The fields below use the rest, up to 0x170.
     /// </summary>
-    public ReadOnlySpan<byte> Character => Bytes.AsSpan(0, 0xa4);
-    public ReadOnlySpan<byte> Gear => Bytes.AsSpan(0xa4, 0xa4);
+    public ReadOnlySpan<byte> Character => Bytes.AsSpan(0, CharacterRecordLayout.Size);
+    public ReadOnlySpan<byte> Gear => Bytes.AsSpan(CharacterRecordLayout.Size, CharacterRecordLayout.Size);
     public uint Exp => BinaryPrimitives.ReadUInt32LittleEndian(Bytes.AsSpan(0x14c));
     public int Gold => BinaryPrimitives.ReadUInt16LittleEndian(Bytes.AsSpan(0x156));
     /// <summary>
