@@ -77,10 +77,10 @@ public static class WorldMapSky
     /// <summary>The vertex colours per band index.</summary>
     private static readonly uint[][] BandColours =
     {
-        new uint[] { 0xFF7A70, 0xFF7A70, 0xFFF5E0, 0xFFF5E0 },
-        new uint[] { 0xC03745, 0xC03745, 0xFF7A70, 0xFF7A70 },
-        new uint[] { 0xC03745, 0xC03745, 0xC03745, 0xC03745 },
-        new uint[] { 0xC03745, 0xC03745, 0xC03745, 0xC03745 },
+        new uint[] { Upper, Upper, Lower, Lower },
+        new uint[] { Deep, Deep, Upper, Upper },
+        new uint[] { Deep, Deep, Deep, Deep },
+        new uint[] { Deep, Deep, Deep, Deep },
     };
 
     /// <summary>Projects the two horizon quads, textured from the strip the yaw selects, both sorted at the second quad's depth; nothing is drawn when the second quad's projection overflows.</summary>
