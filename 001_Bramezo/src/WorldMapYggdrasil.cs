@@ -176,7 +176,7 @@ public sealed class WorldMapYggdrasil
 		if (State == BeginState)
 		{
 			if (_map != null) // 800931bc: the height 98304 rides on the land beneath the camp
-				Y = _map.GroundHeight(X, Z) + 98304;
+				Y = _map.GroundHeight(X, Z) + HolderLift;
 			State = BeginState + 1;
 			(_targetX, _targetZ) = _departure.Waypoints[Index];
 			AimAt(_targetX, _targetZ); // (800930e0)
