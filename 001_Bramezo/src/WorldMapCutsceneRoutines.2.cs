@@ -70,7 +70,7 @@ namespace Bramezo
         /// The upper bound is int.MinValue + 16.
         /// </summary>
         private static bool Marker(int value) =>
-            value >= YawValue && value < -2147483632;
+            value >= YawValue && value < YawValue + 16;
 
         public static (List<(uint Address, int? Value)> stores, List<(uint Routine, uint Turn)> tasks)
             Stores(WorldMapProgram program, uint routine, int arrival = 0)
