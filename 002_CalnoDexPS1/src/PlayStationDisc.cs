@@ -202,7 +202,7 @@ public sealed class PlayStationDisc : IPS1Disc, IDisposable {
         var (lba, size) = Locate(path);
         var firstSector = lba;
         // Rounds up to whole sectors: size 5000 gives 3.
-        long sectors = (size + 2047L) / 2048L;
+        long sectors = (size + UserDataSize - 1) / UserDataSize;
         using var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         var start = destination.Position;
         for (long offset = 0; offset < sectors; ++offset) {
