@@ -10,7 +10,7 @@ public sealed class Ps1GpuCanvas
     public readonly ushort[] Vram = new ushort[1024 * 512];
     private byte[] _pixels = [];
     private List<Action>[] _order = [];
-    private int _areaRight = 320, _areaBottom = 224;
+    private int _areaRight = FrameWidth, _areaBottom = FrameHeight;
     private static byte[]? _identity;
     private int _levels, _pageX, _pageY, _blend, _depth;
     private bool _dither;
