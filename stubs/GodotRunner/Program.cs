@@ -86,7 +86,7 @@ internal static class Program
     {
         for (var dir = new DirectoryInfo(from); dir != null; dir = dir.Parent)
         {
-            string candidate = Path.Combine(dir.FullName, "003_Bramezo");
+            string candidate = Path.Combine(dir.FullName, "Bramezo.Godot");
             if (File.Exists(Path.Combine(candidate, "project.godot"))) return candidate;
         }
         return null;

@@ -5,7 +5,7 @@ namespace Bramezo.Tests;
 
 /// <summary>
 /// The host's jobs as the program runs here: the engine's stand-in runner (stubs/GodotRunner, built
-/// with -p:GodotStandIn=true) opens 003_Bramezo, and each test is the user's hands on its stdin.
+/// with -p:GodotStandIn=true) opens Bramezo.Godot, and each test is the user's hands on its stdin.
 /// </summary>
 public sealed class HostStandInTests : IDisposable
 {
@@ -110,7 +110,7 @@ public sealed class HostStandInTests : IDisposable
             Assert.True(File.Exists(runner), "Build the runner first: dotnet build stubs/GodotRunner -p:GodotStandIn=true");
             var start = new ProcessStartInfo("dotnet")
             { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string argument in (string[])[runner, "--path", Path.Combine(repo, "003_Bramezo"), .. engineArgs, "--", .. userArgs])
+            foreach (string argument in (string[])[runner, "--path", Path.Combine(repo, "Bramezo.Godot"), .. engineArgs, "--", .. userArgs])
                 start.ArgumentList.Add(argument);
             start.Environment["XDG_DATA_HOME"] = Path.Combine(dir, "data");
             _process = Process.Start(start)!;
