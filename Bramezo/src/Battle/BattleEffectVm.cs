@@ -1089,8 +1089,8 @@ public sealed class BattleEffectVm
         SpriteSetRecord place = task.Place;
         var origin = place.Origin;
         // Drawing type 14 with a set that does not use picture sheets takes its picture origin
-        // from the next rotating slot.
-        if ((drawing >> 13 & 15u) == 14u && !set.SheetPictures && frame <= (set.U16(set.FrameTable) & 511))
+        // from the next rotating slot; frame 0, the empty frame, has no header to read.
+        if ((drawing >> 13 & 15u) == 14u && !set.SheetPictures && frame != 0 && frame <= (set.U16(set.FrameTable) & 511))
         {
             origin = PictureSlots.Take(set.U8(set.FrameTable + set.U16(set.FrameTable + frame * 2) + 4));
         }
