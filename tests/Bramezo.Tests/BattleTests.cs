@@ -438,6 +438,13 @@ public class BattleEncounterTests
         Assert.Equal((0, 480, 16), (uploads.Single().X, uploads.Single().Y, uploads.Single().Width));
     }
 
+    [Fact]
+    public void PartySpriteBanksStartAtTheDirectorysFirstFile()
+    {
+        // Characters 2 and 3 swap their banks.
+        Assert.Equal([0, 1, 3, 2, 4], Enumerable.Range(0, 5).Select(Bramezo.Disc.BattleSprites.PartyFile));
+    }
+
     // Job 32
     [Fact]
     public void OnFootBattleIsFoughtThroughApproachAttacksAndTheEnemysStrikes()

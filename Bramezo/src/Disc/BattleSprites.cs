@@ -7,9 +7,9 @@ public static class BattleSprites
     public static int PartyFile(int character)
     {
         if ((uint)character >= PartyFiles.Length) throw new ArgumentOutOfRangeException(nameof(character));
-        // Table values are directory files plus 2. Entries 2 and 3 are swapped, so character 2
-        // reads file 2 and character 3 reads file 1.
-        return PartyFiles[character] - 2;
+        // Table values are directory files plus 1. Entries 2 and 3 are swapped, so character 2
+        // reads file 3 and character 3 reads file 2.
+        return PartyFiles[character] - 1;
     }
     public static SpriteBank Party(BramezoDisc disc, int character) =>
         new(disc.DirectoryFile(Directory, PartyFile(character)));
