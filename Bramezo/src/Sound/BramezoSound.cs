@@ -328,10 +328,11 @@ public sealed class BramezoSound : IBattlingSoundOutput, IFieldSound, ICdVolume
         EndVoice();
         ReleaseBattleBundle();
         FreeEffectBank();
-        // Reloads the slot-3 bank that EnterBattle freed and puts it back in the field slots.
+        // Reloads the boot slot-3 bank, boot file 5, in place of the one EnterBattle freed, and
+        // puts it back in the field slots.
         if (_bootSlot3 == 0)
         {
-            _bootSlot3 = Driver.LoadBank(File(BattleBankDirectory, 5));
+            _bootSlot3 = Driver.LoadBank(File(BootDirectory, 5));
             FieldSlots[3] = _bootSlot3;
         }
         if (_eventSet != 0)
