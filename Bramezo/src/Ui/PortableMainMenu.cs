@@ -178,14 +178,14 @@ namespace Bramezo.Ui
             // Ticks are counted at 60 a second whatever the host frame rate. At a 1/60 s delta
             // this adds about 1.0, one tick per call; at a 1/30 s delta it adds 2.0, two ticks.
             _accumulator += delta * 60;
-            var stepped = false;
+            var redraw = false;
             // The threshold sits just under 1 so a sum such as 0.9999999 from floating-point
             // rounding still counts as a tick instead of waiting a whole extra call.
             while (_accumulator >= 0.999999)
             {
                 _accumulator -= 1;
                 _menuTicks++;
-                stepped = true;
+                redraw |= _menuTicks % 6 == 0;
                 // The block pick counts its message frames, and its finished stage closes after
                 // enough frames without input.
                 if (_save != null)
@@ -194,10 +194,9 @@ namespace Bramezo.Ui
                     SavePress(KeySettle);
                 }
             }
-            // Draws at most once per call, and only if the tick count lands on a multiple of six.
-            // A call that steps from 5 to 7 skips past 6 and draws nothing. At a steady one tick
-            // per call this gives 10 redraws a second.
-            if (stepped && _menuTicks % 6 == 0)
+            // Draws at most once per call, and only if one of its ticks lands on a multiple of six,
+            // so a call that steps from 5 to 7 draws too. Either rate gives 10 redraws a second.
+            if (redraw)
             {
                 Draw();
             }
