@@ -431,6 +431,19 @@ public class MenuTests
         Assert.False(party.IsOpen);
     }
 
+    // The menus' frames: a semi-transparent quad draws its mask-clear texels opaque under the blend
+    [Fact]
+    public void SemiTransparentQuadDrawsItsMaskClearTexelsOpaqueUnderTheBlend()
+    {
+        var overlay = new Overlay();
+        var presenter = new PortableMenuFramePresenter(overlay, "menu") { Vram = new Disc.PsxVram() };
+        // A flat textured quad, 8 pixels square, on a 16-bit page at blend mode 3 (a quarter added).
+        presenter.Present([new Menu.MenuPacket(0x2E808080, 0, 0, 8, 0x0160_0007, 8 << 16, 0x0700, 8 << 16 | 8, 0x0707)]);
+        var quads = overlay.Layers["menu"].Commands.OfType<OverlayQuadCommand>().ToArray();
+        Assert.Equal([OverlayBlend.Normal, OverlayBlend.Add], quads.Select(quad => quad.Blend));
+        Assert.All(quads[0].Colours, colour => Assert.Equal(System.Numerics.Vector4.One, colour));
+    }
+
     private sealed class Overlay : IScreenOverlay
     {
         public readonly Dictionary<string, OverlayLayer> Layers = [];

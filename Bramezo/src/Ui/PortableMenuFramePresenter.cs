@@ -170,12 +170,10 @@ public sealed class PortableMenuFramePresenter : IDisposable
                     if (masked)
                     {
                         // Mask-clear texels go first with no blending, so the blended pass of
-                        // mask-bit texels lands on top; mode 3 tints are scaled back up by four
-                        // for this pass.
-                        if (mode == 2 || tints[0].W > 0.5f)
-                            layer.Quad(Sprite(page, 0, clut, minU, minV, widthBase, height, false),
-                                corners, graphics,
-                                isRaw ? tints : Unblended(tints, mode), OverlayBlend.Normal);
+                        // mask-bit texels lands on top; for this pass mode 3 tints are scaled back
+                        // up by four and the additive modes' alpha is opaque again.
+                        layer.Quad(Sprite(page, 0, clut, minU, minV, widthBase, height, false),
+                            corners, graphics, Unblended(tints, mode), OverlayBlend.Normal);
                     }
                     layer.Quad(texture, corners, graphics, tints,
                         isSemi ? Blend(mode) : OverlayBlend.Normal);
@@ -311,8 +309,8 @@ public sealed class PortableMenuFramePresenter : IDisposable
     }
 
     public void Clear() => _overlay.ClearLayer(_layerId);
-    private static Vector4[] Unblended(Vector4[] tints, int blend) => blend != 3 ? tints :
-        tints.Select(t => new Vector4(t.X * 4, t.Y * 4, t.Z * 4, t.W)).ToArray();
+    private static Vector4[] Unblended(Vector4[] tints, int blend) => blend is not (1 or 3) ? tints :
+        tints.Select(t => blend == 3 ? new Vector4(t.X * 4, t.Y * 4, t.Z * 4, 1) : t with { W = 1 }).ToArray();
     /// <summary>
     /// Draws a one-pixel-thick quad along the longer axis, endpoints ordered so the far end reaches
     /// one pixel past; e.g. (0,0) to (3,1) gives corners (0,0), (4,1), (0,1), (4,2).
