@@ -131,9 +131,10 @@ public sealed class WorldMapCylinders
     {
         // Parameters arrive as radius, height but are stored as Height, Radius. Both are truncated
         // to shorts.
-        Entries[Count] = new Cylinder(owner & 0xffff, x, y, z, (short)height, (short)radius);
-        // The count wraps at 32, so the 33rd registration overwrites slot 0.
-        Count = (Count + 1) & 31;
+        // The ring wraps at 32, so the 33rd registration overwrites slot 0. The count goes on
+        // past 32, so a full ring is still tested whole.
+        Entries[Count & 31] = new Cylinder(owner & 0xffff, x, y, z, (short)height, (short)radius);
+        Count++;
     }
 
     /// <summary>The clear: every slot, the count and both answer words.</summary>
@@ -151,7 +152,7 @@ public sealed class WorldMapCylinders
     {
         Hit = 0;
         Owner = 0;
-        for (var slot = 0; slot < (short)Count; slot++)
+        for (var slot = 0; slot < Math.Min(Count, Entries.Length); slot++)
         {
             var cylinder = Entries[slot];
             // Y values are fixed-point with 12 fraction bits, and each cylinder spans from Y down

@@ -1,5 +1,7 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -116,6 +118,23 @@ public class WorldMapAndMediaTests
         Assert.Equal((8, 0, 0), trail.Behind(0));
         Assert.Equal((7, 0, 0), trail.Behind(1));
         Assert.Throws<InvalidOperationException>(() => new WorldMapPartyTrail(Controls(12), 0, 0, 0));
+    }
+
+    [Fact]
+    public void AFullRingOfCylindersIsTestedWhole()
+    {
+        // A map of 16 by 16 chunks; its program holds just that record.
+        var program = (WorldMapProgram)RuntimeHelpers.GetUninitializedObject(typeof(WorldMapProgram));
+        typeof(WorldMapProgram).GetField("<MapRecords>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(program, new (int, int, int, int)[] { (0, 16, 16, 0) });
+        var map = (WorldMapPackage)RuntimeHelpers.GetUninitializedObject(typeof(WorldMapPackage));
+        typeof(WorldMapPackage).GetProperty("Program")!.SetValue(map, program);
+        // 32 cylinders 256 units apart fill every ring slot; the mover stands on the last one.
+        var cylinders = new WorldMapCylinders();
+        for (int owner = 1; owner <= 32; owner++)
+            cylinders.Register(owner, owner << 20, 0, 0, 4, 4);
+        cylinders.Test(map, 32 << 20, 0, 0, 4, 4);
+        Assert.Equal((2, 32), (cylinders.Hit, cylinders.Owner));
     }
 
     [Fact]
