@@ -599,7 +599,8 @@ public partial class FieldScene: IFieldPresentation
 		}
 		foreach (var node in actor.FindChildren("*", "MeshInstance3D", true, false))
 		{
-			var mesh = ((MeshInstance3D)node).Mesh;
+			var instance = (MeshInstance3D)node;
+			var mesh = instance.Mesh;
 			if (mesh == null)
 			{
 				continue;
@@ -614,7 +615,13 @@ public partial class FieldScene: IFieldPresentation
 					{
 						_litMaterials.Add(standard, source = standard.AlbedoColor);
 					}
-					standard.AlbedoColor = new(
+					// The mesh's material is shared by every actor with the model, so the light
+					// goes on this actor's own copy, kept as its surface override.
+					if (instance.GetSurfaceOverrideMaterial(surface) is not StandardMaterial3D own)
+					{
+						instance.SetSurfaceOverrideMaterial(surface, own = (StandardMaterial3D)standard.Duplicate(false));
+					}
+					own.AlbedoColor = new(
 						source.R * light.R, source.G * light.G, source.B * light.B,
 						source.A);
 				}
