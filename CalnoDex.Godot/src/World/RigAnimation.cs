@@ -232,6 +232,24 @@ public sealed class RigAnimation
                     stepOrder == "xyz" ? EulerOrder.Xyz : EulerOrder.Yxz);
             }
         }
+        // Each track goes through the JSON path's LoadNodeTrack, so both paths take and refuse
+        // the same tracks.
+        if (args.TryGetValue("node_tracks", out var tracks))
+        {
+            if (tracks.VariantType != Variant.Type.Array) return Error.InvalidData;
+            using var list = tracks.AsGodotArray();
+            request.NodeTracks = new RigNodeTrackRequest[list.Count];
+            try
+            {
+                for (var i = 0; i < list.Count; i++)
+                    request.NodeTracks[i] = LoadNodeTrack(JsonSerializer.SerializeToElement(Plain(list[i])));
+            }
+            catch (Exception e) when (e is ArgumentException or InvalidOperationException
+                or KeyNotFoundException or FormatException)
+            {
+                return Error.InvalidData;
+            }
+        }
         if (args.TryGetValue("root_motion", out var root))
         {
             if (root.VariantType != Variant.Type.Dictionary) return Error.InvalidData;
@@ -274,6 +292,17 @@ public sealed class RigAnimation
         }
         return Error.Ok;
     }
+    /// <summary>A Variant as the plain value that JSON writes; any other type gives its string.</summary>
+    private static object? Plain(Variant value) => value.VariantType switch
+    {
+        Variant.Type.Nil => null,
+        Variant.Type.Bool => value.AsBool(),
+        Variant.Type.Int => value.AsInt64(),
+        Variant.Type.Float => value.AsDouble(),
+        Variant.Type.Array => value.AsGodotArray().Select(Plain).ToArray(),
+        Variant.Type.Dictionary => value.AsGodotDictionary().ToDictionary(entry => entry.Key.AsString(), entry => Plain(entry.Value)),
+        _ => value.AsString(),
+    };
     /// <summary>
     /// Exactly three elements are required, and GetSingle throws on any non-numeric component.
     /// </summary>
