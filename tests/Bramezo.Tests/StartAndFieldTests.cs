@@ -477,6 +477,24 @@ public sealed class StartAndFieldTests : IDisposable
         Assert.False(windows.AnyOpen());
     }
 
+    [Fact]
+    public void TimedWaitsTakeTheirWholeTimeAndTheRateOverrideIsReadPastTheHeader()
+    {
+        var source = new FieldTextSource(Font(), new byte[8], _ => BramezoText.Encode("?"), _ => 0xFF, new byte[256]);
+        var window = new FieldTextWindow();
+        window.Initialise(0, 0, 0, 20, 1);
+        window.Enqueue(new TextCursor([.. Text("A"), 0x0F, 0x00, 6, .. Text("B"), 0x00], 0));
+        int frames = 0;
+        for (; frames < 30 && window.Shown().TrimEnd() != "AB"; frames++)
+            window.Frame(source);
+        Assert.Equal(9, frames); // A, the wait of six frames, then B
+
+        var executable = new byte[0x800 + 0x25168];
+        BinaryPrimitives.WriteUInt32LittleEndian(executable.AsSpan(0x18), 0x8001_0000);
+        BinaryPrimitives.WriteUInt32LittleEndian(executable.AsSpan(0x800 + 0x25164), 0x3402_0003); // the rate 3 at 80035164
+        Assert.Equal((byte)3, FieldTextWindow.ReadSpeedOverride(executable));
+    }
+
     // Job 18
     [Fact]
     public void MessageBlockDecodesToTextTokensAndJson()

@@ -49,7 +49,7 @@ public sealed class FieldTextWindow
     {
         if (executable.Length < 0x800 || BramezoExecutable.IsJapanese(executable)) return null;
         var load = BinaryPrimitives.ReadUInt32LittleEndian(executable.AsSpan(0x18));
-        var offset = 0x80035164L - load;
+        var offset = 0x800 + 0x80035164L - load;
         if (offset < 0 || offset + 4 > executable.Length) return null;
         var word = BinaryPrimitives.ReadUInt32LittleEndian(executable.AsSpan((int)offset));
         // Only an instruction with this upper half carries the rate in its low byte. Anything else
@@ -212,7 +212,8 @@ public sealed class FieldTextWindow
                     sink.Upload(VramX, Slots[Line].RectY, RowWords, 13, Raster);
             }
         }
-        if (Timer != 0 && (short)(--Timer) == -1) Flags &= 0xffef;
+        // The timer drained above, once a frame; once it is out, flag 0x10 is released.
+        if (Timer == 0) Flags &= 0xffef;
         Flags &= 0xfeff;
 
         if (sink != null && (Flags & 2) == 0)
