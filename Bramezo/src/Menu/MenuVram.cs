@@ -11,9 +11,9 @@ public sealed class MenuVram
 
     private readonly MenuProgram _program;
     private readonly BramezoFont _font;
-    private readonly BramezoDisc? _disc;
+    private readonly BramezoDisc _disc;
 
-    public MenuVram(MenuProgram program, BramezoFont font, BramezoDisc? disc = null)
+    public MenuVram(MenuProgram program, BramezoFont font, BramezoDisc disc)
     {
         _program = program;
         _font = font;
