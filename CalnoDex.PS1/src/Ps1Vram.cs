@@ -105,7 +105,8 @@ public sealed class Ps1Vram
     }
 
     /// <summary>Fills a rectangle with one colour given as 8-bit channels.
-    /// Width and height are clamped to the frame buffer. When x and width are
+    /// Width and height are clamped to 1023 and 511, the largest the fill
+    /// command's size fields hold. When x and width are
     /// multiples of 64 the fill works in 16-word units and wraps around VRAM;
     /// any other rectangle is sign-extended from 11 bits and clipped to the
     /// frame buffer.</summary>

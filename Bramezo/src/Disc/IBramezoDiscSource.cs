@@ -17,9 +17,9 @@ public interface IBramezoDiscSource : System.IDisposable
     /// sizes, one entry per file.</summary>
     IReadOnlyList<(int Offset, int Size)> Entries { get; }
 
-    /// <summary>The file-name directory the disc engine loads at startup:
-    /// the sorted ascending u16 name-hash column every name-based resource
-    /// request searches.</summary>
+    /// <summary>The directory table the disc engine loads at startup: for
+    /// each of the 61 directories the entry index of its first file, negative
+    /// for a directory the disc lacks.</summary>
     IReadOnlyList<short> Directories { get; }
 
     /// <summary>Whether an entry is XA-interleaved streamed data rather than
